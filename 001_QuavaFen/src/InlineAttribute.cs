@@ -1,0 +1,10 @@
+using System;
+
+namespace QuavaFen
+{
+    [AttributeUsage(AttributeTargets.All)]
+    public class InlineAttribute : Attribute
+    {
+        public InlineAttribute() { }
+    }
+}

@@ -1,0 +1,11 @@
+namespace DrateVik
+{
+    public interface IDXFWriter
+    {
+
+        void PutLine(string fmt, params object[] args);
+
+        bool VerboseOutput { get; }
+
+    }
+}

@@ -1,0 +1,9 @@
+using QuavaFen;
+
+namespace DrateVik
+{
+  public interface ILayerExporter : IFilterProvider
+  {
+    void Export(Folder folder, string fileName);
+  }
+}

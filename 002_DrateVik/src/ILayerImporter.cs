@@ -1,0 +1,11 @@
+using QuavaFen;
+
+namespace DrateVik
+{
+  public interface ILayerImporter : IFilterProvider
+  {
+
+    Folder Import(string fileName);
+
+  }
+}

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using QuavaFen;
+
+namespace DrateVik
+{
+    public class Join
+    {
+        public readonly List<(PointVertex vtOrigin, PointVertex vtPair)> JoinPairs;
+                   
+        public Join(Segment segPrimary, Layer offsetLayer)
+        {
+            this.JoinPairs = new List<(PointVertex vtOrigin, PointVertex vtPair)>();
+
+            if (offsetLayer == null || offsetLayer.Count == 0) return;
+
+            Segment startSeg = offsetLayer.Segments().FirstOrDefault(s => Math.Abs(s.Id) == segPrimary.Id);
+            if (startSeg != null)
+            {
+                bool wholePoly = false;
+                if (startSeg.Poly().Segments.All(s => Math.Abs(s.Id) == segPrimary.Id))
+                {
+                    startSeg = startSeg.Poly().First;
+                    wholePoly = true;
+                }
+                else
+                {
+                    while (startSeg.PrevLoop() != null && Math.Abs(startSeg.PrevLoop().Id) == segPrimary.Id)
+                    {
+                        startSeg = startSeg.PrevLoop();
+                    }
+                }
+
+                int direction = 0;
+                Segment seg;
+                Segment nextSeg;
+                for (seg = startSeg; Math.Abs(seg.Id) == segPrimary.Id; seg = nextSeg)
+                {
+                    if (seg.Id > 0) direction = 1;
+                    else if (direction == 1 && seg.Id < 0) direction = 2;
+
+                    switch (direction)
+                    {
+                        case 0:
+                            this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(seg, 0d)));
+                            break;
+                        case 1:
+                            this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(seg, 0d)));
+                            break;
+                        case 2:
+                            this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(seg, 0d)));
+                            break;
+                            
+                    }
+
+                    nextSeg = wholePoly ? seg.Next() : seg.NextLoop();
+                    if (nextSeg == null) break;
+                }
+
+
+                if (segPrimary.NextLoop() == null)
+                {
+                    this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(seg, 1d)));
+                }
+                return;
+            }
+
+            startSeg = offsetLayer.Segments().Where(s => Math.Abs(s.Id) < segPrimary.Id).OrderBy(s => s.Id).LastOrDefault();
+            if (startSeg != null)
+            {
+                while (Math.Abs(startSeg.NextLoop()?.Id ?? 0) == startSeg.Id)
+                {
+                    startSeg = startSeg.NextLoop();
+                }
+
+                this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(startSeg, 1d)));
+                if (segPrimary.NextLoop() == null)
+                {
+                    this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(startSeg, 1d)));
+                }
+                return;
+            }
+
+            if (segPrimary.Poly().Closed)
+            {
+                int maxId = offsetLayer.Segments().Max(s => s.Id);
+                Segment lastSeg = offsetLayer.Segments().Last(s => s.Id == maxId);
+
+                this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(lastSeg, 1d)));
+                return;
+            }
+
+            if (segPrimary.Next() == null)
+            {
+                startSeg = offsetLayer.PolyUnits().First().Last;
+
+                this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(startSeg, 1d)));
+                this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(startSeg, 1d)));
+                return;
+            }
+
+            startSeg = offsetLayer.PolyUnits().First().First;
+
+            this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(startSeg, 0d)));
+            
+            if(segPrimary.NextLoop()==null)
+                this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(startSeg, 0d)));            
+
+            
+        }
+
+        public static IEnumerable<Join> FromPolys(Poly primaryPoly, Layer offsetLayer)
+        {
+            if(offsetLayer != null)
+            {
+                if (offsetLayer.Count == 0) yield break;
+
+                foreach (Segment seg in primaryPoly.Segments)
+                {
+                    Join join = new Join(seg, offsetLayer);
+                    
+                    yield return join;
+                }
+            }
+        }
+
+        public static Poly ToPoly(IEnumerable<Join> joins)
+        {
+            Poly poly = new Poly();
+
+            foreach (Join join in joins)
+            {
+                foreach (var join1 in join.JoinPairs)
+                {
+                    PointVertex vtOrigin = join1.vtOrigin;
+                    PointVertex vtPair = join1.vtPair;
+
+                    Line seg = new Line(vtOrigin.Point, vtPair.Point, LINETYPE.NYET) { Id = vtOrigin.Seg.Id };
+                    poly.AddLast(seg);
+                }
+            }
+            
+            return poly;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DrateVik
+{
+  public enum PolylineModes { Polyline, LWPolyline, None }
+
+
+}

@@ -1,0 +1,13 @@
+namespace DrateVik
+{
+  public enum SectionNames
+  {
+    HEADER,
+    CLASSES,
+    TABLES,
+    BLOCKS,
+    ENTITIES,
+    OBJECTS,
+    THUMBNAILIMAGE,
+  }
+}

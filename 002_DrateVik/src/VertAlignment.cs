@@ -1,0 +1,11 @@
+namespace DrateVik
+{
+  public enum VertAlignment
+  {
+    Near,
+    Center,
+    Far,
+    Cap,
+    Baseline,
+  }
+}

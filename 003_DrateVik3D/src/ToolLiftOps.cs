@@ -1,0 +1,8 @@
+namespace DrateVik3D
+   {
+   public enum ToolLiftOps
+      {
+      Lift,
+      LiftLocal
+      }
+   }
