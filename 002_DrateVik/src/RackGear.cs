@@ -82,8 +82,8 @@ namespace DrateVik
 			}
 			double topHalfLength = (effectiveLength / 4) - Addendum * Math2.TanD(PressureAngle);
 			Line rightSide = new Line(new Vector2((effectiveLength / 4) + Dedendum * Math2.TanD(PressureAngle), RootHeight),
-								new Vector2(topHalfLength, Height), LINETYPE.LINE);
-			Line leftSide = new Line(new Vector2(length / 2, RootHeight), rightSide.StartPoint, LINETYPE.LINE);
+								new Vector2(topHalfLength, Height), LINETYPE.Line);
+			Line leftSide = new Line(new Vector2(length / 2, RootHeight), rightSide.StartPoint, LINETYPE.Line);
 			Poly Result = new Poly(new Segment[] { leftSide, rightSide });
 
 			if (FilletRadius > 0)
@@ -95,7 +95,7 @@ namespace DrateVik
 			Poly rightCopy = (Poly)Result.Clone();
 			rightCopy.Reverse();
 			rightCopy.ScaleVector(new Vector2(-1, 1));
-			Result.AddLast(new Line(Result.Last.EndPoint, rightCopy.First.StartPoint, LINETYPE.LINE));
+			Result.AddLast(new Line(Result.Last.EndPoint, rightCopy.First.StartPoint, LINETYPE.Line));
 			Result.Append(rightCopy);
 			return Result;
 		}
