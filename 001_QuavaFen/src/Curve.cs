@@ -188,7 +188,7 @@ namespace QuavaFen
             var cp2 = s.Center + d2 - d2.SwapXY * v;
             var pts = new[] { s.StartPoint, cp1, cp2, s.EndPoint };
 
-            return ((arc.Direction == DIR.CW) ? arc.CopySettings(new Curve(pts)) : arc.CopySettings(new Curve(pts.Reverse())));
+            return ((arc.Direction == DIR.CW) ? (Curve)arc.CopySettings(new Curve(pts)) : (Curve)arc.CopySettings(new Curve(pts.Reverse())));
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace QuavaFen
             Vector2 cp2 = a.EndPoint - h * a.TangentAtT(1.0);
             var pts = new[] { a.StartPoint, cp1, cp2, a.EndPoint };
 
-            return arc.Direction == DIR.CCW ? arc.CopySettings(new Curve(pts)) : arc.CopySettings(new Curve(pts.Reverse()));
+            return arc.Direction == DIR.CCW ? (Curve)arc.CopySettings(new Curve(pts)) : (Curve)arc.CopySettings(new Curve(pts.Reverse()));
         }
 
         public static IEnumerable<Curve> FromEllipticalArc(EllipticalArc arc)
@@ -684,6 +684,22 @@ namespace QuavaFen
             }
 
             return TtoPoint(t);
+        }
+
+        // steps along short lines of about 4 device units
+        public override IEnumerable<PlotCursor> Plot(PlotDevice plotDev)
+        {
+            var unit = ((Vector2)plotDev.InverseTransformVector(new Vector3l(1, 0, 0))).Length;
+            var pt = StartPoint;
+            foreach (var t in ToLines(4 * unit))
+            {
+                var next = TtoPoint(t);
+                foreach (var cursor in pt.Plot(plotDev, next))
+                {
+                    yield return cursor;
+                }
+                pt = next;
+            }
         }
 
         public override IEnumerable<double> ToLines(double len)
@@ -1203,7 +1219,7 @@ namespace QuavaFen
         /// </summary>
         /// <param name="t">Segment t position</param>
         /// <returns>2-way tuple.  If t is 0 or 1, Left or Right will be null.  Otherwise both members will exist.</returns>
-        public override (Segment Left, Segment Right) SplitSegment(double t)
+        public override (Segment, Segment) SplitSegment(double t)
         {
             if (TisStart(t))
             {

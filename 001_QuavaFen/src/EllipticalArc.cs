@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PixelLab.Common.Serialization;
 
 
 namespace QuavaFen {
@@ -110,7 +109,7 @@ namespace QuavaFen {
       set { SetProperty(ref _Direction, value); }
     }
 
-    [System.ComponentModel.TypeConverter(typeof(FormattingConverter))]
+    [System.ComponentModel.TypeConverter("QuavaFen.FormattingConverter")]
     [Formatting(Precision.ANGLE)]
     /// <summary>
     /// Degrees from X axis
@@ -128,14 +127,14 @@ namespace QuavaFen {
       }
     }
 
-    [System.ComponentModel.TypeConverter(typeof(FormattingConverter))]
+    [System.ComponentModel.TypeConverter("QuavaFen.FormattingConverter")]
     [Formatting(Precision.ANGLE)]
     public double XRadius {
       [System.Diagnostics.DebuggerStepThrough]
       get { return _XRadius; }
       set { SetRadii(value, YRadius); }
     }
-    [System.ComponentModel.TypeConverter(typeof(FormattingConverter))]
+    [System.ComponentModel.TypeConverter("QuavaFen.FormattingConverter")]
     [Formatting(Precision.ANGLE)]
     public double YRadius {
       [System.Diagnostics.DebuggerStepThrough]
@@ -780,7 +779,7 @@ namespace QuavaFen {
       Direction = Direction.not();
       return this;
     }
-    public override (Segment sega, Segment segb) SplitSegment(double t) {
+    public override (Segment, Segment) SplitSegment(double t) {
       if (TisStart(t)) return (null, this.Clone());
       if (TisEnd(t)) return (this.Clone(), null);
       var midPoint = TtoPoint(t);

@@ -206,7 +206,7 @@ namespace QuavaFen
             return CLASSIFYLR.LINE;
         }
 
-        public override (Segment first, Segment second) SplitSegment( double t )
+        public override (Segment, Segment) SplitSegment( double t )
         {
             if (TisStart(t)) return (null, Clone());
             if (TisEnd(t)) return (Clone(), null);

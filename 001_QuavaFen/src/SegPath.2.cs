@@ -8,7 +8,6 @@ using static QuavaFen.Intersection;
 using static QuavaFen.Segment;
 using static QuavaFen.SegVertex;
 using static QuavaFen.Join;
-using static QuavaFen.ClipLib.Clipper;
 
 namespace QuavaFen
 {

@@ -79,7 +79,7 @@ namespace QuavaFen {
         }
         public void DoAllPathsNonZero(Action<NestedPath, Boolean> action, Int32 cnt = 0) {
             foreach(var nestedPath in NestedPaths) {
-                var newCnt = cnt + (nestedPath.Path.Direction == Direction.Clockwise ? 1 : -1);
+                var newCnt = cnt + (nestedPath.Path.Direction == DIR.CW ? 1 : -1);
                 action(nestedPath, newCnt != 0);
                 nestedPath.DoAllPathsNonZero(action, newCnt);
             }

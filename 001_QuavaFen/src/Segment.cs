@@ -49,14 +49,21 @@ namespace QuavaFen {
 			internal set;
 		}
 
+		// a segment in no SegPath (e.g. in a DrateVik Poly) is linked, detached and told of changes through its symbiont
+		[Browsable(false), DebuggerBrowsable(DebuggerBrowsableState.Never)]
+		public ISegSymbiont Symbiont { get; set; }
+		ISegSymbiont Sym => Path == null ? Symbiont : null;
+
 		// a prev or next of null means we're at the end of an open path
-		public Segment NextCircular { get; internal set; }	// could be null
-		public Segment PrevCircular { get; internal set; }	// could be null
+		Segment _NextCircular, _PrevCircular;
+		public Segment NextCircular { get { return Sym != null ? Sym.NextCircular : _NextCircular; } internal set { _NextCircular = value; } }	// could be null
+		public Segment PrevCircular { get { return Sym != null ? Sym.PrevCircular : _PrevCircular; } internal set { _PrevCircular = value; } }	// could be null
 
 		// this returns null, if there is no next seg in this path
 		// can use this to iterate over a path's segments
 		public Segment Next {
 			get {
+				if (Sym != null) return Sym.Next;
 				if (NextCircular == null || NextCircular == Path?.First) return null;
 				return NextCircular;
 			}
@@ -65,6 +72,7 @@ namespace QuavaFen {
 		// can use this to iterate along connected segments, no matter whether the path is open or closed
 		public Segment NextLoop {
 			get {
+				if (Sym != null) return Sym.NextLoop;
 				if (!(Path?.Closed ?? false)) return Next;
 				return NextCircular;			// which for the last is the first
 			}
@@ -73,6 +81,7 @@ namespace QuavaFen {
 		// this returns null, if there is no prev seg in this path
 		public Segment Prev {
 			get {
+				if (Sym != null) return Sym.Prev;
 				if (PrevCircular == null || PrevCircular == Path?.Last) return null;
 				return PrevCircular;
 			}
@@ -81,6 +90,7 @@ namespace QuavaFen {
 		// this returns the last forward segment, if the path is closed, and we are at the first
 		public Segment PrevLoop {
 			get {
+				if (Sym != null) return Sym.PrevLoop;
 				if (!(Path?.Closed ?? false)) return Prev;
 				return PrevCircular;
 			}
@@ -90,12 +100,14 @@ namespace QuavaFen {
 
 		public bool IsFirstOpen {
 			get {
+				if (Sym != null) return PrevLoop == null;
 				if (Prev != null) return false;       // not first seg
 				return !(Path?.Closed ?? false);
 			}
 		}
 		public bool IsLastOpen {
 			get {
+				if (Sym != null) return NextLoop == null;
 				if (Next != null) return false;       // not last seg
 				return !(Path?.Closed ?? false);
 			}
@@ -129,6 +141,7 @@ namespace QuavaFen {
 		// ---------------------------------------------------------------------------
 		protected void OnChange([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null) {
 			Path?.OnChange();
+			Sym?.PropertyChanged(this, propertyName);
 		}
 
 		// setter to only notify when things change, not when the value is the same
@@ -183,6 +196,7 @@ namespace QuavaFen {
 		}
 		public Segment Detach() {
 			Path?.Remove(this);
+			Sym?.Detach(this);
 			return this;
 		}
 

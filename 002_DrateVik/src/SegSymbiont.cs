@@ -28,5 +28,7 @@ namespace DrateVik
         {
             Poly?.OnSubChange(seg, propertyName, true);
         }
+
+        public void Detach(Segment seg) => Poly?.Remove(seg);
     }
 }
