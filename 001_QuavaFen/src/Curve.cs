@@ -1606,7 +1606,7 @@ namespace QuavaFen
                 {
                     var normal = Line.FromPtDirection(TtoPoint(tz), il * NormalAtT(tz).Normalize, LINETYPE.Ray);
                     var ix = tangent.Intersect(normal).FirstOrDefault();
-                    if (ix.Itype == INTERSECTION.NONE)
+                    if (ix == null || ix.Itype == INTERSECTION.NONE)
                     {
                         yield break;
                     }

@@ -2321,9 +2321,9 @@ namespace QuavaFen
                 Vector2 clipPt = vPrimary.Point + miter.Direction.Normalize * (miterLimit * halfWidth);
                 Line clipLine = Line.FromPtDirection(clipPt, miter.Normal, LINETYPE.Infinite);
                 Intersection clipIx = clipLine.Intersect(ray1).FirstOrDefault();
-                Vector2 clip1 = clipIx.Itype == INTERSECTION.CROSS ? clipIx.Point : clipPt;
+                Vector2 clip1 = clipIx?.Itype == INTERSECTION.CROSS ? clipIx.Point : clipPt;
                 clipIx = clipLine.Intersect(ray2).FirstOrDefault();
-                Vector2 clip2 = clipIx.Itype == INTERSECTION.CROSS ? clipIx.Point : clipPt;
+                Vector2 clip2 = clipIx?.Itype == INTERSECTION.CROSS ? clipIx.Point : clipPt;
                 var clipSeg = new Line(clip1, clip2, LINETYPE.Line);
                 if (clipSeg.Length <= 0.002)
                 {

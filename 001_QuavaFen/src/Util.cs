@@ -32,15 +32,15 @@ namespace QuavaFen
     }
 
     public static ToolMap Create(ITool tool,
-        MouseButtons buttonValue, Keys keyValue,
+        MouseButtons buttonValue, Keys keyValue = Keys.None,
         MouseButtons buttonMask = MouseButtons.Left | MouseButtons.Right | MouseButtons.Middle,
         Keys keyMask = Keys.Shift | Keys.Control,
-        object token = null, object arg = null)
+        object Token = null, object Arg = null)
     {
       var item = Cache.FirstOrDefault(m => (m.ButtonValue == buttonValue && m.ButtonMask == buttonMask &&
-          m.KeyValue == keyValue && m.KeyMask == keyMask && m.Token == token && m.Arg == arg));
+          m.KeyValue == keyValue && m.KeyMask == keyMask && m.Token == Token && m.Arg == Arg));
       if (item == null)
-        item = new ToolMap(tool, buttonMask, buttonValue, keyMask, keyValue, token, arg);
+        item = new ToolMap(tool, buttonMask, buttonValue, keyMask, keyValue, Token, Arg);
       return item;
     }
 
