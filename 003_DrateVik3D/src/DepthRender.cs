@@ -4,8 +4,8 @@ using SharpDX;
 using SharpDX.DXGI;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
-using SharpDX.D3DCompiler;
 using QuavaFen;
+using Device = SharpDX.Direct3D11.Device;
 
 namespace DrateVik3D
 {

@@ -4,8 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using QuavaFen;
-using SharpDX.D3DCompiler;
-using Cyotek.Windows.Forms;
 using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
@@ -59,7 +57,7 @@ namespace DrateVik3D
 
       Color _BackColor = Color.DarkBlue;
 
-      [Editor(typeof(ColorPickerDialogEditor), typeof(System.Drawing.Design.UITypeEditor))]
+      [Editor(typeof(AlphaColorEditor), typeof(System.Drawing.Design.UITypeEditor))]
       [TypeConverter(typeof(AlphaColorConverter))]
       [Order(1)]
       [DisplayName("Background Color")]
@@ -68,7 +66,7 @@ namespace DrateVik3D
          get => AlphaColorConverter.FromArgb(255, _BackColor.R, _BackColor.G, _BackColor.B);
          set
             {
-            _BackColor = new Color(value.R, value.G, value.B, 255);
+            _BackColor = new Color(value.R, value.G, value.B, (byte) 255);
             OnPropertyChanged(nameof(BackColor));
             }
          }
@@ -119,7 +117,6 @@ namespace DrateVik3D
             }
          }
 
-      protected SampleDescription SampleDescription;
       protected Dictionary<int, int> SampleLevels;
 
       private SwapChainDescription SwapChainDesc => new SwapChainDescription
