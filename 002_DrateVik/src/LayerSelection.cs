@@ -94,6 +94,16 @@ namespace DrateVik
                 Add(o);
         }
         public void Add(ISelection sel) => Add(sel as LayerSelection);        
+        public void AddFirst(ISelection sel)
+        {
+            if (!(sel is LayerSelection ls)) return;
+            foreach (var o in ls.Items.Reverse().ToList())
+            {
+                Add(o);
+                if (list.Remove(o)) list.Insert(0, o);
+            }
+            OnChanged();
+        }
         public void Add(IEnumerable<object> items)
         {
             foreach (var item in items)
@@ -150,12 +160,12 @@ namespace DrateVik
                 {
                     switch (ctrl.ControlIcon)
                     {
-                        case ControlIcons.Circle: icon = CircleIcon ?? (CircleIcon = ImageResourceAttribute.LoadImageResource(typeof(Handle), ".Images.CircleHandle.png")); break;
-                        case ControlIcons.Diamond: icon = DiamondIcon ?? (DiamondIcon = ImageResourceAttribute.LoadImageResource(typeof(Handle), ".Images.DiamondHandle.png")); break;
-                        case ControlIcons.Square: icon = SquareIcon ?? (SquareIcon = ImageResourceAttribute.LoadImageResource(typeof(Handle), ".Images.SquareHandle.png")); break;
-                        case ControlIcons.Plus: icon = PlusIcon ?? (PlusIcon = ImageResourceAttribute.LoadImageResource(typeof(Handle), ".Images.PlusHandle.png")); break;
-                        case ControlIcons.Resize: icon = ResizeIcon ?? (ResizeIcon = ImageResourceAttribute.LoadImageResource(typeof(Handle), ".Images.ResizeHandle.png")); break;
-                        case ControlIcons.Rotate: icon = RotateIcon ?? (RotateIcon = ImageResourceAttribute.LoadImageResource(typeof(Handle), ".Images.RotateHandle.png")); break;
+                        case ControlIcons.Circle: icon = CircleIcon ?? (CircleIcon = ImageHelper.LoadImageResource(typeof(Handle), ".Images.CircleHandle.png")); break;
+                        case ControlIcons.Diamond: icon = DiamondIcon ?? (DiamondIcon = ImageHelper.LoadImageResource(typeof(Handle), ".Images.DiamondHandle.png")); break;
+                        case ControlIcons.Square: icon = SquareIcon ?? (SquareIcon = ImageHelper.LoadImageResource(typeof(Handle), ".Images.SquareHandle.png")); break;
+                        case ControlIcons.Plus: icon = PlusIcon ?? (PlusIcon = ImageHelper.LoadImageResource(typeof(Handle), ".Images.PlusHandle.png")); break;
+                        case ControlIcons.Resize: icon = ResizeIcon ?? (ResizeIcon = ImageHelper.LoadImageResource(typeof(Handle), ".Images.ResizeHandle.png")); break;
+                        case ControlIcons.Rotate: icon = RotateIcon ?? (RotateIcon = ImageHelper.LoadImageResource(typeof(Handle), ".Images.RotateHandle.png")); break;
                     }
                     switch (ctrl.ControlType)
                     {
@@ -167,7 +177,7 @@ namespace DrateVik
             }
             else if (list.Count > 0)
             {
-                var icon = PlusIcon ?? (PlusIcon = ImageResourceAttribute.LoadImageResource(typeof(Handle), ".Images.PlusHandle.png"));
+                var icon = PlusIcon ?? (PlusIcon = ImageHelper.LoadImageResource(typeof(Handle), ".Images.PlusHandle.png"));
                 Handles.Add(new TransHandle(new ControlVertex(ControlTypes.Translate, ControlIcons.Plus,
                     () => Center, (v) => Center = v), icon));
             }
@@ -220,7 +230,7 @@ namespace DrateVik
                 }
             }
         }
-        private void Translate(Vector2 v)
+        public void Translate(Vector2 v)
         {
             if (Count == 0 || v.IsZero) return;
             foreach (object o in list)
@@ -306,7 +316,7 @@ namespace DrateVik
                 {
                     int index = (int)xeLink.Attribute("index");
                     if (p == null)
-                        p = obj2 = folder;
+                        obj2 = p = folder;
                     else
                         p = (obj2 = p.ChildFromIndex(index)) as Unit;
                 }

@@ -1,0 +1,7 @@
+namespace DrateVik
+{
+    public static class DrateVikDef
+    {
+    }
+}
+
