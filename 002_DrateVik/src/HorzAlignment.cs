@@ -1,0 +1,11 @@
+namespace DrateVik
+{
+  public enum HorzAlignment
+  {
+    Near,
+    Center,
+    Far,
+    Left,
+    Right,
+  }
+}
