@@ -54,6 +54,8 @@ namespace DrateVik
             (unit as BaseGear)._Module = _Module;
             (unit as BaseGear)._NumberOfTeeth = _NumberOfTeeth;
             (unit as BaseGear)._PressureAngle = _PressureAngle;
+            (unit as BaseGear)._FilletRadius = _FilletRadius;
+            (unit as BaseGear)._Clearance = _Clearance;
             return unit as BaseGear;
         }
 
@@ -119,6 +121,7 @@ namespace DrateVik
             _Module = Math2.Fix(_Module, places);
             _PressureAngle = Math2.Fix(_PressureAngle, places);
             _FilletRadius = Math2.Fix(_FilletRadius, places);
+            _Clearance = Math2.Fix(_Clearance, places);
         }
 
         #endregion

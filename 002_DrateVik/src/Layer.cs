@@ -249,6 +249,10 @@ namespace DrateVik {
       RaisePropertyChanged("Units", true);
     }
 
+    public void AddUnit(Unit unit) {
+      Add(unit);
+    }
+
     public void AddRange(IEnumerable<Unit> list) {
       if (list.Any()) {
         foreach (var unit in list) {
@@ -1133,7 +1137,7 @@ namespace DrateVik {
         if (rect.IsEmpty)
           rect = new Rect2(new Vector2(-5, -5), new Vector2(5, 5));
         if (poly != null) {
-          var r = poly.LargestContainedRect(15, 0, 0, 20, null, aspectRatios).Best;
+          var r = poly.LargestContainedRect(15, 0, 0, 20, null, aspectRatios).Item1;
           if (!r.IsEmpty)
             rect = r;
         }

@@ -1021,9 +1021,9 @@ namespace DrateVik
             Closed = true;
         }
 
-        public void CheckSetEndClosed()
+        public void CheckSetEndClosed(T epsilon = 0.001)
         {
-            if (EndPoint.FuzzyClose(StartPoint, 0.001))
+            if (EndPoint.FuzzyClose(StartPoint, epsilon))
             {
                 CloseEnds();
             }

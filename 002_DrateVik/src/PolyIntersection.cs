@@ -9,8 +9,8 @@ namespace DrateVik
     public class PolyIntersection
    {
       #region pp
-      public Vector2 Point = null;
-      public Vector2 Point2 = null;
+      public Vector2 Point;
+      public Vector2 Point2;
       public INTERSECTION Itype = INTERSECTION.NONE;
 
       public SegRef[] EntryRefs = new SegRef[2];
@@ -189,8 +189,7 @@ namespace DrateVik
          }
 
          if(ref0.AtOrNearTerminal &&
-            ((ref0.Seg is EllipticalArc && (ref0.Seg as EllipticalArc).IsFull) ||
-            (ref0.Seg is CircularArc && (ref0.Seg as CircularArc).IsCircle)))
+            (ref0.Seg is EllipticalArc && (ref0.Seg as EllipticalArc).IsFull))
          {
             ret.EntryRefs[0] = new SegRef(ref0.Seg, new Range(0.5, 1));
             ret.ExitRefs[0] = new SegRef(ref0.Seg, new Range(0, 0.5));
@@ -204,8 +203,7 @@ namespace DrateVik
          }
 
          if(ref1.AtOrNearTerminal &&
-            ((ref1.Seg is EllipticalArc && (ref1.Seg as EllipticalArc).IsFull) ||
-            (ref1.Seg is CircularArc && (ref1.Seg as CircularArc).IsCircle)))
+            (ref1.Seg is EllipticalArc && (ref1.Seg as EllipticalArc).IsFull))
          {
             ret.EntryRefs[1] = new SegRef(ref1.Seg, new Range(0.5, 1));
             ret.ExitRefs[1] = new SegRef(ref1.Seg, new Range(0, 0.5));

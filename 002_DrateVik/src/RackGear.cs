@@ -136,7 +136,7 @@ namespace DrateVik
 			aFolder.Add(g);
 			string filePath = Path.GetTempPath() + Guid.NewGuid().ToString() + ".dxf";
 			DXFWriter aDXFWriter = new DXFWriter(aFolder);
-			aDXFWriter.SaveDXF(filePath, DistanceUnits.MM);
+			aDXFWriter.SaveDXF(filePath, DistanceUnits.Millimeters);
 			return filePath;
 		}
 

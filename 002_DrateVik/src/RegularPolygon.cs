@@ -65,6 +65,7 @@ namespace DrateVik
 			base.CopySettings(unit);
 			(unit as RegularPolygon).Sides = Sides;
 			(unit as RegularPolygon).Radius = Radius;
+			(unit as RegularPolygon).CornerRadius = CornerRadius;
 			return unit as RegularPolygon;
 		}
 

@@ -123,6 +123,15 @@ namespace DrateVik
         // is the chord of the previous segment more or less in the same direction as the tangent at this segment's start
         public static bool IsForward(this Segment seg) => seg.PrevLoop().Chord.Inverse.Dot(new Line(seg.StartPoint, seg.StartPoint + seg.TangentAtT(0).Normalize)) <= 0;
 
+        /// <summary>
+        /// Attach the segment to an end of an open poly of the layer that it meets
+        /// </summary>
+        /// <returns>false when no open poly end meets it</returns>
+        public static bool ConnectSeg(this Segment seg, Layer layer)
+        {
+            return layer != null && layer.FirstStrictPolys().Where(p => !p.Closed).Any(p => p.Attach(seg));
+        }
+
         #endregion
 
         #region vertices

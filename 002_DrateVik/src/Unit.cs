@@ -192,14 +192,15 @@ namespace DrateVik {
       Transform(Matrix2.TranslateMatrix(v));
     }
 
+    /// <summary>Rotate by angle degrees about center (the origin when not given)</summary>
     public void RotateAt(double angle, Vector2? center = null) {
-      Transform(Matrix2.RotateAtMatrix(angle, center ?? Bounds.Center, true));
+      Transform(Matrix2.RotateAtMatrix(angle, center ?? Vector2.Zero, true));
     }
 
     public void ScaleAt(double scale, Vector2? center = null) {
       if (scale == 0)
         throw new ArgumentException("Scaling factor may not be 0");
-      Transform(Matrix2.ScaleAtMatrix(scale, center ?? Bounds.Center, true));
+      Transform(Matrix2.ScaleAtMatrix(scale, center ?? Vector2.Zero, true));
     }
 
     /// <summary>Scale about the origin</summary>
