@@ -423,6 +423,16 @@ namespace DrateVik {
       return unit;
     }
 
+    // Xml3's hooks for a unit held in a [SerializableProperty] (PathText.Poly)
+    public void SaveXml(XElement parent, string name) {
+      SaveXml(parent.AddElement(name));
+    }
+
+    public static Unit LoadXml(XElement parent, string name) {
+      var node = parent.Element(name)?.Elements().FirstOrDefault();
+      return node == null ? null : LoadXml(node);
+    }
+
     protected virtual void OnSaveXml(XElement parent) {
     }
 
