@@ -33,7 +33,7 @@ namespace DrateVik
                 layer.DoAllStrictPolysEvenOdd((p, odd) =>
                     {
                         p.Hole = !odd;
-                        p.Direction = odd ? DIR.WScounterclockwiseCCW : DIR.WSclockwiseCW;
+                        p.Direction = odd ? DIR.CCW : DIR.CW;
                     });
             }
             folder.Collapse();

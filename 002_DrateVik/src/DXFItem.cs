@@ -313,7 +313,7 @@ namespace DrateVik
                     if (pd.codeAttr.CountCode != 0)
                         count = (int)clslist.Find(i => i.codeAttr.Code == pd.codeAttr.CountCode).pi.GetValue(o, null);
 
-                    while (count-- > 0)
+                    while (count-- > 0 && t != null && t.Code == pd.codeAttr.Code)
                     {
                         var k = Element(rdr, element, ref t);
                         if (k == null)

@@ -89,8 +89,8 @@ namespace DrateVik
                 continue;
               }
               string name = token.Value;
-              var code = token.Code;
               token = token.Next;
+              var code = token.Code;
               dynamic value;
               if (DXFToken.CodeIsVectorX(token.Code))
               {

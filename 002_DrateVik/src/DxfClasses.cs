@@ -589,7 +589,7 @@ namespace DrateVik
         [DXFCode(10, true, 73)]
         public Vector3[] ControlPoints { get; set; }
 
-        [DXFCode(11, false, 70)]
+        [DXFCode(11, false, 74)]
         public Vector3[] FitPoints { get; set; }
     }
 

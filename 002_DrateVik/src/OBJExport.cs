@@ -42,7 +42,7 @@ namespace DrateVik
                 materialName = string.Format("m{0}", Materials.Count + 1);
                 Materials.Add(color, materialName);
                 swMtl.WriteLine("newmtl " + materialName);
-                swMtl.WriteLine("Kd {0:0.###} {1:0.###} {2:0.###}", color.x, color.y, color.z);
+                swMtl.WriteLine(string.Format(Conversion.InvariantCulture, "Kd {0:0.###} {1:0.###} {2:0.###}", color.x, color.y, color.z));
             }
 
             swObj.WriteLine("usemtl " + materialName);
@@ -64,7 +64,7 @@ namespace DrateVik
                 {
                     id = Vertices.Count;
                     Vertices.Add(vFixed, id);
-                    swObj.WriteLine("v {0:0.###} {1:0.###} {2:0.###}", vFixed.x, vFixed.y, vFixed.z);
+                    swObj.WriteLine(string.Format(Conversion.InvariantCulture, "v {0:0.###} {1:0.###} {2:0.###}", vFixed.x, vFixed.y, vFixed.z));
                 }
                 // index from 1
                 vList.Add(id);

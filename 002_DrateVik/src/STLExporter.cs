@@ -91,9 +91,9 @@ namespace DrateVik
                     if (i == 0)
                     {
                         Vector3 normal = ((verts[1]-verts[0]).Cross(verts[2] - verts[0])).Normalize;
-                        sw.WriteLine("facet normal {0:0.###} {1:0.###} {2:0.###}", normal.x, normal.y, normal.z);
+                        sw.WriteLine(string.Format(Conversion.InvariantCulture, "facet normal {0:0.###} {1:0.###} {2:0.###}", normal.x, normal.y, normal.z));
                         sw.WriteLine("outer loop");
-                        foreach(Vector3 v2 in verts) sw.WriteLine("vertex {0:0.###} {1:0.###} {2:0.###}", v2.x, v2.y, v2.z);
+                        foreach(Vector3 v2 in verts) sw.WriteLine(string.Format(Conversion.InvariantCulture, "vertex {0:0.###} {1:0.###} {2:0.###}", v2.x, v2.y, v2.z));
                         sw.WriteLine("endloop");
                         sw.WriteLine("endfacet");
                         i = 3;

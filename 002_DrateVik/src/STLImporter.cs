@@ -15,6 +15,16 @@ namespace DrateVik
         public static IVertexList OpenStl(string fileName)
         {
             // We need to figure out if we have a text file or a binary file
+            // A binary file's size follows from its triangle count, whatever its header says
+            using (var br = new BinaryReader(File.OpenRead(fileName)))
+            {
+                if (br.BaseStream.Length >= 84)
+                {
+                    br.BaseStream.Position = 80;
+                    if (84 + 50L * br.ReadUInt32() == br.BaseStream.Length)
+                        return OpenStlBinary(fileName);
+                }
+            }
 
             string header;
             using (var sr = new StreamReader(fileName))
@@ -46,7 +56,7 @@ namespace DrateVik
             } while (string.IsNullOrWhiteSpace(line));
             line = line.ToLower();
 
-            return line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            return line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>

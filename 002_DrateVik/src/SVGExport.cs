@@ -27,8 +27,8 @@ namespace DrateVik
             string unitName = "";
 
             Doc = new XElement(ns + "svg");
-            Doc.AddAttribute("width", string.Format("{0:0.###}{1}", bounds.Width, unitName));
-            Doc.AddAttribute("height", string.Format("{0:0.###}{1}", bounds.Height, unitName));
+            Doc.AddAttribute("width", string.Format(Conversion.InvariantCulture, "{0:0.###}{1}", bounds.Width, unitName));
+            Doc.AddAttribute("height", string.Format(Conversion.InvariantCulture, "{0:0.###}{1}", bounds.Height, unitName));
             Doc.AddAttribute("fill", "none");
             Doc.AddAttribute("stroke", "#000");
             Doc.AddAttribute("stroke-width", "0.1");
@@ -76,7 +76,7 @@ namespace DrateVik
 
             foreach (var arg in args)
             {
-                string s = string.Format("{0:0.###} ", arg);
+                string s = string.Format(Conversion.InvariantCulture, "{0:0.###} ", arg);
                 if ((Data.Length - LastCut) + s.Length > 200)
                 {
                     Data.Append("$");

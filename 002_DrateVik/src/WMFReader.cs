@@ -22,7 +22,8 @@ namespace DrateVik
             public enum DCObjectType
             {
                 Brush = 0,
-                Pen = 1
+                Pen = 1,
+                Other = 2
             }
 
             public DCObjectType ObjType;
@@ -47,11 +48,9 @@ namespace DrateVik
 
         public Folder LoadFile(string fileName)
         {
-            var mf = new Metafile(fileName);
             using (var bm = new Bitmap(1, 1))
             using (var g = Graphics.FromImage(bm))
             {
-                var callback = new Graphics.EnumerateMetafileProc(MetafileCallback);
                 pathLayer = new Layer();
                 pathPoly = null;
                 scaleX = scaleY = 1;
@@ -62,7 +61,7 @@ namespace DrateVik
                 Restore = false;
                 try
                 {
-                    g.EnumerateMetafile(mf, new Point(0, 0), callback);
+                    WalkRecords(fileName);
                 }
                 catch (Exception e)
                 {
@@ -79,6 +78,35 @@ namespace DrateVik
                 f.Trim();
                 f.OptimizeStyle();
                 return f;
+            }
+        }
+
+        /// <summary>
+        /// Feed the file's records to MetafileCallback as Graphics.EnumerateMetafile would
+        /// (Mono does not implement it)
+        /// </summary>
+        private void WalkRecords(string fileName)
+        {
+            var bytes = System.IO.File.ReadAllBytes(fileName);
+            var pos = BitConverter.ToUInt32(bytes, 0) == 0x9AC6CDD7 ? 22 : 0; // placeable header
+            pos += BitConverter.ToUInt16(bytes, pos + 2) * 2;                 // META_HEADER
+            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            try
+            {
+                while (pos + 6 <= bytes.Length)
+                {
+                    var size = (int)BitConverter.ToUInt32(bytes, pos) * 2;
+                    var function = BitConverter.ToUInt16(bytes, pos + 4);
+                    if (function == 0 || size < 6 || pos + size > bytes.Length)
+                        break;
+                    MetafileCallback((EmfPlusRecordType)(0x10000 | function), 0, size - 6,
+                        handle.AddrOfPinnedObject() + pos + 6, null);
+                    pos += size;
+                }
+            }
+            finally
+            {
+                handle.Free();
             }
         }
 
@@ -182,6 +210,7 @@ namespace DrateVik
 
                     break;
                 case EmfPlusRecordType.WmfCreatePalette:
+                    AddObject(DCObject.DCObjectType.Other, Color.Empty);
                     break;
                 case EmfPlusRecordType.WmfSelectObject:
                     SelectObject(dataArray[0]);
@@ -249,6 +278,8 @@ namespace DrateVik
                 case EmfPlusRecordType.WmfSelectPalette:
                 case EmfPlusRecordType.WmfFillRegion:
                 case EmfPlusRecordType.WmfCreateFontIndirect:
+                    if (recordType == EmfPlusRecordType.WmfCreateFontIndirect)
+                        AddObject(DCObject.DCObjectType.Other, Color.Empty);
                     Error($"Unsupported WMF record type: {recordType}");
                     break;
                 case EmfPlusRecordType.WmfSetMapMode:
@@ -360,6 +391,8 @@ namespace DrateVik
                 }
                     break;
                 default:
+                    if (recordType.ToString().Contains("Create"))
+                        AddObject(DCObject.DCObjectType.Other, Color.Empty);
                     Error($"Unsupported WMF record type: {recordType}");
                     break;
             }
