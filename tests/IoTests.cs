@@ -1,0 +1,243 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DrateVik;
+using QuavaFen;
+using Xunit;
+
+public class IoTests
+{
+    static string Temp(string name) => Path.Combine(Path.GetTempPath(), "iotest_" + name);
+
+    /// <summary>A DXF file from whitespace separated code/value pairs; '~' stands for a space in values</summary>
+    static string Dxf(string name, string pairs)
+    {
+        var t = pairs.Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+        var sb = new StringBuilder();
+        for (int i = 0; i + 1 < t.Length; i += 2)
+            sb.Append(t[i].PadLeft(3)).Append('\n').Append(t[i + 1].Replace('~', ' ')).Append('\n');
+        var path = Temp(name);
+        File.WriteAllText(path, sb.ToString());
+        return path;
+    }
+
+    const string R2000 = @"0 SECTION 2 HEADER 9 $ACADVER 1 AC1015 9 $INSUNITS 70 4 0 ENDSEC
+        0 SECTION 2 ENTITIES
+        0 LINE 100 AcDbEntity 8 0 100 AcDbLine 10 0.0 20 0.0 30 0.0 11 100.0 21 50.0 31 0.0
+        0 LWPOLYLINE 100 AcDbEntity 8 Cut 62 1 100 AcDbPolyline 90 4 70 1
+        10 10.0 20 10.0 10 60.0 20 10.0 42 0.414213562373095 10 60.0 20 40.0 10 10.0 20 40.0
+        0 ENDSEC 0 EOF";
+
+    const string R12 = @"0 SECTION 2 ENTITIES 0 LINE 8 0 10 0 20 0 30 0 11 100 21 50 31 0
+        0 CIRCLE 8 0 10 50 20 25 30 0 40 10 0 ARC 8 0 10 0 20 0 30 0 40 20 50 0 51 90
+        0 POLYLINE 8 0 66 1 10 0 20 0 30 0 70 1 0 VERTEX 8 0 10 0 20 0 30 0 70 0
+        0 VERTEX 8 0 10 30 20 0 30 0 42 1.0 70 0 0 VERTEX 8 0 10 30 20 30 30 0 70 0 0 SEQEND 8 0 0 ENDSEC 0 EOF";
+
+    // the importer collapses the DXF layers into the folder after realizing their styles
+    static Poly[] Polys(Folder f) => f.AllPolys().ToArray();
+
+    [Fact]
+    public void DxfR2000LineAndBulgedPolylineImport()
+    {
+        var f = new DXFImporter().Import(Dxf("r2000.dxf", R2000));
+        Assert.Empty(f.LoadErrors);
+        Assert.IsType<Line>(Assert.Single(Polys(f).Single(p => !p.Closed).Segments));
+        var cut = Polys(f).Single(p => p.Closed);
+        Assert.Equal(4, cut.Count);
+        var arc = cut.Segments.OfType<EllipticalArc>().Single();
+        Assert.Equal(90, Math.Abs(arc.SweepAngle), 3);
+        Assert.Equal(Color.Red.ToArgb(), cut.LayeredStyle().LineColor.ToArgb());
+        Assert.Equal(50 * 30 + Math.PI * 15 * 15 / 2, Math.Abs(cut.Area), 1);
+    }
+
+    [Fact]
+    public void DxfR12LineCircleArcPolylineImportJoinsLooseSegments()
+    {
+        var f = new DXFImporter().Import(Dxf("r12.dxf", R12));
+        var polys = Polys(f);
+        // the ARC ends at (20,0) and (0,20), the LINE starts at (0,0): three pieces stay apart
+        Assert.Equal(4, polys.Length);
+        Assert.Contains(polys, p => p.Closed && p.Count == 1 && p.First is EllipticalArc c && c.IsCircle);
+        Assert.Contains(polys, p => p.Closed && p.Count == 3 && p.Segments.OfType<EllipticalArc>().Count() == 1);
+        Assert.Equal(100, f.Bounds.Width, 3);
+    }
+
+    [Fact]
+    public void DxfSplineTextAndLongMTextImport()
+    {
+        var longText = new string('x', 250);
+        var f = new DXFImporter().Import(Dxf("text.dxf", $@"0 SECTION 2 ENTITIES
+            0 SPLINE 8 0 70 8 71 3 72 8 73 4 74 3 40 0 40 0 40 0 40 0 40 1 40 1 40 1 40 1
+            10 0 20 0 30 0 10 10 20 10 30 0 10 20 20 10 30 0 10 30 20 0 30 0 11 0 21 0 31 0 11 15 21 7 31 0 11 30 21 0 31 0
+            0 TEXT 8 T 10 5 20 5 30 0 40 2.5 1 Hello
+            0 MTEXT 8 T 10 0 20 20 30 0 40 3 3 {longText} 1 \P\fArial|b1;end 0 ENDSEC 0 EOF"));
+        var spline = Assert.Single(Polys(f));
+        var curve = Assert.IsType<Curve>(Assert.Single(spline.Segments));
+        Assert.Equal(new Vector2(20, 10), curve.Points[2]);
+        var texts = f.Units.OfType<Text>().ToArray();
+        Assert.Equal("Hello", texts[0].TextString);
+        Assert.Equal(longText + " end", texts[1].TextString);
+        Assert.True(texts[1].Font.Bold);
+    }
+
+    [Fact]
+    public void DxfExportImportsBack()
+    {
+        var f = new DXFImporter().Import(Dxf("r12b.dxf", R12));
+        var path = Temp("out.dxf");
+        new DXFExporter().Export(f, path);
+        var text = File.ReadAllText(path);
+        Assert.Contains("AC1015", text);
+        Assert.Contains("AcDbPolyline", text);
+        var back = new DXFImporter().Import(path);
+        Assert.Empty(back.LoadErrors);
+        Assert.Equal(f.AllPolys().Count(), back.AllPolys().Count());
+        Assert.Equal(f.Bounds.Width, back.Bounds.Width, 3);
+        Assert.Equal(f.AllPolys().Sum(p => Math.Abs(p.Area)), back.AllPolys().Sum(p => Math.Abs(p.Area)), 2);
+    }
+
+    [Fact]
+    public void DxfReadFileSavesAgain()
+    {
+        var reader = new DXFReader();
+        reader.LoadDXF(Dxf("resave.dxf", R2000));
+        var path = Temp("resave_out.dxf");
+        reader.Save(path);
+        var again = new DXFReader();
+        again.LoadDXF(path);
+        Assert.Equal(4, (int)again.Sections.GetVariable("$INSUNITS").Value);
+    }
+
+    static Folder Square(bool filled)
+    {
+        var f = new Folder();
+        var layer = new Layer();
+        var poly = new Poly(new Rect2(new Vector2(0, 0), new Vector2(40, 20)));
+        poly.Style.LineColor = Color.Black;
+        if (filled) poly.Style.FillColor = Color.Red;
+        layer.Add(poly);
+        var circle = new Poly(new EllipticalArc(new Vector2(20, 10), 5)) { Closed = true };
+        circle.Style.LineColor = Color.Black;
+        layer.Add(circle);
+        f.Add(layer);
+        return f;
+    }
+
+    [Fact]
+    public void SvgExportHoldsShapes()
+    {
+        var path = Temp("out.svg");
+        new SVGExporter().Export(Square(false), path);
+        var svg = File.ReadAllText(path);
+        Assert.Contains("width=\"40\"", svg);
+        Assert.Contains("A5 5 0", svg);
+        Assert.Contains("H", svg);
+    }
+
+    [Fact]
+    public void StlExportAndImport()
+    {
+        var f = Square(true);
+        var bin = Temp("out.stl");
+        new STLExporter().Export(f, bin);
+        var triangles = new FileInfo(bin).Length - 84;
+        Assert.True(triangles > 0 && triangles % 50 == 0);
+        Assert.Equal(triangles / 50 * 3, STLImporter.OpenStl(bin).Vertices.Count());
+        var txt = Temp("out_text.stl");
+        STLExporter.ExportStlText(f, txt);
+        Assert.StartsWith("solid", File.ReadAllText(txt));
+        Assert.Equal(triangles / 50 * 3, STLImporter.OpenStl(txt).Vertices.Count());
+    }
+
+    [Fact]
+    public void StlBinaryWithSolidHeaderAndTabbedTextLoad()
+    {
+        var bin = Temp("solidheader.stl");
+        using (var w = new BinaryWriter(File.Create(bin)))
+        {
+            w.Write(Encoding.ASCII.GetBytes("solid cube exported as binary".PadRight(80)));
+            w.Write(1u);
+            foreach (var v in new float[] { 0, 0, -1, 0, 0, 0, 0, 10, 0, 10, 10, 0 }) w.Write(v);
+            w.Write((ushort)0);
+        }
+        var vs = STLImporter.OpenStl(bin).Vertices.ToArray();
+        Assert.Equal(3, vs.Length);
+        var txt = Temp("tabs.stl");
+        File.WriteAllText(txt, "solid t\n\tfacet normal 0 0 -1\n\t\touter loop\n\t\t\tvertex 0 0 5\n\t\t\tvertex 0 10 5\n" +
+            "\t\t\tvertex 10 10 5\n\t\tendloop\n\tendfacet\nendsolid t\n");
+        var ts = STLImporter.OpenStl(txt).Vertices.ToArray();
+        Assert.Equal(3, ts.Length);
+        Assert.Equal(-5, ((Vector3)ts[0].Position).z, 6);
+    }
+
+    [Fact]
+    public void ObjExportHoldsFacesAndMaterial()
+    {
+        var path = Temp("out.obj");
+        new OBJExporter().Export(Square(true), path);
+        var obj = File.ReadAllLines(path);
+        Assert.Contains(obj, l => l.StartsWith("f "));
+        Assert.Contains("usemtl m1", obj);
+        Assert.Contains("Kd 1 0 0", File.ReadAllLines(Path.ChangeExtension(path, ".mtl")));
+    }
+
+    [Fact]
+    public void PngExportHasTheSizeOption()
+    {
+        var path = Temp("out.png");
+        var exporter = new ImageExporter();
+        Assert.NotNull(exporter.GetFileTypeOptions("png"));
+        exporter.Export(Square(true), path);
+        using (var img = Image.FromFile(path))
+        {
+            Assert.Equal(2000, img.Width);
+            Assert.NotEqual(Color.White.ToArgb(), ((Bitmap)img).GetPixel(1000, 1000).ToArgb());
+        }
+    }
+
+    static byte[] Record(int function, params short[] args)
+    {
+        var b = new byte[6 + 2 * args.Length];
+        BitConverter.GetBytes((uint)(3 + args.Length)).CopyTo(b, 0);
+        BitConverter.GetBytes((ushort)function).CopyTo(b, 4);
+        for (int i = 0; i < args.Length; i++) BitConverter.GetBytes(args[i]).CopyTo(b, 6 + 2 * i);
+        return b;
+    }
+
+    [Fact]
+    public void WmfPolygonImportsWithPenAndBrushAfterAFont()
+    {
+        var records = new[]
+        {
+            Record(0x020B, 0, 0), Record(0x020C, 1000, 1000),
+            Record(0x02FB, 100, 0, 0, 0, 400, 0, 0, 0, 0x6941, 0x6C61, 0), // CREATEFONTINDIRECT "Arial"
+            Record(0x02FA, 0, 10, 0, 255, 0),                                // red pen
+            Record(0x012D, 1),
+            Record(0x02FC, 0, 0, 255, 0),                                    // blue brush
+            Record(0x012D, 2),
+            Record(0x0324, 5, 100, 100, 900, 100, 900, 900, 500, 600, 100, 900),
+            Record(0x0418, 800, 700, 200, 300),
+            Record(0),
+        }.SelectMany(r => r).ToArray();
+        var header = new byte[40];
+        BitConverter.GetBytes(0x9AC6CDD7).CopyTo(header, 0);
+        BitConverter.GetBytes((short)1000).CopyTo(header, 10);
+        BitConverter.GetBytes((short)1000).CopyTo(header, 12);
+        BitConverter.GetBytes((short)1440).CopyTo(header, 14);
+        BitConverter.GetBytes((short)1).CopyTo(header, 22);
+        BitConverter.GetBytes((short)9).CopyTo(header, 24);
+        BitConverter.GetBytes((short)0x300).CopyTo(header, 26);
+        var path = Temp("polygon.wmf");
+        File.WriteAllBytes(path, header.Concat(records).ToArray());
+
+        var f = new WMFImporter().Import(path);
+        var polys = f.AllPolys().ToArray();
+        Assert.Equal(2, polys.Length);
+        var gon = polys.Single(p => p.Count == 5);
+        Assert.Equal(Color.Red.ToArgb(), gon.LayeredStyle().LineColor.ToArgb());
+        Assert.Equal(Color.Blue.ToArgb(), gon.LayeredStyle().FillColor.ToArgb());
+        Assert.IsType<EllipticalArc>(polys.Single(p => p != gon).First);
+    }
+}
