@@ -132,9 +132,10 @@ namespace DrateVik
 
     public override void Tokenize()
     {
+      var variables = Variables; // read from the tokens before they are replaced
       base.Tokenize();
 
-      foreach (var h in Variables)
+      foreach (var h in variables)
       {
         Put(9, h.Name);
         Put(h.Code, h.Value);
