@@ -294,11 +294,11 @@ namespace DrateVik
                 yield break;
             }
             var domain = knots.Skip(p).Take(knots.Count - 2 * p).Distinct().ToList();
+            var end = knots[knots.Count - p - 1];
             foreach (var u in domain)
                 while (knots.Count(k => k == u) < p)
                 {
-                    var k = knots.FindLastIndex(x => x <= u);
-                    if (k >= knots.Count - 1) k = knots.FindIndex(x => x == u);
+                    var k = u == end ? knots.IndexOf(u) - 1 : knots.FindLastIndex(x => x <= u);
                     var q = new List<Vector2>();
                     for (int i = 0; i <= cps.Count; i++)
                     {
