@@ -85,7 +85,7 @@ namespace QuavaFen {
           color = new String(color[0],2)+new String(color[1],2)+new String(color[2],2);
         if (!int.TryParse(color, NumberStyles.HexNumber, Conversion.InvariantCulture, out int argb))
           throw new ArgumentOutOfRangeException("Alpha", s);
-        result = FromArgb(argb);
+        result = FromArgb(color.Length <= 6 ? unchecked((int)0xFF000000) | argb : argb);
       } else {
         var sA = match.Groups?.OfType<Group>().FirstOrDefault(g => g.Name == "A")?.Value;
         var sR = match.Groups?.OfType<Group>().FirstOrDefault(g => g.Name == "R")?.Value;

@@ -2,7 +2,6 @@ using System;
 
 namespace QuavaFen
 {
-	using QuavaFen.Core;
 	using System;
 	using System.IO;
 	using System.Windows.Forms;
@@ -89,7 +88,7 @@ namespace QuavaFen
 				DlgSettings.FormClosed += dlgSettings_FormClosed;
 
 				GridItem g = DlgSettings.propertyGrid.SelectedGridItem;
-				while (g.Parent != null) g = g.Parent;
+				while (g?.Parent != null) g = g.Parent;
 				if (g != null)
 				{
 					foreach (GridItem x in g.GridItems) { x.Expanded = true; }

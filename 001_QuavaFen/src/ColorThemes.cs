@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using System.Linq;
 using System.ComponentModel;
-using static QuavaFen.Utilities;
 using System.Drawing;
 
 namespace QuavaFen
@@ -248,7 +247,7 @@ namespace QuavaFen
 "\t\t<Property Name=\"CustomTheme\" Type=\"System.Drawing.Color\">\r\n" +
 "\t\t\t<Order>1</Order>\r\n" +
 "\t\t\t<TypeConverter>QuavaFen.AlphaColorConverter</TypeConverter>\r\n" +
-"\t\t\t<Editor>Cyotek.Windows.Forms.ColorPickerDialogEditor</Editor>\r\n" +
+"\t\t\t<Editor>QuavaFen.AlphaColorEditor</Editor>\r\n" +
 "\t\t\t<DisplayName>Custom Theme Color</DisplayName>\r\n" +
 "\t\t\t<Description>The background color defining the custom color theme</Description>\r\n" +
 "\t\t\t<Qualifier>User</Qualifier>\r\n" +

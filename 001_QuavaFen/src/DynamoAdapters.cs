@@ -5,8 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms.Design;
-using DynInfo;
-using FMInterface;
 
 namespace QuavaFen
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace QuavaFen
@@ -6,6 +7,7 @@ namespace QuavaFen
     public static class PropGridHelper
     {
         private const string GridViewName = "gridView";
+        private const string MonoGridViewName = "property_grid_view";
         public static System.Windows.Forms.GridItem RootGridItem(this System.Windows.Forms.PropertyGrid grid)
         {
             System.Windows.Forms.GridItem gridItem = grid.SelectedGridItem;
@@ -18,11 +20,19 @@ namespace QuavaFen
         public static int GetLabelWidth(this System.Windows.Forms.PropertyGrid grid)
         {
             var GridViewInstance = Reflection2.GetField(grid, GridViewName);
+            if (GridViewInstance == null) // Mono
+                return (int)Reflection2.GetProperty(Reflection2.GetField(grid, MonoGridViewName), "SplitterLocation");
             return (int)Reflection2.GetProperty(GridViewInstance, "InternalLabelWidth");
         }
         public static void SetLabelWidth(this System.Windows.Forms.PropertyGrid grid, int width)
         {
             var GridViewInstance = Reflection2.GetField(grid, GridViewName);
+            if (GridViewInstance == null) // Mono keeps the splitter as a fraction of the view's width
+            {
+                var view = (Control)Reflection2.GetField(grid, MonoGridViewName);
+                view.GetType().GetProperty("SplitterPercent", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(view, (double)width / Math.Max(1, view.Width));
+                return;
+            }
             Reflection2.Method(GridViewInstance, "MoveSplitterTo", width);
         }
 

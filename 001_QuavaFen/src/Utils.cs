@@ -2,7 +2,6 @@ using System;
 
 namespace QuavaFen
 {
-	using QuavaFen.Core;
 	using System.IO;
 	using System.Windows.Forms;
 	using System.Xml.Linq;

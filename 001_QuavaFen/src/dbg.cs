@@ -1,13 +1,41 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace QuavaFen {
     public static class dbg {
         #region Enum Watcher
 
+        // Flags "<Enum>_<Value>" of the registered enums; the set ones persist under "DebugFlags" in AppSettings.
+        static readonly Dictionary<string, bool> _Flags = new Dictionary<string, bool>();
+        static HashSet<string> _SavedFlags;
+        static HashSet<string> SavedFlags => _SavedFlags ?? (_SavedFlags = new HashSet<string>(
+            (AppSettings.SettingsHolder["DebugFlags"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)));
+
         [Conditional("DEBUG")]
-        public static void Register(params Type[] ta) { }
+        public static void Register(params Type[] ta) {
+            foreach (var t in ta)
+                foreach (var name in Enum.GetNames(t))
+                    if (!_Flags.ContainsKey(t.Name + "_" + name))
+                        _Flags[t.Name + "_" + name] = SavedFlags.Contains(t.Name + "_" + name);
+        }
+
+        public static IEnumerable<KeyValuePair<string, bool>> Flags => _Flags.ToList();
+
+        public static void SetFlag(string name, bool value) {
+            _Flags[name] = value;
+            if (value)
+                SavedFlags.Add(name);
+            else
+                SavedFlags.Remove(name);
+        }
+
+        public static void SaveDebugFlags() {
+            AppSettings.SettingsHolder["DebugFlags"] = string.Join(",", SavedFlags);
+            AppSettings.SettingsHolder.Save();
+        }
 
         [Conditional("DEBUG")]
         [DebuggerStepThrough]

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using QuavaFen;
 
 namespace DrateVik
 {
@@ -21,6 +22,25 @@ namespace DrateVik
             menu.Items.AddRange(new ToolStripItem[] { fileMenu, editMenu, viewMenu, toolsMenu });
             MainMenuStrip = menu;
             Controls.Add(menu);
+            InitSettingsMenu();
         }
+
+        #region Settings, layout and colour theme
+        void InitSettingsMenu()
+        {
+            toolsMenu.DropDownItems.Add("&Settings...", null, (s, e) => AppSettings.EditSettings(this));
+            toolsMenu.DropDownItems.Add("&Debug flags...", null, (s, e) => CDebugFlag.EditDebugFlags());
+            Load += (s, e) =>
+            {
+                SettingsHelper.SettingsFromString(this, AppSettings.SettingsHolder["MainForm"]);
+                ColorThemes.AddForm(this);
+            };
+            FormClosing += (s, e) =>
+            {
+                AppSettings.SettingsHolder["MainForm"] = SettingsHelper.SettingsToString(this);
+                AppSettings.SaveSettings();
+            };
+        }
+        #endregion
     }
 }

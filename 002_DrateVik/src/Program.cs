@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using QuavaFen;
 
 namespace DrateVik
 {
@@ -10,7 +11,18 @@ namespace DrateVik
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            InitSettings();
             Application.Run(new MainForm());
+        }
+
+        /// <summary>The shared DynInfo, the settings (with the colour theme) and, where user32 exists, the wheel filter.</summary>
+        static void InitSettings()
+        {
+            DynInfo.GlobalDynInfo = new DynInfo();
+            AppSettings.Settings.Add(ColorThemes.GetSettingsProperty(AppSettings.Settings));
+            AppSettings.LoadSettings();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                Application.AddMessageFilter(new WheelFilter());
         }
     }
 }

@@ -29,7 +29,7 @@ namespace DrateVik
         /// </summary>
         public void Export(Folder folder, string fileName)
         {
-            var svgx = new SVGExport(folder.Bounds, DistanceUnits.inches);
+            var svgx = new SVGExport(folder.Bounds, DistanceUnits.Inches);
             folder.SaveSVG(svgx);
             svgx.WriteFile(fileName);
         }
