@@ -1,0 +1,151 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using DrateVik;
+using QuavaFen;
+using Xunit;
+
+public class UiTests
+{
+    // The start's settings joins (Program.InitSettings), once per test run.
+    static UiTests()
+    {
+        typeof(MainForm).Assembly.GetType("DrateVik.Program").GetMethod("InitSettings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+    }
+
+    class Client : IUndoClient
+    {
+        public int Doc;
+        public bool DocChanged { get; set; }
+        public UndoState SaveUndo() => new UndoState { Doc = new XElement("Doc", Doc) };
+        public void LoadUndo(UndoState state) => Doc = (int)state.Doc;
+    }
+
+    [Fact]
+    public void SettingsAreSavedAndReloaded()
+    {
+        var theme = ColorThemes.Theme;
+        try
+        {
+            ColorThemes.Theme = ColorThemes.Themes.Chocolate;
+            AppSettings.SaveSettings();
+            var file = Path.Combine(Path.GetDirectoryName(Application.LocalUserAppDataPath), "Settings.xml");
+            Assert.Contains("<Theme>Chocolate</Theme>", new XmlSettings(file)["Settings"]);
+            ColorThemes.Theme = ColorThemes.Themes.Light;
+            AppSettings.LoadSettings();
+            Assert.Equal(ColorThemes.Themes.Chocolate, ColorThemes.Theme);
+        }
+        finally
+        {
+            ColorThemes.Theme = theme;
+            AppSettings.SaveSettings();
+        }
+    }
+
+    [Fact]
+    public void DynamoEditsItsObjectsProperties()
+    {
+        // Described by the DynInfo XML of ColorThemes: only its two members, under their display names.
+        var options = ColorThemes.ThemeOptions;
+        var props = TypeDescriptor.GetProperties(options);
+        Assert.Equal(new[] { "Standard color themes", "The background color defining the custom color theme" },
+            props.Cast<PropertyDescriptor>().Select(p => p.Description));
+        Assert.Equal("Custom Theme Color", props["CustomTheme"].DisplayName);
+        props["CustomTheme"].SetValue(options, Color.Navy);
+        Assert.Equal(Color.Navy, ColorThemes.CustomTheme);
+        Assert.Equal("Navy", props["CustomTheme"].Converter.ConvertToString(Color.Navy));
+        ColorThemes.CustomTheme = Color.Black;
+
+        // No DynInfo entry: the class's own properties; a read-only one stays so, a setter's error comes through.
+        var queue = new UndoQueue(new Client());
+        var dyn = Dynamo.FromDynInfo(queue);
+        props = TypeDescriptor.GetProperties(dyn);
+        props["UndoLevels"].SetValue(dyn, 5);
+        Assert.Equal(5, queue.UndoLevels);
+        Assert.True(props["DoUndoEnable"].IsReadOnly);
+        Assert.ThrowsAny<Exception>(() => props["UndoLevels"].SetValue(dyn, 11));
+        Assert.Null(Dynamo.FromDynInfo("text"));
+    }
+
+    [Fact]
+    public void UndoQueueKeepsOrderAndLevels()
+    {
+        var client = new Client();
+        var queue = new UndoQueue(client) { UndoLevels = 2 };
+        queue.ResetUndoState();
+        for (int i = 1; i <= 3; i++)
+        {
+            client.Doc = i;
+            queue.AddUndo();
+        }
+        Assert.True(client.DocChanged);
+        queue.DoUndo();
+        Assert.Equal(2, client.Doc);
+        queue.DoUndo();
+        Assert.Equal(1, client.Doc);
+        Assert.False(queue.DoUndoEnable); // only 2 levels kept
+        queue.DoRedo();
+        Assert.Equal(2, client.Doc);
+        client.Doc = 7;
+        queue.AddUndo();
+        Assert.False(queue.DoRedoEnable);
+    }
+
+    [Fact]
+    public void ColoursConvertWithAlpha()
+    {
+        Assert.Equal(Color.FromArgb(255, 0xaa, 0xbb, 0xcc).ToArgb(), AlphaColorConverter.StringToColor("#abc").ToArgb());
+        Assert.Equal(255, AlphaColorConverter.StringToColor("#102030").A);
+        Assert.Equal(Color.FromArgb(128, Color.Red).ToArgb(), AlphaColorConverter.StringToColor("#80FF0000").ToArgb());
+        Assert.Equal("128,Red", AlphaColorConverter.ColorToString(AlphaColorConverter.StringToColor("128, red")));
+        Assert.Throws<ArgumentOutOfRangeException>(() => AlphaColorConverter.StringToColor("300,1,2,3"));
+    }
+
+    [Fact]
+    public void BrowserLayoutKeepsGridSplitter()
+    {
+        var holder = new SettingsStringHolder(new XmlSettings(Path.GetTempFileName() + ".xml"), "Browser");
+        using (var pb = new PropertyBrowser(holder) { Size = new Size(400, 500) })
+        {
+            pb.Show();
+            pb.propertyGrid.SetLabelWidth(150);
+            Assert.InRange(pb.propertyGrid.GetLabelWidth(), 148, 152);
+            pb.Close();
+        }
+        Assert.Contains("GridLabelWidth", holder.Value);
+        using (var pb = new PropertyBrowser(holder))
+        {
+            pb.Show();
+            Assert.Equal(new Size(400, 500), pb.Size);
+            Assert.InRange(pb.propertyGrid.GetLabelWidth(), 148, 152);
+        }
+    }
+
+    enum Probe { On, Off }
+
+    [Fact]
+    public void DebugFlagsPersist()
+    {
+        dbg.Register(typeof(Probe));
+        Assert.Contains(new System.Collections.Generic.KeyValuePair<string, bool>("Probe_On", false), dbg.Flags);
+        dbg.SetFlag("Probe_On", true);
+        dbg.SaveDebugFlags();
+        Assert.Contains("Probe_On", AppSettings.SettingsHolder["DebugFlags"].Split(','));
+        dbg.SetFlag("Probe_On", false);
+        dbg.SaveDebugFlags();
+        Assert.DoesNotContain("Probe_On", AppSettings.SettingsHolder["DebugFlags"].Split(','));
+    }
+
+    [Fact]
+    public void DistancesConvertBetweenUnits()
+    {
+        Assert.Equal(25.4, MetricDistanceConverter.ConvertUnits(1, DistanceUnits.Inches, DistanceUnits.Millimeters), 9);
+        Assert.Equal(12, MetricDistanceConverter.ConvertUnits(1, DistanceUnits.Feet, DistanceUnits.Inches), 9);
+        Assert.False(MetricDistanceConverter.IsMetric[(int)DistanceUnits.Miles]);
+    }
+}
