@@ -15,14 +15,13 @@ namespace DrateVik
             Application.Run(new MainForm());
         }
 
-        /// <summary>The shared DynInfo, the settings (with the colour theme) and, where user32 exists, the wheel filter.</summary>
+        /// <summary>The shared DynInfo, the settings (with the colour theme) and the wheel filter.</summary>
         static void InitSettings()
         {
             DynInfo.GlobalDynInfo = new DynInfo();
             AppSettings.Settings.Add(ColorThemes.GetSettingsProperty(AppSettings.Settings));
             AppSettings.LoadSettings();
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                Application.AddMessageFilter(new WheelFilter());
+            Application.AddMessageFilter(new WheelFilter());
         }
     }
 }
