@@ -79,4 +79,20 @@ public class GeometryTests
         Assert.True(curves.First().StartPoint.FuzzyEQ(points.First()) && curves.Last().EndPoint.FuzzyEQ(points.Last()));
         Assert.All(points, p => Assert.True(curves.Min(c => c.DistanceToPoint(p)) <= 0.011, p.ToString()));
     }
+
+    [Fact]
+    public void SegmentsKeepTheirPointsThroughXml3()
+    {
+        var curve = new Curve(new Vector2(0, 0), new Vector2(0.5, 1.25), new Vector2(1, 1), new Vector2(2, -0.75));
+        var arc = new EllipticalArc(new Vector2(1, 2), 3, 1.5, DIR.CW, 30);
+        foreach (var seg in new Segment[] { curve, arc, new Line(new Vector2(-1, 2), new Vector2(3, 4)) })
+        {
+            var xe = new System.Xml.Linq.XElement("segment");
+            xe.SaveProperties(seg);
+            var loaded = (Segment)Activator.CreateInstance(seg.GetType());
+            new System.Xml.Linq.XElement(System.Xml.Linq.XElement.Parse(xe.ToString())).LoadProperties(loaded);
+            Assert.True(loaded.StartPoint.FuzzyEQ(seg.StartPoint) && loaded.EndPoint.FuzzyEQ(seg.EndPoint), xe.ToString());
+            Assert.True(loaded.TtoPoint(0.3).FuzzyEQ(seg.TtoPoint(0.3)), xe.ToString());
+        }
+    }
 }
