@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -35,7 +36,7 @@ namespace DrateVik {
     [Browsable(false)]
     public List<string> LoadErrors { get; set; } = new List<string>();
 
-    [DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private double _CurveSegmentLength = DefaultCurveSegmentLength;
 
     /// <summary>Length of the straight pieces curves are split into for areas, meshes and exports</summary>

@@ -2513,7 +2513,7 @@ namespace DrateVik
                 dc.Style.LineWidth = -2;
                 Vector3 vDkcolor = dc.Style.LineColor;
                 vDkcolor *= 0.5;
-                dc.Style.LineColor = vDkcolor;
+                dc.Style.LineColor = (Color)vDkcolor;
                 SubLayer.DrawHighlight(dc, level + 1);
             }
         }
@@ -3003,7 +3003,7 @@ namespace DrateVik
                 var lj = ds.LineJoin ?? LineJoin.Miter;
                 var ml = Math.Max(1, ds.MiterLimit ?? 10);
                 var noFill = !ds.FillStyleEnabled;
-                var isParentSameColor = ParentPoly?.RenderStyle().FillColor.Matches(ds.LineColor) ?? false;
+                var isParentSameColor = ParentPoly != null && Math2.Matches(ParentPoly.RenderStyle().FillColor, ds.LineColor);
                 if (!Closed) //open
                 {
                     Poly ret;
@@ -3020,7 +3020,7 @@ namespace DrateVik
                 }
                 if (!noFill)   // open done, now closed
                 {
-                    if (style.FillColor.Matches(ds.LineColor))
+                    if (Math2.Matches(style.FillColor, ds.LineColor))
                     {
                         // same color: expand poly by half the line width
                         Poly ret;
