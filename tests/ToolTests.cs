@@ -44,7 +44,7 @@ public class ToolTests
 
     static void AssertRect(Rect2 r, double l, double b, double rt, double t)
     {
-        Assert.Equal(l, r.Left, 6); Assert.Equal(b, r.Bottom, 6); Assert.Equal(rt, r.Right, 6); Assert.Equal(t, r.Top, 6);
+        Assert.Equal(l, r.Min.x, 6); Assert.Equal(b, r.Min.y, 6); Assert.Equal(rt, r.Max.x, 6); Assert.Equal(t, r.Max.y, 6);
     }
 
     [Theory]
@@ -108,7 +108,7 @@ public class ToolTests
     }
 
     [Fact]
-    public void SizeAndRotateHandlesOfACircle()
+    public void SizeAndRotateHandlesOfAnArc()
     {
         var v = NewView(ToolCircle.Tools);
         Drag(v, 200, 150, 250, 150);                    // radius 5 at (0,0)
@@ -120,8 +120,11 @@ public class ToolTests
         Drag(v, 250, 100, 300, 50);                     // resize handle (5,5) -> (10,10)
         Assert.Equal(10, arc.XRadius, 6);
         Assert.Equal(10, arc.YRadius, 6);
-        Drag(v, 240, 150, 200, 110);                    // rotate handle 40 px right of the centre, to straight up
-        Assert.Equal(90, arc.Rotation, 6);
+        Drag(v, 200, 50, 200, 100);                     // y size handle (0,10) -> (0,5): an ellipse
+        Assert.Equal(5, arc.YRadius, 6);
+        Drag(v, 240, 150, 230, 120);                    // rotate handle 40 px right of the centre, to (3,3)
+        Assert.Equal(45, arc.Rotation, 6);
+        Assert.Equal(10, arc.XRadius, 6);
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System;
+
 namespace QuavaFen
 {
     // Base of the tools that work in an IGraphicView host
@@ -32,5 +34,11 @@ namespace QuavaFen
 
     public static class FMDef
     {
+    }
+
+    // Grid snapping of the tools and handles (ToolBase.ConstrainPoint)
+    public partial struct Vector2
+    {
+        public Vector2 Round => new Vector2(Math.Round(x), Math.Round(y));
     }
 }
