@@ -137,6 +137,13 @@ public class ToolTests
         Assert.Equal(-2, gv.Center.y, 6);
         Call(v, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 200, 150, 120));
         Assert.Equal(10.5, gv.Scale, 6);
+        v.ToolSet = StdToolSet.Zoom;                    // drag right zooms in about the press point
+        var w0 = new Vector2(250, 100).TransformPoint(v.TransformInverse);
+        Drag(v, 250, 100, 270, 100);
+        Assert.Equal(10.5 * 1.1 * 1.1, gv.Scale, 6);
+        var w1 = new Vector2(250, 100).TransformPoint(v.TransformInverse);
+        Assert.Equal(w0.x, w1.x, 6);
+        Assert.Equal(w0.y, w1.y, 6);
         Call(v, "OnKeyDown", new KeyEventArgs(Keys.M));
         Assert.Same(StdToolSet.Marquee, v.ToolSet);
     }
