@@ -80,7 +80,7 @@ namespace QuavaFen
 
 		IEnumerable<DynProperty> ValueProperties => _Properties.OfType<DynProperty>().Where(p => !(p is DynCollectionProperty));
 
-		/// <summary>Store the values as child elements named by property; a Dynamo value becomes a nested element.</summary>
+		/// <summary>Store the values that convert to text as child elements named by property; a Dynamo value becomes a nested element.</summary>
 		public void SaveXml(XElement node)
 		{
 			foreach (DynProperty p in ValueProperties)
@@ -88,7 +88,7 @@ namespace QuavaFen
 				var value = p.Value;
 				if (value is Dynamo dyn)
 					dyn.SaveXml(node.AddElement(p.Name));
-				else if (value != null && !p.AttributeSet.ReadOnly)
+				else if (value != null && !p.AttributeSet.ReadOnly && p.Descriptor.Converter.CanConvertFrom(typeof(string)))
 					node.AddElement(p.Name, p.ValueToString(value));
 			}
 		}
