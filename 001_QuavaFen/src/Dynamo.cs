@@ -33,8 +33,6 @@ namespace QuavaFen
 
 		public DynInfo DynInfo { get; }
 		public Predicate<string> MemberQualifier { get; }
-		/// <summary>The object whose properties this Dynamo shows, if it was made from one.</summary>
-		public object Target { get; private set; }
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
 		public IEnumerable<IDynamoProperty> Properties => _Properties;
@@ -60,7 +58,7 @@ namespace QuavaFen
 		{
 			if (target == null || target is string || target.GetType().IsValueType)
 				return null;
-			var dyn = new Dynamo(dynInfo, memberQualifier) { Target = target };
+			var dyn = new Dynamo(dynInfo, memberQualifier);
 			var type = target.GetType();
 			DynInfo.DynClassInfo cl = null;
 			for (var t = type; t != null && cl == null; t = t.BaseType)
