@@ -67,10 +67,11 @@ public class ToolTests
     }
 
     [Fact]
-    public void ClickSelectsAndArrowsAndHandleMove()
+    public void ClickSelectsTogglesNudgesAndMovesByHandle()
     {
         var v = NewView(ToolRectangle.Tools);
         Drag(v, 200, 150, 240, 110);                    // (0,0)-(4,4)
+        Drag(v, 300, 150, 340, 110);                    // (10,0)-(14,4)
         var poly = Polys(v)[0];
         v.ToolSet = StdToolSet.Select;
         Click(v, 300, 50);                              // empty: clears
@@ -86,6 +87,11 @@ public class ToolTests
         var p = handle.Position.TransformPoint(v.Transform);
         Drag(v, (int)p.x, (int)p.y, (int)p.x + 30, (int)p.y);   // +3 world units
         AssertRect(poly.Bounds, 2, 0, 6, 4);
+        v.Keys = Keys.Control;                          // toggle: added first, then removed
+        Click(v, 315, 135);
+        Assert.Equal(new object[] { Polys(v)[1], poly }, Selected(v));
+        Click(v, 315, 135);
+        Assert.Equal(new object[] { poly }, Selected(v));
     }
 
     [Fact]
