@@ -44,8 +44,9 @@ public class UnitTests
         var loaded = (Folder)Unit.LoadXml(root.Elements().Single());
         var unit2 = ((Poly)loaded.First).SubLayer.Units.Single();
         Assert.IsType(unit.GetType(), unit2);
-        Assert.Equal(DocTests.TotalArea(unit), DocTests.TotalArea(unit2), 3);
-        Assert.Equal(unit.Bounds.Center, unit2.Bounds.Center);
+        // sizes are saved with their 4-place formatting
+        Assert.Equal(DocTests.TotalArea(unit), DocTests.TotalArea(unit2), 1);
+        Assert.True(unit.Bounds.Center.DistanceTo(unit2.Bounds.Center) < 1e-3);
     }
 
     [Fact]

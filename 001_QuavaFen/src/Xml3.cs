@@ -509,7 +509,7 @@ namespace QuavaFen
 									{
 										var value = item.Value;
 										var o = TypeDescriptor.GetConverter(type2).ConvertFromString(null, Conversion.InvariantCulture, value);
-										oc.Add(o);
+										oc.Add((dynamic)o);
 									}
 								}
 
