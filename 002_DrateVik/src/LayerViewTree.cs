@@ -86,7 +86,7 @@ namespace DrateVik
             {
                 for (int i = 0; i < desiredItems.Length; i++)
                 {
-                    if (node.Nodes.Count <= i || !ReferenceEquals( desiredItems[i], node.Nodes[i] ))
+                    if (node.Nodes.Count <= i || !ReferenceEquals( desiredItems[i], node.Nodes[i].Tag ))
                     {
                         var existing = node.Nodes.Cast<TreeNode>().FirstOrDefault( n => ReferenceEquals( n.Tag, desiredItems[i] ) );
                         if (existing != null)
