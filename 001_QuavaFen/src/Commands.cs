@@ -26,12 +26,42 @@ namespace QuavaFen
 			public MethodInfo Method;
 			public object ExtensionTarget;
 			public bool IgnoreReturn;
+			/// <summary>Values of <see cref="Parameters"/>; null gives their defaults.</summary>
+			public object[] Args;
+
+			/// <summary>The parameters the user gives (an extension method's first one is its target).</summary>
+			public ParameterInfo[] Parameters => Method.GetParameters().Skip(ExtensionTarget != null ? 1 : 0).ToArray();
+
+			public object[] DefaultArgs() => Parameters.Select(p => p.HasDefaultValue && p.DefaultValue != null
+				? (p.ParameterType.IsEnum ? Enum.ToObject(p.ParameterType, p.DefaultValue) : p.DefaultValue)
+				: p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
+
+			/// <summary>Asks for the parameters, if any, in a <see cref="PropertyBrowser"/>; false when cancelled.</summary>
+			public bool AskArgs(string title, DynInfo.DynMethodInfo dynMethod)
+			{
+				var ps = Parameters;
+				if (ps.Length == 0)
+					return true;
+				var dyn = new Dynamo(null, null) { DisplayName = title };
+				var values = Args ?? DefaultArgs();
+				for (int i = 0; i < ps.Length; i++)
+					dyn.Add(new DynValueProperty(dyn, ps[i].ParameterType, ps[i].Name, values[i])
+						{ DisplayName = dynMethod?.Params.ElementAtOrDefault(i)?.Attributes.DisplayName ?? ps[i].Name });
+				using (var browser = new PropertyBrowser { Text = title })
+				{
+					browser.propertyGrid.SelectedObject = dyn;
+					if (browser.ShowDialog() != DialogResult.OK)
+						return false;
+				}
+				Args = dyn.Properties.Select(p => p.Value).ToArray();
+				return true;
+			}
 
 			public object Invoke(MethodInvoker invoker)
 			{
-				var ps = Method.GetParameters();
-				var args = ps.Select((p, i) => i == 0 && ExtensionTarget != null ? ExtensionTarget
-					: p.HasDefaultValue ? p.DefaultValue : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
+				var args = Args ?? DefaultArgs();
+				if (ExtensionTarget != null)
+					args = new[] { ExtensionTarget }.Concat(args).ToArray();
 				var target = Method.IsStatic ? null : Target;
 				var result = invoker != null ? invoker(target, Method, args) : Method.Invoke(target, args);
 				return IgnoreReturn ? null : result;
@@ -61,11 +91,22 @@ namespace QuavaFen
 				var enableProperty = string.IsNullOrEmpty(attr.EnableProperty) ? meth.Name + "Enable" : attr.EnableProperty;
 				if (Reflection2.GetProperty(obj, enableProperty) is bool enabled)
 					it.Enabled = enabled;
-				it.Click += (s, e) =>
+				void Run()
 				{
 					var result = accessor.Invoke(invoker);
 					callback?.Invoke(obj, meth, result);
-				};
+				}
+				// one enum parameter: a submenu of its values; other parameters are asked for before the method runs
+				var ps = accessor.Parameters;
+				if (ps.Length == 1 && ps[0].ParameterType.IsEnum)
+					foreach (var name in Enum.GetNames(ps[0].ParameterType))
+					{
+						var value = Enum.Parse(ps[0].ParameterType, name);
+						var text = ps[0].ParameterType.GetField(name).GetCustomAttribute<System.ComponentModel.DescriptionAttribute>()?.Description ?? name;
+						it.DropDownItems.Add(text, null, (s, e) => { accessor.Args = new[] { value }; Run(); });
+					}
+				else
+					it.Click += (s, e) => { if (accessor.AskArgs(it.Text, dynMethod)) Run(); };
 				if (index < 0 || index > menu.Items.Count)
 					menu.Items.Add(it);
 				else

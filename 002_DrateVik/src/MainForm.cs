@@ -1,12 +1,16 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using QuavaFen;
 
 namespace DrateVik
 {
     /// <summary>The program's one main window.</summary>
-    public class MainForm : Form
+    public class MainForm : Form, IUndoClient
     {
         public readonly MenuStrip menu = new MenuStrip();
         public readonly ToolStripMenuItem fileMenu = new ToolStripMenuItem("&File");
@@ -25,6 +29,7 @@ namespace DrateVik
             MainMenuStrip = menu;
             Controls.Add(menu);
             AddGraphicView();
+            AddTreeAndGrid();
             InitSettingsMenu();
         }
 
@@ -73,6 +78,151 @@ namespace DrateVik
             Controls.Add(graphicView);
             toolStrip2D.BringToFront();
             graphicView.BringToFront();
+        }
+        #endregion
+
+        #region Layer tree, property grid, undo and the tree's class menu
+        public readonly LayerViewTree tree = new LayerViewTree { Name = "layerTree", Dock = DockStyle.Fill, HideSelection = false };
+        public readonly PropertyGrid propertyGrid = new PropertyGrid { Name = "propertyGrid", Dock = DockStyle.Fill };
+        public readonly SplitContainer splitMain = new SplitContainer { Name = "splitMain", Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
+        public readonly SplitContainer splitTree = new SplitContainer { Name = "splitTree", Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
+        ToolStripMenuItem undoItem, redoItem;
+        public UndoQueue Undo { get; private set; }
+        public Folder Doc => graphicView.Folder;
+        readonly Flag SyncingSelection = new Flag();
+        LayerSelection watchedSelection;
+        bool refreshPending, undoPending;
+
+        // the tree over the grid, left of the views
+        void AddTreeAndGrid()
+        {
+            Control views = graphicView;
+            while (views.Parent != this) views = views.Parent;
+            splitTree.Panel1.Controls.Add(tree);
+            splitTree.Panel2.Controls.Add(propertyGrid);
+            splitMain.Panel1.Controls.Add(splitTree);
+            splitMain.Panel2.Controls.Add(views);
+            Controls.Add(splitMain);
+            splitMain.BringToFront();
+            splitMain.SplitterDistance = 260;
+            splitTree.SplitterDistance = 300;
+            tree.SelectedItemsChanged += (s, e) =>
+            {
+                if (!SyncingSelection) using (SyncingSelection.Interlock()) Doc.Selection = new LayerSelection(tree.SelectedItems);
+            };
+            tree.NodeMouseClick += (s, e) =>
+            {
+                if (e.Button == MouseButtons.Right && e.Node.Tag != null) ClassMenu(e.Node.Tag).Show(tree, e.Location);
+            };
+            var segments = new ToolStripMenuItem("&Segments in Tree") { CheckOnClick = true, Checked = Folder.HitSegments };
+            segments.CheckedChanged += (s, e) => { Folder.HitSegments = segments.Checked; tree.AdjustTreeSegments(); tree.RefreshFolder(); };
+            viewMenu.DropDownItems.Add(segments);
+            undoItem = new ToolStripMenuItem("&Undo", null, (s, e) => { if (Undo.DoUndoEnable) Undo.DoUndo(); }, Keys.Control | Keys.Z);
+            redoItem = new ToolStripMenuItem("&Redo", null, (s, e) => { if (Undo.DoRedoEnable) Undo.DoRedo(); }, Keys.Control | Keys.Y);
+            editMenu.DropDownItems.Insert(0, undoItem);
+            editMenu.DropDownItems.Insert(1, redoItem);
+            // a drag in the 2D view is one undo step, added when the mouse is released
+            graphicView.MouseUp += (s, e) => OnDocChanged(s, new PropertyChangedExEventArgs(null, false));
+            using (var data = typeof(MainForm).Assembly.GetManifestResourceStream("DrateVik.DynInfo.xml"))
+                (DynInfo.GlobalDynInfo ?? (DynInfo.GlobalDynInfo = new DynInfo())).Merge(DynInfo.FromXmlStream(data));
+            Undo = new UndoQueue(this);
+            SetDocument(Doc);
+        }
+
+        /// <summary>Shows a document in the view and the tree; with resetUndo, starts its undo history.</summary>
+        public void SetDocument(Folder folder, bool resetUndo = true)
+        {
+            if (Doc != null)
+            {
+                Doc.PropertyChanged -= OnDocChanged;
+                Doc.SelectionChanged -= OnDocSelectionChanged;
+            }
+            graphicView.Folder = folder;
+            folder.PropertyChanged += OnDocChanged;
+            folder.SelectionChanged += OnDocSelectionChanged;
+            tree.SetFolder(folder);
+            if (tree.Nodes[0].Nodes.Count > 0) tree.Nodes[0].Expand();   // (Mono keeps an empty node expanded and never fills it)
+            OnDocSelectionChanged(folder, EventArgs.Empty);
+            if (resetUndo) Undo.ResetUndoState();
+            undoItem.Enabled = Undo.DoUndoEnable;
+            redoItem.Enabled = Undo.DoRedoEnable;
+        }
+
+        // the selection of the 2D view (set anew or changed in place) shows in the tree and the grid
+        void OnDocSelectionChanged(object sender, EventArgs e)
+        {
+            var sel = Doc.Selection as LayerSelection;
+            if (sel != watchedSelection)
+            {
+                if (watchedSelection != null) watchedSelection.Changed -= OnDocSelectionChanged;
+                watchedSelection = sel;
+                if (sel != null) sel.Changed += OnDocSelectionChanged;
+            }
+            var items = sel?.Items.ToList() ?? new System.Collections.Generic.List<object>();
+            if (!SyncingSelection) using (SyncingSelection.Interlock()) tree.SelectedItems = items;
+            propertyGrid.SelectedObjects = items.OfType<Unit>().ToArray();
+        }
+
+        // document changes are gathered until the message loop is idle
+        void OnDocChanged(object sender, PropertyChangedEventArgs e)
+        {
+            undoPending |= (e as PropertyChangedExEventArgs)?.Persistent ?? true;
+            if (refreshPending) return;
+            refreshPending = true;
+            if (IsHandleCreated) BeginInvoke((Action)ApplyDocChange); else ApplyDocChange();
+        }
+
+        /// <summary>After document changes: an undo step for the persistent ones, then the tree and the grid follow.</summary>
+        public void ApplyDocChange()
+        {
+            if (!refreshPending) return;
+            refreshPending = false;
+            if (undoPending && MouseButtons == MouseButtons.None)
+            {
+                undoPending = false;
+                Undo.AddUndo();
+            }
+            tree.RefreshFolder();
+            propertyGrid.Refresh();
+            undoItem.Enabled = Undo.DoUndoEnable;
+            redoItem.Enabled = Undo.DoRedoEnable;
+        }
+
+        /// <summary>The right-click menu of a tree item: the commands DynInfo's class data lists for its class.</summary>
+        public ContextMenuStrip ClassMenu(object item)
+        {
+            var menu = new ContextMenuStrip();
+            DynInfo.GlobalDynInfo.BuildClassMenu(menu, item, AfterCommand);
+            return menu;
+        }
+
+        // a new unit a command returns goes after its source and is selected
+        void AfterCommand(object obj, MethodInfo method, object result)
+        {
+            if (result is Unit unit && unit.Parent == null && unit != Doc && obj is Unit source && source.Layer != null)
+                source.Layer.AddAfter(source, unit);
+            tree.RefreshFolder();
+            if (result is Unit added && added.Folder == Doc && added != Doc)
+                Doc.Selection = new LayerSelection(added);
+            ApplyDocChange();
+            graphicView.Invalidate();
+        }
+
+        public bool DocChanged { get; set; }
+
+        public UndoState SaveUndo()
+        {
+            var state = new UndoState { Doc = new XElement("doc"), Selection = new XElement("selection") };
+            Doc.SaveXml(state.Doc);
+            (Doc.Selection as LayerSelection)?.SaveXml(state.Selection);
+            return state;
+        }
+
+        public void LoadUndo(UndoState state)
+        {
+            var folder = (Folder)Unit.LoadXml(state.Doc.Elements().First());
+            SetDocument(folder, false);
+            folder.Selection = LayerSelection.LoadXml(state.Selection, folder);
         }
         #endregion
     }

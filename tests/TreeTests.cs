@@ -1,0 +1,76 @@
+using System.Linq;
+using System.Windows.Forms;
+using DrateVik;
+using QuavaFen;
+using Xunit;
+
+// The main window's layer tree, property grid, undo queue and the tree's class menu.
+public class TreeTests
+{
+    static string[] Texts(ToolStripItemCollection items) => items.Cast<ToolStripItem>().Select(i => i.Text).ToArray();
+
+    [Fact]
+    public void UndoAndRedoRestoreDocumentAndSelection()
+    {
+        using (var form = new MainForm())
+        {
+            form.Show();
+            var poly = new Poly(new Rect2(new Vector2(0, 0), new Vector2(4, 2)));
+            form.Doc.Add(poly);
+            form.Doc.Selection = new LayerSelection(poly);
+            form.ApplyDocChange();
+            poly.Translate(new Vector2(10, 0));
+            form.ApplyDocChange();
+            Assert.True(form.Undo.DoUndoEnable);
+
+            form.Undo.DoUndo();
+            var before = (Poly)form.Doc.Units.Single();
+            Assert.NotSame(poly, before);
+            Assert.Equal(0, before.Bounds.Min.x, 6);
+            Assert.Same(before, form.tree.SelectedItems.Single());
+            Assert.Same(before, form.propertyGrid.SelectedObject);
+            Assert.True(form.Undo.DoRedoEnable);
+
+            form.Undo.DoRedo();
+            Assert.Equal(10, ((Poly)form.Doc.Units.Single()).Bounds.Min.x, 6);
+            form.Undo.DoUndo();
+            form.Undo.DoUndo();
+            Assert.Empty(form.Doc.Units);
+            Assert.False(form.Undo.DoUndoEnable);
+        }
+    }
+
+    [Fact]
+    public void ClassMenusListTheCommandsAndRunThem()
+    {
+        using (var form = new MainForm())
+        {
+            form.Show();
+            var layer = new Layer();
+            var poly = new Poly(new Rect2(new Vector2(0, 0), new Vector2(40, 20)));
+            layer.Add(poly);
+            form.Doc.Add(layer);
+            form.ApplyDocChange();
+
+            var layerMenu = form.ClassMenu(layer);
+            Assert.Subset(Texts(layerMenu.Items).ToHashSet(), new[] { "Add", "Remove Layer", "Trim", "Untangle", "Reset Style", "Auto Height" }.ToHashSet());
+            var add = (ToolStripMenuItem)layerMenu.Items.Cast<ToolStripItem>().First(i => i.Text == "Add");
+            Assert.Equal(new[] { "Gear", "Rack Gear", "Internal Gear", "Regular Poly", "Ellipse", "Text", "Path Text" }, Texts(add.DropDownItems));
+            add.DropDownItems[0].PerformClick();
+            var gear = Assert.IsType<Gear>(layer.Units.Last());
+            Assert.Same(gear, form.tree.SelectedItems.Single());
+            Assert.True(form.Undo.DoUndoEnable);
+
+            var polyMenu = form.ClassMenu(poly);
+            Assert.Subset(Texts(polyMenu.Items).ToHashSet(), new[] { "Add", "Remove", "Path Text", "Clone", "Round Corners", "Offset" }.ToHashSet());
+            Assert.False(polyMenu.Items.Cast<ToolStripItem>().First(i => i.Text == "Remove").Enabled);   // no sub-layer
+            polyMenu.Items.Cast<ToolStripItem>().First(i => i.Text == "Clone").PerformClick();
+            Assert.Equal(3, layer.Count);
+            Assert.NotSame(poly, Assert.IsType<Poly>(layer.Units[1]));
+
+            form.ClassMenu(layer).Items.Cast<ToolStripItem>().First(i => i.Text == "Remove Layer").PerformClick();
+            Assert.Equal(3, form.Doc.Count);
+            Assert.DoesNotContain(layer, form.Doc.Units);
+        }
+    }
+}
