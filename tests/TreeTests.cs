@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using DrateVik;
@@ -10,29 +11,32 @@ public class TreeTests
     static string[] Texts(ToolStripItemCollection items) => items.Cast<ToolStripItem>().Select(i => i.Text).ToArray();
 
     [Fact]
-    public void UndoAndRedoRestoreDocumentAndSelection()
+    public void GridEditUndoAndRedoRestoreDocumentAndSelection()
     {
         using (var form = new MainForm())
         {
             form.Show();
-            var poly = new Poly(new Rect2(new Vector2(0, 0), new Vector2(4, 2)));
-            form.Doc.Add(poly);
-            form.Doc.Selection = new LayerSelection(poly);
+            var gear = new Gear();
+            form.Doc.Add(gear);
+            form.Doc.Selection = new LayerSelection(gear);
             form.ApplyDocChange();
-            poly.Translate(new Vector2(10, 0));
-            form.ApplyDocChange();
+            Application.DoEvents();     // the grid shows (reads) the gear
+            var width = gear.Bounds.Width;
+            TypeDescriptor.GetProperties(form.propertyGrid.SelectedObject)["Module"].SetValue(gear, 3.0);
+            Application.DoEvents();     // the edit's undo step is added when idle
+            Assert.True(gear.Bounds.Width > width);
             Assert.True(form.Undo.DoUndoEnable);
 
             form.Undo.DoUndo();
-            var before = (Poly)form.Doc.Units.Single();
-            Assert.NotSame(poly, before);
-            Assert.Equal(0, before.Bounds.Min.x, 6);
+            var before = (Gear)form.Doc.Units.Single();
+            Assert.NotSame(gear, before);
+            Assert.Equal(width, before.Bounds.Width, 6);
             Assert.Same(before, form.tree.SelectedItems.Single());
             Assert.Same(before, form.propertyGrid.SelectedObject);
             Assert.True(form.Undo.DoRedoEnable);
 
             form.Undo.DoRedo();
-            Assert.Equal(10, ((Poly)form.Doc.Units.Single()).Bounds.Min.x, 6);
+            Assert.Equal(3.0, ((Gear)form.Doc.Units.Single()).Module);
             form.Undo.DoUndo();
             form.Undo.DoUndo();
             Assert.Empty(form.Doc.Units);

@@ -138,7 +138,7 @@ namespace DrateVik {
     private bool DeferredChange, DeferredPersistent;
 
     /// <summary>using (SuppressChange) {...}: changes inside are raised once, at the end, as one (null) change</summary>
-    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    [DebuggerBrowsable(DebuggerBrowsableState.Never), Browsable(false)]   // reading it starts suppressing (the property grid reads it)
     public IDisposable SuppressChange => SuppressChangeFlag.Interlock(CheckDeferredChange);
 
     private void CheckDeferredChange() {
