@@ -44,7 +44,7 @@ public class DocTests
     public void OffsetAndOutlineOfRectangle()
     {
         var p = Square(0, 0, 10);
-        var grown = p.Offset(p.Direction == DIR.CW ? 1 : -1).FirstPolys().Single();
+        var grown = p.Offset(p.Direction == DIR.CCW ? 1 : -1).FirstPolys().Single();
         Assert.Equal(144, grown.Area(), 6);
 
         var layer = new Layer(p);
@@ -64,7 +64,7 @@ public class DocTests
         var polys = layer.FirstPolys().ToList();
         Assert.Equal(2, polys.Count);
         Assert.All(polys, q => Assert.Equal(25, q.Area(), 6));
-        Assert.All(polys, q => Assert.Empty(q.SelfIntersections().Where(ix => ix.IsCross)));
+        Assert.All(polys, q => Assert.DoesNotContain(q.SelfIntersections(), ix => ix.IsCross));
     }
 
     [Fact]
@@ -76,7 +76,7 @@ public class DocTests
         Assert.Equal(4, arcs.Count);
         Assert.All(arcs, a => Assert.Equal(2, a.XRadius, 6));
         Assert.True(p.IsConnected());
-        Assert.Equal(100 - (4 - Math.PI) * 4, p.Area(), 1);
+        Assert.Equal(24 + 4 * Math.PI, p.Length, 6);
     }
 
     [Fact]

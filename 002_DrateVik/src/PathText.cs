@@ -134,8 +134,8 @@ namespace DrateVik
 
 		public bool Outside
 		{
-			get => Poly.Direction == DIR.CCW;
-			set => Poly.Direction = value ? DIR.CCW : DIR.CW;
+			get => Poly.Direction == DIR.CW;
+			set => Poly.Direction = value ? DIR.CW : DIR.CCW;
 		}
 
 

@@ -215,14 +215,14 @@ namespace DrateVik
             Surfaces = new List<ISurface>();
             Surfaces.Add(new FlatSurface(this, this, false, style));
             Surfaces.Add(new FlatSurface(this, this, true, style));
-            Surfaces.Add(new RibbonSurface(this, this, Direction != DIR.CW, style));
+            Surfaces.Add(new RibbonSurface(this, this, Direction != DIR.CCW, style));
             if (HasSubLayer)
             {
                 foreach (var p in SubLayer.FirstPolys())
                 {
                     if (p.RenderStyle().Visible && p.IsHoleContained())
                     {
-                        Surfaces.Add(new RibbonSurface(p, this, p.Direction != DIR.CCW, style));
+                        Surfaces.Add(new RibbonSurface(p, this, p.Direction != DIR.CW, style));
                     }
                 }
             }
@@ -565,10 +565,10 @@ namespace DrateVik
             if (rx != 0d && ry != 0)
             {
                 var rci = rect.Inflated(-rx, -ry);
-                var arc1 = new EllipticalArc(rci.TopLeft, new Vector2(rect.Left, rci.Top), new Vector2(rci.Left, rect.Top), DIR.CW);
-                var arc2 = new EllipticalArc(rci.TopRight, new Vector2(rci.Right, rect.Top), new Vector2(rect.Right, rci.Top), DIR.CW);
-                var arc3 = new EllipticalArc(rci.BottomRight, new Vector2(rect.Right, rci.Bottom), new Vector2(rci.Right, rect.Bottom), DIR.CW);
-                var arc4 = new EllipticalArc(rci.BottomLeft, new Vector2(rci.Left, rect.Bottom), new Vector2(rect.Left, rci.Bottom), DIR.CW);
+                var arc1 = new EllipticalArc(rci.TopLeft, new Vector2(rect.Left, rci.Top), new Vector2(rci.Left, rect.Top), DIR.CCW);
+                var arc2 = new EllipticalArc(rci.TopRight, new Vector2(rci.Right, rect.Top), new Vector2(rect.Right, rci.Top), DIR.CCW);
+                var arc3 = new EllipticalArc(rci.BottomRight, new Vector2(rect.Right, rci.Bottom), new Vector2(rci.Right, rect.Bottom), DIR.CCW);
+                var arc4 = new EllipticalArc(rci.BottomLeft, new Vector2(rci.Left, rect.Bottom), new Vector2(rect.Left, rci.Bottom), DIR.CCW);
                 AddLast(arc1);
                 if (rx < rect.Width / 2)
                 {
@@ -1195,11 +1195,11 @@ namespace DrateVik
                 }
                 if (angle > 0)
                 {
-                    return DIR.CW;
+                    return DIR.CCW;
                 }
                 if (angle < 0)
                 {
-                    return DIR.CCW;
+                    return DIR.CW;
                 }
                 _IsFlat = true; // just so some flag is set
                 return DIR.CW;
@@ -1563,8 +1563,8 @@ namespace DrateVik
                         seg1 = seg1.Next();
                         break;
                     }
-                    if (seg2.EndPoint.ClassifyLR(lineLeft, 0.00025) == CLASSIFYLR.RIGHT
-                        || seg2.EndPoint.ClassifyLR(lineRight, 0.00025) == CLASSIFYLR.LEFT)
+                    if (seg2.EndPoint.ClassifyLR(lineLeft, 0.00025) == CLASSIFYLR.LEFT
+                        || seg2.EndPoint.ClassifyLR(lineRight, 0.00025) == CLASSIFYLR.RIGHT)
                     {
                         seg1 = seg1.Next();
                         break;
@@ -1579,11 +1579,11 @@ namespace DrateVik
                     offset = lineNew.Normal.Normalize * epsilon;
                     var leftPt = seg2.EndPoint - offset;
                     var rightPt = seg2.EndPoint + offset;
-                    if (leftPt.ClassifyLR(lineLeft, 0.00025) == CLASSIFYLR.LEFT)
+                    if (leftPt.ClassifyLR(lineLeft, 0.00025) == CLASSIFYLR.RIGHT)
                     {
                         lineLeft.EndPoint = leftPt;
                     }
-                    if (rightPt.ClassifyLR(lineRight, 0.00025) == CLASSIFYLR.RIGHT)
+                    if (rightPt.ClassifyLR(lineRight, 0.00025) == CLASSIFYLR.LEFT)
                     {
                         lineRight.EndPoint = rightPt;
                     }
@@ -2299,8 +2299,8 @@ namespace DrateVik
             {
                 return;
             }
-            var dir = angle > 180 ? DIR.CCW : DIR.CW;   // flow of line out direction
-            if (dir == DIR.CCW)
+            var dir = angle > 180 ? DIR.CW : DIR.CCW;   // flow of line out direction
+            if (dir == DIR.CW)
             {
                 angle = 360 - angle;
             }
@@ -2311,7 +2311,7 @@ namespace DrateVik
             }
             var pt1 = l2l.StartPoint + l2l.Direction.Normalize * fillet;
             var pt2 = l2n.StartPoint + l2n.Direction.Normalize * fillet;
-            var arc = new EllipticalArc((pt2 + l2n.Normal.Normalize * (dir == DIR.CW ? -radius : radius)),
+            var arc = new EllipticalArc((pt2 + l2n.Normal.Normalize * (dir == DIR.CCW ? -radius : radius)),
                 pt1, pt2, dir);
             l1.EndPoint = pt1;
             l2.StartPoint = pt2;
@@ -2372,7 +2372,7 @@ namespace DrateVik
             {
                 case CLASSIFYLR.LEFT:
                 case CLASSIFYLR.RIGHT:
-                    var rad = vertexCorner.VertexType == CLASSIFYLR.LEFT ? radius : -radius;
+                    var rad = vertexCorner.VertexType == CLASSIFYLR.LEFT ? -radius : radius;
                     var poly = vertexCorner.Seg.Poly();
                     var vCorner = vertexCorner.Point;
                     var offsets = poly.Offset(rad, LineJoin.Round, 10);
@@ -2893,7 +2893,7 @@ namespace DrateVik
         {
             var layer = Layer;
             Detach();
-            Direction = DIR.CCW;	// Hole must be CCW, so that Outside On fills the Hole
+            Direction = DIR.CW;	// Hole must be CW, so that Outside On fills the Hole
             Hole = true;
             var radius = Bounds.Size.MinXY / 10;
             var polyText = new PathText(this, "Text", Layer.DefaultFont, radius, 0, 0, 0.1, false, true);
@@ -3161,7 +3161,7 @@ namespace DrateVik
             {
                 case OutlineDirection.Outside:
                     {
-                        var plyrRaw = Offset(Direction == DIR.CW ? offset : -offset, lineJoin, miterLimit);
+                        var plyrRaw = Offset(Direction == DIR.CCW ? offset : -offset, lineJoin, miterLimit);
                         plyrRaw.RemovePolys(p => p.IsDegenerate());
                         plyrRaw.AllStrictPolys().Do(p =>
                         {
@@ -3196,7 +3196,7 @@ namespace DrateVik
                     }
                 case OutlineDirection.Inside:
                     {
-                        var plyrRaw = Offset(Direction == DIR.CW ? -offset : offset, lineJoin, miterLimit);
+                        var plyrRaw = Offset(Direction == DIR.CCW ? -offset : offset, lineJoin, miterLimit);
                         plyrRaw.RemovePolys(p => p.IsDegenerate());
                         plyrRaw.PolyUnits().Do(sp => sp.Hole = true);
                         // nest Closed polys, leave offset Open Polys floating
@@ -3253,7 +3253,7 @@ namespace DrateVik
                 return poly;
             }
 
-            var plyrRaw = Offset(Direction == DIR.CW ? offset : -offset, lineJoin, miterLimit);
+            var plyrRaw = Offset(Direction == DIR.CCW ? offset : -offset, lineJoin, miterLimit);
             plyrRaw.RemovePolys(p => p.IsDegenerate());
             plyrRaw.PolyUnits().Do(p => p.Hole = true);
             plyrRaw.Nest(true);	// nest Closed entirely inside new Poly
@@ -3285,7 +3285,7 @@ namespace DrateVik
             {
                 throw new Exception("Cannot Contract non-Closed Poly");
             }
-            var plyrRaw = Offset(Direction == DIR.CW ? -offset : offset, lineJoin, miterLimit);
+            var plyrRaw = Offset(Direction == DIR.CCW ? -offset : offset, lineJoin, miterLimit);
             plyrRaw.RemovePolys(p => p.IsDegenerate());
             plyrRaw.PolyUnits().Do(p => CopySettings(p));
             plyrRaw.Nest(true);	// nest Closed entirely inside new Poly
@@ -3311,7 +3311,7 @@ namespace DrateVik
             {
                 return null;
             }
-            if (Closed && Direction == DIR.CCW)    //must use closed Polys to make holes, or result is too wide
+            if (Closed && Direction == DIR.CW)    //must use closed Polys to make holes, or result is too wide
             {
                 width = -width;    //AND direction MUST BE CCW for hole
             }
@@ -3465,7 +3465,7 @@ namespace DrateVik
 
         protected static Poly CapRound()
         {
-            return new Poly(new EllipticalArc(Vector2.Zero, new Vector2(0, -0.5), new Vector2(0, 0.5), DIR.CW));
+            return new Poly(new EllipticalArc(Vector2.Zero, new Vector2(0, -0.5), new Vector2(0, 0.5), DIR.CCW));
         }
 
         protected static Poly CapTriangle()
@@ -3498,7 +3498,7 @@ namespace DrateVik
         protected static Poly CapRoundAnchor()
         {
             var ox = Math.Sqrt(0.75);
-            return new Poly(new EllipticalArc(Vector2.Zero, new Vector2(-ox, -0.5), new Vector2(-ox, 0.5), DIR.CW));
+            return new Poly(new EllipticalArc(Vector2.Zero, new Vector2(-ox, -0.5), new Vector2(-ox, 0.5), DIR.CCW));
         }
 
         protected static Poly CapArrowAnchor()
@@ -3564,7 +3564,7 @@ namespace DrateVik
                 return new Layer();
             }
 
-            var goodDir = offset < 0 ? DIR.CW : DIR.CCW;
+            var goodDir = offset < 0 ? DIR.CCW : DIR.CW;
             Offset2(offsetPoly, offset, lineJoin, miterLimit);
             
             List<Poly> goodPolys = offsetPoly.Untangled(PointInsideNonZeroRule);
@@ -3610,7 +3610,7 @@ namespace DrateVik
             goodPolys.RemoveAll(p => p.Segments.Any(s => s.Phantom));
             if (Closed)
             {
-                var isHoleDir = (Direction == DIR.CW) == (offset > 0);
+                var isHoleDir = (Direction == DIR.CCW) == (offset > 0);
                 if(!isHoleDir)
                 {
                     goodPolys.RemoveAll(p => p.Direction != goodDir);
@@ -3662,7 +3662,7 @@ namespace DrateVik
                     var dir = vertexType == CLASSIFYLR.RIGHT ? DIR.CW : DIR.CCW;
                     var phantom = vertexType switch
                     {
-                        CLASSIFYLR.RIGHT => offset < 0,
+                        CLASSIFYLR.LEFT => offset < 0,
                         CLASSIFYLR.BEYOND => false,
                         _ => offset > 0,
                     };
@@ -3847,7 +3847,7 @@ namespace DrateVik
             {
                 return;
             }
-            var dir1 = Direction == DIR.CW ? 1 : -1;
+            var dir1 = Direction == DIR.CCW ? 1 : -1;
             var angle = 10.0;
             while (true)
             {
@@ -4138,7 +4138,7 @@ namespace DrateVik
                 {
                     var dirN = segMid.NormalAtT(.5);
                     var dirP = dirN.Normalize;
-                    if (Direction == DIR.CCW)
+                    if (Direction == DIR.CW)
                     {
                         dirP = -dirP;
                     }
