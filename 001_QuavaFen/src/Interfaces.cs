@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-namespace QuavaFen.Core {
-}
-
 namespace QuavaFen {
     /// <summary> a named settings store </summary>
     public interface IStringsHolder {
@@ -25,7 +22,6 @@ namespace QuavaFen {
     /// <summary> an item shown expanded in a property grid, under its DisplayName </summary>
     public interface IExpandableElement {
         string DisplayName { get; }
-        string Description { get; }
     }
 
     /// <summary> an IEqualityComparer from a lambda; the hash is constant, so every pair reaches the lambda </summary>

@@ -32,9 +32,7 @@ namespace QuavaFen {
 
     /// <summary> WM_NCHITTEST results </summary>
     public enum HitTest {
-        HTNOWHERE = 0,
         HTCLIENT = 1,
-        HTCAPTION = 2,
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -17,7 +17,6 @@ namespace QuavaFen {
         public static readonly Vector2l MaxValue = new Vector2l(long.MaxValue, long.MaxValue);
         public static readonly Vector2l MinValue = new Vector2l(long.MinValue, long.MinValue);
 
-        public static Vector2l operator +(Vector2l a, Vector2l b) => new Vector2l(a.x + b.x, a.y + b.y);
         public static Vector2l operator -(Vector2l a, Vector2l b) => new Vector2l(a.x - b.x, a.y - b.y);
         public static bool operator ==(Vector2l a, Vector2l b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2l a, Vector2l b) => !(a == b);

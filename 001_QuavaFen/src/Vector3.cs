@@ -22,7 +22,6 @@ namespace QuavaFen {
         public Vector3(Vector2 v, double z = 0) : this(v.x, v.y, z) {
         }
 
-        public static readonly Vector3 Zero = new Vector3(0, 0, 0);
         public static readonly Vector3 UnitX = new Vector3(1, 0, 0);
         public static readonly Vector3 UnitY = new Vector3(0, 1, 0);
         public static readonly Vector3 UnitZ = new Vector3(0, 0, 1);
@@ -40,17 +39,15 @@ namespace QuavaFen {
         }
 
         public double SquaredLength => x * x + y * y + z * z;
-        public double Length => Sqrt(SquaredLength);
         public Vector3 Normalize {
             get {
-                var len = Length;
+                var len = Sqrt(SquaredLength);
                 return len == 0 ? this : this / len;
             }
         }
         public bool IsZero => x == 0 && y == 0 && z == 0;
 
         public Vector3 Cross(Vector3 v) => new Vector3(y * v.z - z * v.y, z * v.x - x * v.z, x * v.y - y * v.x);
-        public double Dot(Vector3 v) => x * v.x + y * v.y + z * v.z;
         public Vector3 Fix(int places = 10) => new Vector3(x.Fix(places), y.Fix(places), z.Fix(places));
         public bool FuzzyEQ(Vector3 v, double eps = Math2.Epsilon) => x.FuzzyEQ(v.x, eps) && y.FuzzyEQ(v.y, eps) && z.FuzzyEQ(v.z, eps);
 

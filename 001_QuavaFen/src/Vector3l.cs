@@ -25,7 +25,6 @@ namespace QuavaFen {
         public static Vector3l operator -(Vector3l a, Vector3l b) => new Vector3l(a.x - b.x, a.y - b.y, a.z - b.z);
         public static bool operator ==(Vector3l a, Vector3l b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3l a, Vector3l b) => !(a == b);
-        public static implicit operator Vector3(Vector3l v) => new Vector3(v.x, v.y, v.z);
 
         public bool Equals(Vector3l v) => this == v;
         public override bool Equals(object obj) => obj is Vector3l v && this == v;

@@ -19,7 +19,6 @@ namespace QuavaFen {
             this.w = w;
         }
 
-        public static implicit operator Vector4f(Vector3 v) => new Vector4f((float)v.x, (float)v.y, (float)v.z, 1f);
         public static explicit operator Vector3(Vector4f v) => new Vector3(v.x, v.y, v.z);
     }
 }
