@@ -1,9 +1,14 @@
 using System;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
 
 namespace QuavaFen {
     // The geometry enums. DrateVik's Poly stack spells some members otherwise: those names are aliases of the same values.
 
     /// <summary> turning direction (y up); DrateVik's POS is a solid's CW, NEG a hole's CCW </summary>
+    [TypeConverter(typeof(FirstNameEnumConverter))]
     public enum DIR {
         CW,
         CCW,
@@ -81,6 +86,7 @@ namespace QuavaFen {
     }
 
     /// <summary> a Line is a segment, a Ray starts at StartPoint, an Infinite line runs both ways </summary>
+    [TypeConverter(typeof(FirstNameEnumConverter))]
     public enum LINETYPE {
         Line,
         Infinite,
@@ -102,6 +108,7 @@ namespace QuavaFen {
         ArrowAnchor,
     }
 
+    [TypeConverter(typeof(FirstNameEnumConverter))]
     public enum CubicShapes {
         Linear,
         Arch,
@@ -129,5 +136,20 @@ namespace QuavaFen {
     public static class BasicHelper {
         /// <summary> the direction after the transform: a mirroring matrix turns it round </summary>
         public static DIR Transform(DIR dir, Matrix2 mat) => mat.Determinant < 0 ? dir.not() : dir;
+    }
+
+    /// <summary> shows an enum with alias members (property grid) under the name declared first for each value, each value once </summary>
+    public class FirstNameEnumConverter : EnumConverter {
+        public FirstNameEnumConverter(Type type) : base(type) {
+        }
+
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType) {
+            if (destinationType == typeof(string) && value != null && value.GetType() == EnumType)
+                return EnumType.GetFields(BindingFlags.Public | BindingFlags.Static).First(f => f.GetValue(null).Equals(value)).Name;
+            return base.ConvertTo(context, culture, value, destinationType);
+        }
+
+        public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context) =>
+            new StandardValuesCollection(Enum.GetValues(EnumType).Cast<object>().Distinct().ToArray());
     }
 }
