@@ -33,8 +33,6 @@ namespace QuavaFen
 
 		public DynInfo DynInfo { get; }
 		public Predicate<string> MemberQualifier { get; }
-		/// <summary>The object whose properties this Dynamo shows, if it was made from one.</summary>
-		public object Target { get; private set; }
 		public string DisplayName { get; set; }
 		public string Description { get; set; }
 		public IEnumerable<IDynamoProperty> Properties => _Properties;
@@ -60,7 +58,7 @@ namespace QuavaFen
 		{
 			if (target == null || target is string || target.GetType().IsValueType)
 				return null;
-			var dyn = new Dynamo(dynInfo, memberQualifier) { Target = target };
+			var dyn = new Dynamo(dynInfo, memberQualifier);
 			var type = target.GetType();
 			DynInfo.DynClassInfo cl = null;
 			for (var t = type; t != null && cl == null; t = t.BaseType)
@@ -80,7 +78,7 @@ namespace QuavaFen
 
 		IEnumerable<DynProperty> ValueProperties => _Properties.OfType<DynProperty>().Where(p => !(p is DynCollectionProperty));
 
-		/// <summary>Store the values as child elements named by property; a Dynamo value becomes a nested element.</summary>
+		/// <summary>Store the values that convert to text as child elements named by property; a Dynamo value becomes a nested element.</summary>
 		public void SaveXml(XElement node)
 		{
 			foreach (DynProperty p in ValueProperties)
@@ -88,7 +86,7 @@ namespace QuavaFen
 				var value = p.Value;
 				if (value is Dynamo dyn)
 					dyn.SaveXml(node.AddElement(p.Name));
-				else if (value != null && !p.AttributeSet.ReadOnly)
+				else if (value != null && !p.AttributeSet.ReadOnly && p.Descriptor.Converter.CanConvertFrom(typeof(string)))
 					node.AddElement(p.Name, p.ValueToString(value));
 			}
 		}

@@ -109,7 +109,7 @@ namespace QuavaFen {
       set { SetProperty(ref _Direction, value); }
     }
 
-    [System.ComponentModel.TypeConverter("QuavaFen.FormattingConverter")]
+    [System.ComponentModel.TypeConverter(typeof(FormattingConverter))]
     [Formatting(Precision.ANGLE)]
     /// <summary>
     /// Degrees from X axis
@@ -127,14 +127,14 @@ namespace QuavaFen {
       }
     }
 
-    [System.ComponentModel.TypeConverter("QuavaFen.FormattingConverter")]
+    [System.ComponentModel.TypeConverter(typeof(FormattingConverter))]
     [Formatting(Precision.ANGLE)]
     public double XRadius {
       [System.Diagnostics.DebuggerStepThrough]
       get { return _XRadius; }
       set { SetRadii(value, YRadius); }
     }
-    [System.ComponentModel.TypeConverter("QuavaFen.FormattingConverter")]
+    [System.ComponentModel.TypeConverter(typeof(FormattingConverter))]
     [Formatting(Precision.ANGLE)]
     public double YRadius {
       [System.Diagnostics.DebuggerStepThrough]

@@ -89,8 +89,8 @@ namespace DrateVik
                 continue;
               }
               string name = token.Value;
-              var code = token.Code;
               token = token.Next;
+              var code = token.Code;
               dynamic value;
               if (DXFToken.CodeIsVectorX(token.Code))
               {
@@ -132,9 +132,10 @@ namespace DrateVik
 
     public override void Tokenize()
     {
+      var variables = Variables; // read from the tokens before they are replaced
       base.Tokenize();
 
-      foreach (var h in Variables)
+      foreach (var h in variables)
       {
         Put(9, h.Name);
         Put(h.Code, h.Value);
