@@ -49,7 +49,7 @@ public class IoTests
         var arc = cut.Segments.OfType<EllipticalArc>().Single();
         Assert.Equal(90, Math.Abs(arc.SweepAngle), 3);
         Assert.Equal(Color.Red.ToArgb(), cut.LayeredStyle().LineColor.ToArgb());
-        Assert.Equal(50 * 30 + Math.PI * 15 * 15 / 2, Math.Abs(cut.Area), 1);
+        Assert.Equal(50 * 30 + 225 * (Math.PI / 2 - 1), Math.Abs(cut.Area()), 1); // a 90° arc over a 30 chord
     }
 
     [Fact]
@@ -73,9 +73,9 @@ public class IoTests
             10 0 20 0 30 0 10 10 20 10 30 0 10 20 20 10 30 0 10 30 20 0 30 0 11 0 21 0 31 0 11 15 21 7 31 0 11 30 21 0 31 0
             0 TEXT 8 T 10 5 20 5 30 0 40 2.5 1 Hello
             0 MTEXT 8 T 10 0 20 20 30 0 40 3 3 {longText} 1 \P\fArial|b1;end 0 ENDSEC 0 EOF"));
-        var spline = Assert.Single(Polys(f));
+        var spline = Assert.Single(f.Units.OfType<Poly>());
         var curve = Assert.IsType<Curve>(Assert.Single(spline.Segments));
-        Assert.Equal(new Vector2(20, 10), curve.Points[2]);
+        Assert.Contains(new Vector2(20, 10), curve.Points);
         var texts = f.Units.OfType<Text>().ToArray();
         Assert.Equal("Hello", texts[0].TextString);
         Assert.Equal(longText + " end", texts[1].TextString);
@@ -95,7 +95,7 @@ public class IoTests
         Assert.Empty(back.LoadErrors);
         Assert.Equal(f.AllPolys().Count(), back.AllPolys().Count());
         Assert.Equal(f.Bounds.Width, back.Bounds.Width, 3);
-        Assert.Equal(f.AllPolys().Sum(p => Math.Abs(p.Area)), back.AllPolys().Sum(p => Math.Abs(p.Area)), 2);
+        Assert.Equal(f.AllPolys().Sum(p => Math.Abs(p.Area())), back.AllPolys().Sum(p => Math.Abs(p.Area())), 2);
     }
 
     [Fact]

@@ -23,7 +23,8 @@ namespace DrateVik
         public static void SaveDXF(this Poly poly, DXFWriter dxf)
         {
             var style = poly.LayeredStyle();
-            if (!style.Visible || !style.FillStyleEnabled && !style.LineStyleEnabled) return;
+            var shown = style.Merge(Style.Default); // what is drawn: unset colours are the defaults'
+            if (!shown.Visible || !shown.FillStyleEnabled && !shown.LineStyleEnabled) return;
             var render = poly.Count > 1 && poly.IsConnected() && poly.Segments.All(s => fl(s));
             if (render && DXFio.WritePreferences.PolylineMode == PolylineModes.Polyline)
             {

@@ -447,10 +447,10 @@ namespace DrateVik
         {
             get
             {
-                string t = TextString;
+                string t = "";
                 if (AdditionalText != null) foreach (var s in AdditionalText)
                         t += s;
-                return t;
+                return t + TextString; // the 250 character chunks of code 3 come before the rest in code 1
             }
         }
 

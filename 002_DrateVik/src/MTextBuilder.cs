@@ -74,15 +74,10 @@ namespace DrateVik
                     Advance();
                     break;
                 case 'P':
-                    Chunk();
-                    Advance();
-                    Arg();
-                    break;
                 case 'O':
                 case 'o':
                     Chunk();
                     Advance();
-                    Arg();
                     break;
                 case 'L':
                     Chunk();

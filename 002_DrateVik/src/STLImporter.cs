@@ -16,15 +16,14 @@ namespace DrateVik
         {
             // We need to figure out if we have a text file or a binary file
             // A binary file's size follows from its triangle count, whatever its header says
+            bool binary;
             using (var br = new BinaryReader(File.OpenRead(fileName)))
             {
-                if (br.BaseStream.Length >= 84)
-                {
-                    br.BaseStream.Position = 80;
-                    if (84 + 50L * br.ReadUInt32() == br.BaseStream.Length)
-                        return OpenStlBinary(fileName);
-                }
+                br.BaseStream.Position = Math.Min(80, br.BaseStream.Length);
+                binary = br.BaseStream.Length >= 84 && 84 + 50L * br.ReadUInt32() == br.BaseStream.Length;
             }
+            if (binary)
+                return OpenStlBinary(fileName);
 
             string header;
             using (var sr = new StreamReader(fileName))
