@@ -132,7 +132,6 @@ namespace DrateVik3D
                throw new ArgumentOutOfRangeException();
             _VertexBuffer?.Dispose();
             _VertexBuffer = null;
-            PipelineSet = false;
             Invalidate();
             }
          }
@@ -143,11 +142,11 @@ namespace DrateVik3D
 
       protected bool PipelineSet;
 
-      // Vertex: 3 x float4 (VertexShaderInput). VS constants: world-view-projection. PS constants: eye, then per light
-      // position or direction (w 1 = point), colour, attenuation (constant, linear, quadratic).
+      // Vertex: 3 x float4 (VertexShaderInput). VS constants: world-view-projection. PS constants: eye (w: light count),
+      // then per light position or direction (w 1 = point), colour, attenuation (constant, linear, quadratic).
       const string ShaderSource = @"
 cbuffer VSConstants : register(b0) { float4x4 WorldViewProj; };
-cbuffer PSConstants : register(b0) { float4 Eye; float4 Lights[12]; };
+cbuffer PSConstants : register(b1) { float4 Eye; float4 Lights[12]; };
 struct VSIn { float4 Pos : POSITION; float4 Normal : NORMAL; float4 Color : COLOR; };
 struct PSIn { float4 Pos : SV_POSITION; float3 World : TEXCOORD0; float3 Normal : NORMAL; float4 Color : COLOR; };
 PSIn VS(VSIn i)
@@ -163,7 +162,7 @@ float4 PS(PSIn i) : SV_TARGET
 {
    float3 n = normalize(i.Normal);
    float3 c = 0.2 * i.Color.rgb;
-   for (int k = 0; k < 4; k++)
+   for (int k = 0; k < (int) Eye.w; k++)
    {
       float4 p = Lights[k * 3];
       float3 att = Lights[k * 3 + 2].xyz;
@@ -286,11 +285,18 @@ float4 PS(PSIn i) : SV_TARGET
       DepthStencilView _DepthView;
       protected DepthStencilView DepthView => _DepthView ??= new DepthStencilView(Device, DepthBuffer);
 
-      /// <summary>Binds shaders, input layout, vertex buffer and constant buffers to the context</summary>
+      /// <summary>Binds shaders, input layout and constant buffers once a device, and the vertex buffer</summary>
       protected void SetPipeline()
          {
-         if (PipelineSet)
-            return;
+         if (!PipelineSet)
+            SetStages();
+         if (VertexBuffer != null)
+            Context.InputAssembler.SetVertexBuffers(0,
+               new VertexBufferBinding(VertexBuffer, Utilities.SizeOf<VertexShaderInput>(), 0));
+         }
+
+      void SetStages()
+         {
          var layout = new InputLayout(Device, VertexShaderCode, new[]
             {
             new InputElement("POSITION", 0, Format.R32G32B32A32_Float, 0, 0),
@@ -299,15 +305,12 @@ float4 PS(PSIn i) : SV_TARGET
             });
          Context.InputAssembler.InputLayout = layout;
          Context.InputAssembler.PrimitiveTopology = PrimitiveTopology.TriangleList;
-         if (VertexBuffer != null)
-            Context.InputAssembler.SetVertexBuffers(0,
-               new VertexBufferBinding(VertexBuffer, Utilities.SizeOf<VertexShaderInput>(), 0));
          Context.Rasterizer.State = new RasterizerState(Device, new RasterizerStateDescription
             { FillMode = FillMode.Solid, CullMode = CullMode.None, IsDepthClipEnabled = true });
          Context.VertexShader.Set(VertexShader);
          Context.VertexShader.SetConstantBuffer(0, VertexConstantBuffer);
          Context.PixelShader.Set(PixelShader);
-         Context.PixelShader.SetConstantBuffer(0, PixelConstantBuffer);
+         Context.PixelShader.SetConstantBuffer(1, PixelConstantBuffer);
          PipelineSet = true;
          }
 
@@ -319,7 +322,7 @@ float4 PS(PSIn i) : SV_TARGET
          Context.UpdateSubresource(ref wvp, VertexConstantBuffer);
 
          var ps = new Vector4[1 + 3 * MaxLights];
-         ps[0] = D3D.FMV3toV4(Eye);
+         ps[0] = new Vector4(D3D.FMV3toV3(Eye), Lights.Count);
          for (int i = 0; i < Lights.Count; i++)
             {
             var light = Lights[i];
