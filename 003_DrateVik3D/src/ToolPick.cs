@@ -94,7 +94,10 @@ public class ToolPick : View3DToolBase
     protected override void MouseDoubleClick(MouseEventArgs e)
     {
         if (PickedSurface != null)
+        {
             PickedSurface.SelectedColor = new Vector3(0, 0, 0);
+            View.VertexBuffer = null; // force rebuild
+        }
         DoubleClick?.Invoke(this, EventArgs.Empty);
     }
 
