@@ -44,7 +44,7 @@ public class ToolTests
 
     static void AssertRect(Rect2 r, double l, double b, double rt, double t)
     {
-        Assert.Equal(l, r.Left, 6); Assert.Equal(b, r.Bottom, 6); Assert.Equal(rt, r.Right, 6); Assert.Equal(t, r.Top, 6);
+        Assert.Equal(l, r.Min.x, 6); Assert.Equal(b, r.Min.y, 6); Assert.Equal(rt, r.Max.x, 6); Assert.Equal(t, r.Max.y, 6);
     }
 
     [Theory]
@@ -108,7 +108,7 @@ public class ToolTests
     }
 
     [Fact]
-    public void SizeAndRotateHandlesOfACircle()
+    public void SizeAndRotateHandlesOfAnArc()
     {
         var v = NewView(ToolCircle.Tools);
         Drag(v, 200, 150, 250, 150);                    // radius 5 at (0,0)
@@ -120,8 +120,11 @@ public class ToolTests
         Drag(v, 250, 100, 300, 50);                     // resize handle (5,5) -> (10,10)
         Assert.Equal(10, arc.XRadius, 6);
         Assert.Equal(10, arc.YRadius, 6);
-        Drag(v, 240, 150, 200, 110);                    // rotate handle 40 px right of the centre, to straight up
-        Assert.Equal(90, arc.Rotation, 6);
+        Drag(v, 200, 50, 200, 100);                     // y size handle (0,10) -> (0,5): an ellipse
+        Assert.Equal(5, arc.YRadius, 6);
+        Drag(v, 240, 150, 230, 120);                    // rotate handle 40 px right of the centre, to (3,3)
+        Assert.Equal(45, arc.Rotation, 6);
+        Assert.Equal(10, arc.XRadius, 6);
     }
 
     [Fact]
@@ -134,6 +137,13 @@ public class ToolTests
         Assert.Equal(-2, gv.Center.y, 6);
         Call(v, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 200, 150, 120));
         Assert.Equal(10.5, gv.Scale, 6);
+        v.ToolSet = StdToolSet.Zoom;                    // drag right zooms in about the press point
+        var w0 = new Vector2(250, 100).TransformPoint(v.TransformInverse);
+        Drag(v, 250, 100, 270, 100);
+        Assert.Equal(10.5 * 1.1 * 1.1, gv.Scale, 6);
+        var w1 = new Vector2(250, 100).TransformPoint(v.TransformInverse);
+        Assert.Equal(w0.x, w1.x, 6);
+        Assert.Equal(w0.y, w1.y, 6);
         Call(v, "OnKeyDown", new KeyEventArgs(Keys.M));
         Assert.Same(StdToolSet.Marquee, v.ToolSet);
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PixelLab.Common.Serialization;
 
 
 namespace QuavaFen {
@@ -780,7 +779,7 @@ namespace QuavaFen {
       Direction = Direction.not();
       return this;
     }
-    public override (Segment sega, Segment segb) SplitSegment(double t) {
+    public override (Segment, Segment) SplitSegment(double t) {
       if (TisStart(t)) return (null, this.Clone());
       if (TisEnd(t)) return (this.Clone(), null);
       var midPoint = TtoPoint(t);
