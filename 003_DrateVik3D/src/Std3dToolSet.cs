@@ -14,8 +14,8 @@ public static class Std3dToolSet
     /// <summary>Controls eye relative to target with plain drag - good for eye inside polar limit</summary>
     public static ToolSet Orbit => _Orbit ??= new ToolSet(
         ToolMap.Create(ToolTrackBall.Tool, MouseButtons.Left, Keys.None),
-        ToolMap.Create(ToolPick.Tool, MouseButtons.Right, Keys.None, token: ToolLiftOps.Lift),
-        ToolMap.Create(ToolPick.Tool, MouseButtons.Right, Keys.Control, token: ToolLiftOps.LiftLocal),
+        ToolMap.Create(ToolPick.Tool, MouseButtons.Right, Keys.None, Token: ToolLiftOps.Lift),
+        ToolMap.Create(ToolPick.Tool, MouseButtons.Right, Keys.Control, Token: ToolLiftOps.LiftLocal),
         ToolMap.Create(ToolPan.Tool, MouseButtons.Left, Keys.Shift),
         ToolMap.Create(ToolWheelZoom3D.Tool, MouseButtons.None, Keys.None) // always active
         )
@@ -23,8 +23,8 @@ public static class Std3dToolSet
 
     /// <summary>Lifts Z of polygon with plain drag</summary>
     public static ToolSet Lift => _Lift ??= new ToolSet(
-        ToolMap.Create(ToolPick.Tool, MouseButtons.Left, Keys.None, token: ToolLiftOps.Lift),
-        ToolMap.Create(ToolPick.Tool, MouseButtons.Left, Keys.Control, token: ToolLiftOps.LiftLocal),
+        ToolMap.Create(ToolPick.Tool, MouseButtons.Left, Keys.None, Token: ToolLiftOps.Lift),
+        ToolMap.Create(ToolPick.Tool, MouseButtons.Left, Keys.Control, Token: ToolLiftOps.LiftLocal),
         ToolMap.Create(ToolTrackBall.Tool, MouseButtons.Right, Keys.None),
         ToolMap.Create(ToolPan.Tool, MouseButtons.Left, Keys.Shift),
         ToolMap.Create(ToolWheelZoom3D.Tool, MouseButtons.None, Keys.None) // always active
@@ -35,8 +35,8 @@ public static class Std3dToolSet
     public static ToolSet Pan => _Pan ??= new ToolSet(
         ToolMap.Create(ToolPan.Tool, MouseButtons.Left, Keys.None),
         ToolMap.Create(ToolTrackBall.Tool, MouseButtons.Left, Keys.Shift),
-        ToolMap.Create(ToolPick.Tool, MouseButtons.Right, Keys.None, token: ToolLiftOps.Lift),
-        ToolMap.Create(ToolPick.Tool, MouseButtons.Right, Keys.Control, token: ToolLiftOps.LiftLocal),
+        ToolMap.Create(ToolPick.Tool, MouseButtons.Right, Keys.None, Token: ToolLiftOps.Lift),
+        ToolMap.Create(ToolPick.Tool, MouseButtons.Right, Keys.Control, Token: ToolLiftOps.LiftLocal),
         ToolMap.Create(ToolWheelZoom3D.Tool, MouseButtons.None, Keys.None) // always active
         )
     { Key = Keys.P };
