@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using DrateVik3D;
@@ -12,25 +11,6 @@ namespace DrateVik.Tests
 {
     public class View3DTests
     {
-        // A 4 x 4 square facing the eye at height Z (drawn at z = -Z, as PolySurface does)
-        class Square : ISurface
-        {
-            public double Z { get; set; }
-            public int SetZCalls;
-            public void SetZ(double z, bool local = false) { Z = z; SetZCalls++; }
-            public Vector3 SelectedColor { get; set; }
-            public IEnumerable<VertexShaderInput> Vertices
-            {
-                get
-                {
-                    var n = new Vector3(0, 0, -1);
-                    var c = new Vector3(0, 1, 0);
-                    foreach (var (x, y) in new[] { (-2, -2), (-2, 2), (2, 2), (-2, -2), (2, 2), (2, -2) })
-                        yield return new VertexShaderInput(new Vector3(x, y, -Z), n, c);
-                }
-            }
-        }
-
         class Host : View3DControl
         {
             public Keys Mods;
@@ -45,13 +25,12 @@ namespace DrateVik.Tests
             public void Key(Keys k) => OnKeyDown(new KeyEventArgs(k));
         }
 
-        static Host Open(params ISurface[] surfaces)
+        static Host Open()
         {
             var form = new Form { ClientSize = new Size(400, 300) };
             var host = new Host { Dock = DockStyle.Fill };
             form.Controls.Add(host);
             form.Show();
-            host.View.VertexList = new SurfaceList(surfaces);
             return host;
         }
 
@@ -106,29 +85,44 @@ namespace DrateVik.Tests
         }
 
         [Fact]
-        public void LiftPicksTheNearestSurfaceAndSetsItsZ()
+        public void LiftPicksTheNearestSurfaceAndWritesItsTopIntoTheDocument()
         {
-            var low = new Square { Z = 1 };
-            var high = new Square { Z = 2 };
-            var host = Open(low, high);
+            var folder = new Folder();
+            var layer = new Layer();
+            var big = new Poly(new Rect2(new Vector2(-6, -6), new Vector2(6, 6)));
+            var small = new Poly(new Rect2(new Vector2(-1, -1), new Vector2(1, 1)));
+            big.Style.FillColor = small.Style.FillColor = Color.Red;
+            small.Style.Top = 3;
+            layer.Add(big, small);
+            folder.Add(layer);
+            var host = Open();
+            host.View.VertexList = folder.Extrude();
             host.ToolSet = Std3dToolSet.Lift;
             var pick = ToolPick.Tool;
             pick.Start(host);
-            Assert.Same(high, pick.Pick(new Vector2(200, 150)));
+            var top = pick.Pick(new Vector2(200, 150));
+            Assert.Equal(3, top.Z);
+            Assert.Equal(1, pick.Pick(new Vector2(150, 150)).Z);
             Assert.Null(pick.Pick(new Vector2(5, 5)));
             pick.Stop();
 
             double? seen = null;
             EventHandler lifting = (s, e) => seen ??= (s as ToolPick).Z;
             pick.Lifting += lifting;
-            host.Drag(MouseButtons.Left, 200, 150, 200, 50);
+            host.Drag(MouseButtons.Left, 200, 150, 200, 50);         // Lift: the depth style the poly inherits
             pick.Lifting -= lifting;
-            Assert.Equal(2, seen);
-            Assert.Equal(3, high.Z);
-            Assert.Equal(1, high.SetZCalls);
-            Assert.Equal(1, low.Z);
-            Assert.True(high.SelectedColor.IsZero);
+            Assert.Equal(3, seen);
+            Assert.Equal(4, small.RenderStyle().Top);
             Assert.True(double.IsNaN(pick.Z));
+            Assert.True(top.SelectedColor.IsZero);
+
+            host.Drag(MouseButtons.Left, 150, 150, 150, 100);         // Lift: big inherits the folder's Top
+            Assert.Equal(1.5, folder.Style.Top);
+            host.Mods = Keys.Control;
+            host.Drag(MouseButtons.Left, 150, 150, 150, 200);         // Lift Local: big's own style
+            Assert.Equal(1, big.Style.Top);
+            Assert.Equal(1.5, folder.Style.Top);
+            Assert.Equal(4, small.RenderStyle().Top);
             host.FindForm().Close();
         }
     }

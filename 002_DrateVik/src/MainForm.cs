@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using QuavaFen;
+using DrateVik3D;
 
 namespace DrateVik
 {
@@ -25,6 +26,7 @@ namespace DrateVik
             MainMenuStrip = menu;
             Controls.Add(menu);
             AddGraphicView();
+            AddView3D();
             InitSettingsMenu();
         }
 
@@ -73,6 +75,53 @@ namespace DrateVik
             Controls.Add(graphicView);
             toolStrip2D.BringToFront();
             graphicView.BringToFront();
+        }
+        #endregion
+
+        #region 3D view beside the 2D view, its tool sets and the lift's Z
+        public readonly View3DControl view3D = new View3DControl { Dock = DockStyle.Fill };
+        public readonly ToolStrip toolStrip3D = new ToolStrip();
+        public readonly StatusStrip statusStrip = new StatusStrip();
+        readonly ToolStripStatusLabel liftZ = new ToolStripStatusLabel("Z");
+        double liftStart = double.NaN, liftLast = double.NaN;
+
+        void AddView3D()
+        {
+            foreach (var set in view3D.ToolSets)
+            {
+                var tool = set.Find(MouseButtons.Left, Keys.None);
+                toolStrip3D.Items.Add(new ToolStripButton($"{tool.Name(tool.Token)} ({set.Key})", null,
+                    (s, e) => view3D.ToolSet = set) { Tag = set, ToolTipText = set.Label });
+            }
+            view3D.ToolSetChanged += (s, e) =>
+            {
+                foreach (ToolStripButton b in toolStrip3D.Items) b.Checked = b.Tag == view3D.ToolSet;
+            };
+            view3D.ToolSet = Std3dToolSet.Orbit;
+            var panel = new Panel { Dock = DockStyle.Right, Width = ClientSize.Width * 2 / 5 };
+            panel.Controls.Add(view3D);
+            panel.Controls.Add(toolStrip3D);
+            statusStrip.Items.Add(liftZ);
+            var splitter = new Splitter { Dock = DockStyle.Right };
+            Controls.AddRange(new Control[] { panel, splitter, statusStrip });
+            statusStrip.SendToBack();
+            panel.BringToFront();
+            splitter.BringToFront();
+            graphicView.BringToFront();
+
+            // the document's polys as solids; a change rebuilds them
+            view3D.View.VertexList = graphicView.Folder.Extrude();
+            graphicView.Folder.PropertyChanged += (s, e) => view3D.View.VertexList = graphicView.Folder.Extrude();
+            // a lift writes Style.Top/Bottom; when it ends with a new Z the document changes (an undo step)
+            ToolPick.Tool.Lifting += (s, e) =>
+            {
+                var z = ToolPick.Tool.Z;
+                if (!double.IsNaN(z)) liftZ.Text = $"Z {z:0.0}";
+                if (double.IsNaN(liftLast)) liftStart = z;
+                if (double.IsNaN(z) && liftLast != liftStart && ToolPick.Tool.PickedSurface is PolySurface ps)
+                    ps.Poly.OnSubChange(ps.Poly, nameof(Unit.Style), true);
+                liftLast = z;
+            };
         }
         #endregion
     }
