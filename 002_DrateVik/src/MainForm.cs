@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using QuavaFen;
 using DrateVik3D;
@@ -28,6 +31,7 @@ namespace DrateVik
             AddGraphicView();
             AddView3D();
             InitSettingsMenu();
+            AddImportExport();
         }
 
         #region Settings, layout and colour theme
@@ -122,6 +126,60 @@ namespace DrateVik
                     ps.Poly.OnSubChange(ps.Poly, nameof(Unit.Style), true);
                 liftLast = z;
             };
+        }
+        #endregion
+
+        #region File > Import and Export
+        static readonly ILayerImporter[] Importers = { new DXFImporter(), new WMFImporter() };
+        static readonly ILayerExporter[] Exporters =
+            { new DXFExporter(), new SVGExporter(), new STLExporter(), new OBJExporter(), new ImageExporter() };
+
+        void AddImportExport()
+        {
+            string Filter(IEnumerable<IFilterProvider> providers) => string.Join("|", providers.SelectMany(p => p.FileTypes)
+                .Select(t => t.Description + "|" + string.Join(";", t.Extensions.Select(x => "*." + x))));
+            string Ext(string fileName) => Path.GetExtension(fileName).TrimStart('.').ToLowerInvariant();
+            T Find<T>(IEnumerable<T> providers, string fileName) where T : IFilterProvider =>
+                providers.FirstOrDefault(p => p.FileTypes.Any(t => t.Extensions.Contains(Ext(fileName))));
+
+            fileMenu.DropDownItems.Insert(0, new ToolStripMenuItem("&Import...", null, (s, e) =>
+            {
+                using (var dlg = new OpenFileDialog { Filter = Filter(Importers) })
+                {
+                    if (dlg.ShowDialog(this) != DialogResult.OK || Find(Importers, dlg.FileName) is not ILayerImporter importer) return;
+                    Folder folder;
+                    try { folder = importer.Import(dlg.FileName); }
+                    catch (Exception ex) { MsgBox.MsgError(ex.Message); return; }
+                    SetDocument(folder);
+                    if (folder.LoadErrors?.Count > 0) MsgBox.MsgError(string.Join(Environment.NewLine, folder.LoadErrors.Take(30)));
+                }
+            }));
+            fileMenu.DropDownItems.Insert(1, new ToolStripMenuItem("&Export...", null, (s, e) =>
+            {
+                using (var dlg = new SaveFileDialog { Filter = Filter(Exporters) })
+                {
+                    if (dlg.ShowDialog(this) != DialogResult.OK || Find(Exporters, dlg.FileName) is not ILayerExporter exporter) return;
+                    var options = exporter.GetFileTypeOptions(Ext(dlg.FileName));
+                    if (options != null)
+                        using (var browser = new PropertyBrowser { Text = options.DisplayName })
+                        {
+                            browser.propertyGrid.SelectedObject = options;
+                            if (browser.ShowDialog(this) != DialogResult.OK) return;
+                        }
+                    try { exporter.Export(graphicView.Folder, dlg.FileName); }
+                    catch (Exception ex) { MsgBox.MsgError(ex.Message); }
+                }
+            }));
+            fileMenu.DropDownItems.Insert(2, new ToolStripSeparator());
+        }
+
+        /// <summary>An imported drawing replaces the document in both views</summary>
+        public void SetDocument(Folder folder)
+        {
+            graphicView.Folder = folder;
+            if (!folder.Bounds.IsEmpty) graphicView.FitToClient(folder.Bounds);
+            view3D.View.VertexList = folder.Extrude();
+            folder.PropertyChanged += (s, e) => view3D.View.VertexList = folder.Extrude();
         }
         #endregion
     }
