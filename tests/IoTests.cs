@@ -86,6 +86,7 @@ public class IoTests
     public void DxfExportImportsBack()
     {
         var f = new DXFImporter().Import(Dxf("r12b.dxf", R12));
+        f.Add(new Poly(new EllipticalArc(new Vector2(150, 60), 10, 5, 30, 120, 25, DIR.CCW)));
         var path = Temp("out.dxf");
         new DXFExporter().Export(f, path);
         var text = File.ReadAllText(path);
@@ -94,7 +95,7 @@ public class IoTests
         var back = new DXFImporter().Import(path);
         Assert.Empty(back.LoadErrors);
         Assert.Equal(f.AllPolys().Count(), back.AllPolys().Count());
-        Assert.Equal(f.Bounds.Width, back.Bounds.Width, 3);
+        Assert.True(f.Bounds.Location.FuzzyEQ(back.Bounds.Location, 1e-3) && f.Bounds.Size.FuzzyEQ(back.Bounds.Size, 1e-3)); // loose ends are joined at 4 places
         Assert.Equal(f.AllPolys().Sum(p => Math.Abs(p.Area())), back.AllPolys().Sum(p => Math.Abs(p.Area())), 2);
     }
 
@@ -129,10 +130,13 @@ public class IoTests
     public void SvgExportHoldsShapes()
     {
         var path = Temp("out.svg");
-        new SVGExporter().Export(Square(false), path);
+        var f = Square(false);
+        f.Add(new Poly(new EllipticalArc(new Vector2(20, 10), 10, 5, 30, 120, 25, DIR.CCW)));
+        new SVGExporter().Export(f, path);
         var svg = File.ReadAllText(path);
         Assert.Contains("width=\"40\"", svg);
         Assert.Contains("A5 5 0", svg);
+        Assert.Contains("A10 5 -25 0 1", svg); // y flipped: the rotation turns the other way
         Assert.Contains("H", svg);
     }
 

@@ -40,7 +40,7 @@ namespace DrateVik
                         Vertex = (Vector3) seg.StartPoint
                     };
                     if (seg is EllipticalArc arc) vertex.Bulge = Math.Tan(Math2.DegToRad(arc.SweepAngle / 4.0));
-                    vertex.LayerName = DXFWriter.LayerName(poly.Layer);
+                    vertex.LayerName = DXFWriter.LayerName(poly.RootLayer);
                     plineBase.Vertexes.Add(vertex);
                     number++;
                 }
@@ -49,7 +49,7 @@ namespace DrateVik
                     var vertex = new DXFVertex
                     {
                         Vertex = (Vector3) poly.Last.EndPoint,
-                        LayerName = DXFWriter.LayerName(poly.Layer)
+                        LayerName = DXFWriter.LayerName(poly.RootLayer)
                     };
                     plineBase.Vertexes.Add(vertex);
                 }
@@ -144,13 +144,21 @@ namespace DrateVik
             else
             {
                 var ellipse = new DXFEllipse();
-                var earc = arc.IsFull ? (EllipticalArc) arc.Clone() : EllipticalArc.FromEndpointParams(arc.StartPoint, arc.EndPoint, arc.XRadius, arc.YRadius, arc.Rotation, Math.Abs(arc.SweepAngle) > 180.0, arc.Direction == DIR.CW);
+                var earc = (EllipticalArc) arc.Clone();
                 if (earc.Direction == DIR.CW) earc.Reverse();
+                // DXF parameters are measured from the major axis, in the ellipse's own frame
+                var yMajor = earc.YRadius > earc.XRadius;
+                double U(Vector2 p)
+                {
+                    var l = (p - earc.Center).Rotate(-earc.Rotation);
+                    return Math.Atan2(l.y / earc.YRadius, l.x / earc.XRadius) - (yMajor ? Math.PI / 2.0 : 0.0);
+                }
                 ellipse.Center = (Vector3) earc.Center;
-                ellipse.MajorAxisEndpoint = (Vector3) ((earc.XRadius > earc.YRadius ? earc.UtoPoint(0.0) : earc.UtoPoint(Math.PI / 2.0)) - arc.Center);
-                ellipse.Ratio = earc.XRadius > earc.YRadius ? earc.YRadius / earc.XRadius : earc.XRadius / earc.YRadius;
-                ellipse.StartParameter = earc.IsFull ? 0.0 : earc.TtoU(0.0);
-                ellipse.EndParameter = earc.IsFull ? 2.0 * Math.PI : earc.TtoU(1.0);
+                ellipse.MajorAxisEndpoint = (Vector3) (earc.UtoPoint(yMajor ? Math.PI / 2.0 : 0.0) - earc.Center);
+                ellipse.Ratio = yMajor ? earc.XRadius / earc.YRadius : earc.YRadius / earc.XRadius;
+                ellipse.StartParameter = earc.IsFull ? 0.0 : U(earc.StartPoint);
+                ellipse.EndParameter = earc.IsFull ? 2.0 * Math.PI : U(earc.EndPoint);
+                if (ellipse.EndParameter <= ellipse.StartParameter) ellipse.EndParameter += 2.0 * Math.PI;
                 AddEntity(dxf, arc, ellipse);
             }
         }
