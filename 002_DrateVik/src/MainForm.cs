@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using QuavaFen;
+using DrateVik3D;
 
 namespace DrateVik
 {
@@ -29,8 +32,10 @@ namespace DrateVik
             MainMenuStrip = menu;
             Controls.Add(menu);
             AddGraphicView();
+            AddView3D();
             AddTreeAndGrid();
             InitSettingsMenu();
+            AddImportExport();
         }
 
         #region Settings, layout and colour theme
@@ -81,6 +86,105 @@ namespace DrateVik
         }
         #endregion
 
+        #region 3D view beside the 2D view, its tool sets and the lift's Z
+        public readonly View3DControl view3D = new View3DControl { Dock = DockStyle.Fill };
+        public readonly ToolStrip toolStrip3D = new ToolStrip();
+        public readonly StatusStrip statusStrip = new StatusStrip();
+        readonly ToolStripStatusLabel liftZ = new ToolStripStatusLabel("Z");
+        double liftStart = double.NaN, liftLast = double.NaN;
+
+        void AddView3D()
+        {
+            foreach (var set in view3D.ToolSets)
+            {
+                var tool = set.Find(MouseButtons.Left, Keys.None);
+                toolStrip3D.Items.Add(new ToolStripButton($"{tool.Name(tool.Token)} ({set.Key})", null,
+                    (s, e) => view3D.ToolSet = set) { Tag = set, ToolTipText = set.Label });
+            }
+            view3D.ToolSetChanged += (s, e) =>
+            {
+                foreach (ToolStripButton b in toolStrip3D.Items) b.Checked = b.Tag == view3D.ToolSet;
+            };
+            view3D.ToolSet = Std3dToolSet.Orbit;
+            var panel = new Panel { Dock = DockStyle.Right, Width = ClientSize.Width * 2 / 5 };
+            panel.Controls.Add(view3D);
+            panel.Controls.Add(toolStrip3D);
+            statusStrip.Items.Add(liftZ);
+            var splitter = new Splitter { Dock = DockStyle.Right };
+            Controls.AddRange(new Control[] { panel, splitter, statusStrip });
+            statusStrip.SendToBack();
+            panel.BringToFront();
+            splitter.BringToFront();
+            graphicView.BringToFront();
+
+            // the document's polys as solids; a change rebuilds them
+            view3D.View.VertexList = graphicView.Folder.Extrude();
+            graphicView.Folder.PropertyChanged += (s, e) => view3D.View.VertexList = graphicView.Folder.Extrude();
+            // a lift writes Style.Top/Bottom; when it ends with a new Z the document changes (an undo step)
+            ToolPick.Tool.Lifting += (s, e) =>
+            {
+                var z = ToolPick.Tool.Z;
+                if (!double.IsNaN(z)) liftZ.Text = $"Z {z:0.0}";
+                if (double.IsNaN(liftLast)) liftStart = z;
+                if (double.IsNaN(z) && liftLast != liftStart && ToolPick.Tool.PickedSurface is PolySurface ps)
+                    ps.Poly.OnSubChange(ps.Poly, nameof(Unit.Style), true);
+                liftLast = z;
+            };
+        }
+        #endregion
+
+        #region File > Import and Export
+        static readonly ILayerImporter[] Importers = { new DXFImporter(), new WMFImporter() };
+        static readonly ILayerExporter[] Exporters =
+            { new DXFExporter(), new SVGExporter(), new STLExporter(), new OBJExporter(), new ImageExporter() };
+
+        void AddImportExport()
+        {
+            string Filter(IEnumerable<IFilterProvider> providers) => string.Join("|", providers.SelectMany(p => p.FileTypes)
+                .Select(t => t.Description + "|" + string.Join(";", t.Extensions.Select(x => "*." + x))));
+            string Ext(string fileName) => Path.GetExtension(fileName).TrimStart('.').ToLowerInvariant();
+            T Find<T>(IEnumerable<T> providers, string fileName) where T : IFilterProvider =>
+                providers.FirstOrDefault(p => p.FileTypes.Any(t => t.Extensions.Contains(Ext(fileName))));
+
+            fileMenu.DropDownItems.Insert(0, new ToolStripMenuItem("&Import...", null, (s, e) =>
+            {
+                using (var dlg = new OpenFileDialog { Filter = Filter(Importers) })
+                {
+                    if (dlg.ShowDialog(this) != DialogResult.OK || Find(Importers, dlg.FileName) is not ILayerImporter importer) return;
+                    Folder folder;
+                    try { folder = importer.Import(dlg.FileName); }
+                    catch (Exception ex) { MsgBox.MsgError(ex.Message); return; }
+                    SetDocument(folder);
+                    if (folder.LoadErrors?.Count > 0) MsgBox.MsgError(string.Join(Environment.NewLine, folder.LoadErrors.Take(30)));
+                }
+            }));
+            fileMenu.DropDownItems.Insert(1, new ToolStripMenuItem("&Export...", null, (s, e) =>
+            {
+                using (var dlg = new SaveFileDialog { Filter = Filter(Exporters) })
+                {
+                    if (dlg.ShowDialog(this) != DialogResult.OK || Find(Exporters, dlg.FileName) is not ILayerExporter exporter) return;
+                    var options = exporter.GetFileTypeOptions(Ext(dlg.FileName));
+                    if (options != null)
+                        using (var browser = new PropertyBrowser { Text = options.DisplayName })
+                        {
+                            browser.propertyGrid.SelectedObject = options;
+                            if (browser.ShowDialog(this) != DialogResult.OK) return;
+                        }
+                    try { exporter.Export(graphicView.Folder, dlg.FileName); }
+                    catch (Exception ex) { MsgBox.MsgError(ex.Message); }
+                }
+            }));
+            fileMenu.DropDownItems.Insert(2, new ToolStripSeparator());
+        }
+
+        /// <summary>An imported drawing replaces the document in both views</summary>
+        public void SetDocument(Folder folder)
+        {
+            ShowDocument(folder, true);
+            if (!folder.Bounds.IsEmpty) graphicView.FitToClient(folder.Bounds);
+        }
+        #endregion
+
         #region Layer tree, property grid, undo and the tree's class menu
         public readonly LayerViewTree tree = new LayerViewTree { Name = "layerTree", Dock = DockStyle.Fill, HideSelection = false };
         public readonly PropertyGrid propertyGrid = new PropertyGrid { Name = "propertyGrid", Dock = DockStyle.Fill };
@@ -126,11 +230,11 @@ namespace DrateVik
             using (var data = typeof(MainForm).Assembly.GetManifestResourceStream("DrateVik.DynInfo.xml"))
                 (DynInfo.GlobalDynInfo ?? (DynInfo.GlobalDynInfo = new DynInfo())).Merge(DynInfo.FromXmlStream(data));
             Undo = new UndoQueue(this);
-            SetDocument(Doc);
+            SetDocument(new Folder());
         }
 
-        /// <summary>Shows a document in the view and the tree; with resetUndo, starts its undo history.</summary>
-        public void SetDocument(Folder folder, bool resetUndo = true)
+        /// <summary>Shows a document in the views and the tree; with resetUndo, starts its undo history.</summary>
+        void ShowDocument(Folder folder, bool resetUndo)
         {
             if (Doc != null)
             {
@@ -138,6 +242,8 @@ namespace DrateVik
                 Doc.SelectionChanged -= OnDocSelectionChanged;
             }
             graphicView.Folder = folder;
+            view3D.View.VertexList = folder.Extrude();
+            folder.PropertyChanged += (s, e) => view3D.View.VertexList = folder.Extrude();
             folder.PropertyChanged += OnDocChanged;
             folder.SelectionChanged += OnDocSelectionChanged;
             tree.SetFolder(folder);
@@ -221,7 +327,7 @@ namespace DrateVik
         public void LoadUndo(UndoState state)
         {
             var folder = (Folder)Unit.LoadXml(state.Doc.Elements().First());
-            SetDocument(folder, false);
+            ShowDocument(folder, false);
             folder.Selection = LayerSelection.LoadXml(state.Selection, folder);
         }
         #endregion
