@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DrateVik;
 using QuavaFen;
@@ -41,6 +42,36 @@ public class TreeTests
             form.Undo.DoUndo();
             Assert.Empty(form.Doc.Units);
             Assert.False(form.Undo.DoUndoEnable);
+        }
+    }
+
+    static void Mouse(Control v, string name, QuavaFen.Vector2 p)
+    {
+        typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)p.x, (int)p.y, 0) });
+        Application.DoEvents();
+    }
+
+    [Fact]
+    public void DragInTheViewIsOneUndoStep()
+    {
+        using (var form = new MainForm())
+        {
+            form.Show();
+            var v = form.graphicView;
+            var gear = new Gear();
+            form.Doc.Add(gear);
+            form.Doc.Selection = new LayerSelection(gear);
+            Application.DoEvents();
+            var x0 = gear.Bounds.Min.x;
+            var p = form.Doc.Selection.GetHandles(v).OfType<TransHandle>().First().Position.TransformPoint(v.Transform);
+            Mouse(v, "OnMouseDown", p);
+            for (int i = 1; i <= 3; i++) Mouse(v, "OnMouseMove", p + new Vector2(10 * i, 0));
+            Mouse(v, "OnMouseUp", p + new Vector2(30, 0));
+            Assert.Equal(x0 + 3, gear.Bounds.Min.x, 6);     // 10 px a unit
+
+            form.Undo.DoUndo();
+            Assert.Equal(x0, ((Gear)form.Doc.Units.Single()).Bounds.Min.x, 6);
         }
     }
 

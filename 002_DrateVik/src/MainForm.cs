@@ -195,7 +195,7 @@ namespace DrateVik
         public Folder Doc => graphicView.Folder;
         readonly Flag SyncingSelection = new Flag();
         LayerSelection watchedSelection;
-        bool refreshPending, undoPending;
+        bool refreshPending, undoPending, viewMouseDown;
 
         // the tree over the grid, left of the views
         void AddTreeAndGrid()
@@ -226,7 +226,8 @@ namespace DrateVik
             editMenu.DropDownItems.Insert(0, undoItem);
             editMenu.DropDownItems.Insert(1, redoItem);
             // a drag in the 2D view is one undo step, added when the mouse is released
-            graphicView.MouseUp += (s, e) => OnDocChanged(s, new PropertyChangedExEventArgs(null, false));
+            graphicView.MouseDown += (s, e) => viewMouseDown = true;
+            graphicView.MouseUp += (s, e) => { viewMouseDown = false; OnDocChanged(s, new PropertyChangedExEventArgs(null, false)); };
             using (var data = typeof(MainForm).Assembly.GetManifestResourceStream("DrateVik.DynInfo.xml"))
                 (DynInfo.GlobalDynInfo ?? (DynInfo.GlobalDynInfo = new DynInfo())).Merge(DynInfo.FromXmlStream(data));
             Undo = new UndoQueue(this);
@@ -283,7 +284,7 @@ namespace DrateVik
         {
             if (!refreshPending) return;
             refreshPending = false;
-            if (undoPending && MouseButtons == MouseButtons.None)
+            if (undoPending && !viewMouseDown)
             {
                 undoPending = false;
                 Undo.AddUndo();
