@@ -64,6 +64,11 @@ public class ToolTests
         Assert.NotEmpty(Selected(v));
         if (tool == "Rectangle") AssertRect(poly.Bounds, 0, 0, 5, 5);
         if (tool == "Circle") AssertRect(poly.Bounds, -7.071068, -7.071068, 7.071068, 7.071068);
+        if (tool == "Line")                             // a line from an open end joins that poly
+        {
+            Drag(v, 250, 100, 300, 150);
+            Assert.Equal(2, Assert.Single(Polys(v)).Segments.Count());
+        }
     }
 
     [Fact]
