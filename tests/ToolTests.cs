@@ -7,6 +7,10 @@ using DrateVik;
 using QuavaFen;
 using Xunit;
 
+// The tools are singletons whose Token and Arg every ToolSet.Find sets: test classes that make views or
+// main forms must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // The 2D tools driven through the view with mouse and key events. Scale 10 px/unit, client 400x300:
 // client (200,150) is world (0,0), y up.
 public class ToolTests
@@ -116,6 +120,9 @@ public class ToolTests
         v.Keys = Keys.Control;
         Drag(v, 190, 100, 250, 160);
         Assert.True(new HashSet<object>(b).SetEquals(Selected(v)));
+        v.Keys = Keys.None;                             // a click on nothing clears
+        Click(v, 390, 290);
+        Assert.Empty(Selected(v));
     }
 
     [Fact]

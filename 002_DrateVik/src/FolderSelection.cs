@@ -23,7 +23,7 @@ namespace DrateVik
         public ISelection HitTest(Vector2 point, double tolerance)
         {
             NearestHit(point, out var selectable, tolerance);
-            return new LayerSelection(selectable);
+            return selectable == null ? null : new LayerSelection(selectable);
         }
 
         ISelection ISelectionServer.MarqueeSelect(Rect2 marquee) => new LayerSelection(MarqueeSelect(marquee));
