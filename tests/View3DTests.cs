@@ -21,6 +21,13 @@ namespace DrateVik.Tests
                 OnMouseMove(new MouseEventArgs(b, 0, x1, y1, 0));
                 OnMouseUp(new MouseEventArgs(b, 1, x1, y1, 0));
             }
+            public void DoubleClickAt(int x, int y)      // in the order WinForms raises them
+            {
+                var e = new MouseEventArgs(MouseButtons.Left, 2, x, y, 0);
+                OnMouseDown(e);
+                OnMouseDoubleClick(e);
+                OnMouseUp(e);
+            }
             public void Wheel(int delta) => OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 200, 150, delta));
             public void Key(Keys k) => OnKeyDown(new KeyEventArgs(k));
         }
@@ -123,6 +130,14 @@ namespace DrateVik.Tests
             Assert.Equal(1, big.Style.Top);
             Assert.Equal(1.5, folder.Style.Top);
             Assert.Equal(4, small.RenderStyle().Top);
+
+            var clicks = 0;             // while the pick holds the mouse
+            EventHandler doubleClick = (s, e) => clicks++;
+            pick.DoubleClick += doubleClick;
+            host.DoubleClickAt(200, 150);
+            pick.DoubleClick -= doubleClick;
+            Assert.Equal(1, clicks);
+            Assert.True(top.SelectedColor.IsZero);
             host.FindForm().Close();
         }
     }

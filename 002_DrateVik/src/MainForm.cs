@@ -122,6 +122,13 @@ namespace DrateVik
                     ps.Poly.OnSubChange(ps.Poly, nameof(Unit.Style), true);
                 liftLast = z;
             };
+            // a double-click on a face selects its poly
+            ToolPick.Tool.DoubleClick += (s, e) =>
+            {
+                var pt = view3D.PointToClient(MousePosition);
+                if (ToolPick.Tool.Pick(new Vector2(pt.X, pt.Y)) is PolySurface ps)
+                    graphicView.Folder.Selection = new LayerSelection(ps.Poly);
+            };
         }
         #endregion
     }

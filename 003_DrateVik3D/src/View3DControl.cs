@@ -127,11 +127,12 @@ namespace DrateVik3D
       protected override void OnMouseDoubleClick(MouseEventArgs e)
          {
          base.OnMouseDoubleClick(e);
-         if (activeTool != null)
-            return;
-         ToolPick.Tool.Start(this);
-         ToolPick.Tool.OnMouseDoubleClick(e);
-         ToolPick.Tool.Stop();
+         var pick = ToolPick.Tool;      // raised before the second release: the pick may hold the mouse
+         if (pick != activeTool)
+            pick.Start(this);
+         pick.OnMouseDoubleClick(e);
+         if (pick != activeTool)
+            pick.Stop();
          }
 
       protected override void OnKeyDown(KeyEventArgs e)
