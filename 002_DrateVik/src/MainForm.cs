@@ -113,7 +113,7 @@ namespace DrateVik
             view3D.View.VertexList = graphicView.Folder.Extrude();
             graphicView.Folder.PropertyChanged += (s, e) => view3D.View.VertexList = graphicView.Folder.Extrude();
             // a lift writes Style.Top/Bottom; when it ends with a new Z the document changes (an undo step)
-            ToolPick.Tool.Lifting += (s, e) =>
+            EventHandler lifting = (s, e) =>
             {
                 var z = ToolPick.Tool.Z;
                 if (!double.IsNaN(z)) liftZ.Text = $"Z {z:0.0}";
@@ -123,11 +123,18 @@ namespace DrateVik
                 liftLast = z;
             };
             // a double-click on a face selects its poly
-            ToolPick.Tool.DoubleClick += (s, e) =>
+            EventHandler doubleClick = (s, e) =>
             {
                 var pt = view3D.PointToClient(MousePosition);
                 if (ToolPick.Tool.Pick(new Vector2(pt.X, pt.Y)) is PolySurface ps)
                     graphicView.Folder.Selection = new LayerSelection(ps.Poly);
+            };
+            ToolPick.Tool.Lifting += lifting;
+            ToolPick.Tool.DoubleClick += doubleClick;
+            Disposed += (s, e) =>
+            {
+                ToolPick.Tool.Lifting -= lifting;
+                ToolPick.Tool.DoubleClick -= doubleClick;
             };
         }
         #endregion
