@@ -113,9 +113,7 @@ namespace DrateVik
             splitter.BringToFront();
             graphicView.BringToFront();
 
-            // the document's polys as solids; a change rebuilds them
-            view3D.View.VertexList = graphicView.Folder.Extrude();
-            graphicView.Folder.PropertyChanged += (s, e) => view3D.View.VertexList = graphicView.Folder.Extrude();
+            Show3D(graphicView.Folder);
             // a lift writes Style.Top/Bottom; when it ends with a new Z the document changes (an undo step)
             EventHandler lifting = (s, e) =>
             {
@@ -140,6 +138,19 @@ namespace DrateVik
                 ToolPick.Tool.Lifting -= lifting;
                 ToolPick.Tool.DoubleClick -= doubleClick;
             };
+        }
+
+        /// <summary>The document's polys as solids, seen whole from above; a change rebuilds them</summary>
+        void Show3D(Folder folder)
+        {
+            var v = view3D.View;
+            v.VertexList = folder.Extrude();
+            folder.PropertyChanged += (s, e) => { if (graphicView.Folder == folder) v.VertexList = folder.Extrude(); };
+            var b = folder.Bounds;
+            if (b.IsEmpty) return;
+            v.Target = new Vector3(b.Center);
+            v.Eye = v.Target - 1.25 * Math.Max(b.Height, b.Width * v.Dim.y / Math.Max(1, v.Dim.x)) * Vector3.UnitZ;
+            v.Up = Vector3.UnitY;
         }
         #endregion
 
@@ -192,8 +203,7 @@ namespace DrateVik
         {
             graphicView.Folder = folder;
             if (!folder.Bounds.IsEmpty) graphicView.FitToClient(folder.Bounds);
-            view3D.View.VertexList = folder.Extrude();
-            folder.PropertyChanged += (s, e) => view3D.View.VertexList = folder.Extrude();
+            Show3D(folder);
         }
         #endregion
     }
