@@ -116,7 +116,7 @@ namespace DrateVik.Tests
             double? seen = null;
             EventHandler lifting = (s, e) => seen ??= (s as ToolPick).Z;
             pick.Lifting += lifting;
-            host.Drag(MouseButtons.Left, 200, 150, 200, 50);         // Lift: the depth style the poly inherits
+            host.Drag(MouseButtons.Left, 200, 150, 200, 50);         // Lift: the nearest style with a Top (small's own)
             pick.Lifting -= lifting;
             Assert.Equal(3, seen);
             Assert.Equal(4, small.RenderStyle().Top);
@@ -139,6 +139,35 @@ namespace DrateVik.Tests
             Assert.Equal(1, clicks);
             Assert.True(top.SelectedColor.IsZero);
             host.FindForm().Close();
+        }
+
+        [Fact]
+        public void MainFormShowsTheDocumentAndTakesBackALift()
+        {
+            var folder = new Folder();
+            var poly = new Poly(new Rect2(new Vector2(0, 0), new Vector2(40, 20)));
+            poly.Style.FillColor = Color.Red;
+            folder.Add(poly);
+            using var form = new MainForm();
+            form.Show();
+            form.SetDocument(folder);
+            var view = form.view3D;
+            var list = Assert.IsType<SurfaceList>(view.View.VertexList);
+            Assert.Equal(3, list.Surfaces.Count);       // top, bottom, wall
+            var changes = 0;
+            folder.PropertyChanged += (s, e) => changes++;
+
+            var pick = ToolPick.Tool;                   // lift the top, framed in the middle, by 0.5
+            var (x, y) = (view.ClientSize.Width / 2, view.ClientSize.Height / 2);
+            pick.Start(view);
+            pick.OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+            pick.OnMouseMove(true, new MouseEventArgs(MouseButtons.Left, 0, x, y - 50, 0));
+            pick.OnMouseUp(true, new MouseEventArgs(MouseButtons.Left, 1, x, y - 50, 0));
+            pick.Stop();
+            Assert.Equal(1.5, folder.Style.Top);
+            Assert.Equal(1, changes);
+            Assert.Equal("Z 1.5", form.statusStrip.Items[0].Text);
+            Assert.NotSame(list, view.View.VertexList);
         }
     }
 }

@@ -121,7 +121,7 @@ namespace DrateVik
                 if (!double.IsNaN(z)) liftZ.Text = $"Z {z:0.0}";
                 if (double.IsNaN(liftLast)) liftStart = z;
                 if (double.IsNaN(z) && liftLast != liftStart && ToolPick.Tool.PickedSurface is PolySurface ps)
-                    ps.Poly.OnSubChange(ps.Poly, nameof(Unit.Style), true);
+                    ps.Poly.Style = ps.Poly.Style;      // raises the change up to the document
                 liftLast = z;
             };
             // a double-click on a face selects its poly
