@@ -64,7 +64,10 @@ namespace DrateVik
             foreach (var pair in builders)
             {
                 pair.Value.CoalescePartials(0.001);
-                GetLayer(pair.Key.Split('\n')[0]).AddRange(pair.Value.Complete.Units.ToList());
+                var polys = pair.Value.Complete.Units.ToList();
+                var color = pair.Value.Complete.Style.LineColor;
+                if (!color.IsEmpty) polys.ForEach(p => p.Style.LineColor = color);
+                GetLayer(pair.Key.Split('\n')[0]).AddRange(polys);
             }
             foreach (var layer in layers.Values.Where(l => l.Count > 0)) folder.Add(layer);
 
