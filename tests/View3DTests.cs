@@ -21,6 +21,13 @@ namespace DrateVik.Tests
                 OnMouseMove(new MouseEventArgs(b, 0, x1, y1, 0));
                 OnMouseUp(new MouseEventArgs(b, 1, x1, y1, 0));
             }
+            public void DoubleClickAt(int x, int y)      // in the order WinForms raises them
+            {
+                var e = new MouseEventArgs(MouseButtons.Left, 2, x, y, 0);
+                OnMouseDown(e);
+                OnMouseDoubleClick(e);
+                OnMouseUp(e);
+            }
             public void Wheel(int delta) => OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 200, 150, delta));
             public void Key(Keys k) => OnKeyDown(new KeyEventArgs(k));
         }
@@ -109,7 +116,7 @@ namespace DrateVik.Tests
             double? seen = null;
             EventHandler lifting = (s, e) => seen ??= (s as ToolPick).Z;
             pick.Lifting += lifting;
-            host.Drag(MouseButtons.Left, 200, 150, 200, 50);         // Lift: the depth style the poly inherits
+            host.Drag(MouseButtons.Left, 200, 150, 200, 50);         // Lift: the nearest style with a Top (small's own)
             pick.Lifting -= lifting;
             Assert.Equal(3, seen);
             Assert.Equal(4, small.RenderStyle().Top);
@@ -123,7 +130,44 @@ namespace DrateVik.Tests
             Assert.Equal(1, big.Style.Top);
             Assert.Equal(1.5, folder.Style.Top);
             Assert.Equal(4, small.RenderStyle().Top);
+
+            var clicks = 0;             // while the pick holds the mouse
+            EventHandler doubleClick = (s, e) => clicks++;
+            pick.DoubleClick += doubleClick;
+            host.DoubleClickAt(200, 150);
+            pick.DoubleClick -= doubleClick;
+            Assert.Equal(1, clicks);
+            Assert.True(top.SelectedColor.IsZero);
             host.FindForm().Close();
+        }
+
+        [Fact]
+        public void MainFormShowsTheDocumentAndTakesBackALift()
+        {
+            var folder = new Folder();
+            var poly = new Poly(new Rect2(new Vector2(0, 0), new Vector2(40, 20)));
+            poly.Style.FillColor = Color.Red;
+            folder.Add(poly);
+            using var form = new MainForm();
+            form.Show();
+            form.SetDocument(folder);
+            var view = form.view3D;
+            var list = Assert.IsType<SurfaceList>(view.View.VertexList);
+            Assert.Equal(3, list.Surfaces.Count);       // top, bottom, wall
+            var changes = 0;
+            folder.PropertyChanged += (s, e) => changes++;
+
+            var pick = ToolPick.Tool;                   // lift the top, framed in the middle, by 0.5
+            var (x, y) = (view.ClientSize.Width / 2, view.ClientSize.Height / 2);
+            pick.Start(view);
+            pick.OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+            pick.OnMouseMove(true, new MouseEventArgs(MouseButtons.Left, 0, x, y - 50, 0));
+            pick.OnMouseUp(true, new MouseEventArgs(MouseButtons.Left, 1, x, y - 50, 0));
+            pick.Stop();
+            Assert.Equal(1.5, folder.Style.Top);
+            Assert.Equal(1, changes);
+            Assert.Equal("Z 1.5", form.statusStrip.Items[0].Text);
+            Assert.NotSame(list, view.View.VertexList);
         }
     }
 }

@@ -117,19 +117,44 @@ namespace DrateVik
             splitter.BringToFront();
             graphicView.BringToFront();
 
-            // the document's polys as solids; a change rebuilds them
-            view3D.View.VertexList = graphicView.Folder.Extrude();
-            graphicView.Folder.PropertyChanged += (s, e) => view3D.View.VertexList = graphicView.Folder.Extrude();
+            Show3D(graphicView.Folder);
             // a lift writes Style.Top/Bottom; when it ends with a new Z the document changes (an undo step)
-            ToolPick.Tool.Lifting += (s, e) =>
+            EventHandler lifting = (s, e) =>
             {
                 var z = ToolPick.Tool.Z;
                 if (!double.IsNaN(z)) liftZ.Text = $"Z {z:0.0}";
                 if (double.IsNaN(liftLast)) liftStart = z;
                 if (double.IsNaN(z) && liftLast != liftStart && ToolPick.Tool.PickedSurface is PolySurface ps)
-                    ps.Poly.OnSubChange(ps.Poly, nameof(Unit.Style), true);
+                    ps.Poly.Style = ps.Poly.Style;      // raises the change up to the document
                 liftLast = z;
             };
+            // a double-click on a face selects its poly
+            EventHandler doubleClick = (s, e) =>
+            {
+                var pt = view3D.PointToClient(MousePosition);
+                if (ToolPick.Tool.Pick(new Vector2(pt.X, pt.Y)) is PolySurface ps)
+                    graphicView.Folder.Selection = new LayerSelection(ps.Poly);
+            };
+            ToolPick.Tool.Lifting += lifting;
+            ToolPick.Tool.DoubleClick += doubleClick;
+            Disposed += (s, e) =>
+            {
+                ToolPick.Tool.Lifting -= lifting;
+                ToolPick.Tool.DoubleClick -= doubleClick;
+            };
+        }
+
+        /// <summary>The document's polys as solids, seen whole from above; a change rebuilds them</summary>
+        void Show3D(Folder folder, bool frame = true)
+        {
+            var v = view3D.View;
+            v.VertexList = folder.Extrude();
+            folder.PropertyChanged += (s, e) => { if (graphicView.Folder == folder) v.VertexList = folder.Extrude(); };
+            var b = folder.Bounds;
+            if (b.IsEmpty || !frame) return;
+            v.Target = new Vector3(b.Center);
+            v.Eye = v.Target - 1.25 * Math.Max(b.Height, b.Width * v.Dim.y / Math.Max(1, v.Dim.x)) * Vector3.UnitZ;
+            v.Up = Vector3.UnitY;
         }
         #endregion
 
@@ -243,8 +268,7 @@ namespace DrateVik
                 Doc.SelectionChanged -= OnDocSelectionChanged;
             }
             graphicView.Folder = folder;
-            view3D.View.VertexList = folder.Extrude();
-            folder.PropertyChanged += (s, e) => view3D.View.VertexList = folder.Extrude();
+            Show3D(folder, resetUndo);     // a state undone or redone keeps the 3D camera
             folder.PropertyChanged += OnDocChanged;
             folder.SelectionChanged += OnDocSelectionChanged;
             tree.SetFolder(folder);
