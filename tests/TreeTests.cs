@@ -106,6 +106,7 @@ public class TreeTests
             form.ClassMenu(layer).Items.Cast<ToolStripItem>().First(i => i.Text == "Remove Layer").PerformClick();
             Assert.Equal(3, form.Doc.Count);
             Assert.DoesNotContain(layer, form.Doc.Units);
+            Assert.Equal(0, form.Doc.Selection.Count);      // the removed layer is no longer selected
         }
     }
 }

@@ -327,14 +327,14 @@ namespace DrateVik
             return menu;
         }
 
-        // a new unit a command returns goes after its source and is selected
+        // a new unit a command returns goes after its source
         void AfterCommand(object obj, MethodInfo method, object result)
         {
             if (result is Unit unit && unit.Parent == null && unit != Doc && obj is Unit source && source.Layer != null)
                 source.Layer.AddAfter(source, unit);
             tree.RefreshFolder();
-            if (result is Unit added && added.Folder == Doc && added != Doc)
-                Doc.Selection = new LayerSelection(added);
+            // the new unit, else the command's own unit while it is still in the document, is selected
+            Doc.Selection = new LayerSelection(new[] { result, obj }.OfType<Unit>().FirstOrDefault(u => u.Folder == Doc));
             ApplyDocChange();
             graphicView.Invalidate();
         }
