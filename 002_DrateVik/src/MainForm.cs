@@ -241,7 +241,8 @@ namespace DrateVik
             };
             tree.NodeMouseClick += (s, e) =>
             {
-                if (e.Button == MouseButtons.Right && e.Node.Tag != null) ClassMenu(e.Node.Tag).Show(tree, e.Location);
+                var menu = e.Button == MouseButtons.Right && e.Node.Tag != null ? ClassMenu(e.Node.Tag) : null;
+                if (menu?.Items.Count > 0) menu.Show(tree, e.Location);
             };
             var segments = new ToolStripMenuItem("&Segments in Tree") { CheckOnClick = true, Checked = Folder.HitSegments };
             segments.CheckedChanged += (s, e) => { Folder.HitSegments = segments.Checked; tree.AdjustTreeSegments(); tree.RefreshFolder(); };
