@@ -290,7 +290,7 @@ namespace DrateVik
                 watchedSelection = sel;
                 if (sel != null) sel.Changed += OnDocSelectionChanged;
             }
-            var items = sel?.Items.ToList() ?? new System.Collections.Generic.List<object>();
+            var items = sel?.Items.ToList() ?? new List<object>();
             if (!SyncingSelection) using (SyncingSelection.Interlock()) tree.SelectedItems = items;
             propertyGrid.SelectedObjects = items.OfType<Unit>().ToArray();
         }
