@@ -86,6 +86,9 @@ public class TreeTests
             layer.Add(poly);
             form.Doc.Add(layer);
             form.ApplyDocChange();
+            form.tree.SelectedItems = new object[] { poly };     // a tree selection is the view's and the grid's
+            Assert.Same(poly, ((LayerSelection)form.Doc.Selection).Items.Single());
+            Assert.Same(poly, form.propertyGrid.SelectedObject);
 
             var layerMenu = form.ClassMenu(layer);
             Assert.Subset(Texts(layerMenu.Items).ToHashSet(), new[] { "Add", "Remove Layer", "Trim", "Untangle", "Reset Style", "Auto Height" }.ToHashSet());
