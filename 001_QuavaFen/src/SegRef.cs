@@ -76,10 +76,7 @@ namespace QuavaFen
     public SegRef(Segment seg, Vector2 point, double t)
     {
       Seg = seg;
-      if (seg == null)
-      {
-        // no neighbour: an open path's end (PolyIntersection.FromCoincident)
-      } else if(t == 0)
+      if(t == 0)
       {
         point = seg.StartPoint;
       } else if (t == 1)

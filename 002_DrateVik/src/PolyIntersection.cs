@@ -116,12 +116,12 @@ namespace DrateVik
          };
 
          ret.EntryRefs[0] = new SegRef(six.Ref1.T1 == 0 ? six.Ref1.Seg.PrevLoop() : six.Ref1.Seg,
-            six.Ref1.StartPoint, six.Ref1.AtStart ? 1 : six.Ref1.T1);
+            six.Ref1.StartPoint, six.Ref1.AtStart ? 1 : six.Ref1.T1, false);
          ret.ExitRefs[0] = new SegRef(six.Ref1.T2 == 1 ? six.Ref1.Seg.NextLoop() : six.Ref1.Seg,
             six.Ref1.EndPoint, six.Ref1.AtEnd ? 0 : six.Ref1.T2, true);
 
          ret.EntryRefs[1] = new SegRef(six.Ref2.T1 == 0 ? six.Ref2.Seg.PrevLoop() : six.Ref2.Seg,
-            six.Ref2.StartPoint, six.Ref2.AtStart ? 1 : six.Ref2.T1);
+            six.Ref2.StartPoint, six.Ref2.AtStart ? 1 : six.Ref2.T1, false);
          ret.ExitRefs[1] = new SegRef(six.Ref2.T2 == 1 ? six.Ref2.Seg.NextLoop() : six.Ref2.Seg,
             six.Ref2.EndPoint, six.Ref2.AtEnd ? 0 : six.Ref2.T2, true);
 
@@ -197,7 +197,7 @@ namespace DrateVik
          else
          {
             ret.EntryRefs[0] = new SegRef(ref0.AtStart ? ref0.Seg.PrevLoop() : ref0.Seg,
-               six.Point, ref0.AtStart ? 1 : ref0.T);
+               six.Point, ref0.AtStart ? 1 : ref0.T, false);
             ret.ExitRefs[0] = new SegRef(ref0.AtEnd ? ref0.Seg.NextLoop() : ref0.Seg,
                six.Point, ref0.AtEnd ? 0 : ref0.T, true);
          }
@@ -211,7 +211,7 @@ namespace DrateVik
          else
          {
             ret.EntryRefs[1] = new SegRef(ref1.AtStart ? ref1.Seg.PrevLoop() : ref1.Seg,
-               six.Point, ref1.AtStart ? 1 : ref1.T);
+               six.Point, ref1.AtStart ? 1 : ref1.T, false);
             ret.ExitRefs[1] = new SegRef(ref1.AtEnd ? ref1.Seg.NextLoop() : ref1.Seg,
                six.Point, ref1.AtEnd ? 0 : ref1.T, true);
          }
