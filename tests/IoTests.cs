@@ -109,16 +109,22 @@ public class IoTests
     {
         var f = new DXFImporter().Import(Dxf("r12b.dxf", R12));
         f.Add(new Poly(new EllipticalArc(new Vector2(150, 60), 10, 5, 30, 120, 25, DIR.CCW)));
-        var path = Temp("out.dxf");
-        new DXFExporter().Export(f, path);
-        var text = File.ReadAllText(path);
-        Assert.Contains("AC1015", text);
-        Assert.Contains("AcDbPolyline", text);
-        var back = new DXFImporter().Import(path);
-        Assert.Empty(back.LoadErrors);
-        Assert.Equal(f.AllPolys().Count(), back.AllPolys().Count());
-        Assert.True(f.Bounds.Location.FuzzyEQ(back.Bounds.Location, 1e-3) && f.Bounds.Size.FuzzyEQ(back.Bounds.Size, 1e-3)); // loose ends are joined at 4 places
-        Assert.Equal(f.AllPolys().Sum(p => Math.Abs(p.Area())), back.AllPolys().Sum(p => Math.Abs(p.Area())), 2);
+        Assert.NotNull(new DXFExporter().GetFileTypeOptions("dxf"));
+        foreach (var (mode, marker) in new[] { (PolylineModes.LWPolyline, "AcDbPolyline"), (PolylineModes.Polyline, "AcDb2dVertex") })
+        {
+            DXFio.WritePreferences.PolylineMode = mode;
+            var path = Temp("out.dxf");
+            new DXFExporter().Export(f, path);
+            DXFio.WritePreferences.PolylineMode = PolylineModes.LWPolyline;
+            var text = File.ReadAllText(path);
+            Assert.Contains("AC1015", text);
+            Assert.Contains(marker, text);
+            var back = new DXFImporter().Import(path);
+            Assert.Empty(back.LoadErrors);
+            Assert.Equal(f.AllPolys().Count(), back.AllPolys().Count());
+            Assert.True(f.Bounds.Location.FuzzyEQ(back.Bounds.Location, 1e-3) && f.Bounds.Size.FuzzyEQ(back.Bounds.Size, 1e-3)); // loose ends are joined at 4 places
+            Assert.Equal(f.AllPolys().Sum(p => Math.Abs(p.Area())), back.AllPolys().Sum(p => Math.Abs(p.Area())), 2);
+        }
     }
 
     [Fact]
