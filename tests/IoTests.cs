@@ -139,6 +139,21 @@ public class IoTests
         Assert.Equal(4, (int)again.Sections.GetVariable("$INSUNITS").Value);
     }
 
+    [Fact]
+    public void ImportReplacesTheDocumentInBothViews()
+    {
+        using (var form = new MainForm())
+        {
+            form.Show();
+            var f = new DXFImporter().Import(Dxf("form.dxf", R2000));
+            f.AllPolys().Single(p => p.Closed).Style.FillColor = Color.Red; // filled: a solid in 3D
+            form.SetDocument(f);
+            Assert.Same(f, form.graphicView.Folder);
+            Assert.NotEqual(0, form.view3D.View.VertexList.Vertices.Count());
+            Assert.Equal(f.Extrude().Vertices.Count(), form.view3D.View.VertexList.Vertices.Count());
+        }
+    }
+
     static Folder Square(bool filled)
     {
         var f = new Folder();
