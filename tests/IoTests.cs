@@ -86,12 +86,14 @@ public class IoTests
     public void DxfBlockInsertHatchPointAndEllipseImport()
     {
         var f = new DXFImporter().Import(Dxf("blocks.dxf", @"0 SECTION 2 BLOCKS
-            0 BLOCK 8 0 2 B 70 0 10 1 20 1 30 0 3 B 0 LINE 8 0 62 0 10 1 20 1 30 0 11 2 21 1 31 0 0 ENDBLK 8 0 0 ENDSEC
+            0 BLOCK 8 0 2 B 70 0 10 1 20 1 30 0 3 B 0 LINE 8 0 62 0 10 1 20 1 30 0 11 2 21 1 31 0
+            0 SOLID 8 0 10 0 20 0 30 0 11 1 21 0 31 0 12 0 22 1 32 0 13 1 23 1 33 0 0 ENDBLK 8 0 0 ENDSEC
             0 SECTION 2 ENTITIES 0 INSERT 8 0 62 5 2 B 10 10 20 10 30 0 41 2 42 2 50 90
             0 HATCH 8 0 62 3 10 0 20 0 30 0 2 SOLID 70 1 71 0 91 1 92 2 72 0 73 1 93 3
             10 0 20 0 10 5 20 0 10 5 20 5 75 0 76 1 98 0
             0 POINT 8 0 10 3 20 4 30 0
             0 ELLIPSE 8 0 10 0 20 0 30 0 11 5 21 0 31 0 40 0.5 41 0 42 6.283185307179586 0 ENDSEC 0 EOF"));
+        Assert.Empty(f.LoadErrors); // an entity the reader does not know is kept in a block as under ENTITIES
         // the ellipse touches the hatch's corner (5,0): nesting meets a ray along the hatch's edge
         Assert.True(((EllipticalArc)Polys(f).Single(p => p.Closed && p.Count == 1).First).IsEllipse);
         var line = Polys(f).Single(p => p.Count == 1 && !p.Closed).First;

@@ -565,7 +565,7 @@ namespace DrateVik
                                 var p = map.TypeName.Split(':');
 
                                 if ((String.Compare(p[0], parent.TypeName, true) == 0) &&
-                                     String.Compare(p[1], parent.Name, true) == 0)
+                                     (p[1] == "*" || String.Compare(p[1], parent.Name, true) == 0))
                                 {
                                     tAttr = map;
                                 }

@@ -78,6 +78,14 @@ namespace DrateVik
         }
     }
 
+    /// <summary>
+    /// Any other entity inside a block
+    /// </summary>
+    [DXFType("BLOCK:*", "", "", false, AcadVersions.AC1006)]
+    public class DXFBlockEntity : DXFEntity
+    {
+    }
+
     [DXFType("3DFACE", "", "", false, AcadVersions.AC1006)]
     public class DXF3DFace : DXFEntity
     {
