@@ -7,15 +7,12 @@ namespace QuavaFen {
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
     public class FormattingAttribute : Attribute {
         public int Places { get; }
-        public string Format { get; }
 
         public FormattingAttribute(int places) {
             Places = places;
-            Format = "0." + new string('#', Math.Max(places, 1));
         }
 
         public FormattingAttribute(string format) {
-            Format = format;
             var dot = format.IndexOf('.');
             Places = dot < 0 ? 0 : format.Length - dot - 1;
         }

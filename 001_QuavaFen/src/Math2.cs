@@ -113,7 +113,6 @@ namespace QuavaFen {
             yield return (-b - sq) / (2 * a);
         }
 
-        public static bool Matches(Color a, Color b) => a.ToArgb() == b.ToArgb();
-        public static bool Matches(Color? a, Color? b) => a.HasValue == b.HasValue && (!a.HasValue || Matches(a.Value, b.Value));
+        public static bool Matches(this Color a, Color b) => a.ToArgb() == b.ToArgb();
     }
 }

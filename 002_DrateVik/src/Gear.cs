@@ -27,8 +27,6 @@ namespace DrateVik
 
 		public double RootDiameter => PitchDiameter - 2 * Dedendum;
 
-		public double BaseDiameter => PitchDiameter * Math.Cos(PressureAngle * Math.PI / 180);
-
 		public override Poly GenerateGear()
 		{
 			double width = Module * Math.PI / 2;

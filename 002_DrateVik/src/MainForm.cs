@@ -59,30 +59,37 @@ namespace DrateVik
         #region 2D view, its tool sets and Edit > Delete
         void AddGraphicView()
         {
-            graphicView.Folder = new Folder();
             graphicView.ToolSets.AddRange(new[] { StdToolSet.Select, StdToolSet.Marquee, StdToolSet.Pan, StdToolSet.Zoom,
                 ToolRectangle.Tools, ToolLine.Tools, ToolArc.Tools, ToolCurve.Tools, ToolCircle.Tools });
-            foreach (var set in graphicView.ToolSets)
-            {
-                var tool = set.Find(MouseButtons.Left, Keys.None);
-                toolStrip2D.Items.Add(new ToolStripButton($"{tool.Name(tool.Token)} ({set.Key})", null,
-                    (s, e) => graphicView.ToolSet = set) { Tag = set, ToolTipText = set.Label });
-            }
-            graphicView.ToolSetChanged += (s, e) =>
-            {
-                foreach (ToolStripButton b in toolStrip2D.Items) b.Checked = b.Tag == graphicView.ToolSet;
-            };
-            graphicView.ToolSet = StdToolSet.Select;
+            AddToolButtons(graphicView, toolStrip2D);
             editMenu.DropDownItems.Add(new ToolStripMenuItem("&Delete", null, (s, e) =>
             {
                 (graphicView.Folder.Selection as LayerSelection)?.Delete();
                 graphicView.Folder.Selection = null;
                 graphicView.Invalidate();
-            }, Keys.Delete));
+            }));
             Controls.Add(toolStrip2D);
             Controls.Add(graphicView);
             toolStrip2D.BringToFront();
             graphicView.BringToFront();
+        }
+
+        // one button per tool set of a view, checked while the set is active
+        void AddToolButtons(ToolHostControl view, ToolStrip strip)
+        {
+            foreach (var set in view.ToolSets)
+            {
+                var tool = set.Find(MouseButtons.Left, Keys.None);
+                strip.Items.Add(new ToolStripButton($"{tool.Name(tool.Token)} ({set.Key})", null,
+                    (s, e) => view.ToolSet = set) { Tag = set, ToolTipText = set.Label });
+            }
+            EventHandler check = (s, e) =>
+            {
+                foreach (ToolStripButton b in strip.Items) b.Checked = b.Tag == view.ToolSet;
+            };
+            view.ToolSetChanged += check;
+            view.ToolSet = view.ToolSet ?? view.ToolSets[0];
+            check(view, EventArgs.Empty);
         }
         #endregion
 
@@ -95,17 +102,7 @@ namespace DrateVik
 
         void AddView3D()
         {
-            foreach (var set in view3D.ToolSets)
-            {
-                var tool = set.Find(MouseButtons.Left, Keys.None);
-                toolStrip3D.Items.Add(new ToolStripButton($"{tool.Name(tool.Token)} ({set.Key})", null,
-                    (s, e) => view3D.ToolSet = set) { Tag = set, ToolTipText = set.Label });
-            }
-            view3D.ToolSetChanged += (s, e) =>
-            {
-                foreach (ToolStripButton b in toolStrip3D.Items) b.Checked = b.Tag == view3D.ToolSet;
-            };
-            view3D.ToolSet = Std3dToolSet.Orbit;
+            AddToolButtons(view3D, toolStrip3D);
             var panel = new Panel { Dock = DockStyle.Right, Width = ClientSize.Width * 2 / 5 };
             panel.Controls.Add(view3D);
             panel.Controls.Add(toolStrip3D);
@@ -117,7 +114,6 @@ namespace DrateVik
             splitter.BringToFront();
             graphicView.BringToFront();
 
-            Show3D(graphicView.Folder);
             // a lift writes Style.Top/Bottom; when it ends with a new Z the document changes (an undo step)
             EventHandler lifting = (s, e) =>
             {

@@ -3003,7 +3003,7 @@ namespace DrateVik
                 var lj = ds.LineJoin ?? LineJoin.Miter;
                 var ml = Math.Max(1, ds.MiterLimit ?? 10);
                 var noFill = !ds.FillStyleEnabled;
-                var isParentSameColor = ParentPoly != null && Math2.Matches(ParentPoly.RenderStyle().FillColor, ds.LineColor);
+                var isParentSameColor = ParentPoly?.RenderStyle().FillColor.Matches(ds.LineColor) ?? false;
                 if (!Closed) //open
                 {
                     Poly ret;
@@ -3020,7 +3020,7 @@ namespace DrateVik
                 }
                 if (!noFill)   // open done, now closed
                 {
-                    if (Math2.Matches(style.FillColor, ds.LineColor))
+                    if (style.FillColor.Matches(ds.LineColor))
                     {
                         // same color: expand poly by half the line width
                         Poly ret;

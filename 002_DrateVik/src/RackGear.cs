@@ -6,7 +6,7 @@ using System.IO;
 
 namespace DrateVik
 {
-	public partial class RackGear : BaseGear
+	public class RackGear : BaseGear
 	{
 		protected const double HeightMargin = 1.1;
 
@@ -121,6 +121,23 @@ namespace DrateVik
 		{
 			get => ((Vector2.UnitY * Height).TransformPoint(Xform));
 			set => Height = Math.Max((value - Center).Length / Xform.Scaling.x, 0.01);
+		}
+
+		public static string RackGearToDxfFile(double module, int numberOfTeeth,
+			double pressureAngle, double filletRadius, double clearance,
+			double height)
+		{
+			Folder aFolder = new Folder();
+			var g = new RackGear()
+			{
+				Module = module, NumberOfTeeth = numberOfTeeth, PressureAngle = pressureAngle,
+				FilletRadius = filletRadius, Clearance = clearance, Height = height
+			};
+			aFolder.Add(g);
+			string filePath = Path.GetTempPath() + Guid.NewGuid().ToString() + ".dxf";
+			DXFWriter aDXFWriter = new DXFWriter(aFolder);
+			aDXFWriter.SaveDXF(filePath, DistanceUnits.Millimeters);
+			return filePath;
 		}
 
 		public override string ToString() => "RackGear";
