@@ -148,7 +148,6 @@ public class IoTests
         {
             form.Show();
             var f = new DXFImporter().Import(Dxf("form.dxf", R2000));
-            f.AllPolys().Single(p => p.Closed).Style.FillColor = Color.Red; // filled: a solid in 3D
             form.SetDocument(f);
             Assert.Same(f, form.graphicView.Folder);
             Assert.NotEqual(0, form.view3D.View.VertexList.Vertices.Count());

@@ -326,9 +326,10 @@ namespace DrateVik {
       return Parent == null ? Style.Clone() : Style.Merge(Parent.LayeredStyle());
     }
 
-    /// <summary>The style this unit renders with</summary>
+    /// <summary>The style this unit renders with (a poly's as Poly.RenderDC gives it: default fill, none without depth)</summary>
     public Style RenderStyle(RenderContext rc = null, bool ignoreDepth = false) {
-      return (rc ?? ActualRenderContext()).Style;
+      rc = rc ?? ActualRenderContext();
+      return (this as Poly)?.RenderDC(rc, ignoreDepth).Style ?? rc.Style;
     }
 
     /// <summary>The render context this unit gets when the whole tree is drawn, without Graphics</summary>
