@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Drawing;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -126,7 +127,8 @@ namespace QuavaFen
       List<ListView> listViews = new List<ListView>();
       FindCtrls<ListView>(form.Controls, ref listViews);
 
-      foreach (XElement el in root.Elements())
+      // docked splitters first: they size the split containers whose distances scale with their size
+      foreach (XElement el in root.Elements().OrderBy(x => x.Name.LocalName != "SplitPosition"))
       {
         switch (el.Name.LocalName)
         {

@@ -107,7 +107,7 @@ namespace DrateVik
             panel.Controls.Add(view3D);
             panel.Controls.Add(toolStrip3D);
             statusStrip.Items.Add(liftZ);
-            var splitter = new Splitter { Dock = DockStyle.Right };
+            var splitter = new Splitter { Name = "split3D", Dock = DockStyle.Right };   // named: its place is kept apart from the grid's own splitter
             Controls.AddRange(new Control[] { panel, splitter, statusStrip });
             statusStrip.SendToBack();
             panel.BringToFront();
