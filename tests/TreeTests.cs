@@ -22,6 +22,7 @@ public class TreeTests
             form.Doc.Selection = new LayerSelection(gear);
             form.ApplyDocChange();
             Application.DoEvents();     // the grid shows (reads) the gear
+            Assert.Same(gear, form.tree.SelectedItems.Single());     // the tree shows the new unit selected
             var width = gear.Bounds.Width;
             TypeDescriptor.GetProperties(form.propertyGrid.SelectedObject)["Module"].SetValue(gear, 3.0);
             Application.DoEvents();     // the edit's undo step is added when idle

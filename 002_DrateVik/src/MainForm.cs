@@ -287,7 +287,12 @@ namespace DrateVik
                 if (sel != null) sel.Changed += OnDocSelectionChanged;
             }
             var items = sel?.Items.ToList() ?? new List<object>();
-            if (!SyncingSelection) using (SyncingSelection.Interlock()) tree.SelectedItems = items;
+            if (!SyncingSelection)
+                using (SyncingSelection.Interlock())
+                {
+                    tree.RefreshFolder();       // a unit just added has its node before it is selected
+                    tree.SelectedItems = items;
+                }
             propertyGrid.SelectedObjects = items.OfType<Unit>().ToArray();
         }
 
