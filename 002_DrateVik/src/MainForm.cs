@@ -231,6 +231,8 @@ namespace DrateVik
             splitMain.BringToFront();
             splitMain.SplitterDistance = 260;
             splitTree.SplitterDistance = 300;
+            // an edit inside a unit's Style (Top, FillColor...) is a change of the unit
+            propertyGrid.PropertyValueChanged += (s, e) => { foreach (var u in propertyGrid.SelectedObjects.OfType<Unit>()) u.Style = u.Style; };
             tree.SelectedItemsChanged += (s, e) =>
             {
                 if (!SyncingSelection) using (SyncingSelection.Interlock()) Doc.Selection = new LayerSelection(tree.SelectedItems);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
@@ -14,6 +15,7 @@ namespace DrateVik {
   /// the parent units' styles; a cleared line or fill (transparent color) overrides what is inherited.
   /// Top and Bottom are the heights a filled poly is extruded between in 3D.
   /// </summary>
+  [TypeConverter(typeof(ExpandableObjectConverter))]
   public class Style {
     public bool Visible { get; set; } = true;
     public Color LineColor { get; set; }
