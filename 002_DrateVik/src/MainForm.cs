@@ -107,7 +107,7 @@ namespace DrateVik
             panel.Controls.Add(view3D);
             panel.Controls.Add(toolStrip3D);
             statusStrip.Items.Add(liftZ);
-            var splitter = new Splitter { Dock = DockStyle.Right };
+            var splitter = new Splitter { Name = "split3D", Dock = DockStyle.Right };   // named: its place is kept apart from the grid's own splitter
             Controls.AddRange(new Control[] { panel, splitter, statusStrip });
             statusStrip.SendToBack();
             panel.BringToFront();
@@ -231,6 +231,8 @@ namespace DrateVik
             splitMain.BringToFront();
             splitMain.SplitterDistance = 260;
             splitTree.SplitterDistance = 300;
+            // an edit inside a unit's Style (Top, FillColor...) is a change of the unit
+            propertyGrid.PropertyValueChanged += (s, e) => { foreach (var u in propertyGrid.SelectedObjects.OfType<Unit>()) u.Style = u.Style; };
             tree.SelectedItemsChanged += (s, e) =>
             {
                 if (!SyncingSelection) using (SyncingSelection.Interlock()) Doc.Selection = new LayerSelection(tree.SelectedItems);
@@ -287,7 +289,12 @@ namespace DrateVik
                 if (sel != null) sel.Changed += OnDocSelectionChanged;
             }
             var items = sel?.Items.ToList() ?? new List<object>();
-            if (!SyncingSelection) using (SyncingSelection.Interlock()) tree.SelectedItems = items;
+            if (!SyncingSelection)
+                using (SyncingSelection.Interlock())
+                {
+                    tree.RefreshFolder();       // a unit just added has its node before it is selected
+                    tree.SelectedItems = items;
+                }
             propertyGrid.SelectedObjects = items.OfType<Unit>().ToArray();
         }
 
