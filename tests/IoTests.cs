@@ -180,8 +180,17 @@ public class IoTests
         var svg = File.ReadAllText(path);
         Assert.Contains("width=\"40\"", svg);
         Assert.Contains("A5 5 0", svg);
-        Assert.Contains("A10 5 -25 0 1", svg); // y flipped: the rotation turns the other way
+        Assert.Contains("A10 5 -25", svg); // y flipped: the rotation turns the other way
         Assert.Contains("H", svg);
+
+        // the R12 quarter arc (centre 0,0, radius 20, 0°-90°): y flipped in a 100 x 50 drawing, its centre is (0,50)
+        new SVGExporter().Export(new DXFImporter().Import(Dxf("r12svg.dxf", R12)), path);
+        var a = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(path), @"M(\S+) (\S+) A20 20 0 0 (\d) (\S+) (\S+)").Groups;
+        var (p1, p2) = (new Vector2(double.Parse(a[1].Value), double.Parse(a[2].Value)), new Vector2(double.Parse(a[4].Value), double.Parse(a[5].Value)));
+        var m = (p1 + p2) / 2;
+        var n = new Vector2(p1.y - p2.y, p2.x - p1.x) * Math.Sqrt(400 / (p2 - p1).SquaredLength - 0.25);
+        var c = a[3].Value == "1" ? m + n : m - n;     // sweep 1 turns from +x to +y: the centre lies left of p1 -> p2
+        Assert.True(c.FuzzyEQ(new Vector2(0, 50), 1e-3), c.ToString());
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
@@ -103,6 +104,8 @@ public class TreeTests
             var polyMenu = form.ClassMenu(poly);
             Assert.Subset(Texts(polyMenu.Items).ToHashSet(), new[] { "Add", "Remove", "Path Text", "Clone", "Round Corners", "Offset" }.ToHashSet());
             Assert.False(polyMenu.Items.Cast<ToolStripItem>().First(i => i.Text == "Remove").Enabled);   // no sub-layer
+            var setDirection = (ToolStripMenuItem)polyMenu.Items.Cast<ToolStripItem>().First(i => i.Text == "Set Direction");
+            Assert.Equal(new[] { "CW", "CCW" }, Texts(setDirection.DropDownItems));     // DIR's aliases once
             polyMenu.Items.Cast<ToolStripItem>().First(i => i.Text == "Clone").PerformClick();
             Assert.Equal(3, layer.Count);
             Assert.NotSame(poly, Assert.IsType<Poly>(layer.Units[1]));
@@ -111,6 +114,35 @@ public class TreeTests
             Assert.Equal(3, form.Doc.Count);
             Assert.DoesNotContain(layer, form.Doc.Units);
             Assert.Equal(0, form.Doc.Selection.Count);      // the removed layer is no longer selected
+        }
+    }
+
+    [Fact]
+    public void AFailingCommandShowsItsMessageAndTheDocumentStays()
+    {
+        using (var form = new MainForm())
+        {
+            form.Show();
+            var layer = new Layer();
+            var poly = new Poly(new Rect2(new Vector2(0, 0), new Vector2(40, 20))) { Closed = true };
+            layer.Add(poly);
+            form.Doc.Add(layer);
+            var shown = new List<Form>();
+            var timer = new Timer { Interval = 100 };   // answers each dialog: OK to the parameters, then to the message
+            timer.Tick += (s, e) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(d => d.Modal).Except(shown).ToList())
+                {
+                    shown.Add(dialog);
+                    dialog.DialogResult = DialogResult.OK;
+                }
+            };
+            timer.Start();
+            form.ClassMenu(poly).Items.Cast<ToolStripItem>().First(i => i.Text == "Outline").PerformClick();    // offset 0: Outline throws
+            timer.Stop();
+            Assert.Equal(2, shown.Count);
+            Assert.IsType<PropertyBrowser>(shown[0]);
+            Assert.Same(poly, layer.Units.Single());
         }
     }
 }

@@ -169,5 +169,15 @@ namespace DrateVik.Tests
             Assert.Equal("Z 1.5", form.statusStrip.Items[0].Text);
             Assert.NotSame(list, view.View.VertexList);
         }
+
+        [Fact]
+        public void MainFormFramesADrawingBegunInAnEmptyDocument()
+        {
+            using var form = new MainForm();
+            form.Show();
+            form.Doc.Add(new Poly(new Rect2(new Vector2(100, 50), new Vector2(140, 70))));
+            Assert.Equal(new Vector3(120, 60, 0), form.view3D.View.Target);
+            Assert.True(form.view3D.View.Eye.z < -40);     // the 40 wide rectangle is seen whole
+        }
     }
 }

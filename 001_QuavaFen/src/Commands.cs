@@ -91,15 +91,18 @@ namespace QuavaFen
 				var enableProperty = string.IsNullOrEmpty(attr.EnableProperty) ? meth.Name + "Enable" : attr.EnableProperty;
 				if (Reflection2.GetProperty(obj, enableProperty) is bool enabled)
 					it.Enabled = enabled;
+				// a command that fails shows its message, and the program goes on
 				void Run()
 				{
-					var result = accessor.Invoke(invoker);
+					object result;
+					try { result = accessor.Invoke(invoker); }
+					catch (Exception ex) { MsgBox.MsgError((ex.InnerException ?? ex).Message); return; }
 					callback?.Invoke(obj, meth, result);
 				}
-				// one enum parameter: a submenu of its values; other parameters are asked for before the method runs
+				// one enum parameter: a submenu of its values (an alias once); other parameters are asked for before the method runs
 				var ps = accessor.Parameters;
 				if (ps.Length == 1 && ps[0].ParameterType.IsEnum)
-					foreach (var name in Enum.GetNames(ps[0].ParameterType))
+					foreach (var name in Enum.GetNames(ps[0].ParameterType).GroupBy(n => Enum.Parse(ps[0].ParameterType, n)).Select(g => g.First()))
 					{
 						var value = Enum.Parse(ps[0].ParameterType, name);
 						var text = ps[0].ParameterType.GetField(name).GetCustomAttribute<System.ComponentModel.DescriptionAttribute>()?.Description ?? name;

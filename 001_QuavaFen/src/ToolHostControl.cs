@@ -46,6 +46,9 @@ namespace QuavaFen
             return base.IsInputKey(keyData);
         }
 
+        // a letter is a tool-set key here, no menu mnemonic (Mono's menu strip takes one without Alt)
+        protected override bool IsInputChar(char charCode) => char.IsLetter(charCode) || base.IsInputChar(charCode);
+
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);

@@ -140,14 +140,27 @@ namespace DrateVik
             };
         }
 
-        /// <summary>The document's polys as solids, seen whole from above; a change rebuilds them</summary>
+        /// <summary>The document's polys as solids, seen whole from above; a change rebuilds them (and frames a drawing that had no extent)</summary>
         void Show3D(Folder folder, bool frame = true)
         {
             var v = view3D.View;
             v.VertexList = folder.Extrude();
-            folder.PropertyChanged += (s, e) => { if (graphicView.Folder == folder) v.VertexList = folder.Extrude(); };
+            var empty = folder.Bounds.IsEmpty;
+            folder.PropertyChanged += (s, e) =>
+            {
+                if (graphicView.Folder != folder) return;
+                v.VertexList = folder.Extrude();
+                if (empty) Frame3D(folder);
+                empty = folder.Bounds.IsEmpty;
+            };
+            if (frame) Frame3D(folder);
+        }
+
+        void Frame3D(Folder folder)
+        {
+            var v = view3D.View;
             var b = folder.Bounds;
-            if (b.IsEmpty || !frame) return;
+            if (b.IsEmpty) return;
             v.Target = new Vector3(b.Center);
             v.Eye = v.Target - 1.25 * Math.Max(b.Height, b.Width * v.Dim.y / Math.Max(1, v.Dim.x)) * Vector3.UnitZ;
             v.Up = Vector3.UnitY;

@@ -12,6 +12,7 @@ namespace DrateVik
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             InitSettings();
+            Application.ThreadException += (s, e) => MsgBox.MsgError(e.Exception.Message);   // (Mono ends the program without a handler)
             Application.Run(new MainForm());
         }
 

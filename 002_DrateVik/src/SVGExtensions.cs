@@ -80,13 +80,13 @@ namespace DrateVik
                     {
                         var HalfArc = (EllipticalArc)seg;
                         svg.Arc(HalfArc.StartPoint, HalfArc.EndPoint, HalfArc.XRadius, HalfArc.YRadius,
-                            -HalfArc.Rotation, Math.Abs(HalfArc.SweepAngle) >= 180, HalfArc.Direction == DIR.CCW);
+                            -HalfArc.Rotation, Math.Abs(HalfArc.SweepAngle) >= 180, HalfArc.Direction == DIR.CW);
                     }
             }
             else
             {
                 svg.Arc(arc.StartPoint, arc.EndPoint, arc.XRadius, arc.YRadius,
-                    -arc.Rotation, Math.Abs(arc.SweepAngle) >= 180, arc.Direction == DIR.CCW);
+                    -arc.Rotation, Math.Abs(arc.SweepAngle) >= 180, arc.Direction == DIR.CW);    // y flipped: a sweep turns the other way
             }
         }
 
