@@ -1,7 +1,8 @@
 // Stand-in for Triangle.NET (NuGet "Triangle", not served here): only the members DrateVik calls
 // (Poly.GetMesh/ToTriPolygon, Triangulate, PolySurface). The triangulation itself is handed on to
-// the served package Clipper2 (Clipper.Triangulate, constrained Delaunay). Holes are given to it by
-// reversed orientation; QualityOptions.MinimumAngle has no equivalent (no Steiner points are added).
+// the served package Clipper2 (Clipper.Triangulate, constrained, without its Delaunay flips, which take
+// quadratic time on densely flattened curves). Holes are given to it by reversed orientation;
+// QualityOptions.MinimumAngle has no equivalent (no Steiner points are added).
 using System.Collections.Generic;
 using System.Linq;
 using Clipper2Lib;
@@ -105,7 +106,7 @@ namespace TriangleNet.Geometry
                 paths.Add(path);
             }
             var mesh = new Mesh();
-            if (Clipper.Triangulate(paths, 6, out var solution, true) != TriangulateResult.success)
+            if (Clipper.Triangulate(paths, 6, out var solution, false) != TriangulateResult.success)
                 return mesh;
             foreach (var tri in solution.Where(t => t.Count == 3))
                 mesh.Triangles.Add(new Topology.Triangle(

@@ -73,6 +73,9 @@ namespace DrateVik
 
             var factor = UnitsFactor();
             if (factor != 1.0) folder.Scale(factor);
+            // curves are flattened as finely as those of a drawing fitted into the workspace
+            var bounds = folder.Bounds;
+            if (!bounds.IsEmpty) folder.CurveSegmentLength *= Math.Max(1, bounds.Size.Length / Folder.WorkspaceBounds.Size.Length);
             return folder;
         }
 
