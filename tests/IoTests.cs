@@ -83,6 +83,17 @@ public class IoTests
     }
 
     [Fact]
+    public void DxfSplineByFitPointsImportsAsCurveThroughThem()
+    {
+        // the sample spline_fitpoints.dxf: three fit points, no control points
+        var f = new DXFImporter().Import(Dxf("fitpoints.dxf", @"0 SECTION 2 ENTITIES 0 SPLINE 100 AcDbEntity 8 0 100 AcDbSpline
+            70 8 71 3 72 0 73 0 74 3 44 0.0000000001 11 0 21 0 31 0 11 5 21 5 31 0 11 10 21 0 31 0 0 ENDSEC 0 EOF"));
+        var segs = Assert.Single(Polys(f)).Segments.ToArray();
+        Assert.All(segs, s => Assert.False(Assert.IsType<Curve>(s).Linear));
+        Assert.All(new[] { new Vector2(0, 0), new Vector2(5, 5), new Vector2(10, 0) }, p => Assert.True(segs.Min(s => s.DistanceToPoint(p)) < 1e-3, p.ToString()));
+    }
+
+    [Fact]
     public void DxfBlockInsertHatchPointAndEllipseImport()
     {
         var f = new DXFImporter().Import(Dxf("blocks.dxf", @"0 SECTION 2 BLOCKS

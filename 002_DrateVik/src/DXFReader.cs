@@ -292,8 +292,12 @@ namespace DrateVik
             if (cps.Count < 2 || p < 1 || p > 3 || knots.Count != cps.Count + p + 1)
             {
                 var pts = cps.Count >= 2 ? cps : spline.FitPoints?.Select(v => (Vector2)v).ToList() ?? new List<Vector2>();
-                for (int i = 0; i + 1 < pts.Count; i++)
-                    yield return new Line(pts[i], pts[i + 1]);
+                if (cps.Count < 2)
+                    foreach (var c in CurveFitting.FitCurve(pts, spline.FitTolerance))
+                        yield return c;
+                else
+                    for (int i = 0; i + 1 < pts.Count; i++)
+                        yield return new Line(pts[i], pts[i + 1]);
                 yield break;
             }
             var domain = knots.Skip(p).Take(knots.Count - 2 * p).Distinct().ToList();
