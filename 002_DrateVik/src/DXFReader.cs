@@ -73,6 +73,9 @@ namespace DrateVik
 
             var factor = UnitsFactor();
             if (factor != 1.0) folder.Scale(factor);
+            // curves are flattened as finely as those of a drawing fitted into the workspace
+            var bounds = folder.Bounds;
+            if (!bounds.IsEmpty) folder.CurveSegmentLength *= Math.Max(1, bounds.Size.Length / Folder.WorkspaceBounds.Size.Length);
             return folder;
         }
 
@@ -292,8 +295,12 @@ namespace DrateVik
             if (cps.Count < 2 || p < 1 || p > 3 || knots.Count != cps.Count + p + 1)
             {
                 var pts = cps.Count >= 2 ? cps : spline.FitPoints?.Select(v => (Vector2)v).ToList() ?? new List<Vector2>();
-                for (int i = 0; i + 1 < pts.Count; i++)
-                    yield return new Line(pts[i], pts[i + 1]);
+                if (cps.Count < 2)
+                    foreach (var c in CurveFitting.FitCurve(pts, spline.FitTolerance))
+                        yield return c;
+                else
+                    for (int i = 0; i + 1 < pts.Count; i++)
+                        yield return new Line(pts[i], pts[i + 1]);
                 yield break;
             }
             var domain = knots.Skip(p).Take(knots.Count - 2 * p).Distinct().ToList();
