@@ -294,13 +294,12 @@ namespace DrateVik
             var knots = spline.Knots?.Select(k => k.Value).ToList() ?? new List<double>();
             if (cps.Count < 2 || p < 1 || p > 3 || knots.Count != cps.Count + p + 1)
             {
-                var pts = cps.Count >= 2 ? cps : spline.FitPoints?.Select(v => (Vector2)v).ToList() ?? new List<Vector2>();
-                if (cps.Count < 2)
-                    foreach (var c in CurveFitting.FitCurve(pts, spline.FitTolerance))
+                if (cps.Count < 2)      // fit points only: curves through them
+                    foreach (var c in CurveFitting.FitCurve(spline.FitPoints?.Select(v => (Vector2)v).ToList() ?? new List<Vector2>(), spline.FitTolerance))
                         yield return c;
                 else
-                    for (int i = 0; i + 1 < pts.Count; i++)
-                        yield return new Line(pts[i], pts[i + 1]);
+                    for (int i = 0; i + 1 < cps.Count; i++)
+                        yield return new Line(cps[i], cps[i + 1]);
                 yield break;
             }
             var domain = knots.Skip(p).Take(knots.Count - 2 * p).Distinct().ToList();
