@@ -58,6 +58,11 @@ namespace DrateVik.Tests
             var eye = v.Eye;            // arrow keys go to the set's left-button tool
             host.Key(Keys.Up);
             Assert.NotEqual(eye.y, v.Eye.y);
+
+            // after that turn a vertical drag still turns about the screen's horizontal axis
+            var right = SharpDX.Vector3.Cross(D3D.FMV3toV3(v.Up), D3D.FMV3toV3(v.Target - v.Eye));
+            host.Drag(MouseButtons.Left, 200, 150, 200, 200);
+            Assert.Equal(0, SharpDX.Vector3.Dot(right, D3D.FMV3toV3(v.Eye - v.Target)), 3);
             host.FindForm().Close();
         }
 

@@ -41,18 +41,20 @@ public class D3D
         var mode = default(SharpDX.DXGI.ModeDescription);
         var pixelCount = 0L;
 
-        var fact = new SharpDX.DXGI.Factory1();
+        using var fact = new SharpDX.DXGI.Factory1();
         foreach (var adapter in fact.Adapters)
-            foreach (var output in adapter.Outputs)
-                foreach (var m in output.GetDisplayModeList(SharpDX.DXGI.Format.R8G8B8A8_UNorm, SharpDX.DXGI.DisplayModeEnumerationFlags.Interlaced))
-                {
-                    var p = m.Width * m.Height;
-                    if (p > pixelCount)
-                    {
-                        pixelCount = p;
-                        mode = m;
-                    }
-                }
+            using (adapter)
+                foreach (var output in adapter.Outputs)
+                    using (output)
+                        foreach (var m in output.GetDisplayModeList(SharpDX.DXGI.Format.R8G8B8A8_UNorm, SharpDX.DXGI.DisplayModeEnumerationFlags.Interlaced))
+                        {
+                            var p = m.Width * m.Height;
+                            if (p > pixelCount)
+                            {
+                                pixelCount = p;
+                                mode = m;
+                            }
+                        }
 
         return mode;
     }

@@ -87,10 +87,10 @@ namespace DrateVik3D
                using var device = new Device(DriverType.Hardware, DeviceCreationFlags.None);
 
                SampleLevels = new Dictionary<int, int>();
-               for (int sampleCount = 1; sampleCount <= 32; sampleCount++)
+               for (int sampleCount = 2; sampleCount <= 32; sampleCount++)
                   {
-                  int levels = device.CheckMultisampleQualityLevels(Format.R32G32B32A32_Float, sampleCount) - 1;
-                  if (levels > 0)
+                  int levels = device.CheckMultisampleQualityLevels(ModeDescription.Format, sampleCount) - 1;
+                  if (levels >= 0)
                      SampleLevels.Add(sampleCount, levels);
                   }
                }
@@ -251,7 +251,8 @@ namespace DrateVik3D
             SwapChainDesc,
             out _Device, out _SwapChain);
 
-         Factory.MakeWindowAssociation(OutputHandle, WindowAssociationFlags.IgnoreAll);
+         using var factory = Factory;
+         factory.MakeWindowAssociation(OutputHandle, WindowAssociationFlags.IgnoreAll);
          Resize();
          }
 
