@@ -14,7 +14,7 @@ namespace QuavaFen
 {
 	public static class Xml3
 	{
-		public static XNamespace xsiNS = "http://www.w3.org/2001/XMLScema-instance";
+		public static XNamespace xsiNS = "http://www.w3.org/2001/XMLSchema-instance";
 
 		public static XElement AddElement(this XElement xmlNode, XName name, params object[] content)
 		{
@@ -284,7 +284,7 @@ namespace QuavaFen
 								{
 									xe2.Add(new XElement("item"));
 								}
-								else if (type2.IsClass)
+								else if (type2.IsClass && type2 != typeof(string))
 								{
 									if (!InvokeSaveXmlMethod(item, xe2, "item"))
 									{
@@ -477,7 +477,7 @@ namespace QuavaFen
 									{
 										oc.Add(null);
 									}
-									else if(type2.IsClass)
+									else if(type2.IsClass && type2 != typeof(string))
 									{
 										dynamic item2;
 										if (!InvokeLoadXmlMethod(type2, null, item, null, out item2))
