@@ -22,7 +22,7 @@ namespace QuavaFen {
         var formatting = (DateTimeFormatAttribute)context.PropertyDescriptor.Attributes[typeof(DateTimeFormatAttribute)];
         if (formatting != null) {
           var formatString = formatting.FormatString;
-					var offsetValue = value is DateTime ? (DateTimeOffset)(DateTime)value : (DateTimeOffset)((DateTimeOffset)value).DateTime;
+					var offsetValue = value is DateTime ? (DateTimeOffset)(DateTime)value : (DateTimeOffset)value;
 					return MultiDateTimeFormat(offsetValue, formatString);
         }
       }

@@ -29,7 +29,7 @@ namespace QuavaFen
                 if (oPT.IsNullable)
                     return null;
                 else
-                    return 0.0;
+                    return Convert.ChangeType(0.0, oPT.BaseType, Conversion.InvariantCulture);
 
             return Convert.ChangeType(double.Parse(s, Conversion.InvariantCulture), oPT.BaseType, Conversion.InvariantCulture);
         }

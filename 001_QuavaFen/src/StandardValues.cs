@@ -71,7 +71,7 @@ namespace QuavaFen
             if (value is string)
                 if (ValueType.IsNumeric)
                     value = double.Parse((string)value, Conversion.InvariantCulture);
-            value = Convert.ChangeType(value, ValueType.BaseType, Conversion.InvariantCulture);
+            value = value == null ? null : Convert.ChangeType(value, ValueType.BaseType, Conversion.InvariantCulture);
 
             string name;
             name = Map.FirstOrDefault(m => object.Equals(m.Value, value)).Key;
@@ -270,6 +270,7 @@ namespace QuavaFen
 
                 if (ctrl.SelectedIndex > 0)
                     value = esa.StdVals.Values.ElementAt(ctrl.SelectedIndex);
+                ctrl.Dispose();
             }
             return value;
         }
