@@ -181,7 +181,7 @@ namespace QuavaFen {
               break;
             }
           case "RefreshProperties":
-            Refresh = System.ComponentModel.RefreshProperties.All;
+            Refresh = Enum.TryParse(item.Value, out System.ComponentModel.RefreshProperties refresh) ? refresh : System.ComponentModel.RefreshProperties.All;
             break;
           case "Inline":
             Inline = true;

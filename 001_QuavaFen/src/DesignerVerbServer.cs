@@ -53,7 +53,7 @@ namespace QuavaFen {
 
         public bool GlobalInvoke(CommandID commandID) {
             foreach (DesignerVerb v in Verbs) {
-                if (v.CommandID == commandID) {
+                if (Equals(v.CommandID, commandID)) {
                     v.Invoke(); return true;
                 }
             }

@@ -120,7 +120,7 @@ namespace QuavaFen
                 UndoList.Clear();
                 return;
             }
-            for (; UndoList.Last() != state;)
+            for (; UndoList.Count > 0 && UndoList.Last() != state;)
                 UndoList.Remove(UndoList.Last());
         }
     }

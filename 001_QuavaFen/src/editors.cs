@@ -43,8 +43,9 @@ namespace QuavaFen
             if (filterAtt != null)
                 openFileDialog.Filter = filterAtt.Filter;
 
-            if (openFileDialog.ShowDialog() == DialogResult.OK)
-                return openFileDialog.FileName;
+            using (openFileDialog)
+                if (openFileDialog.ShowDialog() == DialogResult.OK)
+                    return openFileDialog.FileName;
             return null;
         }
     }
