@@ -308,4 +308,22 @@ public class IoTests
         Assert.Equal(Color.Blue.ToArgb(), gon.LayeredStyle().FillColor.ToArgb());
         Assert.IsType<EllipticalArc>(polys.Single(p => p != gon).First);
     }
+
+    [Fact]
+    public void DxfSectionIsAddedAfterASectionOutsideTheList()
+    {
+        var reader = new DXFReader();
+        reader.LoadDXF(Dxf("acds.dxf", "0 SECTION 2 HEADER 9 $INSUNITS 70 4 0 ENDSEC 0 SECTION 2 ACDSDATA 0 ENDSEC 0 EOF"));
+        Assert.Equal("TABLES", reader.Sections.FindOrCreate(SectionNames.TABLES).Name);
+        Assert.Equal(new[] { "HEADER", "TABLES", "ACDSDATA" }, reader.Sections.Sections.Select(s => s.Name));
+    }
+
+    [Fact]
+    public void DxfSubclassMarkerEndingAnEntityIsReported()
+    {
+        var f = new DXFImporter().Import(Dxf("marker.dxf", "0 SECTION 2 ENTITIES 0 LINE 8 0 10 0 20 0 30 0 11 100 21 50 31 0 100 AcDbLine 0 ENDSEC 0 EOF"));
+        Assert.Contains(f.LoadErrors, e => e.Contains("SubClass mismatch"));
+        Assert.Single(Polys(f));
+    }
+
 }

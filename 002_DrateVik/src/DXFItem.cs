@@ -335,7 +335,7 @@ namespace DrateVik
                 {
                     string p = (string)pd.pi.GetValue(o);
                     if (p != (string)v)
-                        rdr.OnError("SubClass mismatch", t.LineNumber);
+                        rdr.OnError("SubClass mismatch", t);
                 }
                 pd.pi.SetValue(o, v, null);
 

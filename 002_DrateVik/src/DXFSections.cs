@@ -58,8 +58,8 @@ namespace DrateVik
 
     public int CompareTo(DXFSection other)
     {
-      var A = (SectionNames)Enum.Parse(typeof(SectionNames), Name, true);
-      var B = (SectionNames)Enum.Parse(typeof(SectionNames), other.Name, true);
+      var A = Enum.TryParse(Name, true, out SectionNames a) ? (int)a : int.MaxValue;
+      var B = Enum.TryParse(other.Name, true, out SectionNames b) ? (int)b : int.MaxValue;
       return A - B;
     }
   }

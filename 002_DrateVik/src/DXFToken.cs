@@ -156,7 +156,6 @@ namespace DrateVik
                 || code == 100
                 || code == 102
                 || code >= 300 && code <= 309
-                || code >= 390 && code <= 399
                 || code >= 410 && code <= 419
                 || code >= 430 && code <= 439
                 || code >= 470 && code <= 479
