@@ -319,6 +319,18 @@ public class IoTests
     }
 
     [Fact]
+    public void DxfMTextFontFlagsAndGroupingBraces()
+    {
+        var f = new DXFImporter().Import(Dxf("mtext.dxf", @"0 SECTION 2 ENTITIES
+            0 MTEXT 8 0 10 0 20 0 30 0 40 3 1 {\fArial|b1|i0|c0|p34;Bold}~rest 0 ENDSEC 0 EOF"));
+        var text = Assert.Single(f.Units.OfType<Text>());
+        Assert.Equal("Bold rest", text.TextString);
+        using (var arial = new FontFamily("Arial"))
+            Assert.Equal(arial.Name, text.Font.FontFamily.Name);
+        Assert.True(text.Font.Bold);
+    }
+
+    [Fact]
     public void DxfSubclassMarkerEndingAnEntityIsReported()
     {
         var f = new DXFImporter().Import(Dxf("marker.dxf", "0 SECTION 2 ENTITIES 0 LINE 8 0 10 0 20 0 30 0 11 100 21 50 31 0 100 AcDbLine 0 ENDSEC 0 EOF"));

@@ -21,7 +21,7 @@ namespace DrateVik
         }
 
         public string OutputText => output.Trim();
-        public Font Font => new Font(new FontFamily(FamilyName), 100.0f, style | Underline, GraphicsUnit.Pixel);
+        public Font Font => new Font(FamilyName, 100.0f, style | Underline, GraphicsUnit.Pixel);
 
         protected char Get => i < text.Length ? text[i] : '\0';
 
@@ -51,6 +51,10 @@ namespace DrateVik
                     case '\\':
                         Advance();
                         Command();
+                        break;
+                    case '{':
+                    case '}':
+                        Advance();
                         break;
                     default:
                         Put(Get);
@@ -176,6 +180,9 @@ namespace DrateVik
                                 Advance();
                                 if (Get == '1') style |= FontStyle.Italic;
                                 Advance();
+                                break;
+                            default:
+                                while (Get != '|' && Get != ';' && Get != '\0') Advance();
                                 break;
                         }
                         break;
