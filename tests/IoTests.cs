@@ -331,6 +331,27 @@ public class IoTests
     }
 
     [Fact]
+    public void DxfExportWritesANearlyFullArcOfEitherTurnAsAnArc()
+    {
+        foreach (var (start, end, dir) in new[] { (0.0, 358.0, DIR.CCW), (0.0, 2.0, DIR.CW) })
+        {
+            var f = new Folder();
+            var poly = new Poly(new EllipticalArc(new Vector2(20, 20), 10, start, end, dir));
+            poly.AddLast(new Line(poly.EndPoint, poly.StartPoint));
+            poly.Closed = true;
+            poly.Style.LineColor = Color.Black;
+            f.Add(poly);
+            DXFio.WritePreferences.PolylineMode = PolylineModes.Polyline;
+            var path = Temp("fullarc.dxf");
+            new DXFExporter().Export(f, path);
+            DXFio.WritePreferences.PolylineMode = PolylineModes.LWPolyline;
+            var text = File.ReadAllText(path);
+            Assert.DoesNotContain("AcDb2dVertex", text);
+            Assert.Contains("AcDbArc", text);
+        }
+    }
+
+    [Fact]
     public void DxfSubclassMarkerEndingAnEntityIsReported()
     {
         var f = new DXFImporter().Import(Dxf("marker.dxf", "0 SECTION 2 ENTITIES 0 LINE 8 0 10 0 20 0 30 0 11 100 21 50 31 0 100 AcDbLine 0 ENDSEC 0 EOF"));

@@ -202,7 +202,7 @@ namespace DrateVik
             if (seg is Line) return true;
             if (!(seg is EllipticalArc arc)) return false;
             if (!arc.IsCircular) return false;
-            if (arc.SweepAngle > 357) return false;
+            if (Math.Abs(arc.SweepAngle) > 357) return false;
             return true;
         }
     }
