@@ -359,4 +359,27 @@ public class IoTests
         Assert.Single(Polys(f));
     }
 
+    [Fact]
+    public void WmfPieUnderANegativeWindowExtentJoinsItsArcCentre()
+    {
+        var records = new[]
+        {
+            Record(0x020B, 0, 0), Record(0x020C, -1000, 1000),
+            Record(0x081A, 100, 300, 300, 500, 500, 500, 100, 100), // PIE in the box (100,100)-(500,500)
+            Record(0),
+        }.SelectMany(r => r).ToArray();
+        var header = new byte[18];
+        BitConverter.GetBytes((short)1).CopyTo(header, 0);
+        BitConverter.GetBytes((short)9).CopyTo(header, 2);
+        BitConverter.GetBytes((short)0x300).CopyTo(header, 4);
+        var path = Temp("pie.wmf");
+        File.WriteAllBytes(path, header.Concat(records).ToArray());
+
+        var pie = Assert.Single(new WMFImporter().Import(path).AllPolys());
+        var arc = pie.Segments.OfType<EllipticalArc>().Single();
+        var lines = pie.Segments.OfType<Line>().ToArray();
+        Assert.Equal(2, lines.Length);
+        Assert.All(lines, l => Assert.True(l.StartPoint.FuzzyEQ(arc.Center, 1e-6) || l.EndPoint.FuzzyEQ(arc.Center, 1e-6), l.ToString()));
+    }
+
 }

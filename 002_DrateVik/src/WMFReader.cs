@@ -377,7 +377,7 @@ namespace DrateVik
                     switch (recordType)
                     {
                         case EmfPlusRecordType.WmfPie:
-                            p.AddLast(new Line(p.EndPoint, box.Center), new Line(box.Center, p.StartPoint));
+                            p.AddLast(new Line(p.EndPoint, arc.Center), new Line(arc.Center, p.StartPoint));
                             p.Closed = true;
                             break;
                         case EmfPlusRecordType.WmfChord:
