@@ -382,4 +382,13 @@ public class IoTests
         Assert.All(lines, l => Assert.True(l.StartPoint.FuzzyEQ(arc.Center, 1e-6) || l.EndPoint.FuzzyEQ(arc.Center, 1e-6), l.ToString()));
     }
 
+    [Fact]
+    public void TextMeasuredAgainReleasesItsOldOutline()
+    {
+        var text = new Text(new Vector2(0, 0), 10, 1, "A", 0, HorzAlignment.Near, VertAlignment.Near, null);
+        var old = text.Path;
+        text.TextString = "B";
+        Assert.NotSame(old, text.Path);
+        Assert.ThrowsAny<Exception>(() => old.PointCount);
+    }
 }

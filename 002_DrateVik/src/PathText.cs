@@ -189,6 +189,7 @@ namespace DrateVik
 
 		protected override void RaisePropertyChanged([CallerMemberName] string propertyName = null, bool persistent = true)
 		{
+			_Path?.Dispose();
 			_Path = null;
 			base.RaisePropertyChanged(propertyName, persistent);
 		}
@@ -242,11 +243,11 @@ namespace DrateVik
 				Line baseLine = characterPath.PointCount > 0 ? characterText.UnpaddedBaseLine : characterText.BaseLine;
 				double halfBaseLine = baseLine.Length / 2;
 
-				if (Increment(padding + halfBaseLine, cursor, ref wrapped)) { break; }
+				if (Increment(padding + halfBaseLine, cursor, ref wrapped)) { characterPath.Dispose(); break; }
 
 				SegRef baseLineLeftRef = cursor.Ref.Clone();
 
-				if (Increment(halfBaseLine, cursor, ref wrapped)) { break; }
+				if (Increment(halfBaseLine, cursor, ref wrapped)) { characterPath.Dispose(); break; }
 
 				if (characterPath.PointCount > 0)
 				{
@@ -261,6 +262,7 @@ namespace DrateVik
 					characterPath.Transform(DrawContext.Matrix(mat));
 					path.AddPath(characterPath, false);
 				}
+				characterPath.Dispose();
 
 				if (inx >= Text.Length)
 				{
@@ -332,23 +334,27 @@ namespace DrateVik
 		public static double HitTest(GraphicsPath path, Vector2 point)
 		{
 			double minDim = Helpers.Rect2(path.GetBounds()).Size.MinXY;
+			GraphicsPath clone = null;
 			if (minDim < 1000)
 			{
 				minDim = 1000 / minDim;
 				Matrix2 m = Matrix2.ScaleMatrix(new Vector2(minDim));
-				path = (GraphicsPath)path.Clone();
+				path = clone = (GraphicsPath)path.Clone();
 				path.Transform(DrawContext.Matrix(m));
 				point = point.TransformPoint(m);
 			}
 			else
 				minDim = 1;
 
-			if (path.IsVisible(Helpers.PointF(point))) return 0;
-
-			using (Pen p = new Pen(Color.Black, 20f))
+			using (clone)
 			{
-				if (path.IsOutlineVisible(Helpers.PointF(point), p))
-					return 5 / minDim;
+				if (path.IsVisible(Helpers.PointF(point))) return 0;
+
+				using (Pen p = new Pen(Color.Black, 20f))
+				{
+					if (path.IsOutlineVisible(Helpers.PointF(point), p))
+						return 5 / minDim;
+				}
 			}
 
 			return Double.MaxValue;

@@ -311,6 +311,7 @@ namespace DrateVik {
 
                     CapHeight = (float) Math.Abs(r.Height);
                     EmWidth = (float) r.Width;
+                    Path?.Dispose();
                     Path = new GraphicsPath();
                     Path.AddString(s, font.FontFamily, (int) font.Style, emh, new PointF(), new StringFormat());
                     TextBounds = Helpers.Rect2(Path.GetBounds());
