@@ -328,6 +328,19 @@ public class IoTests
         using (var arial = new FontFamily("Arial"))
             Assert.Equal(arial.Name, text.Font.FontFamily.Name);
         Assert.True(text.Font.Bold);
+
+        // a height is read the same in any culture
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var g = new DXFImporter().Import(Dxf("mtexth.dxf", @"0 SECTION 2 ENTITIES 0 MTEXT 8 0 10 0 20 0 30 0 40 3 1 \H2.5;Big 0 ENDSEC 0 EOF"));
+            Assert.Equal(2.5, Assert.Single(g.Units.OfType<Text>()).Height);
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
     }
 
     [Fact]

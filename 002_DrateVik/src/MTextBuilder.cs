@@ -204,7 +204,7 @@ namespace DrateVik
                     relative = true;
                     h = h.Substring(0, h.Length - 1);
                 }
-                if (double.TryParse(h, out double val))
+                if (double.TryParse(h, System.Globalization.NumberStyles.Float, Conversion.InvariantCulture, out double val))
                 {
                     if (relative) Height *= val;
                     else Height = val;
