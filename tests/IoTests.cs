@@ -308,4 +308,100 @@ public class IoTests
         Assert.Equal(Color.Blue.ToArgb(), gon.LayeredStyle().FillColor.ToArgb());
         Assert.IsType<EllipticalArc>(polys.Single(p => p != gon).First);
     }
+
+    [Fact]
+    public void DxfSectionIsAddedAfterASectionOutsideTheList()
+    {
+        var reader = new DXFReader();
+        reader.LoadDXF(Dxf("acds.dxf", "0 SECTION 2 HEADER 9 $INSUNITS 70 4 0 ENDSEC 0 SECTION 2 ACDSDATA 0 ENDSEC 0 EOF"));
+        Assert.Equal("TABLES", reader.Sections.FindOrCreate(SectionNames.TABLES).Name);
+        Assert.Equal(new[] { "HEADER", "TABLES", "ACDSDATA" }, reader.Sections.Sections.Select(s => s.Name));
+    }
+
+    [Fact]
+    public void DxfMTextFontFlagsAndGroupingBraces()
+    {
+        var f = new DXFImporter().Import(Dxf("mtext.dxf", @"0 SECTION 2 ENTITIES
+            0 MTEXT 8 0 10 0 20 0 30 0 40 3 1 {\fArial|b1|i0|c0|p34;Bold}~rest 0 ENDSEC 0 EOF"));
+        var text = Assert.Single(f.Units.OfType<Text>());
+        Assert.Equal("Bold rest", text.TextString);
+        using (var arial = new FontFamily("Arial"))
+            Assert.Equal(arial.Name, text.Font.FontFamily.Name);
+        Assert.True(text.Font.Bold);
+
+        // a height is read the same in any culture
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var g = new DXFImporter().Import(Dxf("mtexth.dxf", @"0 SECTION 2 ENTITIES 0 MTEXT 8 0 10 0 20 0 30 0 40 3 1 \H2.5;Big 0 ENDSEC 0 EOF"));
+            Assert.Equal(2.5, Assert.Single(g.Units.OfType<Text>()).Height);
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void DxfExportWritesANearlyFullArcOfEitherTurnAsAnArc()
+    {
+        foreach (var (start, end, dir) in new[] { (0.0, 358.0, DIR.CCW), (0.0, 2.0, DIR.CW) })
+        {
+            var f = new Folder();
+            var poly = new Poly(new EllipticalArc(new Vector2(20, 20), 10, start, end, dir));
+            poly.AddLast(new Line(poly.EndPoint, poly.StartPoint));
+            poly.Closed = true;
+            poly.Style.LineColor = Color.Black;
+            f.Add(poly);
+            DXFio.WritePreferences.PolylineMode = PolylineModes.Polyline;
+            var path = Temp("fullarc.dxf");
+            new DXFExporter().Export(f, path);
+            DXFio.WritePreferences.PolylineMode = PolylineModes.LWPolyline;
+            var text = File.ReadAllText(path);
+            Assert.DoesNotContain("AcDb2dVertex", text);
+            Assert.Contains("AcDbArc", text);
+        }
+    }
+
+    [Fact]
+    public void DxfSubclassMarkerEndingAnEntityIsReported()
+    {
+        var f = new DXFImporter().Import(Dxf("marker.dxf", "0 SECTION 2 ENTITIES 0 LINE 8 0 10 0 20 0 30 0 11 100 21 50 31 0 100 AcDbLine 0 ENDSEC 0 EOF"));
+        Assert.Contains(f.LoadErrors, e => e.Contains("SubClass mismatch"));
+        Assert.Single(Polys(f));
+    }
+
+    [Fact]
+    public void WmfPieUnderANegativeWindowExtentJoinsItsArcCentre()
+    {
+        var records = new[]
+        {
+            Record(0x020B, 0, 0), Record(0x020C, -1000, 1000),
+            Record(0x081A, 100, 300, 300, 500, 500, 500, 100, 100), // PIE in the box (100,100)-(500,500)
+            Record(0),
+        }.SelectMany(r => r).ToArray();
+        var header = new byte[18];
+        BitConverter.GetBytes((short)1).CopyTo(header, 0);
+        BitConverter.GetBytes((short)9).CopyTo(header, 2);
+        BitConverter.GetBytes((short)0x300).CopyTo(header, 4);
+        var path = Temp("pie.wmf");
+        File.WriteAllBytes(path, header.Concat(records).ToArray());
+
+        var pie = Assert.Single(new WMFImporter().Import(path).AllPolys());
+        var arc = pie.Segments.OfType<EllipticalArc>().Single();
+        var lines = pie.Segments.OfType<Line>().ToArray();
+        Assert.Equal(2, lines.Length);
+        Assert.All(lines, l => Assert.True(l.StartPoint.FuzzyEQ(arc.Center, 1e-6) || l.EndPoint.FuzzyEQ(arc.Center, 1e-6), l.ToString()));
+    }
+
+    [Fact]
+    public void TextMeasuredAgainReleasesItsOldOutline()
+    {
+        var text = new Text(new Vector2(0, 0), 10, 1, "A", 0, HorzAlignment.Near, VertAlignment.Near, null);
+        var old = text.Path;
+        text.TextString = "B";
+        Assert.NotSame(old, text.Path);
+        Assert.ThrowsAny<Exception>(() => old.PointCount);
+    }
 }
