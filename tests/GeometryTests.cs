@@ -11,6 +11,11 @@ public class GeometryTests
 
     static double ShapeArea(Shape s) => Math.Abs(s.Path.Area()) - s.Holes.Sum(h => Math.Abs(h.Area()));
 
+    static Line L(double x1, double y1, double x2, double y2) => new Line(new Vector2(x1, y1), new Vector2(x2, y2), LINETYPE.Line);
+
+    static SegPath PathOf(bool close, params double[] xy) =>
+        new SegPath(Enumerable.Range(0, xy.Length / 2).Select(i => new Vector2(xy[2 * i], xy[2 * i + 1])), close);
+
     [Fact]
     public void LinesArcsAndCurvesIntersect()
     {
@@ -94,5 +99,67 @@ public class GeometryTests
             Assert.True(loaded.StartPoint.FuzzyEQ(seg.StartPoint) && loaded.EndPoint.FuzzyEQ(seg.EndPoint), xe.ToString());
             Assert.True(loaded.TtoPoint(0.3).FuzzyEQ(seg.TtoPoint(0.3)), xe.ToString());
         }
+    }
+
+    [Fact]
+    public void PathEditsKeepTheirPlaceAndConnect()
+    {
+        var path = new SegPath(L(0, 0, 10, 0), L(10, 0, 20, 0));
+        var first = path.First;
+        path.AddAfter(path.Last, L(20, 0, 30, 0));
+        Assert.Same(first, path.First);
+        path.InsertRangeAt(0, new[] { L(-20, 0, -10, 0), L(-10, 0, 0, 0) });
+        Assert.Equal(new[] { -20.0, -10, 0, 10, 20 }, path.Segments.Select(s => s.StartPoint.x));
+
+        // a lazily built replacement is the one put in, connected and returned
+        var added = path.Replace(path[3], new[] { new Vector2(11, 1) }.Select(v => (Segment)L(v.x, v.y, 20, 0)), true);
+        Assert.Same(path, added.Path);
+        Assert.True(path[2].EndPoint.FuzzyEQ(new Vector2(11, 1)));
+    }
+
+    [Fact]
+    public void UntangleAndExpandKeepEveryLoop()
+    {
+        // two triangles joined by one edge drawn up and back down
+        var shapes = PathOf(true, 10, 0, 10, 10, 15, 20, 5, 20, 10, 10, 10, 0, 5, -10, 15, -10)
+            .Untangle(SegPath.PointInsideNonZeroRule, false);
+        Assert.Equal(2, shapes.Count);
+        Assert.All(shapes, s => Assert.Equal(50, ShapeArea(s), 3));
+
+        // a square stroke left open at a corner keeps its inside as a hole
+        var stroke = PathOf(false, 0, 0, 10, 0, 10, 10, 0, 10, 0, 1).Expand(2, true);
+        Assert.Contains(stroke.Holes, h => Math.Abs(Math.Abs(h.Area()) - 36) < 0.01);
+    }
+
+    [Fact]
+    public void CentroidAveragesTheVerticesOfCurvedPaths()
+    {
+        var path = new SegPath(L(10, 10, 20, 10), new Curve(new Vector2(20, 10), new Vector2(20, 20), new Vector2(10, 20), new Vector2(10, 10))) { Closed = true };
+        Assert.True(path.Centroid().FuzzyEQ(new Vector2(15, 12.5), 1e-9), path.Centroid().ToString());
+        var poly = new DrateVik.Poly(L(10, 10, 20, 10), new Curve(new Vector2(20, 10), new Vector2(20, 20), new Vector2(10, 20), new Vector2(10, 10))) { Closed = true };
+        Assert.True(poly.Centroid().FuzzyEQ(new Vector2(15, 12.5), 1e-9), poly.Centroid().ToString());
+    }
+
+    [Fact]
+    public void BuildersEmptyTheirPartialsAndNestedHolesStayHoles()
+    {
+        var builder = new PathBuilder();
+        builder.AddPath(new SegPath(L(0, 0, 10, 0)));
+        builder.AddPath(new SegPath(L(10.0005, 0, 20, 0)));
+        builder.CoalescePartials(0.001);
+        Assert.Single(builder.Complete);
+        Assert.Empty(builder.Partials);
+
+        var polyBuilder = new DrateVik.PolyBuilder();
+        polyBuilder.AddSeg(L(0, 0, 10, 0));
+        polyBuilder.AddSeg(L(10.0005, 0, 20, 0));
+        polyBuilder.CoalescePartials(0.001);
+        Assert.Single(polyBuilder.Complete.Units);
+        Assert.Empty(polyBuilder.Partials);
+
+        var nested = new NestedPath(true);
+        nested.Nest(new Shape(Square(0, 0, 10), new[] { Square(2, 2, 6) }));
+        nested.UnNest();
+        Assert.Single(Assert.Single(nested.ToShapes()).Holes);
     }
 }

@@ -857,7 +857,7 @@ namespace QuavaFen
             Vector2 sum = Vector2.Zero;
             foreach (Vector2 pt in from v in Vertices() select v.Point)
                 sum += pt;
-            return sum / Count;
+            return sum / Vertices().Count();
         }
 
         //---------------------------------------------
@@ -1910,16 +1910,14 @@ namespace QuavaFen
                 path.ForceConnections();
                 paths.Add(path);
 
-                path = null;
                 if (!aThenB)
-                    path = BuildSplitPath(pix.ExitRefs[0], pix.EntryRefs[1]);
+                    paths.Add(BuildSplitPath(pix.ExitRefs[0], pix.EntryRefs[1]));
                 if (!bThenA)
-                    path = BuildSplitPath(pix.ExitRefs[1], pix.EntryRefs[0]);
-                if (path != null)
+                    paths.Add(BuildSplitPath(pix.ExitRefs[1], pix.EntryRefs[0]));
+                foreach (SegPath split in paths.Skip(1))
                 {
-                    path.Closed = true;
-                    path.ForceConnections();
-                    paths.Add(path);
+                    split.Closed = true;
+                    split.ForceConnections();
                 }
             }
             else
@@ -2531,13 +2529,13 @@ namespace QuavaFen
                 others.AddRange(inner);
                 others.AddRange(outer);
                 var nested = new NestedPath(true);
-                nested.Nest(outerShape.Path);
+                nested.Nest(outerShape);
                 foreach (Shape shape in others)
                 {
                     if (shape.Path.Direction == Direction && shape.Path.Closed)
                         nested.Nest(shape.Path);
                 }
-                return outerShape;
+                return nested.ToShapes().FirstOrDefault();
             }
 
             var nestedPaths = new NestedPath(outer.Select(s => s.Path), true);
@@ -2858,7 +2856,7 @@ namespace QuavaFen
             if (seg == null)
                 AddFirst( newSeg);
             else
-                AddBefore(seg.NextCircular, newSeg);
+                AddBefore(seg.Next, newSeg);
         }
         //---------------------------------------------
         /// <summary>
@@ -3133,7 +3131,11 @@ namespace QuavaFen
 
             Segment seg = this[index];
             foreach (var t in items)
+            {
                 _AddBefore(seg, ValidateNewSeg(t));
+                if (seg == First)
+                    First = t;
+            }
             OnChange();
         }
 
@@ -3148,6 +3150,7 @@ namespace QuavaFen
         {
             using (SuppressChange)
             {
+                segs = segs.ToList();
                 var seg = RemoveRange(seg1, seg2);
                 if (seg == null)
                     AddRange(from s in segs where s != null && !s.LengthEQ0 select s);

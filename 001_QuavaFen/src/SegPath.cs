@@ -17,7 +17,7 @@ namespace QuavaFen {
         }
         public NestedPath(Shape shape, Boolean allowBoundary = true) : this(allowBoundary) {
             Path = shape.Path;
-            NestedPaths = shape.Holes.Select(p => new NestedPath(p)).ToList();
+            NestedPaths = shape.Holes.Select(p => new NestedPath(p, allowBoundary) { Hole = true }).ToList();
         }
         public NestedPath(System.Collections.Generic.IEnumerable<SegPath> paths, Boolean allowBoundary = true) : this(allowBoundary) {
             Nest(paths);
@@ -167,6 +167,8 @@ namespace QuavaFen {
                 return;
             }
             var partials = Partials.ToList();
+            Starts.Clear();
+            Ends.Clear();
             while(partials.Count > 0) {
                 var first = partials.First();
                 var coalesced = false;

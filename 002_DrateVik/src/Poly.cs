@@ -2731,7 +2731,7 @@ namespace DrateVik
             {
                 centroid += vert;
             }
-            return centroid / Count;
+            return centroid / Vertices().Count();
         }
 
         public Vector2 FindPointInside()

@@ -113,6 +113,8 @@ namespace DrateVik
 
             if (!Partials.Any()) return;
             var currentList = Partials.ToList();
+            Starts.Clear();
+            Ends.Clear();
 
             while (currentList.Count > 0)
             {
