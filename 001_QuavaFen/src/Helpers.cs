@@ -148,7 +148,7 @@ namespace QuavaFen
                 {
                     var c = d.Target as Control;
                     if (c != null && c.IsDisposed)
-                        break;
+                        continue;
                     if (c != null && c.InvokeRequired)
                         c.Invoke(d, args);
                     else
