@@ -33,6 +33,7 @@ namespace QuavaFen
             get => _SelectedNodes;
             set
             {
+                value = value.ToList();
                 if (value.SequenceEqual(_SelectedNodes)) return;
                 FirstNode = null;
                 DecolorSelectedNodes();
