@@ -108,7 +108,7 @@ namespace QuavaFen {
 
 		//Find handlers that follow objectName_EventName convention and attach to them
 		private static void ConnectProxies(object source, object sink, Type t) {
-			foreach (MethodInfo Handler in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) {
+			foreach (MethodInfo Handler in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
 				EventProxyAttribute Proxy = Reflection2.GetCustomAttribute<EventProxyAttribute>(Handler);
 				if (Proxy != null) {
 					string InstanceName = Proxy.InstanceName;
@@ -118,9 +118,9 @@ namespace QuavaFen {
 						string[] NameParts = Handler.Name.Split('_');
 						if (NameParts.Length > 1) {
 							if (String.IsNullOrWhiteSpace(EventName))
-								EventName = NameParts[1];
+								EventName = NameParts[NameParts.Length - 1];
 							if (String.IsNullOrWhiteSpace(InstanceName))
-								InstanceName = NameParts[0];
+								InstanceName = String.Join("_", NameParts, 0, NameParts.Length - 1);
 						}
 						//or just the event name only "Click"
 						if (NameParts.Length == 1 && String.IsNullOrWhiteSpace(EventName)) {
