@@ -33,7 +33,7 @@ namespace QuavaFen
                 new float[] {0, c, 0, 0, 0},                    // 緑コントラスト
                 new float[] {0, 0, c, 0, 0},                    // 青コントラスト
                 new float[] {0, 0, 0, 1, 0},                    // アルファコントラスト
-                new float[] {b, b, b, 1, 1}                     // 加算明るさ
+                new float[] {b, b, b, 0, 1}                     // 加算明るさ
             };
         }
 
@@ -67,7 +67,8 @@ namespace QuavaFen
         public static Bitmap ProcessBitmap(Bitmap inBitmap, ImageAttributes imageAttributes, PixelFormat pixelFormat = PixelFormat.Undefined)
         {
             // 出力画像をimageを同じサイズで新規作成する
-            var outBitmap = new Bitmap(inBitmap.Width, inBitmap.Height, pixelFormat == PixelFormat.Undefined ? inBitmap.PixelFormat : pixelFormat);
+            var outBitmap = new Bitmap(inBitmap.Width, inBitmap.Height, pixelFormat == PixelFormat.Undefined
+                ? ((inBitmap.PixelFormat & PixelFormat.Indexed) != 0 ? PixelFormat.Format32bppArgb : inBitmap.PixelFormat) : pixelFormat);
 
             using (Graphics g = Graphics.FromImage(outBitmap))
                 g.DrawImage(inBitmap,
