@@ -101,7 +101,10 @@ namespace QuavaFen
                     break;
 
                 case ToolSelectOps.SelectToggle:
-                    if (SelectionServer.Selection.Contains(sel))
+                    if (sel == null) break;
+                    if (SelectionServer.Selection == null)
+                        SelectionServer.Selection = sel;
+                    else if (SelectionServer.Selection.Contains(sel))
                         SelectionServer.Selection.Remove(sel);
                     else
                         SelectionServer.Selection.AddFirst(sel);
@@ -115,6 +118,7 @@ namespace QuavaFen
         protected override bool KeyDown(KeyEventArgs e)
         {
             // Move selected contents with arrows
+            if (SelectionServer.Selection == null) return false;
             double Increment = TransHandle.SnapGridIncrement;
 
             // Fine increment with shift
