@@ -264,8 +264,8 @@ namespace QuavaFen
       if (Form.WindowState == FormWindowState.Minimized)
         return;
 
-      Settings[Prefix + "FormSize"] = Form.Size;
-      Settings[Prefix + "FormLocation"] = Form.Location;
+      Settings[Prefix + "FormSize"] = Form.WindowState == FormWindowState.Normal ? Form.Size : Form.RestoreBounds.Size;
+      Settings[Prefix + "FormLocation"] = Form.WindowState == FormWindowState.Normal ? Form.Location : Form.RestoreBounds.Location;
 
       List<SplitContainer> splitContainers = new List<SplitContainer>();
       FindCtrls<SplitContainer>(Form.Controls, ref splitContainers);

@@ -42,6 +42,12 @@ namespace QuavaFen {
         public int ShowCmd;
         public Point MinPosition;
         public Point MaxPosition;
-        public Rectangle NormalPosition;
+        public RECT NormalPosition;
+    }
+
+    /// <summary> A Win32 RECT: edges, not a size </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct RECT {
+        public int Left, Top, Right, Bottom;
     }
 }
