@@ -198,7 +198,16 @@ namespace QuavaFen
 						ChangeTheme((Control)childControl);
 
 				if (control is ToolStrip ToolStrip)
+				{
+					//The renderer replaced gives back its pen and brushes
+					if (ToolStrip.Renderer is ThemeRenderer Old && Old != Renderer)
+					{
+						Old.ForePen.Dispose();
+						Old.BackBrush.Dispose();
+						Old.LightBrush.Dispose();
+					}
 					ToolStrip.Renderer = Renderer;
+				}
 			}
 
 			ChangeTheme(form);
