@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -147,5 +148,90 @@ public class UiTests
         Assert.Equal(25.4, MetricDistanceConverter.ConvertUnits(1, DistanceUnits.Inches, DistanceUnits.Millimeters), 9);
         Assert.Equal(12, MetricDistanceConverter.ConvertUnits(1, DistanceUnits.Feet, DistanceUnits.Inches), 9);
         Assert.False(MetricDistanceConverter.IsMetric[(int)DistanceUnits.Miles]);
+    }
+
+    class ProxyBase
+    {
+        public int Base, Derived;
+        [EventProxy] protected void okButton_TextChanged() => Base++;
+    }
+
+    class ProxySink : ProxyBase
+    {
+        [EventProxy] void ok_button_TextChanged() => Derived++;
+    }
+
+    class ProxySource
+    {
+        public Button okButton = new Button(), ok_button = new Button();
+    }
+
+    [Fact]
+    public void EventProxiesWireEachHandlerOnceToItsControl()
+    {
+        var source = new ProxySource();
+        var sink = new ProxySink();
+        EventProxy.ConnectProxies(source, sink);
+        source.okButton.Text = "a";                     // a base class's handler, wired once
+        source.ok_button.Text = "b";                    // a control named with an underscore
+        Assert.Equal(1, sink.Base);
+        Assert.Equal(1, sink.Derived);
+    }
+
+    class Target : Control
+    {
+        public void Handler(object sender, EventArgs e) { }
+    }
+
+    [Fact]
+    public void SafeInvokeEventSkipsADisposedControl()
+    {
+        var gone = new Target();
+        gone.Dispose();
+        int calls = 0;
+        EventHandler evt = gone.Handler;
+        evt += (s, e) => calls++;
+        Helpers.SafeInvokeEvent(evt, null, EventArgs.Empty);
+        Assert.Equal(1, calls);
+    }
+
+    [Fact]
+    public void FiltersKeepAlphaAndTakeIndexedBitmaps()
+    {
+        var m = Filter.ContrastBrightnessMatrix(1.5f, 0.2f);   // the alpha of a colour row (r, g, b, 0.5, 1)
+        Assert.Equal(0.5f, 0.5f * m[3][3] + m[4][3]);
+        using (var bmp = new Bitmap(2, 2, PixelFormat.Format8bppIndexed))
+        using (var attr = new ImageAttributes())
+        using (var outBmp = Filter.ProcessBitmap(bmp, attr))
+            Assert.Equal(new Size(2, 2), outBmp.Size);
+    }
+
+    [Fact]
+    public void ThemeChangeDisposesTheRendererItReplaces()
+    {
+        using (var form = new Form())
+        {
+            var strip = new ToolStrip();
+            form.Controls.Add(strip);
+            ColorThemes.ChangeTheme(form, Color.Navy);
+            var old = strip.Renderer;
+            var pen = (Pen)old.GetType().GetField("ForePen").GetValue(old);
+            ColorThemes.ChangeTheme(form, Color.Gray);
+            Assert.NotSame(old, strip.Renderer);
+            Assert.ThrowsAny<Exception>(() => pen.Width);
+        }
+    }
+
+    [Fact]
+    public void TreeSelectionTakesAFilterOfItself()
+    {
+        using (var tree = new TreeViewMS())
+        {
+            var a = tree.Nodes.Add("a");
+            var b = tree.Nodes.Add("b");
+            tree.SelectedNodes = new[] { a, b };
+            tree.SelectedNodes = tree.SelectedNodes.Where(n => n != a);
+            Assert.Equal(new[] { b }, tree.SelectedNodes);
+        }
     }
 }
