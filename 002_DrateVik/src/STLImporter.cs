@@ -120,7 +120,7 @@ namespace DrateVik
 
                     // (facet normal <normalv>)
                     sa = ParseStlLine(sa, "facet", "normal");
-                    var normalv = -ParseStlVector(sa, 2);
+                    var normalv = ParseStlVector(sa, 2) * flipZ;
 
                     // (outer loop)
                     ParseStlLine(sr, "outer", "loop");
@@ -145,7 +145,7 @@ namespace DrateVik
                     if (normalv.FuzzyEQ(Vector3.UnitZ))
                         uAxis = new Vector3(0, 1, 0);
                     else if (normalv.FuzzyEQ(-Vector3.UnitZ))
-                        uAxis = new Vector3(0, 0, 1);
+                        uAxis = new Vector3(0, 1, 0);
 
                     else if (Math2.FuzzyEQ0(normalv.z))
                         uAxis = new Vector3(1, 0, 0);
@@ -182,7 +182,7 @@ namespace DrateVik
         {
 
             VertexList vs = new VertexList();
-            using (FileStream fstr = new FileStream(fileName, FileMode.Open))
+            using (FileStream fstr = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 var br = new BinaryReader(fstr);
                 br.ReadBytes(80);                   // skip 80 byte header
@@ -190,7 +190,7 @@ namespace DrateVik
                 uint triangleCount = br.ReadUInt32();
                 while (triangleCount-- > 0)
                 {
-                    Vector3 normalv = -ReadStlVector(br);
+                    Vector3 normalv = ReadStlVector(br) * flipZ;
                     var verts = new Vector3[3];
                     for (int i = 0; i <= 2; i++)
                     {
@@ -210,7 +210,7 @@ namespace DrateVik
                     if (normalv.FuzzyEQ(Vector3.UnitZ))
                         uAxis = new Vector3(0, 1, 0);
                     else if (normalv.FuzzyEQ(-Vector3.UnitZ))
-                        uAxis = new Vector3(0, 0, 1);
+                        uAxis = new Vector3(0, 1, 0);
                     else if (Math2.FuzzyEQ0(normalv.z))
                         uAxis = new Vector3(1, 0, 0);
                     else

@@ -1,0 +1,50 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using DrateVik;
+using QuavaFen;
+using Xunit;
+
+// STL import (STLImporter) and the OBJ export's files
+public class StlTests
+{
+    static string Temp(string name) => Path.Combine(Path.GetTempPath(), "stltest_" + name);
+
+    /// <summary>A binary STL of one facet in the plane x = 0, with the given stored normal</summary>
+    static string Binary(string name, float nx, float ny, float nz)
+    {
+        var path = Temp(name);
+        using (var w = new BinaryWriter(File.Create(path)))
+        {
+            w.Write(Encoding.ASCII.GetBytes("facet".PadRight(80)));
+            w.Write(1u);
+            foreach (var v in new float[] { nx, ny, nz, 0, 0, 0, 0, 10, 0, 0, 0, 10 }) w.Write(v);
+            w.Write((ushort)0);
+        }
+        return path;
+    }
+
+    static Vector3 Normal(string path) => (Vector3)STLImporter.OpenStl(path).Vertices.First().Normal;
+
+    [Fact]
+    public void StoredNormalsFlipLikeTheVertices()
+    {
+        // the facet's normal is +x; a stored normal and one recomputed from the vertices agree
+        var recomputed = Normal(Binary("zero.stl", 0, 0, 0));
+        Assert.True(recomputed.FuzzyEQ(new Vector3(1, 0, 0)), recomputed.ToString());
+        var stored = Normal(Binary("stored.stl", 1, 0, 0));
+        Assert.True(stored.FuzzyEQ(recomputed), stored.ToString());
+
+        var txt = Temp("stored_text.stl");
+        File.WriteAllText(txt, "solid t\nfacet normal 1 0 0\nouter loop\nvertex 0 0 0\nvertex 0 10 0\nvertex 0 0 10\nendloop\nendfacet\nendsolid t\n");
+        Assert.True(Normal(txt).FuzzyEQ(recomputed), Normal(txt).ToString());
+    }
+
+    [Fact]
+    public void BinaryStlOpenElsewhereForReadingLoads()
+    {
+        var bin = Binary("shared.stl", 1, 0, 0);
+        using (File.Open(bin, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Assert.Equal(3, STLImporter.OpenStl(bin).Vertices.Count());
+    }
+}
