@@ -185,4 +185,10 @@ public class DocTests
         Assert.False(new Line(new Vector2(50, 50), new Vector2(60, 60)).ConnectSeg(layer));
         Assert.Equal(2, open.Count);
     }
+
+    [Fact]
+    public void LargestContainedRectOfAnEmptyClosedPolyIsEmpty()
+    {
+        Assert.True(new Poly { Closed = true }.LargestContainedRect().Item1.IsEmpty);
+    }
 }

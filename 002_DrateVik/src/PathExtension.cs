@@ -61,6 +61,7 @@ namespace DrateVik
                 gp = (System.Drawing.Drawing2D.GraphicsPath)gp.Clone();
                 gp.Transform( DrawContext.Matrix( dc.Transform ) );
                 dc.Graphics.DrawPath( dc.GetPen(), gp );
+                gp.Dispose();
                 return;
             }
             foreach ( var seg in path.Segments ) seg.Draw( dc );

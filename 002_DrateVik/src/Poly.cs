@@ -922,7 +922,7 @@ namespace DrateVik
 
         public void AddVectors(params Vector2[] vlist)
         {
-            Vector2 prev = vlist[0];
+            Vector2 prev = vlist.FirstOrDefault();
             foreach (var pt in vlist.Skip(1))
             {
                 AddLast(new Line(prev, pt));
@@ -2484,6 +2484,7 @@ namespace DrateVik
                         gp = (GraphicsPath)gp.Clone();
                         gp.Transform(DrawContext.Matrix(dc.Transform));
                         dc.Graphics.DrawPath(dc.GetPen(), gp);
+                        gp.Dispose();
                     }
                 }
                 else
