@@ -191,4 +191,18 @@ public class DocTests
     {
         Assert.True(new Poly { Closed = true }.LargestContainedRect().Item1.IsEmpty);
     }
+
+    [Fact]
+    public void AViewsStyleGoesOverTheDefaults()
+    {
+        var folder = new Folder();
+        folder.Add(Square(0, 0, 10));
+        using (var bitmap = new Bitmap(20, 20))
+        using (var g = Graphics.FromImage(bitmap))
+        {
+            g.Clear(Color.White);
+            folder.Draw(new Unit.RenderContext(new DrawContext(g, new Matrix2(), new Style { LineColor = Color.Red, LineWidth = -3 })));
+            Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(1, 5).ToArgb());
+        }
+    }
 }

@@ -380,7 +380,7 @@ namespace DrateVik {
       /// <summary>Root context of a view</summary>
       public RenderContext(DrawContext dc) {
         DrawContext = dc;
-        Inherited = Style.Default.Merge(dc.Style);
+        Inherited = dc.Style.Merge(Style.Default);
         Style = Inherited;
       }
 
