@@ -276,8 +276,8 @@ namespace DrateVik
                         var m2 = Matrix2.RotateAtMatrix(arc.Rotation, arc.Center, true);
                         dc.Graphics.MultiplyTransform(DrawContext.Matrix(m2), MatrixOrder.Append);
                     }
-                    dc.Graphics.DrawArc(dc.GetPen(), rcBounds.RectangleF(), (float)(arc.StartAngle - arc.Rotation), (float)sweep);
-                    dc.Graphics.Restore(state);
+                    try { dc.Graphics.DrawArc(dc.GetPen(), rcBounds.RectangleF(), (float)(arc.StartAngle - arc.Rotation), (float)sweep); }
+                    finally { dc.Graphics.Restore(state); }
                 }
                 else if (seg is Curve curve)
                 {
