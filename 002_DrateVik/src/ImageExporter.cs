@@ -87,7 +87,8 @@ namespace DrateVik
                 return;
             }
 
-            folder.DrawImage(((double)ExportOptions.Size, (double)ExportOptions.Size)).Save(fileName, format);
+            using (var image = folder.DrawImage(((double)ExportOptions.Size, (double)ExportOptions.Size)))
+                image.Save(fileName, format);
         }
     }
 }
