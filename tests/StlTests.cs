@@ -47,4 +47,21 @@ public class StlTests
         using (File.Open(bin, FileMode.Open, FileAccess.Read, FileShare.Read))
             Assert.Equal(3, STLImporter.OpenStl(bin).Vertices.Count());
     }
+
+    [Fact]
+    public void ObjExportThatCannotOpenItsObjLeavesTheMtlFree()
+    {
+        var square = DocTests.Square(0, 0, 10);
+        square.Style.FillColor = System.Drawing.Color.Red;
+        var folder = new Folder();
+        folder.Add(square);
+        var obj = Temp("busy.obj");
+        File.WriteAllText(obj, "");
+        using (File.Open(obj, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Throws<IOException>(() => new OBJExporter().Export(folder, obj));
+        // once the .obj is free, the export writes both files
+        new OBJExporter().Export(folder, obj);
+        Assert.Contains("f ", File.ReadAllText(obj));
+        Assert.Contains("newmtl m1", File.ReadAllText(Path.ChangeExtension(obj, ".mtl")));
+    }
 }

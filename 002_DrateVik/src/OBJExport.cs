@@ -23,7 +23,8 @@ namespace DrateVik
             swMtl.WriteLine("# WaveFront *.mtl file (generated RenmeRel Extruder)");
             swMtl.WriteLine();
 
-            swObj = new StreamWriter(fileName);
+            try { swObj = new StreamWriter(fileName); }
+            catch { swMtl.Close(); throw; }
             swObj.WriteLine("# WaveFront *.obj file (generated RenmeRel Extruder)");
             swObj.WriteLine();
             swObj.WriteLine("mtllib " + Path.GetFileName(fileNameMtl));

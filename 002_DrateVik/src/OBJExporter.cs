@@ -16,8 +16,8 @@ namespace DrateVik
         public void Export(Folder folder, string fileName)
         {
             var objExport = new OBJExport(fileName);
-            folder.SaveOBJ(objExport);
-            objExport.Finish();
+            try { folder.SaveOBJ(objExport); }
+            finally { objExport.Finish(); }
         }
     }
 
