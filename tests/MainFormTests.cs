@@ -1,5 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using DrateVik;
+using QuavaFen;
 using Xunit;
 
 public class MainFormTests
@@ -15,6 +18,41 @@ public class MainFormTests
             Assert.Equal("DrateVik", form.Text);
             Assert.Equal(new[] { "&File", "&Edit", "&View", "&Tools" },
                 System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<ToolStripItem>(form.MainMenuStrip.Items), i => i.Text)));
+        }
+    }
+
+    [Fact]
+    public void DebugFlagsDialogReleasesItsFormAndMenus()
+    {
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Poly).TypeHandle);   // Poly's flags
+        using (var form = new MainForm())
+        {
+            form.Show();
+            PropertyBrowser dialog = null;
+            var menus = new List<ContextMenuStrip>();
+            var timer = new Timer { Interval = 100 };   // selects each category row, then cancels
+            timer.Tick += (s, e) =>
+            {
+                dialog = Application.OpenForms.OfType<PropertyBrowser>().FirstOrDefault(d => d.Modal);
+                if (dialog == null) return;
+                timer.Stop();
+                var grid = dialog.propertyGrid;
+                var root = grid.SelectedGridItem;
+                while (root.Parent != null) root = root.Parent;
+                foreach (GridItem category in root.GridItems)
+                {
+                    grid.SelectedGridItem = category;
+                    menus.Add(grid.ContextMenuStrip);
+                }
+                dialog.DialogResult = DialogResult.Cancel;
+            };
+            timer.Start();
+            var tools = (ToolStripMenuItem)form.MainMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "&Tools");
+            tools.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "&Debug flags...").PerformClick();
+            timer.Stop();
+            Assert.True(dialog.IsDisposed);
+            Assert.True(menus.Count > 1);
+            Assert.All(menus, m => Assert.True(m.IsDisposed));
         }
     }
 }

@@ -36,6 +36,8 @@ namespace DrateVik
             pb.propertyGrid.SelectedGridItemChanged += propertyGrid_SelectedGridItemChanged;
             DialogResult result = pb.ShowDialog();
             pb.propertyGrid.SelectedGridItemChanged -= propertyGrid_SelectedGridItemChanged;
+            pb.propertyGrid.ContextMenuStrip?.Dispose();
+            pb.Dispose();
             if (result == DialogResult.OK)
             {
                 foreach (DynValueProperty p in currentFlags.Properties.OfType<DynValueProperty>())
@@ -51,6 +53,7 @@ namespace DrateVik
                 return;
             PropertyGrid pg = sender as PropertyGrid;
             GridItem selectedItem = e.NewSelection;
+            pg.ContextMenuStrip?.Dispose();
             if (selectedItem.GridItemType != GridItemType.Category)
             {
                 pg.ContextMenuStrip = null;
