@@ -250,9 +250,11 @@ namespace DrateVik
             {
                 if (!SyncingSelection) using (SyncingSelection.Interlock()) Doc.Selection = new LayerSelection(tree.SelectedItems);
             };
+            ContextMenuStrip nodeMenu = null;     // a node's menu, disposed when the next right-click replaces it
             tree.NodeMouseClick += (s, e) =>
             {
                 var menu = e.Button == MouseButtons.Right && e.Node.Tag != null ? ClassMenu(e.Node.Tag) : null;
+                if (menu != null) { nodeMenu?.Dispose(); nodeMenu = menu; }
                 if (menu?.Items.Count > 0) menu.Show(tree, e.Location);
             };
             var segments = new ToolStripMenuItem("&Segments in Tree") { CheckOnClick = true, Checked = Folder.HitSegments };
