@@ -41,6 +41,18 @@ public class StlTests
     }
 
     [Fact]
+    public void TextStlWithoutANameOrIndentedLoads()
+    {
+        const string facet = "  facet normal 0 0 1\n    outer loop\n      vertex 0 0 0\n      vertex 10 0 0\n      vertex 0 10 0\n    endloop\n  endfacet\n";
+        foreach (var name in new[] { "", " bracket_left" })      // the second's 80 byte header ends in the indent of a vertex
+        {
+            var txt = Temp("named.stl");
+            File.WriteAllText(txt, "solid" + name + "\n" + facet + "endsolid" + name + "\n");
+            Assert.Equal(3, STLImporter.OpenStl(txt).Vertices.Count());
+        }
+    }
+
+    [Fact]
     public void BinaryStlOpenElsewhereForReadingLoads()
     {
         var bin = Binary("shared.stl", 1, 0, 0);

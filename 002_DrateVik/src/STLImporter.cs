@@ -32,8 +32,8 @@ namespace DrateVik
                 sr.Read(buf, 0, 80);
                 header = new string(buf).ToLower();
             }
-            // Textfiles should start with "solid " and never end in "    ", where as that 4 bytes are part of the header of a binary file.
-            if (header.StartsWith("solid ") && !header.EndsWith("    "))
+            // Textfiles start with "solid" (a name may follow) and break a line within 80 bytes; a binary header that starts with "solid" ends in "    " instead.
+            if (header.StartsWith("solid") && (header.Contains("\n") || !header.EndsWith("    ")))
             {
                 return OpenStlText(fileName);
             }
