@@ -344,10 +344,10 @@ namespace QuavaFen {
       : this(center, radius, 0.0, 360, direction) { }
 
     public EllipticalArc(Vector2 startPoint, Vector2 endPoint, double sweepAngle) {
-      sweepAngle = (sweepAngle % 360.0).Fix(PLACES.ANGLE);
+      sweepAngle = (Math.Abs(sweepAngle) == 360.0 ? 360.0 : sweepAngle % 360.0).Fix(PLACES.ANGLE);
       if (sweepAngle.FuzzyEQ(360, EpsilonEndPoint)) {
         if (startPoint.FuzzyEQ(endPoint, 1E-10)) {
-          _EndPoint = _StartPoint = (_StartPoint + _EndPoint) / 2;
+          _EndPoint = _StartPoint = (startPoint + endPoint) / 2;
           _Center = _StartPoint - Vector2.UnitX;
           _Direction = DIR.CCW;
         } else {
@@ -356,6 +356,7 @@ namespace QuavaFen {
           _Center = (_StartPoint + _EndPoint) / 2;
           _Direction = DIR.CW;
         }
+        _XRadius = _YRadius = (StartPoint - Center).Length;
         Fix();
         return;
       }
@@ -1196,7 +1197,7 @@ namespace QuavaFen {
     /// </summary>
     public static EllipticalArc FromEndpointParams(Vector2 startPoint, Vector2 endPoint, double xRadius, double yRadius, double rotation, bool largeArcFlag, bool sweepFlag) {
       var (rx, ry, center, startAngle, sweepAngle) = EndpointParams(startPoint, endPoint, xRadius, yRadius, rotation, largeArcFlag, sweepFlag);
-      return new EllipticalArc(center, rx, ry, startAngle, startAngle + sweepAngle, rotation, sweepFlag ? DIR.CW : DIR.CCW);
+      return new EllipticalArc(center, rx, ry, startAngle.DegToRad(), (startAngle + sweepAngle).DegToRad(), rotation, sweepFlag ? DIR.CW : DIR.CCW, true);
     }
 
     /// <summary>
