@@ -221,7 +221,7 @@ namespace QuavaFen
                             CopySettings(new Line( p, p - Direction.Normalize, LINETYPE.Ray )));
                 case LINETYPE.Ray:
                     return (CopySettings(new Line( StartPoint, p, LINETYPE.Line )),
-                            CopySettings(new Line( p, p + Direction.Normalize, LINETYPE.Infinite )));
+                            CopySettings(new Line( p, p + Direction.Normalize, LINETYPE.Ray )));
             }
 
             return (CopySettings(new Line( StartPoint, p, LINETYPE.Line )),
