@@ -656,9 +656,10 @@ namespace QuavaFen
 
         public override void Transform(Matrix2 mat)
         {
+            var points = Points;
             for (var i = 0; i < 4; i++)
             {
-                this[i] = this[i].TransformPoint(mat);
+                this[i] = points[i].TransformPoint(mat);
             }
 
             Fix();
@@ -1620,7 +1621,7 @@ namespace QuavaFen
                         vmin = ix.Point;
                         nmin = normal.StartPoint;
                     }
-                    if (error < epsilon)
+                    if (errorx < epsilon)
                     {
                         tl = tz;
                     }
