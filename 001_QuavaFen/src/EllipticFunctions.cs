@@ -134,8 +134,8 @@ namespace QuavaFen
             } while (Math.Max(Math.Max(Math.Abs(x), Math.Abs(y)), Math.Abs(z)) > abtol);
             e2 = x*y + y*z + z*x;
             e3 = y*x*z;
-            RF = (1 - 1/10*e2 + 1/14*e3 + 1/24*Math.Pow(e2, 2) - 1/10*e2*e3 - 1/120*Math.Pow(e2, 3) + 1/20*Math.Pow(e3, 2) +
-                  1/16*Math.Pow(e2, 2)*e3)*(1/Math.Sqrt(mu));
+            RF = (1 - 1.0/10*e2 + 1.0/14*e3 + 1.0/24*Math.Pow(e2, 2) - 1.0/10*e2*e3 - 1.0/120*Math.Pow(e2, 3) + 1.0/20*Math.Pow(e3, 2) +
+                  1.0/16*Math.Pow(e2, 2)*e3)*(1/Math.Sqrt(mu));
             return RF;
         }
 
@@ -186,8 +186,8 @@ namespace QuavaFen
             e4 = dely*Math.Pow(delz, 3) + delx*Math.Pow(delz, 3) + delx*dely*Math.Pow(delz, 2) +
                  2*delx*dely*Math.Pow(delz, 2);
             e5 = delx*dely*Math.Pow(delz, 3);
-            lambda = 1 - 3/14*e2 + 1/6*e3 + 1/16*Math.Pow(e2, 2) - 3/22*e4 - 3/44*e2*e3 + 3/26*e5 - 5/208*Math.Pow(e2, 3) +
-                     1/24*Math.Pow(e3, 2) + 3/104*e2*e4 + 1/16*Math.Pow(e2, 2)*e3 - 3/38*(e3*e4 + e2*e5);
+            lambda = 1 - 3.0/14*e2 + 1.0/6*e3 + 1.0/16*Math.Pow(e2, 2) - 3.0/22*e4 - 3.0/44*e2*e3 + 3.0/26*e5 - 5.0/208*Math.Pow(e2, 3) +
+                     1.0/24*Math.Pow(e3, 2) + 3.0/104*e2*e4 + 1.0/16*Math.Pow(e2, 2)*e3 - 3.0/38*(e3*e4 + e2*e5);
             RD = 3*sum + fac*lambda/(mu*Math.Sqrt(mu));
             return RD;
         }
