@@ -142,7 +142,7 @@ namespace QuavaFen {
              where i.UsesSegs(a, b)
              let dist = Math.Min((i.Point - pt).SquaredLength, (i.Point2 - pt).SquaredLength)
              orderby dist
-             select (i, dist)).FirstOrDefault();
+             select (i, dist)).DefaultIfEmpty((null, double.MaxValue)).First();
         }
 
         public override string ToString() { return $"{Itype} @ {(Fuzzy ? "~" : "")}({Point}) with {Ref1} x {Ref2}"; }

@@ -119,7 +119,7 @@ namespace QuavaFen {
 			// to the end tangent at this continues into this, we believe it still progresses 
 			// forward over this because they tangents don't double back, i.e. are not in opposite
 			// directions
-			return PrevLoop.Chord.Inverse
+			return PrevLoop == null || PrevLoop.Chord.Inverse
 				.Dot(new Line(StartPoint, StartPoint + TangentAtT(0).Normalize, LINETYPE.Line)) <= 0;
 		}
 
