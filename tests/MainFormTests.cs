@@ -67,17 +67,18 @@ public class MainFormTests
             Application.DoEvents();
             var node = form.tree.Nodes[0];
             var click = typeof(TreeView).GetMethod("OnNodeMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            // the menus still held by a window (Mono keeps each window in Hwnd.windows)
+            var windows = (System.Collections.Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd")
+                .GetField("windows", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            System.Collections.Generic.List<ContextMenuStrip> Menus() => windows.Values.Cast<object>().Select(h => Control.FromHandle((System.IntPtr)h.GetType().GetProperty("Handle").GetValue(h)))
+                .OfType<ContextMenuStrip>().Where(m => !m.IsDisposed).Distinct().ToList();
+            var earlier = Menus();      // other tests' menus
             for (int i = 0; i < 3; i++)
             {
                 click.Invoke(form.tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 10, 10) });
                 Application.DoEvents();
             }
-            // the menus still held by a window (Mono keeps each window in Hwnd.windows)
-            var windows = (System.Collections.Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd")
-                .GetField("windows", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-            var menus = windows.Values.Cast<object>().Select(h => Control.FromHandle((System.IntPtr)h.GetType().GetProperty("Handle").GetValue(h)))
-                .OfType<ContextMenuStrip>().Where(m => !m.IsDisposed).Distinct().ToList();
-            Assert.Single(menus);
+            Assert.Single(Menus().Except(earlier));
         }
     }
 }
