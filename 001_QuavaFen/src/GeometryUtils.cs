@@ -383,7 +383,7 @@ namespace QuavaFen {
                         }
                     }
                 }
-                if (tPts.First().Key!=0d) tPts.Add(0d, seg.StartPoint);
+                if (tPts.Count==0 || tPts.First().Key!=0d) tPts.Add(0d, seg.StartPoint);
                 if (tPts.Last().Key!=1d) tPts.Add(1d, seg.EndPoint);
 
                 var cutsForSeg = new SortedDictionary<double, SegRef>();
@@ -395,7 +395,7 @@ namespace QuavaFen {
                     p0 = pt.Value;
                 }
 
-                foreach (var i in ixList) {
+                foreach (var i in ixList.Where(x => x.Itype==INTERSECTION.CROSS || x.Itype==INTERSECTION.COINCIDENT || x.Itype==INTERSECTION.TANGENT)) {
                     foreach(PixIndex index in i.GetSegIndexes(seg)) {
                         var r = i.GetRef(index);
                         switch(index.Role) {
