@@ -512,6 +512,7 @@ namespace QuavaFen
                 if(side1 == side2)
                 {
                   JoinSeqs(seqCandidate);
+                  break;
                 }
               }
               if(!matched)  // Still no match
@@ -653,10 +654,10 @@ namespace QuavaFen
                 var far2Angle = (far2Pt - pixCurr.Point).PolarAngle;
                 var far1Diff = Math.Abs(baseAngle - far1Angle);
                 if (far1Diff > 180)
-                  far1Diff -= 180;
+                  far1Diff = 360 - far1Diff;
                 var far2Diff = Math.Abs(baseAngle - far2Angle);
                 if (far2Diff > 180)
-                  far2Diff -= 180;
+                  far2Diff = 360 - far2Diff;
                 if (far1Diff < far2Diff)
                   refStarts.Add(ref1);
                 else
@@ -668,7 +669,7 @@ namespace QuavaFen
           if (loopSeg == null)
           {
             // self matched
-            return ret;         // No continuation
+            break;         // No continuation
           }
           currSeq = loopSeg;
           seqList.Remove(loopSeg);

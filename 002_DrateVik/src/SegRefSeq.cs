@@ -126,6 +126,7 @@ namespace DrateVik
                                     seq2.PixStart = seq2.PixEnd = null;
                                     seq2.Clear();
                                     matched = true;
+                                    break;
                                 }
                             }
                             if (!matched) {
