@@ -54,10 +54,10 @@ namespace QuavaFen {
                             break;
                     }
                     if(forward) {
-                        if(matching.Next == null)
+                        if(matching.Next == null || System.Math.Abs(matching.Next.Id) != segPrimary.Id)
                             break;
                     } else {
-                        if(matching.NextLoop == null)
+                        if(matching.NextLoop == null || System.Math.Abs(matching.NextLoop.Id) != segPrimary.Id)
                             break;
                     }
                 }
@@ -69,11 +69,11 @@ namespace QuavaFen {
             } else {
                 matching = (from s in allOffsetSegments
                             where System.Math.Abs(s.Id) < segPrimary.Id
-                            orderby s.Id
+                            orderby System.Math.Abs(s.Id)
                             select s).LastOrDefault();
 
                 if(matching != null) {
-                    while(System.Math.Abs(matching.NextLoop?.Id ?? 0) == matching.Id)
+                    while(System.Math.Abs(matching.NextLoop?.Id ?? 0) == System.Math.Abs(matching.Id))
                         matching = matching.NextLoop;
 
                     JoinPairs.Add((new SegVertex(segPrimary, 0), new SegVertex(matching, 1)));

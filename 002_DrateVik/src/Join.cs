@@ -55,7 +55,7 @@ namespace DrateVik
                     }
 
                     nextSeg = wholePoly ? seg.Next() : seg.NextLoop();
-                    if (nextSeg == null) break;
+                    if (nextSeg == null || Math.Abs(nextSeg.Id) != segPrimary.Id) break;
                 }
 
 
@@ -66,10 +66,10 @@ namespace DrateVik
                 return;
             }
 
-            startSeg = offsetLayer.Segments().Where(s => Math.Abs(s.Id) < segPrimary.Id).OrderBy(s => s.Id).LastOrDefault();
+            startSeg = offsetLayer.Segments().Where(s => Math.Abs(s.Id) < segPrimary.Id).OrderBy(s => Math.Abs(s.Id)).LastOrDefault();
             if (startSeg != null)
             {
-                while (Math.Abs(startSeg.NextLoop()?.Id ?? 0) == startSeg.Id)
+                while (Math.Abs(startSeg.NextLoop()?.Id ?? 0) == Math.Abs(startSeg.Id))
                 {
                     startSeg = startSeg.NextLoop();
                 }
