@@ -9,7 +9,7 @@ using Xunit;
 
 public class IoTests
 {
-    static string Temp(string name) => Path.Combine(Path.GetTempPath(), "iotest_" + name);
+    internal static string Temp(string name) => Path.Combine(Path.GetTempPath(), "iotest_" + name);
 
     /// <summary>A DXF file from whitespace separated code/value pairs; '~' stands for a space in values</summary>
     static string Dxf(string name, string pairs)

@@ -9,7 +9,7 @@ using System.Xml.Linq;
 using QuavaFen;
 using Xunit;
 
-// Settings, property grid converters and editors, undo and XML persistence (001_QuavaFen)
+// Settings, property grid converters and editors and XML persistence (001_QuavaFen)
 public class SettingsTests
 {
     public class Sample
@@ -109,30 +109,5 @@ public class SettingsTests
         var set = new AttributeSet();
         set.LoadXml(node);
         Assert.Equal(RefreshProperties.Repaint, set.Refresh);
-    }
-
-    class Client : IUndoClient
-    {
-        public int Doc;
-        public bool DocChanged { get; set; }
-        public UndoState SaveUndo() => new UndoState { Doc = new XElement("Doc", Doc) };
-        public void LoadUndo(UndoState state) => Doc = (int)state.Doc;
-    }
-
-    [Fact]
-    public void UndoRestoresAStateTrimmedAway()
-    {
-        var client = new Client();
-        var queue = new UndoQueue(client) { UndoLevels = 2 };
-        queue.ResetUndoState();
-        queue.AddUndo();
-        var state = queue.GetState();
-        for (int i = 1; i <= 3; i++)
-        {
-            client.Doc = i;
-            queue.AddUndo();
-        }
-        queue.RestoreState(state);
-        Assert.False(queue.DoUndoEnable);
     }
 }

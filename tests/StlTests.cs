@@ -8,12 +8,10 @@ using Xunit;
 // STL import (STLImporter) and the OBJ export's files
 public class StlTests
 {
-    static string Temp(string name) => Path.Combine(Path.GetTempPath(), "stltest_" + name);
-
     /// <summary>A binary STL of one facet in the plane x = 0, with the given stored normal</summary>
     static string Binary(string name, float nx, float ny, float nz)
     {
-        var path = Temp(name);
+        var path = IoTests.Temp(name);
         using (var w = new BinaryWriter(File.Create(path)))
         {
             w.Write(Encoding.ASCII.GetBytes("facet".PadRight(80)));
@@ -35,7 +33,7 @@ public class StlTests
         var stored = Normal(Binary("stored.stl", 1, 0, 0));
         Assert.True(stored.FuzzyEQ(recomputed), stored.ToString());
 
-        var txt = Temp("stored_text.stl");
+        var txt = IoTests.Temp("stored_text.stl");
         File.WriteAllText(txt, "solid t\nfacet normal 1 0 0\nouter loop\nvertex 0 0 0\nvertex 0 10 0\nvertex 0 0 10\nendloop\nendfacet\nendsolid t\n");
         Assert.True(Normal(txt).FuzzyEQ(recomputed), Normal(txt).ToString());
     }
@@ -46,7 +44,7 @@ public class StlTests
         const string facet = "  facet normal 0 0 1\n    outer loop\n      vertex 0 0 0\n      vertex 10 0 0\n      vertex 0 10 0\n    endloop\n  endfacet\n";
         foreach (var name in new[] { "", " bracket_left" })      // the second's 80 byte header ends in the indent of a vertex
         {
-            var txt = Temp("named.stl");
+            var txt = IoTests.Temp("named.stl");
             File.WriteAllText(txt, "solid" + name + "\n" + facet + "endsolid" + name + "\n");
             Assert.Equal(3, STLImporter.OpenStl(txt).Vertices.Count());
         }
@@ -67,7 +65,7 @@ public class StlTests
         square.Style.FillColor = System.Drawing.Color.Red;
         var folder = new Folder();
         folder.Add(square);
-        var obj = Temp("busy.obj");
+        var obj = IoTests.Temp("busy.obj");
         File.WriteAllText(obj, "");
         using (File.Open(obj, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             Assert.Throws<IOException>(() => new OBJExporter().Export(folder, obj));

@@ -95,6 +95,16 @@ public class UiTests
         client.Doc = 7;
         queue.AddUndo();
         Assert.False(queue.DoRedoEnable);
+
+        // a state that later steps trimmed away empties the list when restored
+        var state = queue.GetState();
+        for (int i = 1; i <= 3; i++)
+        {
+            client.Doc = i;
+            queue.AddUndo();
+        }
+        queue.RestoreState(state);
+        Assert.False(queue.DoUndoEnable);
     }
 
     [Fact]
