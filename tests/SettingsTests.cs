@@ -9,7 +9,7 @@ using System.Xml.Linq;
 using QuavaFen;
 using Xunit;
 
-// Settings, property grid converters and editors and XML persistence (001_QuavaFen)
+// Settings, property grid converters and editors and XML persistence (QuavaFen)
 public class SettingsTests
 {
     public class Sample
