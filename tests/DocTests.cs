@@ -7,7 +7,7 @@ using DrateVik;
 using QuavaFen;
 using Xunit;
 
-// The document model (issue 5), through Layer and Poly
+// The document model, through Layer and Poly
 public class DocTests
 {
     internal static Poly Square(double x0, double y0, double size) =>

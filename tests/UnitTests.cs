@@ -5,7 +5,7 @@ using DrateVik;
 using QuavaFen;
 using Xunit;
 
-// The parametric units (issue 6), added the way the program adds them: Layer.Add(UnitKind)
+// The parametric units, added the way the program adds them: Layer.Add(UnitKind)
 public class UnitTests
 {
     static Unit AddInto(Layer.UnitKind kind, out Folder folder)
