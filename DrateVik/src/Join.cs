@@ -7,11 +7,11 @@ namespace DrateVik
 {
     public class Join
     {
-        public readonly List<(PointVertex vtOrigin, PointVertex vtPair)> JoinPairs;
+        public readonly List<(SegVertex vtOrigin, SegVertex vtPair)> JoinPairs;
                    
         public Join(Segment segPrimary, Layer offsetLayer)
         {
-            this.JoinPairs = new List<(PointVertex vtOrigin, PointVertex vtPair)>();
+            this.JoinPairs = new List<(SegVertex vtOrigin, SegVertex vtPair)>();
 
             if (offsetLayer == null || offsetLayer.Count == 0) return;
 
@@ -43,13 +43,13 @@ namespace DrateVik
                     switch (direction)
                     {
                         case 0:
-                            this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(seg, 0d)));
+                            this.JoinPairs.Add((new SegVertex(segPrimary, 0d), new SegVertex(seg, 0d)));
                             break;
                         case 1:
-                            this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(seg, 0d)));
+                            this.JoinPairs.Add((new SegVertex(segPrimary, 0d), new SegVertex(seg, 0d)));
                             break;
                         case 2:
-                            this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(seg, 0d)));
+                            this.JoinPairs.Add((new SegVertex(segPrimary, 1d), new SegVertex(seg, 0d)));
                             break;
                             
                     }
@@ -61,7 +61,7 @@ namespace DrateVik
 
                 if (segPrimary.NextLoop() == null)
                 {
-                    this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(seg, 1d)));
+                    this.JoinPairs.Add((new SegVertex(segPrimary, 1d), new SegVertex(seg, 1d)));
                 }
                 return;
             }
@@ -74,10 +74,10 @@ namespace DrateVik
                     startSeg = startSeg.NextLoop();
                 }
 
-                this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(startSeg, 1d)));
+                this.JoinPairs.Add((new SegVertex(segPrimary, 0d), new SegVertex(startSeg, 1d)));
                 if (segPrimary.NextLoop() == null)
                 {
-                    this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(startSeg, 1d)));
+                    this.JoinPairs.Add((new SegVertex(segPrimary, 1d), new SegVertex(startSeg, 1d)));
                 }
                 return;
             }
@@ -87,7 +87,7 @@ namespace DrateVik
                 int maxId = offsetLayer.Segments().Max(s => s.Id);
                 Segment lastSeg = offsetLayer.Segments().Last(s => s.Id == maxId);
 
-                this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(lastSeg, 1d)));
+                this.JoinPairs.Add((new SegVertex(segPrimary, 0d), new SegVertex(lastSeg, 1d)));
                 return;
             }
 
@@ -95,17 +95,17 @@ namespace DrateVik
             {
                 startSeg = offsetLayer.PolyUnits().First().Last;
 
-                this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(startSeg, 1d)));
-                this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(startSeg, 1d)));
+                this.JoinPairs.Add((new SegVertex(segPrimary, 0d), new SegVertex(startSeg, 1d)));
+                this.JoinPairs.Add((new SegVertex(segPrimary, 1d), new SegVertex(startSeg, 1d)));
                 return;
             }
 
             startSeg = offsetLayer.PolyUnits().First().First;
 
-            this.JoinPairs.Add((new PointVertex(segPrimary, 0d), new PointVertex(startSeg, 0d)));
+            this.JoinPairs.Add((new SegVertex(segPrimary, 0d), new SegVertex(startSeg, 0d)));
             
             if(segPrimary.NextLoop()==null)
-                this.JoinPairs.Add((new PointVertex(segPrimary, 1d), new PointVertex(startSeg, 0d)));            
+                this.JoinPairs.Add((new SegVertex(segPrimary, 1d), new SegVertex(startSeg, 0d)));            
 
             
         }
@@ -133,8 +133,8 @@ namespace DrateVik
             {
                 foreach (var join1 in join.JoinPairs)
                 {
-                    PointVertex vtOrigin = join1.vtOrigin;
-                    PointVertex vtPair = join1.vtPair;
+                    SegVertex vtOrigin = join1.vtOrigin;
+                    SegVertex vtPair = join1.vtPair;
 
                     Line seg = new Line(vtOrigin.Point, vtPair.Point, LINETYPE.NYET) { Id = vtOrigin.Seg.Id };
                     poly.AddLast(seg);

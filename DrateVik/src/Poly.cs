@@ -893,7 +893,7 @@ namespace DrateVik
             }
         }
 
-        public IEnumerable<PointVertex> Vertices()
+        public IEnumerable<SegVertex> Vertices()
         {
             foreach (var seg in Segments)
             {
@@ -1124,7 +1124,7 @@ namespace DrateVik
             var verts = Vertices().OrderBy(v => v.Point).ToList();
             while (true)
             {
-                PointVertex v;
+                SegVertex v;
                 if (hull == null)
                 {
                     v = verts.First();
@@ -2281,7 +2281,7 @@ namespace DrateVik
             }
         }
 
-        public void RoundCorner(PointVertex vertex, T radius)
+        public void RoundCorner(SegVertex vertex, T radius)
         {
             if (radius <= 0.001)
             {
@@ -2366,7 +2366,7 @@ namespace DrateVik
             }
         }
 
-        public static bool FilletCorner(PointVertex vertexCorner, T radius)
+        public static bool FilletCorner(SegVertex vertexCorner, T radius)
         {
             switch (vertexCorner.VertexType)
             {
@@ -3681,7 +3681,7 @@ namespace DrateVik
             }
         }
 
-        static void GapFill(Poly offsetPoly, PointVertex vPrimary, DIR dir, bool phantom, LineJoin lineJoin, T miterLimit)
+        static void GapFill(Poly offsetPoly, SegVertex vPrimary, DIR dir, bool phantom, LineJoin lineJoin, T miterLimit)
         {
             if (miterLimit < 1)
             {
@@ -3733,7 +3733,7 @@ namespace DrateVik
             }
         }
 
-        static void GapFillRound(Poly offsetPoly, PointVertex vPrimary, DIR dir, Segment seg1, Segment seg2)
+        static void GapFillRound(Poly offsetPoly, SegVertex vPrimary, DIR dir, Segment seg1, Segment seg2)
         {
             var arc = new EllipticalArc(vPrimary.Point, seg1.EndPoint, seg2.StartPoint, dir) { Id = -seg1.Id };
             offsetPoly.AddAfter(seg1, arc);
@@ -3745,7 +3745,7 @@ namespace DrateVik
             offsetPoly.AddAfter(seg1, line);
         }
 
-        static void GapFillMiter(Poly offsetPoly, PointVertex vPrimary, DIR dir, T miterLimit, Segment seg1, Segment seg2)
+        static void GapFillMiter(Poly offsetPoly, SegVertex vPrimary, DIR dir, T miterLimit, Segment seg1, Segment seg2)
         {
             if (seg1.Phantom || seg2.Phantom)
             {

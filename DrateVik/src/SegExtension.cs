@@ -136,7 +136,7 @@ namespace DrateVik
 
         #region vertices
 
-        public static PointVertex PointVertex(this Segment seg, double t) => new PointVertex(seg, t);
+        public static SegVertex PointVertex(this Segment seg, double t) => new SegVertex(seg, t);
 
         public static ControlVertex EndVertex(this Segment seg) => new ControlVertex(ControlTypes.Translate, ControlIcons.Diamond, () => seg.EndPoint, (v) =>
         {
@@ -157,7 +157,7 @@ namespace DrateVik
         /// Vertices for hit testing, drawing, and moving
         /// </summary>
         /// <returns></returns>
-        public static IEnumerable<PointVertex> Vertices(this Segment seg)
+        public static IEnumerable<SegVertex> Vertices(this Segment seg)
         {
             yield return PointVertex(seg, 0.0);
             foreach (var v in seg.DerivativePointsT().Where(t => !seg.TisStart(t) && !seg.TisEnd(t)).Select(t => PointVertex(seg, t))) yield return v;
