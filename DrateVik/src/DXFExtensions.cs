@@ -25,8 +25,8 @@ namespace DrateVik
             var style = poly.LayeredStyle();
             var shown = style.Merge(Style.Default); // what is drawn: unset colours are the defaults'
             if (!shown.Visible || !shown.FillStyleEnabled && !shown.LineStyleEnabled) return;
-            var render = poly.Count > 1 && poly.IsConnected() && poly.Segments.All(s => fl(s));
-            if (render && DXFio.WritePreferences.PolylineMode == PolylineModes.Polyline)
+            var asPolyline = poly.Count > 1 && poly.IsConnected() && poly.Segments.All(s => IsPolylineSegment(s));
+            if (asPolyline && DXFio.WritePreferences.PolylineMode == PolylineModes.Polyline)
             {
                 var plineBase = new DXFPolyline
                 {
@@ -56,7 +56,7 @@ namespace DrateVik
                 plineBase.Closed = poly.Closed;
                 dxf.AddEntity(plineBase, DXFWriter.LayerName(poly.RootLayer), style);
             }
-            else if (render && DXFio.WritePreferences.PolylineMode == PolylineModes.LWPolyline)
+            else if (asPolyline && DXFio.WritePreferences.PolylineMode == PolylineModes.LWPolyline)
             {
                 var plineBase = new DXFLWPolyline
                 {
@@ -197,7 +197,7 @@ namespace DrateVik
             }
         }
 
-        internal static bool fl(Segment seg)
+        internal static bool IsPolylineSegment(Segment seg)
         {
             if (seg is Line) return true;
             if (!(seg is EllipticalArc arc)) return false;
