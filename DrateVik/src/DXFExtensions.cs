@@ -163,13 +163,13 @@ namespace DrateVik
             }
         }
 
-        public static void SaveDXF(this Curve Curve, DXFWriter dxf)
+        public static void SaveDXF(this Curve curve, DXFWriter dxf)
         {
             if (DXFio.WritePreferences.SaveCurvesAsLines)
             {
-                var lines = Curve.CurvesToLines(Curve.Poly().Folder.CurveSegmentLength);
-                var tempLayer = Curve.Poly().Layer.CloneSettings();
-                var temp = Curve.Poly().CloneSettings();
+                var lines = curve.CurvesToLines(curve.Poly().Folder.CurveSegmentLength);
+                var tempLayer = curve.Poly().Layer.CloneSettings();
+                var temp = curve.Poly().CloneSettings();
                 temp.AddRange(lines);
                 tempLayer.Add(temp);
                 foreach (var l in lines) l.SaveDXF(dxf);
@@ -180,7 +180,7 @@ namespace DrateVik
                 {
                     SplineFlags = 8,
                     SplineCurveDegree = 3,
-                    ControlPoints = Curve.Points.Select(p => (Vector3) p).ToArray(),
+                    ControlPoints = curve.Points.Select(p => (Vector3) p).ToArray(),
                     Knots = new DXFKnot[8]
                 };
                 for (var i = 0; i < 4; i++)
@@ -193,7 +193,7 @@ namespace DrateVik
                     {
                         Value = 1
                     };
-                AddEntity(dxf, Curve, spline);
+                AddEntity(dxf, curve, spline);
             }
         }
 
