@@ -32,7 +32,6 @@ namespace DrateVik
                 {
                     Vertexes = new DXFItemList<DXFVertex>()
                 };
-                var number = 0;
                 foreach (var seg in poly.Segments)
                 {
                     var vertex = new DXFVertex
@@ -42,7 +41,6 @@ namespace DrateVik
                     if (seg is EllipticalArc arc) vertex.Bulge = Math.Tan(Math2.DegToRad(arc.SweepAngle / 4.0));
                     vertex.LayerName = DXFWriter.LayerName(poly.RootLayer);
                     plineBase.Vertexes.Add(vertex);
-                    number++;
                 }
                 if (!poly.Closed)
                 {
