@@ -17,8 +17,8 @@ namespace DrateVik
       if (block != null)
         return block;
 
-      var blockRecords = Root.FindOrCreate(SectionNames.TABLES) as DXFTables;
-      var blockRecordTable = blockRecords.FindOrCreate("BLOCK_RECORD") as DXFBlockRecordTable;
+      var tables = Root.FindOrCreate(SectionNames.TABLES) as DXFTables;
+      var blockRecordTable = tables.FindOrCreate("BLOCK_RECORD") as DXFBlockRecordTable;
       var blockRecord = blockRecordTable.FindOrCreate(name);
 
       block = new DXFBlock();
