@@ -513,8 +513,8 @@ namespace DrateVik
         {
             List<DXFToken> tokens = new List<DXFToken>();
 
-            string TypeName = null;
-            string ItemName = null;
+            string typeName = null;
+            string itemName = null;
             DXFItem item = null;
 
             DXFTypeAttribute tAttr = null;
@@ -525,14 +525,14 @@ namespace DrateVik
             {
                 item = new DXFSections();
                 tAttr = Reflection2.GetCustomAttribute<DXFTypeAttribute>(item.GetType());
-                TypeName = tAttr.TypeName;
+                typeName = tAttr.TypeName;
                 children = GetTypeAttrMap(item.GetType()).Find(i => i.codeAttr.Code == -1);
             }
             else
             {
                 // get (code 0)
                 DXFToken tt = rdr.NextToken();
-                TypeName = (string)tt.Value;
+                typeName = (string)tt.Value;
                 tokens.Add(tt); // 0
             }
 
@@ -545,8 +545,8 @@ namespace DrateVik
 
                 if ( t.Code != 0  )
                 {
-                    if (ItemName == null && t.Code == 2)
-                        ItemName = (string)t.Value;
+                    if (itemName == null && t.Code == 2)
+                        itemName = (string)t.Value;
 
                     tokens.Add(rdr.NextToken());
                     continue;
@@ -572,9 +572,9 @@ namespace DrateVik
                             }
                             continue;
                         }
-                        else if (String.Compare(map.TypeName, TypeName, true) == 0)
+                        else if (String.Compare(map.TypeName, typeName, true) == 0)
                         {
-                            if (String.IsNullOrEmpty(map.ItemName) || String.Compare(map.ItemName, ItemName, true) == 0)
+                            if (String.IsNullOrEmpty(map.ItemName) || String.Compare(map.ItemName, itemName, true) == 0)
                             {
                                 tAttr = map;
                                 break;
@@ -587,8 +587,8 @@ namespace DrateVik
 
                     item = (DXFItem)Activator.CreateInstance(tAttr == null ? typeof(DXFUnknown) : tAttr.ItemType);
                     item.Tokens = new LList<DXFToken>(tokens);
-                    item.Name = ItemName;
-                    item.TypeName = TypeName;
+                    item.Name = itemName;
+                    item.TypeName = typeName;
 
                     var tt = item.Tokens.First;
 
