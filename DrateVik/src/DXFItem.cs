@@ -15,13 +15,13 @@ namespace DrateVik
         public DXFItem()
         {
             Handle = NextHandle++;
-            var DXFTypeAttr = GetType().GetCustomAttribute<DXFTypeAttribute>();
+            var typeAttr = GetType().GetCustomAttribute<DXFTypeAttribute>();
 
-            if (DXFTypeAttr != null && !DXFTypeAttr.TypeName.Contains(":")) 
+            if (typeAttr != null && !typeAttr.TypeName.Contains(":")) 
             {
-                TypeName = DXFTypeAttr.TypeName;
-                if (!String.IsNullOrEmpty(DXFTypeAttr.ItemName)) Name = DXFTypeAttr.ItemName;
-                Version  = DXFTypeAttr.Version;
+                TypeName = typeAttr.TypeName;
+                if (!String.IsNullOrEmpty(typeAttr.ItemName)) Name = typeAttr.ItemName;
+                Version  = typeAttr.Version;
             }else
             {
                 TypeName = "UNKNOWN";
@@ -490,23 +490,23 @@ namespace DrateVik
             }
         }
 
-        private static void BackFillCount(DXFItem item, object o, List<ItemPropData> pdlist, int CountCode, int Count)
+        private static void BackFillCount(DXFItem item, object o, List<ItemPropData> pdlist, int countCode, int count)
         {
-            if (CountCode == 0)
+            if (countCode == 0)
                 return;
-            pdlist.Find(i => i.codeAttr.Code == CountCode).pi.SetValue(o, Count, null);
+            pdlist.Find(i => i.codeAttr.Code == countCode).pi.SetValue(o, count, null);
 
             var t = item.Tokens.Last;
 
             while (t != null)
             {
-                if (t.Code == CountCode)
+                if (t.Code == countCode)
                     break;
                 t = t.Previous;
             }
 
             if (t != null)
-                t.Value = Count;
+                t.Value = count;
         }
 
         public static DXFItem Read(IDXFReader rdr, DXFItem parent)
