@@ -80,7 +80,7 @@ namespace DrateVik
                             break;
 
                         case DXFCodeTypes.Bool:
-                            _Value = int.Parse(str, Conversion.InvariantCulture) != 0 ? true : false;
+                            _Value = int.Parse(str, Conversion.InvariantCulture) != 0;
                             break;
 
                         default:
@@ -199,7 +199,7 @@ namespace DrateVik
 
         public static Type TypeOfCode(int code)
         {
-            switch (DXFToken.CodeTypeOfCode(code))
+            switch (CodeTypeOfCode(code))
             {
                 case DXFCodeTypes.String:
                 case DXFCodeTypes.Comment:
