@@ -87,7 +87,7 @@ namespace DrateVik
                 return;
             }
 
-            using (var image = folder.DrawImage(((double)ExportOptions.Size, (double)ExportOptions.Size)))
+            using (var image = folder.DrawImage((ExportOptions.Size, ExportOptions.Size)))
                 image.Save(fileName, format);
         }
     }
