@@ -92,12 +92,12 @@ namespace DrateVik
             LineTo(to.TransformPoint(xform));
         }
 
-        public void Arc(Vector2 from, Vector2 to, double XRadius, double YRadius,
+        public void Arc(Vector2 from, Vector2 to, double xRadius, double yRadius,
             double rotation, bool largeArc, bool sweep)
         {
             MoveTo(from.TransformPoint(xform));
             ArcTo(
-                XRadius, YRadius, rotation, largeArc, sweep,
+                xRadius, yRadius, rotation, largeArc, sweep,
                 to.TransformPoint(xform));
         }
 

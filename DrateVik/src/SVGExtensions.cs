@@ -78,9 +78,9 @@ namespace DrateVik
                 foreach (var seg in new Segment[] { first, last })
                     if (seg != null)
                     {
-                        var HalfArc = (EllipticalArc)seg;
-                        svg.Arc(HalfArc.StartPoint, HalfArc.EndPoint, HalfArc.XRadius, HalfArc.YRadius,
-                            -HalfArc.Rotation, Math.Abs(HalfArc.SweepAngle) >= 180, HalfArc.Direction == DIR.CW);
+                        var halfArc = (EllipticalArc)seg;
+                        svg.Arc(halfArc.StartPoint, halfArc.EndPoint, halfArc.XRadius, halfArc.YRadius,
+                            -halfArc.Rotation, Math.Abs(halfArc.SweepAngle) >= 180, halfArc.Direction == DIR.CW);
                     }
             }
             else
