@@ -4,7 +4,7 @@ using QuavaFen;
 namespace DrateVik
 {
     /// <summary>
-    /// Exports code to an SVG layer
+    /// Exports a layer to an SVG file
     /// </summary>
     public class SVGExporter : ILayerExporter, IFilterProvider
     {
