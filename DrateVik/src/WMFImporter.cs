@@ -33,8 +33,7 @@ namespace DrateVik
 
         public Folder Import(string fileName)
         {
-            WMFReader R = new WMFReader();
-            return R.LoadFile(fileName);
+            return new WMFReader().LoadFile(fileName);
         }
     }
 }
