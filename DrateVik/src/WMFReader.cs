@@ -233,23 +233,23 @@ namespace DrateVik
                 {
                     var rect = new Rect2((dataArray[3], dataArray[2]), (dataArray[1], dataArray[0]));
                     FinishPoly();
-                    Poly roundRect;
+                    Poly shape;
                     switch (recordType)
                     {
                         case EmfPlusRecordType.WmfEllipse:
-                            roundRect = new Poly(new EllipticalArc(rect));
+                            shape = new Poly(new EllipticalArc(rect));
                             break;
                         default:
-                            roundRect = new Poly(rect);
+                            shape = new Poly(rect);
                             break;
                     }
 
                     var m = new Matrix2();
                     m.Scale((scaleX, scaleY));
-                    roundRect.Transform(m);
-                    SetupPoly(roundRect);
-                    roundRect.Closed = true;
-                    pathLayer.Add(roundRect);
+                    shape.Transform(m);
+                    SetupPoly(shape);
+                    shape.Closed = true;
+                    pathLayer.Add(shape);
                 }
                     break;
                 case EmfPlusRecordType.WmfRoundRect:
