@@ -697,7 +697,7 @@ namespace DrateVik
     public class DXFPoint : DXFEntity
     {
         [DXFCode(100, true, 0), DefaultValue("AcDbPoint")]
-        public string SubClassVertex { get; set; }
+        public string SubClassPoint { get; set; }
 
         [DXFCode(10, true, 0)]
         public Vector3 Location { get; set; }
