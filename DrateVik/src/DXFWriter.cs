@@ -88,7 +88,7 @@ namespace DrateVik
 
         public void DoEntities()
         {
-            ((Layer) folder).SaveDXF(this);
+            folder.SaveDXF(this);
         }
     }
 }
