@@ -126,9 +126,9 @@ namespace DrateVik
         {
             if (this is DXFSection) return 0;
 
-            var code = GetTypeAttrMap(this.GetType()).FirstOrDefault(pd => pd.codeAttr.Code == 5);
+            var handleProp = GetTypeAttrMap(this.GetType()).FirstOrDefault(pd => pd.codeAttr.Code == 5);
 
-            if (code != null)
+            if (handleProp != null)
                 return Handle;
 
             return -1;
@@ -262,7 +262,7 @@ namespace DrateVik
 
             var clslist = GetTypeAttrMap(type);
 
-            bool[] flags = new bool[clslist.Count];
+            bool[] assigned = new bool[clslist.Count];
 
             var t = start;
 
@@ -280,7 +280,7 @@ namespace DrateVik
 
                     found = true;
 
-                    if (!flags[j])
+                    if (!assigned[j])
                         break;
 
                     j++;
@@ -299,7 +299,7 @@ namespace DrateVik
                     continue;
                 }
 
-                flags[j] = true;
+                assigned[j] = true;
 
                 dynamic v;
 
@@ -343,12 +343,12 @@ namespace DrateVik
             }
 
             if (!typeof(DXFItem).IsAssignableFrom(type))
-                if (Array.FindIndex(flags, f => f) < 0)
+                if (Array.FindIndex(assigned, f => f) < 0)
                     return false;
 
             for (int j = 0; j < clslist.Count; j++)
             {
-                if ( !flags[j] && clslist[j].defValue != null)
+                if ( !assigned[j] && clslist[j].defValue != null)
                     clslist[j].pi.SetValue(o, clslist[j].defValue, null);
             }
 
@@ -408,25 +408,25 @@ namespace DrateVik
             }
         }
 
-        internal static void TokenizeElement(object o, Type type, DXFItem item, ItemPropData b )
+        internal static void TokenizeElement(object o, Type type, DXFItem item, ItemPropData pd )
         {
             if (type == typeof(Vector3))
             {
-                if (!b.codeAttr.Required)
+                if (!pd.codeAttr.Required)
                 {
                     if (((Vector3)o).IsZero)
                         return;
                 }
-                item.Put(b.codeAttr.Code, o);
+                item.Put(pd.codeAttr.Code, o);
             }
             else if (type == typeof(Vector2))
             {
-                if (!b.codeAttr.Required)
+                if (!pd.codeAttr.Required)
                 {
                     if (((Vector2)o).IsZero)
                         return;
                 }
-                item.Put(b.codeAttr.Code, o);
+                item.Put(pd.codeAttr.Code, o);
             }
             else if (type.IsClass && type != typeof(string))
             {
@@ -434,18 +434,18 @@ namespace DrateVik
             }
             else
             {
-                if (!b.codeAttr.Required)
+                if (!pd.codeAttr.Required)
                 {
-                    if (b.defValue != null && b.defValue.Equals(o))
+                    if (pd.defValue != null && pd.defValue.Equals(o))
                         return;
 
-                    if (!type.IsGenericType && o.Equals(DXFToken.DefaultValueOfCode(b.codeAttr.Code)))
+                    if (!type.IsGenericType && o.Equals(DXFToken.DefaultValueOfCode(pd.codeAttr.Code)))
                     {
                         return;
                     }
                 }
 
-                item.Put(b.codeAttr.Code, o);
+                item.Put(pd.codeAttr.Code, o);
             }
         }
 
@@ -453,15 +453,15 @@ namespace DrateVik
         {
             var clslist = GetTypeAttrMap(o.GetType());
 
-            foreach (var b in clslist)
+            foreach (var pd in clslist)
             {
-                dynamic v = b.pi.GetValue(o, null);
+                dynamic v = pd.pi.GetValue(o, null);
 
                 if (v != null)
                 {
-                    if (b.codeAttr.Code == -1)
+                    if (pd.codeAttr.Code == -1)
                     {
-                        BackFillCount(item, o, clslist, b.codeAttr.CountCode, v.Count);
+                        BackFillCount(item, o, clslist, pd.codeAttr.CountCode, v.Count);
 
                         foreach (DXFItem i in v)
                         {
@@ -470,20 +470,20 @@ namespace DrateVik
                     }
                     else
                     {
-                        if (b.pi.PropertyType.IsArray)
+                        if (pd.pi.PropertyType.IsArray)
                         {
-                            var elementType = b.pi.PropertyType.GetElementType();
+                            var elementType = pd.pi.PropertyType.GetElementType();
                             int len = v.Length;
 
-                            if (b.codeAttr.CountCode != 0)
-                                BackFillCount(item, o, clslist, b.codeAttr.CountCode, len);
+                            if (pd.codeAttr.CountCode != 0)
+                                BackFillCount(item, o, clslist, pd.codeAttr.CountCode, len);
 
                             for (int j = 0; j < len; j++)
-                                TokenizeElement(v[j], elementType, item, b);
+                                TokenizeElement(v[j], elementType, item, pd);
                         }
                         else
                         {
-                            TokenizeElement(v, b.pi.PropertyType, item, b);
+                            TokenizeElement(v, pd.pi.PropertyType, item, pd);
                         }
                     }
                 }
@@ -654,10 +654,10 @@ namespace DrateVik
                 }
             }
 
-            var atts = Reflection2.GetCustomAttribute<DXFTypeAttribute>(GetType());
+            var typeAttr = Reflection2.GetCustomAttribute<DXFTypeAttribute>(GetType());
 
-            if( atts != null && !atts.TerminatorIsItem && !String.IsNullOrEmpty(atts.Terminator))
-                new DXFToken(0, atts.Terminator).Write(dxf);
+            if( typeAttr != null && !typeAttr.TerminatorIsItem && !String.IsNullOrEmpty(typeAttr.Terminator))
+                new DXFToken(0, typeAttr.Terminator).Write(dxf);
         }
 
         protected virtual void OnCreate(IDXFReader rdr)
