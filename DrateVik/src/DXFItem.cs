@@ -57,12 +57,12 @@ namespace DrateVik
 
                     foreach (var t in AllTypes)
                     {
-                        var TypeCodes = t.GetCustomAttributes(typeof(DXFTypeAttribute), false) as DXFTypeAttribute[];
+                        var typeAttrs = t.GetCustomAttributes(typeof(DXFTypeAttribute), false) as DXFTypeAttribute[];
 
-                        if (TypeCodes != null && TypeCodes.Length > 0)
+                        if (typeAttrs != null && typeAttrs.Length > 0)
                         {
-                            TypeCodes[0].ItemType = t;
-                            _ItemTypeMap.Add(TypeCodes[0]);
+                            typeAttrs[0].ItemType = t;
+                            _ItemTypeMap.Add(typeAttrs[0]);
                         }
                     }
                 }
