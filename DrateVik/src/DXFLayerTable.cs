@@ -11,9 +11,9 @@ namespace DrateVik
 
     public DXFLayer this[string name] => Layers.Find(name);
 
-    public DXFLayer FindOrCreate(string type)
+    public DXFLayer FindOrCreate(string name)
     {
-      return FindOrCreateType<DXFLayer>(Layers, type, this);
+      return FindOrCreateType<DXFLayer>(Layers, name, this);
     }
   }
 

@@ -11,9 +11,9 @@ namespace DrateVik
 
     public DXFLinetype this[string name] => Linetypes.Find(name);
 
-    public DXFLinetype FindOrCreate(string type)
+    public DXFLinetype FindOrCreate(string name)
     {
-      return FindOrCreateType<DXFLinetype>(Linetypes, type, this);
+      return FindOrCreateType<DXFLinetype>(Linetypes, name, this);
     }
   }
 

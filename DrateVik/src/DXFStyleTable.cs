@@ -11,9 +11,9 @@ namespace DrateVik
 
     public DXFStyle this[string name] => Styles.Find(name);
 
-    public DXFStyle FindOrCreate(string type)
+    public DXFStyle FindOrCreate(string name)
     {
-      return FindOrCreateType<DXFStyle>(Styles, type, this);
+      return FindOrCreateType<DXFStyle>(Styles, name, this);
     }
   }
 
