@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using QuavaFen;
 using static QuavaFen.FMDef;
-using static DrateVik.DrateVikDef;
 
 namespace DrateVik
 {

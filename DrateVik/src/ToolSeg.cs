@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Forms;
 using QuavaFen; 
 using static QuavaFen.FMDef;
-using static DrateVik.DrateVikDef;
 
 namespace DrateVik
 {

@@ -1,7 +1,0 @@
-namespace DrateVik
-{
-    public static class DrateVikDef
-    {
-    }
-}
-
