@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using QuavaFen;
-using static QuavaFen.FMDef;
 
 namespace DrateVik
 {
