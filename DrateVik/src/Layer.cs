@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -115,7 +114,7 @@ namespace DrateVik {
     /// </summary>
     /// <returns></returns>
     public IEnumerable<Poly> PolyUnits() {
-      return ((IEnumerable)Units).OfType<Poly>();
+      return Units.OfType<Poly>();
     }
 
     /// <summary>

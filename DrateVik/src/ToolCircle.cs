@@ -21,9 +21,9 @@ namespace DrateVik
             {
                 return _Tools ?? (_Tools = new ToolSet(
                     //fancypants mouse extent tracking
-                    ToolMap.Create( (ITool)Tool, MouseButtons.Left, Keys.None, MouseButtons.Left | MouseButtons.Right | MouseButtons.Middle, Keys.Shift | Keys.Control, null, HandleConstraint.Angle | HandleConstraint.Snap ),
+                    ToolMap.Create( Tool, MouseButtons.Left, Keys.None, MouseButtons.Left | MouseButtons.Right | MouseButtons.Middle, Keys.Shift | Keys.Control, null, HandleConstraint.Angle | HandleConstraint.Snap ),
                     //from wherever the mouse ended up after lifting up
-                    ToolMap.Create( (ITool)Tool, MouseButtons.Left, Keys.Shift, MouseButtons.Left | MouseButtons.Right | MouseButtons.Middle, Keys.Shift | Keys.Control, null, HandleConstraint.Snap ),
+                    ToolMap.Create( Tool, MouseButtons.Left, Keys.Shift, MouseButtons.Left | MouseButtons.Right | MouseButtons.Middle, Keys.Shift | Keys.Control, null, HandleConstraint.Snap ),
                     //base on generic pan tool
                     ToolMap.Create( ToolPan.Tool, MouseButtons.Right ),
                     //base on generic zoom tool
