@@ -59,8 +59,7 @@ namespace DrateVik {
     /// </summary>
     /// <returns></returns>
     public Layer CloneSettings() {
-      var layer = new Layer();
-      return (Layer)CopySettings(layer);
+      return (Layer)CopySettings(new Layer());
     }
 
     /// <summary>

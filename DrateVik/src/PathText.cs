@@ -275,8 +275,8 @@ namespace DrateVik
 		}
 
 		public override Unit Clone()
-		{ PathText newUnit = new PathText((Poly)Poly.Clone(), Text, Font, Height, VerticalShift, HorizontalPosition, CharacterPadding, Repeat, Wrap);
-			return CopySettings(newUnit);
+		{
+			return CopySettings(new PathText((Poly)Poly.Clone(), Text, Font, Height, VerticalShift, HorizontalPosition, CharacterPadding, Repeat, Wrap));
 		}
 		
 		public override void OnDraw(RenderContext rc)

@@ -14,10 +14,9 @@ namespace DrateVik
 
 		public override Unit Clone()
 		{
-			var aClone = new RackGear {
+			return CopySettings(new RackGear {
 				_Height = _Height
-			};
-			return CopySettings(aClone);
+			});
 		}
 
 		protected override void OnDimensionChange()
@@ -34,16 +33,15 @@ namespace DrateVik
 			get => _Height;
 			set
 			{
-				double newValue = value;
-				if (newValue == Height)
+				if (value == Height)
 					return;
 				using (SuppressChange)
 				{
-					if (newValue < WholeDepth * HeightMargin)
+					if (value < WholeDepth * HeightMargin)
 					{
-						Module = newValue / HeightMargin / 2.25;
+						Module = value / HeightMargin / 2.25;
 					}
-					SetProperty(ref _Height, Math.Max(newValue, WholeDepth * HeightMargin));
+					SetProperty(ref _Height, Math.Max(value, WholeDepth * HeightMargin));
 				}
 			}
 		}

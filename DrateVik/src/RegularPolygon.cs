@@ -71,8 +71,7 @@ namespace DrateVik
 
 		public override Unit Clone()
 		{
-			RegularPolygon aRegularPolygon = new RegularPolygon();
-			return CopySettings(aRegularPolygon);
+			return CopySettings(new RegularPolygon());
 		}
 
 		public override Unit GetBackingUnit()
