@@ -170,10 +170,10 @@ namespace DrateVik
             Vector2 vector = startOffset;
             for (int i = 0; i < NumberOfTeeth; i++)
             {
-                Poly polyTooth2 = (Poly)polyTooth.Clone();
-                polyTooth2.RotateAt(angle);
-                polyTooth2.Translate(vector);
-                layer.Add(polyTooth2);
+                Poly copy = (Poly)polyTooth.Clone();
+                copy.RotateAt(angle);
+                copy.Translate(vector);
+                layer.Add(copy);
                 angle += incAngle;
                 vector += incOffset;
             }

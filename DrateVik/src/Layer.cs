@@ -496,7 +496,7 @@ namespace DrateVik {
       var pccnt = 0;
       for (var i = 0; i < data.Points.Length; i++) {
         var type = (PathPointType)((int)data.Types[i] & 7);
-        var dash = (PathPointType)((int)data.Types[i] & (~7));
+        var flags = (PathPointType)((int)data.Types[i] & (~7));
         var fpt = data.Points[i].Vector2();
         switch (type) {
         case PathPointType.Start:
@@ -518,7 +518,7 @@ namespace DrateVik {
           }
           break;
         }
-        if (dash.HasFlag(PathPointType.CloseSubpath)) {
+        if (flags.HasFlag(PathPointType.CloseSubpath)) {
           if (contour.Count > 0) {
             if (!fpt.FuzzyEQ(contour.StartPoint, 1e-10))
               contour.AddLast(new Line(fpt, contour.StartPoint));
@@ -532,8 +532,8 @@ namespace DrateVik {
         layer.NestUnit(contour);
 
       layer.OptimizeStyle();
-      var fwd = bounds.Size.MinXY / 400;
-      layer.Condense(fwd);
+      var epsilon = bounds.Size.MinXY / 400;
+      layer.Condense(epsilon);
       layer.Trim();
       layer.ScaleVector(new Vector2(1, -1)); // flip y axis
       layer.SetDirection(DIR.POS);
@@ -1196,19 +1196,19 @@ namespace DrateVik {
       }
       case UnitKind.PathText:
       {
-        var pp = new Poly();
+        var pathPoly = new Poly();
         var curve = new Curve(new Vector2(-20, -10), new Vector2(-15, 12), new Vector2(15, 12), new Vector2(20, -10));
-        pp.AddLast(curve);
-        var rootp = new PathText(pp, "Path Text", DefaultFont, 5, 0, 0);
-        unit = rootp;
-        rect = FixRect(new[] { rootp.BackingUnit.Bounds.Aspect });
-        var scale = rect.FitMatrix(rootp.BackingUnit.Bounds).Scaling.MinXY;
-        rootp.Height *= scale;
-        rootp.ScaleAt(scale, rootp.BackingUnit.Bounds.Center);
-        rootp.Translate(rect.Center - rootp.BackingUnit.Bounds.Center);
-        rootp.Style.FillColor = Color.Gray;
-        Add(rootp);
-        return rootp;
+        pathPoly.AddLast(curve);
+        var pathText = new PathText(pathPoly, "Path Text", DefaultFont, 5, 0, 0);
+        unit = pathText;
+        rect = FixRect(new[] { pathText.BackingUnit.Bounds.Aspect });
+        var scale = rect.FitMatrix(pathText.BackingUnit.Bounds).Scaling.MinXY;
+        pathText.Height *= scale;
+        pathText.ScaleAt(scale, pathText.BackingUnit.Bounds.Center);
+        pathText.Translate(rect.Center - pathText.BackingUnit.Bounds.Center);
+        pathText.Style.FillColor = Color.Gray;
+        Add(pathText);
+        return pathText;
       }
       }
       if (unit != null) {

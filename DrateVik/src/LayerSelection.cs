@@ -289,17 +289,17 @@ namespace DrateVik
                 xeSel = Xml3.AddElement(element, "selection");
             else
                 xeSel.RemoveAll();
-            foreach (var obj1 in list)
+            foreach (var selected in list)
             {
                 XElement xeItem = Xml3.AddElement(xeSel, "item");
                 Unit parent = null;
-                foreach (var obj2 in DescendPath(obj1))
+                foreach (var node in DescendPath(selected))
                 {
                     XElement xeLink = Xml3.AddElement(xeItem, "link");
-                    int index = parent == null ? 0 : parent.ChildIndex(obj2);
+                    int index = parent == null ? 0 : parent.ChildIndex(node);
                     Xml3.AddAttribute(xeLink, "index", index);
-                    Xml3.AddAttribute(xeLink, "type", obj2.GetType().Name);
-                    parent = obj2 as Unit;
+                    Xml3.AddAttribute(xeLink, "type", node.GetType().Name);
+                    parent = node as Unit;
                 }
             }
         }
@@ -311,16 +311,16 @@ namespace DrateVik
                 return sel;
             foreach (XElement xeItem in xeSel.Elements("item"))
             {
-                Unit p = null; object obj2 = null;
+                Unit p = null; object node = null;
                 foreach (XElement xeLink in xeItem.Elements("link"))
                 {
                     int index = (int)xeLink.Attribute("index");
                     if (p == null)
-                        obj2 = p = folder;
+                        node = p = folder;
                     else
-                        p = (obj2 = p.ChildFromIndex(index)) as Unit;
+                        p = (node = p.ChildFromIndex(index)) as Unit;
                 }
-                sel.Add(obj2);
+                sel.Add(node);
             }
             return sel;
         }

@@ -17,30 +17,30 @@ namespace DrateVik
 
         static string SelectableText( object item )
         {
-            var weird = "";
+            var details = "";
             if (item is Unit unit)
             {
-                if (!unit.Style.FillColor.IsEmpty) weird += AlphaColorConverter.ColorToString( unit.Style.FillColor );
-                if (unit.Style.Top.HasValue) weird += $" ↑{Math2.Str( unit.Style.Top.Value, 4 )}";
-                if (unit.Style.Bottom.HasValue) weird += $"↓{Math2.Str( unit.Style.Bottom.Value, 4 )}";
+                if (!unit.Style.FillColor.IsEmpty) details += AlphaColorConverter.ColorToString( unit.Style.FillColor );
+                if (unit.Style.Top.HasValue) details += $" ↑{Math2.Str( unit.Style.Top.Value, 4 )}";
+                if (unit.Style.Bottom.HasValue) details += $"↓{Math2.Str( unit.Style.Bottom.Value, 4 )}";
                 if (!string.IsNullOrWhiteSpace( unit.Name) )
                 {
                     //truncate the name at 20 characters, since that's just for human labelling
-                    if (unit.Name.Length < 20) weird += " " + unit.Name;
-                    else weird += " " + unit.Name.Split( ' ' )[ 0 ]; 
+                    if (unit.Name.Length < 20) details += " " + unit.Name;
+                    else details += " " + unit.Name.Split( ' ' )[ 0 ]; 
                 }
-                if (weird.Length > 0) weird = " [" + weird + "]";
+                if (details.Length > 0) details = " [" + details + "]";
             }
 
             switch (item)
             {
-                case Layer layer: return $"{layer.DisplayName} ({layer.Count} Units){weird}";
-                case Poly poly: return $"{poly.DisplayName} ({poly.Count} Segments){weird}";
-                case BaseGear gear: return $"{gear.DisplayName} ({gear.NumberOfTeeth} Teeth){weird}";
-                case Text text: return text.DisplayName + " \"" + text.TextString.Replace("\r\n","·") + "\"" + weird;
-                case PathText ptext: return ptext.DisplayName + " \"" + ptext.Text + "\"" + weird;
-                case RegularPolygon rpoly: return $"{rpoly.DisplayName} ({rpoly.Sides} Sides){weird}";
-                case Unit otherUnit: return otherUnit.DisplayName + weird;
+                case Layer layer: return $"{layer.DisplayName} ({layer.Count} Units){details}";
+                case Poly poly: return $"{poly.DisplayName} ({poly.Count} Segments){details}";
+                case BaseGear gear: return $"{gear.DisplayName} ({gear.NumberOfTeeth} Teeth){details}";
+                case Text text: return text.DisplayName + " \"" + text.TextString.Replace("\r\n","·") + "\"" + details;
+                case PathText ptext: return ptext.DisplayName + " \"" + ptext.Text + "\"" + details;
+                case RegularPolygon rpoly: return $"{rpoly.DisplayName} ({rpoly.Sides} Sides){details}";
+                case Unit otherUnit: return otherUnit.DisplayName + details;
                 case Segment seg: return $"{seg.DisplayName} ({seg.StartPoint})-({seg.EndPoint})";
             }
             return "*";

@@ -100,11 +100,11 @@ namespace DrateVik
 
 		public override Poly GenerateGear()
 		{
-			Poly patern = GenTooth();
+			Poly tooth = GenTooth();
 			double length = Module * Math.PI;
-			double numberOfTeeth = NumberOfTeeth - 1;
-			double right = numberOfTeeth * length / 2;
-			Poly Result = DuplicateTeeth(patern, 0, 0, new Vector2(right, 0), new Vector2(-length, 0));
+			double pitches = NumberOfTeeth - 1;
+			double right = pitches * length / 2;
+			Poly Result = DuplicateTeeth(tooth, 0, 0, new Vector2(right, 0), new Vector2(-length, 0));
 			Vector2 startPoint = Result.EndPoint;
 			Vector2 p1 = new Vector2(startPoint.x, 0);
 			Vector2 endPoint = Result.StartPoint;
