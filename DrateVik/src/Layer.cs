@@ -1294,6 +1294,6 @@ namespace DrateVik {
       }
     }
 
-    #endregion Editing Functions
+    #endregion Editing Helpers
   }
 }
