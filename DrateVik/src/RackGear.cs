@@ -14,10 +14,9 @@ namespace DrateVik
 
 		public override Unit Clone()
 		{
-			var aClone = new RackGear {
+			return CopySettings(new RackGear {
 				_Height = _Height
-			};
-			return CopySettings(aClone);
+			});
 		}
 
 		protected override void OnDimensionChange()
@@ -34,16 +33,15 @@ namespace DrateVik
 			get => _Height;
 			set
 			{
-				double newValue = value;
-				if (newValue == Height)
+				if (value == Height)
 					return;
 				using (SuppressChange)
 				{
-					if (newValue < WholeDepth * HeightMargin)
+					if (value < WholeDepth * HeightMargin)
 					{
-						Module = newValue / HeightMargin / 2.25;
+						Module = value / HeightMargin / 2.25;
 					}
-					SetProperty(ref _Height, Math.Max(newValue, WholeDepth * HeightMargin));
+					SetProperty(ref _Height, Math.Max(value, WholeDepth * HeightMargin));
 				}
 			}
 		}
@@ -102,11 +100,11 @@ namespace DrateVik
 
 		public override Poly GenerateGear()
 		{
-			Poly patern = GenTooth();
+			Poly tooth = GenTooth();
 			double length = Module * Math.PI;
-			double numberOfTeeth = NumberOfTeeth - 1;
-			double right = numberOfTeeth * length / 2;
-			Poly Result = DuplicateTeeth(patern, 0, 0, new Vector2(right, 0), new Vector2(-length, 0));
+			double pitches = NumberOfTeeth - 1;
+			double right = pitches * length / 2;
+			Poly Result = DuplicateTeeth(tooth, 0, 0, new Vector2(right, 0), new Vector2(-length, 0));
 			Vector2 startPoint = Result.EndPoint;
 			Vector2 p1 = new Vector2(startPoint.x, 0);
 			Vector2 endPoint = Result.StartPoint;
