@@ -18,7 +18,7 @@ public class D3D
     public static SharpDX.Vector3 FMV3toV3(Vector3 v) => new((float)v.x, (float)v.y, (float)v.z);
 
     /// <summary>Converts from Vector4 (FM library class) to Vector3 (SharpDX class)</summary>
-    public static SharpDX.Vector3 FMV4ftoV3(Vector4f v) => new((float)v.x, (float)v.y, (float)v.z);
+    public static SharpDX.Vector3 FMV4ftoV3(Vector4f v) => new(v.x, v.y, v.z);
 
     /// <summary>Converts from Vector3 (FM library class) to Vector4 (SharpDX class)</summary>
     public static SharpDX.Vector4 FMV3toV4(Vector3 v) => new((float)v.x, (float)v.y, (float)v.z, 1);
@@ -33,7 +33,7 @@ public class D3D
 
     public static SharpDX.Vector4 ColorToV4(Color color) => new(color.R / 255.0f, color.G / 255.0f, color.B / 255.0f, color.A / 255.0f);
     public static Color V4ToColor(SharpDX.Vector4 color) => Color.FromArgb((int)(color.W * 255.0f), (int)(color.X * 255.0f), (int)(color.Y * 255.0f), (int)(color.Z * 255.0f));
-    public static QuavaFen.Vector3 ColorToFMV3(Color color) => new(color.R / 255.0, color.G / 255.0, color.B / 255.0);
+    public static Vector3 ColorToFMV3(Color color) => new(color.R / 255.0, color.G / 255.0, color.B / 255.0);
 
     /// <summary>Finds the display mode with the highest pixel count</summary>
     public static SharpDX.DXGI.ModeDescription FindMode()
