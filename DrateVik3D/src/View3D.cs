@@ -8,7 +8,6 @@ using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
-using SharpDX.Mathematics.Interop;
 using Color = SharpDX.Color;
 using Device = SharpDX.Direct3D11.Device;
 using DeviceCreationFlags = SharpDX.Direct3D11.DeviceCreationFlags;
@@ -289,7 +288,7 @@ namespace DrateVik3D
          SwapChain.ResizeBuffers(SwapChainDesc.BufferCount, (int) Dim.x, (int) Dim.y, Format.Unknown,
             SwapChainFlags.None);
 
-         Context.Rasterizer.SetViewport((RawViewportF) new Viewport(0, 0, (int) Dim.x, (int) Dim.y));
+         Context.Rasterizer.SetViewport(new Viewport(0, 0, (int) Dim.x, (int) Dim.y));
          Context.OutputMerger.SetTargets(DepthView, RenderView);
          }
 
