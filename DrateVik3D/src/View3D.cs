@@ -269,10 +269,10 @@ namespace DrateVik3D
          var vx = (2.0 * ptScreen.x / Dim.x - 1.0) / ProjectionMatrix.M11;
          var vy = (-2.0 * ptScreen.y / Dim.y + 1.0) / ProjectionMatrix.M22;
 
-         var temp = Matrix.Invert(ViewMatrix);
-         var ray = SharpDX.Vector3.TransformNormal(new SharpDX.Vector3((float) vx, (float) vy, 1), temp);
-         ray.Normalize();
-         return new Ray(D3D.FMV3toV3(Eye), ray);
+         var inverseView = Matrix.Invert(ViewMatrix);
+         var direction = SharpDX.Vector3.TransformNormal(new SharpDX.Vector3((float) vx, (float) vy, 1), inverseView);
+         direction.Normalize();
+         return new Ray(D3D.FMV3toV3(Eye), direction);
          }
 
       private Factory Factory => SwapChain.GetParent<Factory>();
