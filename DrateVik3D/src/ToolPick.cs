@@ -69,8 +69,8 @@ public class ToolPick : View3DToolBase
         if (!Capture || PickedSurface == null)
             return false;
 
-        var dx = Math.Round(ptDiffStart.y / 100.0, 1);
-        Z = PickedZ - dx;
+        var dz = Math.Round(ptDiffStart.y / 100.0, 1);
+        Z = PickedZ - dz;
         if (PickedSurface.Z != Z)
         {
             PickedSurface.SetZ(Z, Op == ToolLiftOps.LiftLocal);
@@ -110,11 +110,11 @@ public class ToolPick : View3DToolBase
 
         if (View.VertexList is SurfaceList list)
             foreach (var s in list.Surfaces)
-                foreach (var vv in s.Triangles())
+                foreach (var tri in s.Triangles())
                 {
-                    var v0 = D3D.FMV4ftoV3(vv[0].Position);
-                    var v1 = D3D.FMV4ftoV3(vv[1].Position);
-                    var v2 = D3D.FMV4ftoV3(vv[2].Position);
+                    var v0 = D3D.FMV4ftoV3(tri[0].Position);
+                    var v1 = D3D.FMV4ftoV3(tri[1].Position);
+                    var v2 = D3D.FMV4ftoV3(tri[2].Position);
                     if (ray.Intersects(
                         ref v0, ref v1, ref v2,
                         out float d))
