@@ -65,7 +65,7 @@ public class ToolTrackBall : View3DToolBase
             Vector3 axis = new Vector3(y / theta, x / theta, 0);   // on the screen; turned into the world below
 
             // how far to slide, from 0 to 1
-            float f = (float)(theta / a);
+            float f = theta / a;
             var m = SDXMatrix.RotationAxis(SharpDX.Vector3.TransformNormal(D3D.FMV3toV3(axis), SDXMatrix.Invert(View.ViewMatrix)), -f);
             View.Up = D3D.V4toFMV3(SharpDX.Vector3.Transform(D3D.FMV3toV3(View.Up), m));
             View.Eye = D3D.V4toFMV3(SharpDX.Vector3.Transform(D3D.FMV3toV3(View.Eye - View.Target), m)) + View.Target;
