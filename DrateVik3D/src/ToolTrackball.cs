@@ -59,13 +59,13 @@ public class ToolTrackBall : View3DToolBase
         var y2 = y * y;
         var x2 = x * x;
         float a = (float)Math.Sqrt(Radius * Radius + x2 + y2);
-        float theta = (float)Math.Sqrt(x2 + y2);
-        if (theta != 0)
+        float length = (float)Math.Sqrt(x2 + y2);
+        if (length != 0)
         {
-            Vector3 axis = new Vector3(y / theta, x / theta, 0);   // on the screen; turned into the world below
+            Vector3 axis = new Vector3(y / length, x / length, 0);   // on the screen; turned into the world below
 
             // how far to slide, from 0 to 1
-            float f = theta / a;
+            float f = length / a;
             var m = SDXMatrix.RotationAxis(SharpDX.Vector3.TransformNormal(D3D.FMV3toV3(axis), SDXMatrix.Invert(View.ViewMatrix)), -f);
             View.Up = D3D.V4toFMV3(SharpDX.Vector3.Transform(D3D.FMV3toV3(View.Up), m));
             View.Eye = D3D.V4toFMV3(SharpDX.Vector3.Transform(D3D.FMV3toV3(View.Eye - View.Target), m)) + View.Target;
