@@ -5,7 +5,6 @@ using SharpDX;
 using SharpDX.Direct3D11;
 using System.Collections.Generic;
 using System.Drawing;
-using SDXBuffer = SharpDX.Direct3D11.Buffer;
 using Color = System.Drawing.Color;
 using Vector2 = QuavaFen.Vector2;
 using Vector3 = QuavaFen.Vector3;

@@ -6,7 +6,6 @@ using System;
 using System.Windows.Forms;
 using static QuavaFen.MouseButtonsExt; // extension methods for IToolHost
 
-using SDXMatrix = SharpDX.Matrix; // avoid ambiguity
 using Vector2 = QuavaFen.Vector2;
 using Vector3 = QuavaFen.Vector3;
 

@@ -4,7 +4,6 @@ using QuavaFen;
 using System;
 using System.Windows.Forms;
 using static QuavaFen.MouseButtonsExt;
-using DrateVik3D;
 
 /// <summary>Zooms the eye towards the target</summary>
 public class ToolWheelZoom3D : View3DToolBase
