@@ -16,7 +16,7 @@ public class D3D
     /// <summary>Converts from Vector3 (FM library class) to Vector3 (SharpDX class)</summary>
     public static SharpDX.Vector3 FMV3toV3(Vector3 v) => new((float)v.x, (float)v.y, (float)v.z);
 
-    /// <summary>Converts from Vector4 (FM library class) to Vector3 (SharpDX class)</summary>
+    /// <summary>Converts from Vector4f (FM library class) to Vector3 (SharpDX class)</summary>
     public static SharpDX.Vector3 FMV4ftoV3(Vector4f v) => new(v.x, v.y, v.z);
 
     /// <summary>Converts from Vector3 (FM library class) to Vector4 (SharpDX class)</summary>
