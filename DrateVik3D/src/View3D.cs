@@ -8,7 +8,6 @@ using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
-using SharpDX.Mathematics.Interop;
 using Color = SharpDX.Color;
 using Device = SharpDX.Direct3D11.Device;
 using DeviceCreationFlags = SharpDX.Direct3D11.DeviceCreationFlags;
@@ -270,10 +269,10 @@ namespace DrateVik3D
          var vx = (2.0 * ptScreen.x / Dim.x - 1.0) / ProjectionMatrix.M11;
          var vy = (-2.0 * ptScreen.y / Dim.y + 1.0) / ProjectionMatrix.M22;
 
-         var temp = Matrix.Invert(ViewMatrix);
-         var ray = SharpDX.Vector3.TransformNormal(new SharpDX.Vector3((float) vx, (float) vy, 1), temp);
-         ray.Normalize();
-         return new Ray(D3D.FMV3toV3(Eye), ray);
+         var inverseView = Matrix.Invert(ViewMatrix);
+         var direction = SharpDX.Vector3.TransformNormal(new SharpDX.Vector3((float) vx, (float) vy, 1), inverseView);
+         direction.Normalize();
+         return new Ray(D3D.FMV3toV3(Eye), direction);
          }
 
       private Factory Factory => SwapChain.GetParent<Factory>();
@@ -289,7 +288,7 @@ namespace DrateVik3D
          SwapChain.ResizeBuffers(SwapChainDesc.BufferCount, (int) Dim.x, (int) Dim.y, Format.Unknown,
             SwapChainFlags.None);
 
-         Context.Rasterizer.SetViewport((RawViewportF) new Viewport(0, 0, (int) Dim.x, (int) Dim.y));
+         Context.Rasterizer.SetViewport(new Viewport(0, 0, (int) Dim.x, (int) Dim.y));
          Context.OutputMerger.SetTargets(DepthView, RenderView);
          }
 
