@@ -13,19 +13,19 @@ public class D3D
 {
     public static SharpDX.Vector2 FMV2toV2(Vector2 v) => new((float)v.x, (float)v.y);
 
-    /// <summary>Converts from Vector3 (FM library class) to Vector3 (SharpDX class)</summary>
+    /// <summary>Converts from Vector3 (QuavaFen class) to Vector3 (SharpDX class)</summary>
     public static SharpDX.Vector3 FMV3toV3(Vector3 v) => new((float)v.x, (float)v.y, (float)v.z);
 
-    /// <summary>Converts from Vector4f (FM library class) to Vector3 (SharpDX class)</summary>
+    /// <summary>Converts from Vector4f (QuavaFen class) to Vector3 (SharpDX class)</summary>
     public static SharpDX.Vector3 FMV4ftoV3(Vector4f v) => new(v.x, v.y, v.z);
 
-    /// <summary>Converts from Vector3 (FM library class) to Vector4 (SharpDX class)</summary>
+    /// <summary>Converts from Vector3 (QuavaFen class) to Vector4 (SharpDX class)</summary>
     public static SharpDX.Vector4 FMV3toV4(Vector3 v) => new((float)v.x, (float)v.y, (float)v.z, 1);
 
-    /// <summary>Converts from Vector3 (SharpDX class) to Vector3 (FM library class)</summary>
+    /// <summary>Converts from Vector3 (SharpDX class) to Vector3 (QuavaFen class)</summary>
     public static Vector3 V3toFMV3(SharpDX.Vector3 v) => new(v.X, v.Y, v.Z);
 
-    /// <summary>Converts from Vector4 (SharpDX class) to Vector3 (FM library class)</summary>
+    /// <summary>Converts from Vector4 (SharpDX class) to Vector3 (QuavaFen class)</summary>
     public static Vector3 V4toFMV3(SharpDX.Vector4 v) => new(v.X, v.Y, v.Z);
 
     public static Vector2 V2toFMV2(SharpDX.Vector2 v) => new(v.X, v.Y);
