@@ -11,9 +11,6 @@ using System.Xml.Linq;
 
 namespace DrateVik
 {
-    using I = System.Int32;
-    using N = System.String;
-    using T = System.Double;
     using QuavaFen;
 
     [DebuggerDisplay("Poly ({Count})")]
@@ -86,7 +83,7 @@ namespace DrateVik
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         protected TriangleNet.Mesh FaceMesh;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        protected T FaceMeshMinAngle;
+        protected double FaceMeshMinAngle;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         protected List<ISurface> Surfaces;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -171,7 +168,7 @@ namespace DrateVik
             }
         }
 
-        public TriangleNet.Mesh GetMesh(T minAngle = 20)
+        public TriangleNet.Mesh GetMesh(double minAngle = 20)
         {
             if ((FaceMesh == null) || (FaceMeshMinAngle != minAngle))
             {
@@ -245,8 +242,8 @@ namespace DrateVik
         protected bool _IsFlat;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool _Hole;
-        protected T? _Length;
-        protected T? _Area;
+        protected double? _Length;
+        protected double? _Area;
         #endregion Data Fields
 
         protected Rect2 _Bounds = Rect2.Empty;
@@ -281,15 +278,15 @@ namespace DrateVik
             {
                 if (layer == SubLayer)
                 {
-                    return I.MaxValue;
+                    return int.MaxValue;
                 }
             }
             throw new ArgumentException("ChildIndex: invalid child object");
         }
 
-        public override object ChildFromIndex(I inx)	// given inx returned by ChildIndex
+        public override object ChildFromIndex(int inx)	// given inx returned by ChildIndex
         {
-            if (inx == I.MaxValue)
+            if (inx == int.MaxValue)
             {
                 return SubLayer;
             }
@@ -354,7 +351,7 @@ namespace DrateVik
             SegmentChange();
         }
 
-        public Segment this[I index]
+        public Segment this[int index]
         {
             get { return _Segments[index]; }
         }
@@ -489,7 +486,7 @@ namespace DrateVik
             }
         }
 
-        protected override void RaisePropertyChanged([CallerMemberName] N propertyName = null, bool persistent = true)
+        protected override void RaisePropertyChanged([CallerMemberName] string propertyName = null, bool persistent = true)
         {
             if (PhysicalPropertyChange(propertyName))
             {
@@ -560,7 +557,7 @@ namespace DrateVik
         {
         }
 
-        public Poly(Rect2 rect, T rx, T ry) : this()
+        public Poly(Rect2 rect, double rx, double ry) : this()
         {
             if (rx != 0d && ry != 0)
             {
@@ -600,7 +597,7 @@ namespace DrateVik
             Closed = true;
         }
 
-        public override void OnSubChange(object sender, N propertyName, bool persistent)
+        public override void OnSubChange(object sender, string propertyName, bool persistent)
         {
             if (sender is Segment)
             {
@@ -869,7 +866,7 @@ namespace DrateVik
             return Folder.Style;
         }
 
-        public T Length
+        public double Length
         {
             get
             {
@@ -1021,7 +1018,7 @@ namespace DrateVik
             Closed = true;
         }
 
-        public void CheckSetEndClosed(T epsilon = 0.001)
+        public void CheckSetEndClosed(double epsilon = 0.001)
         {
             if (EndPoint.FuzzyClose(StartPoint, epsilon))
             {
@@ -1091,7 +1088,7 @@ namespace DrateVik
         #endregion CheckConnected
 
 
-        public override N ToString()
+        public override string ToString()
         {
             if (!String.IsNullOrWhiteSpace(Name))
             {
@@ -1135,7 +1132,7 @@ namespace DrateVik
                     hull.RemoveAt(0);
                 }
                 verts.Remove(v);
-                T angle;
+                double angle;
                 switch (v.VertexType)
                 {
                     case CLASSIFYLR.RIGHT:
@@ -1440,7 +1437,7 @@ namespace DrateVik
             }
         }
 
-        public override void Fix(I places)
+        public override void Fix(int places)
         {
             foreach (var seg in Segments)
             {
@@ -1475,7 +1472,7 @@ namespace DrateVik
         }
         #endregion Transform
         #region Points
-        public IEnumerable<Vector2> CurvePoints(T? segmentLength = null)
+        public IEnumerable<Vector2> CurvePoints(double? segmentLength = null)
         {
             segmentLength ??= GetCurveSegmentLength();
             foreach (var seg in Segments)
@@ -1493,7 +1490,7 @@ namespace DrateVik
             return new Poly(VectorList.ConvexHull(Vertices().Select(v => v.Point)), true);
         }
         #region Cleanup
-        public void CleanUp(T epsilon)
+        public void CleanUp(double epsilon)
         {
             Smooth(epsilon);
             SmoothArcs(epsilon);
@@ -1515,7 +1512,7 @@ namespace DrateVik
                 yield return end;
             }
         }
-        public IEnumerable<Segment> SegSeq(Segment start, I count)
+        public IEnumerable<Segment> SegSeq(Segment start, int count)
         {
             while (count-- > 0)
             {
@@ -1528,7 +1525,7 @@ namespace DrateVik
             }
         }
 
-        public void Smooth(T epsilon)
+        public void Smooth(double epsilon)
         {
             epsilon = Math.Max(epsilon, 0.001);
             if (HasSubLayer)
@@ -1610,7 +1607,7 @@ namespace DrateVik
             return seg.Chord.MidPoint;
         }
 
-        public void SmoothArcs(T epsilon)
+        public void SmoothArcs(double epsilon)
         {
             epsilon = Math.Max(epsilon, 0.001);
             if (HasSubLayer)
@@ -1712,7 +1709,7 @@ namespace DrateVik
             MergeArcs(epsilon);
         }
 
-        public void MergeArcs(T epsilon)
+        public void MergeArcs(double epsilon)
         {
             epsilon = Math.Max(epsilon, 0.001);
             if (HasSubLayer)
@@ -1856,7 +1853,7 @@ namespace DrateVik
             }
         }
 
-        public void SmoothCurves(T epsilon)
+        public void SmoothCurves(double epsilon)
         {
             if (HasSubLayer)
             {
@@ -1935,7 +1932,7 @@ namespace DrateVik
             return true;
         }
 
-        public void Condense(T epsilon = 0.001)
+        public void Condense(double epsilon = 0.001)
         {
             if (HasSubLayer)
             {
@@ -1963,7 +1960,7 @@ namespace DrateVik
             }
             seg.Detach();
         }
-        public static bool Condense(Segment seg, T epsilon)
+        public static bool Condense(Segment seg, double epsilon)
         {
             epsilon = Math.Max(epsilon, 0.001);
             if (seg.Length <= epsilon)
@@ -2257,7 +2254,7 @@ namespace DrateVik
             }
         }
 
-        public void CurvesToCircArcs(T epsilon)
+        public void CurvesToCircArcs(double epsilon)
         {
             foreach (var crv in Segments.OfType<Curve>().ToList())
             {
@@ -2281,7 +2278,7 @@ namespace DrateVik
             }
         }
 
-        public void RoundCorner(SegVertex vertex, T radius)
+        public void RoundCorner(SegVertex vertex, double radius)
         {
             if (radius <= 0.001)
             {
@@ -2318,7 +2315,7 @@ namespace DrateVik
             AddAfter(l1, arc);
         }
 
-        public void RoundCorners(T radius)
+        public void RoundCorners(double radius)
         {
             if (radius <= 0.001 && radius != 0)
             {
@@ -2366,7 +2363,7 @@ namespace DrateVik
             }
         }
 
-        public static bool FilletCorner(SegVertex vertexCorner, T radius)
+        public static bool FilletCorner(SegVertex vertexCorner, double radius)
         {
             switch (vertexCorner.VertexType)
             {
@@ -2502,7 +2499,7 @@ namespace DrateVik
             DrawCloud(rc.DrawContext);
         }
 
-        public override void DrawHighlight(DrawContext dc, I level)
+        public override void DrawHighlight(DrawContext dc, int level)
         {
             foreach (var seg in Segments)
             {
@@ -2690,7 +2687,7 @@ namespace DrateVik
 
         #region Area
 
-        public T Area()
+        public double Area()
         {
             if (_Area == null)
             {
@@ -2703,7 +2700,7 @@ namespace DrateVik
         //
         //     2A = (x1*y2 - x2*y1) + (x2*y3 - x3*y2) + ... + (xn*y1 - x1*yn)
         //
-        public static T Area(IEnumerable<Vector2> points)
+        public static double Area(IEnumerable<Vector2> points)
         {
             var area = 0.0;
             var ptl = Vector2.Zero;
@@ -2867,7 +2864,7 @@ namespace DrateVik
         }
 
         #region Regular Polygon
-        public static Poly RegularPolygon(I sides)
+        public static Poly RegularPolygon(int sides)
         {
             if (sides < 3)
             {
@@ -2876,7 +2873,7 @@ namespace DrateVik
             return new Poly(RegularPolygonVertices(sides), true);
         }
 
-        public static IEnumerable<Vector2> RegularPolygonVertices(I Sides)
+        public static IEnumerable<Vector2> RegularPolygonVertices(int Sides)
         {
             var step = 360.0 / Sides;
             var angle = step / 2.0;
@@ -3067,7 +3064,7 @@ namespace DrateVik
             return this;
         }
 
-        private Unit PurifyOutline(T width, Color lineColor, Color fillColor, LineJoin lineJoin, T miterLimit)
+        private Unit PurifyOutline(double width, Color lineColor, Color fillColor, LineJoin lineJoin, double miterLimit)
         {
             var oldSub = SubLayer.Units.ToList();
             Unit u;
@@ -3109,7 +3106,7 @@ namespace DrateVik
             return polyOut;
         }
 
-        private Unit PurifyContract(T width, Color fillColor, LineJoin lineJoin, T miterLimit)
+        private Unit PurifyContract(double width, Color fillColor, LineJoin lineJoin, double miterLimit)
         {
             var oldSub = SubLayer.Units.ToList();
             Unit u;
@@ -3146,7 +3143,7 @@ namespace DrateVik
         }
         #endregion
         #region Outline and Expand
-        public Unit Outline(T offset, OutlineDirection direction, LineJoin lineJoin, T miterLimit = 10)
+        public Unit Outline(double offset, OutlineDirection direction, LineJoin lineJoin, double miterLimit = 10)
         {
             if (!Closed)
             {
@@ -3231,8 +3228,8 @@ namespace DrateVik
             }
         }
 
-        public Poly Expand(T offset, LineJoin lineJoin = LineJoin.Miter,
-            T miterLimit = 10, LineCaps startCap = LineCaps.Flat, LineCaps endCap = LineCaps.Flat)
+        public Poly Expand(double offset, LineJoin lineJoin = LineJoin.Miter,
+            double miterLimit = 10, LineCaps startCap = LineCaps.Flat, LineCaps endCap = LineCaps.Flat)
         {
             Poly poly;
             if (!Closed) //for Open Polys, do not require positive Direction
@@ -3280,7 +3277,7 @@ namespace DrateVik
             return poly;
         }
 
-        public Unit Contract(T offset, LineJoin lineJoin = LineJoin.Miter, T miterLimit = 10)
+        public Unit Contract(double offset, LineJoin lineJoin = LineJoin.Miter, double miterLimit = 10)
         {
             if (!Closed)
             {
@@ -3300,13 +3297,13 @@ namespace DrateVik
             return res;
         }
 
-        Poly Outline(T? widthIn = null, LineJoin? lineJoinIn = null, T? miterLimitIn = null,
+        Poly Outline(double? widthIn = null, LineJoin? lineJoinIn = null, double? miterLimitIn = null,
             LineCaps? startCapIn = null, LineCaps? endCapIn = null)
         {
             var style = RenderStyle();
-            T width;
+            double width;
             LineJoin lineJoin;
-            T miterLimit;
+            double miterLimit;
             width = Math.Max(0, widthIn ?? style.LineWidth ?? 0);
             if (width == 0)
             {
@@ -3378,7 +3375,7 @@ namespace DrateVik
             }
         }
 
-        protected static Poly CapLine(LineCaps lineCap, Poly polyMid, bool start, T width, Poly polyFrom, Poly polyTo)
+        protected static Poly CapLine(LineCaps lineCap, Poly polyMid, bool start, double width, Poly polyFrom, Poly polyTo)
         {
             Poly lineCapPoly;
             switch (lineCap)
@@ -3514,7 +3511,7 @@ namespace DrateVik
 
         #region Offset
 
-        public static List<Segment> Offset(Segment segx, T offset)
+        public static List<Segment> Offset(Segment segx, double offset)
         {
             var segsx = new List<Segment>();
             foreach (var seg in segx.Offset(offset))
@@ -3545,7 +3542,7 @@ namespace DrateVik
         }
 
 
-        public Layer Offset(T offset, LineJoin lineJoin = LineJoin.Miter, T miterLimit = 10)
+        public Layer Offset(double offset, LineJoin lineJoin = LineJoin.Miter, double miterLimit = 10)
         {
             Layer offsetLayer = new Layer();
             if (offset.FuzzyEQ0(0.001))
@@ -3633,7 +3630,7 @@ namespace DrateVik
             return offsetLayer;
         }
 
-        public Poly Offset1(T offset)
+        public Poly Offset1(double offset)
         {
             var offsetPoly = CloneSettings();
             if (offsetPoly.Style.LineWidth > 0)
@@ -3653,7 +3650,7 @@ namespace DrateVik
             return offsetPoly;
         }
 
-        public void Offset2(Poly offsetPoly, T offset, LineJoin lineJoin, T miterLimit)
+        public void Offset2(Poly offsetPoly, double offset, LineJoin lineJoin, double miterLimit)
         {
             foreach (var vOem in Vertices().Where(v => v.T == 0))
             {
@@ -3681,7 +3678,7 @@ namespace DrateVik
             }
         }
 
-        static void GapFill(Poly offsetPoly, SegVertex vPrimary, DIR dir, bool phantom, LineJoin lineJoin, T miterLimit)
+        static void GapFill(Poly offsetPoly, SegVertex vPrimary, DIR dir, bool phantom, LineJoin lineJoin, double miterLimit)
         {
             if (miterLimit < 1)
             {
@@ -3745,7 +3742,7 @@ namespace DrateVik
             offsetPoly.AddAfter(seg1, line);
         }
 
-        static void GapFillMiter(Poly offsetPoly, SegVertex vPrimary, DIR dir, T miterLimit, Segment seg1, Segment seg2)
+        static void GapFillMiter(Poly offsetPoly, SegVertex vPrimary, DIR dir, double miterLimit, Segment seg1, Segment seg2)
         {
             if (seg1.Phantom || seg2.Phantom)
             {
@@ -4043,7 +4040,7 @@ namespace DrateVik
                 {
                     continue;
                 }
-                var tPts = new SortedDictionary<T, Vector2>();
+                var tPts = new SortedDictionary<double, Vector2>();
                 foreach (var i2 in ix2)
                 {
                     var superId = i2.EntryRefs[0].Seg == seg || i2.ExitRefs[0].Seg == seg ? 0 : 1;
@@ -4063,7 +4060,7 @@ namespace DrateVik
                 {
                     tPts.Add(1, seg.EndPoint);
                 }
-                var segSplits = new SortedDictionary<T, SegRef>();
+                var segSplits = new SortedDictionary<double, SegRef>();
                 var tLast = tPts.First().Key;
                 var ptLast = tPts.First().Value;
                 foreach (var kp in tPts.Skip(1))
@@ -4087,7 +4084,7 @@ namespace DrateVik
                     }
                 }
                 segrefsSplits.AddRange(segSplits.Select(i => i.Value));
-                void MapPoint(T t, Vector2 pt)
+                void MapPoint(double t, Vector2 pt)
                 {
                     if (!tPts.TryGetValue(t, out Vector2 ptFound))
                     {
@@ -4337,11 +4334,11 @@ namespace DrateVik
         #endregion
         #region Largest Contained Rectangle
 
-        public (Rect2, T) LargestContainedRect(
-            T maxAspectRatio = 15.0,
-            T minWidth = 0.0,
-            T minHeight = 0.0,
-            I nTries = 20,
+        public (Rect2, double) LargestContainedRect(
+            double maxAspectRatio = 15.0,
+            double minWidth = 0.0,
+            double minHeight = 0.0,
+            int nTries = 20,
             double[] angles = null,
             double[] aspectRatios = null,
             Vector2[] origins = null)
@@ -4435,7 +4432,7 @@ namespace DrateVik
                         //
                         // find best aspect and size
                         //
-                        List<T> aspects = new List<double>();
+                        List<double> aspects = new List<double>();
                         if (aspectRatios != null)
                         {
                             aspects.AddRange(aspectRatios);
@@ -4491,7 +4488,7 @@ namespace DrateVik
             return (bestRect, bestAngle);
         }
 
-        public (Vector2, Vector2) IntersectPointAngle(Vector2 point, T angle)
+        public (Vector2, Vector2) IntersectPointAngle(Vector2 point, double angle)
         {
             var forward = Intersect(Line.FromPtDirection(point, Vector2.FromAngle(angle), LINETYPE.LINE))
                 .Select(i => i.Point).ToList();
@@ -4517,15 +4514,15 @@ namespace DrateVik
         public class PathCursor
         {
             public SegRef Ref;
-            public T Position;
-            public T Length;
+            public double Position;
+            public double Length;
 
-            public T T
+            public double T
             {
                 get { return Position / Length; }
             }
 
-            public PathCursor(Poly poly, T t = 0)
+            public PathCursor(Poly poly, double t = 0)
             {
                 t = Math2.MinMax(t, 0, 1);
                 Ref = new SegRef(poly.First, 0);
@@ -4542,7 +4539,7 @@ namespace DrateVik
                 Position = 0;
             }
 
-            public T Increment(T distance)
+            public double Increment(double distance)
             {
                 var remaining = Math.Max(0, distance);
                 var seg = Ref.Seg;
