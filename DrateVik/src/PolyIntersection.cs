@@ -8,7 +8,7 @@ namespace DrateVik
 {
     public class PolyIntersection
    {
-      #region pp
+      #region Fields
       public Vector2 Point;
       public Vector2 Point2;
       public INTERSECTION Itype = INTERSECTION.NONE;
@@ -22,7 +22,7 @@ namespace DrateVik
       public bool? CoincidentCross = null;
       #endregion
 
-      #region qq
+      #region Queries
       public bool UsesSeg(QuavaFen.Segment seg)
       {
          return AllRefs.Where(r => r.Seg == seg).Any();
@@ -37,7 +37,7 @@ namespace DrateVik
       }
       #endregion
 
-      #region pr
+      #region Refs
       public IEnumerable<SegRef> AllRefs
       {
          get
@@ -56,7 +56,7 @@ namespace DrateVik
       }
       #endregion
 
-      #region ff
+      #region T of segment
       public double TofSeg(QuavaFen.Segment seg)
       {
          SegRef match = EntryRefs.FirstOrDefault(r => r.Seg == seg);
@@ -75,7 +75,7 @@ namespace DrateVik
       }
       #endregion
 
-      #region ss
+      #region Cross check
       protected INTERSECTION CheckCross()
       {
          // calculate the angles from the points to the leading and trailing points on the subsegments
@@ -103,7 +103,7 @@ namespace DrateVik
       }
       #endregion
 
-      #region cc
+      #region From coincident
 
       protected static PolyIntersection FromCoincident(Intersection six, List<Intersection> sixList)
       {
@@ -164,7 +164,7 @@ namespace DrateVik
       }
       #endregion
 
-      #region ss
+      #region From cross
       protected static PolyIntersection FromCross2(Intersection six, List<Intersection> sixList)
       {
          PolyIntersection ret = new PolyIntersection()
@@ -356,7 +356,7 @@ namespace DrateVik
       }
       #endregion
 
-      #region ppp
+      #region Process
       public static List<PolyIntersection> ProcessIntersections(List<Intersection> sixList)
       {
          // Filter out cross points "to ray" of coincident/overlap points...
@@ -426,7 +426,7 @@ namespace DrateVik
       }
       #endregion
 
-      #region ss
+      #region ToString
 
       public override string ToString()
       {
