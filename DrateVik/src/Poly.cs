@@ -1870,15 +1870,15 @@ namespace DrateVik
             var wrap = false;
             if (Closed)
             {
-                var seg21 = Segments.FirstOrDefault(s => !IsShortSegment(s));
-                if (seg21 == null)
+                var segLong = Segments.FirstOrDefault(s => !IsShortSegment(s));
+                if (segLong == null)
                 {
                     wrap = true;    // all segs are short
                 }
                 else
                 {
-                    seg1 = seg21.NextLoop();    // start here, same start point
-                    segEnd = seg21;
+                    seg1 = segLong.NextLoop();    // start here, same start point
+                    segEnd = segLong;
                 }
             }
 
@@ -2378,10 +2378,10 @@ namespace DrateVik
                         return false;
                     }
                     var offsetPoly = offsets.PolyUnits().First();
-                    var v2 = Join.FromPolys(poly, offsets).SelectMany(j => j.JoinPairs)
-                        .FirstOrDefault(p => p.Item1.Point.FuzzyClose(vCorner, 0.001));
-                    var vCornerO = v2.Item1;
-                    var vMid = v2.Item2;
+                    var pair = Join.FromPolys(poly, offsets).SelectMany(j => j.JoinPairs)
+                        .FirstOrDefault(p => p.vtOrigin.Point.FuzzyClose(vCorner, 0.001));
+                    var vCornerO = pair.vtOrigin;
+                    var vMid = pair.vtPair;
                     if (vCornerO == null || vMid == null)
                     {
                         return false;
@@ -2654,10 +2654,10 @@ namespace DrateVik
         {
             if (Count > 0)
             {
-                var polyElem = Xml3.AddElement(unitElem, "segments");
+                var segmentsElem = Xml3.AddElement(unitElem, "segments");
                 foreach (var seg in Segments)
                 {
-                    seg.SaveXml(polyElem);
+                    seg.SaveXml(segmentsElem);
                 }
             }
             if (HasSubLayer)
@@ -2668,10 +2668,10 @@ namespace DrateVik
 
         protected override void OnLoadXml(XElement polyElem)
         {
-            var arr = polyElem.Element("segments");
-            if(arr !=null)
+            var segmentsElem = polyElem.Element("segments");
+            if(segmentsElem !=null)
             {
-                foreach (var segElem in arr.Elements())
+                foreach (var segElem in segmentsElem.Elements())
                 {
                     AddLast(SegExtension.LoadXml(segElem));
                 }
@@ -3119,10 +3119,10 @@ namespace DrateVik
                 Style = new Style { LineColor = Color.Red, LineWidth = -5, Visible = Style.Visible };
                 return this;
             }
-            var poly1 = u as Poly;
-            if (poly1 != null)
+            var poly = u as Poly;
+            if (poly != null)
             {
-                poly1.Style = new Style { LineColor = Color.Transparent, FillColor = fillColor, Visible = Style.Visible };
+                poly.Style = new Style { LineColor = Color.Transparent, FillColor = fillColor, Visible = Style.Visible };
             }
             else
             {
@@ -3330,10 +3330,10 @@ namespace DrateVik
                 polyRaw1.Detach();
                 polyRaw0.Detach();
                 polyRaw1.Reverse();
-                var endCap11 = CapLine(endCapIn ?? style.EndCap ?? LineCaps.Flat, this, false, width, polyRaw0, polyRaw1);
-                var startCap11 = CapLine(startCapIn ?? style.StartCap ?? LineCaps.Flat, this, true, width, polyRaw1, polyRaw0);
-                polyRaw0.Append(endCap11);
-                polyRaw1.Append(startCap11);
+                var endCapPoly = CapLine(endCapIn ?? style.EndCap ?? LineCaps.Flat, this, false, width, polyRaw0, polyRaw1);
+                var startCapPoly = CapLine(startCapIn ?? style.StartCap ?? LineCaps.Flat, this, true, width, polyRaw1, polyRaw0);
+                polyRaw0.Append(endCapPoly);
+                polyRaw1.Append(startCapPoly);
                 polyRaw0.Append(polyRaw1);
                 polyRaw0.Closed = true;
                 var ret = polyRaw0.Untangled();
@@ -3579,18 +3579,18 @@ namespace DrateVik
                     DetachLeadingPhantom(offsetPoly.Segments.Reverse());
                     void DetachLeadingPhantom(IEnumerable<Segment> segs)
                     {
-                        var lscul = new List<Segment>();
+                        var shortSegs = new List<Segment>();
                         Segment firstPhantom = null;
-                        foreach (var sSeg1 in segs)
+                        foreach (var seg in segs)
                         {
-                            if (sSeg1.Phantom)
+                            if (seg.Phantom)
                             {
-                                firstPhantom = sSeg1;
+                                firstPhantom = seg;
                                 break;
                             }
-                            else if (sSeg1.Length <= Math.Abs(offset))
+                            else if (seg.Length <= Math.Abs(offset))
                             {
-                                lscul.Add(sSeg1);
+                                shortSegs.Add(seg);
                             }
                             else
                             {
@@ -3599,7 +3599,7 @@ namespace DrateVik
                         }
                         if (firstPhantom != null)
                         {
-                            lscul.ForEach(s => s.Detach());
+                            shortSegs.ForEach(s => s.Detach());
                             firstPhantom.Detach();
                         }
                     }
@@ -3751,26 +3751,26 @@ namespace DrateVik
             }
             var ray1 = Line.FromPtDirection(seg1.EndPoint, seg1.TangentAtT(1), LINETYPE.LINE);
             var ray2 = Line.FromPtDirection(seg2.StartPoint, -seg2.TangentAtT(0), LINETYPE.LINE);
-            var ix15 = ray1.Intersect(ray2).FirstOrDefault();
-            if (ix15 != null && ix15.Itype == INTERSECTION.Point) // Infinite tangents cross at only one point, or parallel
+            var ix = ray1.Intersect(ray2).FirstOrDefault();
+            if (ix != null && ix.Itype == INTERSECTION.Point) // Infinite tangents cross at only one point, or parallel
             {
                 Segment newSeg1;
                 Segment newSeg2;
                 Segment tmpSeg = null;
-                var ptIntr = ix15.Point;
+                var ptIntr = ix.Point;
                 var line1 = new Line(vPrimary.Point, ptIntr);
                 var baseLen = (vPrimary.Point - seg1.EndPoint).Length;
                 var ratio = line1.Length / baseLen;
                 if (ratio > miterLimit)
                 {
                     // Now find angle bisection
-                    var miterSeg = baseLen * miterLimit;
-                    var miterPt = vPrimary.Point + line1.Direction.Normalize * miterSeg;
+                    var miterLength = baseLen * miterLimit;
+                    var miterPt = vPrimary.Point + line1.Direction.Normalize * miterLength;
                     Segment miterSegL = Line.FromPtDirection(miterPt, line1.Normal, LINETYPE.RAY);
-                    var miterSeg1 = miterSegL.Intersect(ray1).FirstOrDefault();
-                    var miterPt1 = miterSeg1?.Itype == INTERSECTION.Point ? miterSeg1.Point : miterPt;
-                    miterSeg1 = miterSegL.Intersect(ray2).FirstOrDefault();
-                    var miterPt2 = miterSeg1?.Itype == INTERSECTION.Point ? miterSeg1.Point : miterPt;
+                    var miterIx = miterSegL.Intersect(ray1).FirstOrDefault();
+                    var miterPt1 = miterIx?.Itype == INTERSECTION.Point ? miterIx.Point : miterPt;
+                    miterIx = miterSegL.Intersect(ray2).FirstOrDefault();
+                    var miterPt2 = miterIx?.Itype == INTERSECTION.Point ? miterIx.Point : miterPt;
                     var lineIn = new Line(miterPt1, miterPt2);
                     if (lineIn.Length <= 0.002)	// likely arc prim or cap
                     {
@@ -4092,31 +4092,31 @@ namespace DrateVik
                     }
                 }
             }
-            foreach (var ix2 in ix)
+            foreach (var pix in ix)
             {
-                var seg1 = SegRefSeq.FromIntersection(ix2, true, ix, segrefsSplits);
-                if (seg1 != null)
+                var seq = SegRefSeq.FromIntersection(pix, true, ix, segrefsSplits);
+                if (seq != null)
                 {
-                    rc.Add(seg1);
+                    rc.Add(seq);
                 }
-                seg1 = SegRefSeq.FromIntersection(ix2, false, ix, segrefsSplits);
-                if (seg1 != null)
+                seq = SegRefSeq.FromIntersection(pix, false, ix, segrefsSplits);
+                if (seq != null)
                 {
-                    rc.Add(seg1);
+                    rc.Add(seq);
                 }
             }
             if (!Closed)
             {
-                var seg2 = SegRefSeq.FromSegRef(new SegRef(First), ix, segrefsSplits);
-                rc.Add(seg2);
+                var seq = SegRefSeq.FromSegRef(new SegRef(First), ix, segrefsSplits);
+                rc.Add(seq);
             }
             return rc;
         }
 
         public List<SegRefSeq>[] CategorizeIxSequences(PointInsideRule rule)
         {
-            var segsSq = GenIxSequences();
-            if (segsSq == null)
+            var seqs = GenIxSequences();
+            if (seqs == null)
             {
                 return null;
             }
@@ -4129,9 +4129,9 @@ namespace DrateVik
                 doPhants = true;
                 ClosePhantom();
             }
-            foreach (var seg2 in segsSq)
+            foreach (var seq in seqs)
             {
-                var segMid = seg2.Select(r => r.SubSegment()).FirstOrDefault(s => s != null);
+                var segMid = seq.Select(r => r.SubSegment()).FirstOrDefault(s => s != null);
                 if (segMid != null)
                 {
                     var dirN = segMid.NormalAtT(.5);
@@ -4147,7 +4147,7 @@ namespace DrateVik
                     {
                         rc[index] = new List<SegRefSeq>();
                     }
-                    rc[index].Add(seg2);
+                    rc[index].Add(seq);
                 }
             }
             if (doPhants)
@@ -4180,16 +4180,16 @@ namespace DrateVik
                 var polys = rc[sId] == null ? null : SegRefSeq.BuildPolys(rc[sId]);
                 if (polys != null)
                 {
-                    foreach (var prr in polys)
+                    foreach (var poly in polys)
                     {
-                        if (!prr.Closed)
+                        if (!poly.Closed)
                         {
-                            rcsParts.Add(prr);
+                            rcsParts.Add(poly);
                             continue;
                         }
-                        CopySettings(prr);
-                        var dir1 = prr.Direction == Direction ? sId : (sId ^ 3);
-                        rcf[dir1].Add(prr);
+                        CopySettings(poly);
+                        var dir1 = poly.Direction == Direction ? sId : (sId ^ 3);
+                        rcf[dir1].Add(poly);
                     }
                 }
             }
@@ -4298,9 +4298,9 @@ namespace DrateVik
             {
                 return null;
             }
-            for (var i1x = 0; i1x < catPolyLists.Length; ++i1x)
+            for (var i = 0; i < catPolyLists.Length; ++i)
             {
-                catPolyLists[i1x].RemoveAll(p => p.IsDegenerate() || (p.Closed && p.Area() < 0.01));
+                catPolyLists[i].RemoveAll(p => p.IsDegenerate() || (p.Closed && p.Area() < 0.01));
             }
 
             if (HasSubLayer && Closed)
