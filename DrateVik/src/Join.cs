@@ -118,9 +118,7 @@ namespace DrateVik
 
                 foreach (Segment seg in primaryPoly.Segments)
                 {
-                    Join join = new Join(seg, offsetLayer);
-                    
-                    yield return join;
+                    yield return new Join(seg, offsetLayer);
                 }
             }
         }

@@ -1595,8 +1595,7 @@ namespace DrateVik
         {
             if (seg is Line)
             {
-                var o = seg.Tag;
-                if (o is Vector2 pt)
+                if (seg.Tag is Vector2 pt)
                 {
                     if (seg.Length > 10 && seg.PointToT(pt).FuzzyEQ(.5, .3))
                     {
@@ -2794,8 +2793,7 @@ namespace DrateVik
             }
             var pt1 = ixs[0].Itype != INTERSECTION.BoundaryOverlap ? ixs[0].Point : ixs[0].RefA.EndPoint;
             var pt2 = ixs[1].Itype != INTERSECTION.BoundaryOverlap ? ixs[1].Point : ixs[1].RefA.StartPoint;
-            var mid = (pt1 + pt2) / 2;
-            return mid;
+            return (pt1 + pt2) / 2;
         }
 
         public void SaveSTL(BinaryWriter bw)

@@ -22,14 +22,14 @@ namespace DrateVik {
         public PolySurface(Poly poly, Poly owner, bool flip, Style actualFill) {
             Poly = poly;
             Owner = owner;
-            Color = (Vector3)actualFill.FillColor;
+            Color = actualFill.FillColor;
             Top = (double)actualFill.Top;
             Bottom = (double)actualFill.Bottom;
             Flip = flip;
         }
 
         public void Set(Style actualFill) {
-            Color = (Vector3)actualFill.FillColor;
+            Color = actualFill.FillColor;
             Top = (double)actualFill.Top;
             Bottom = (double)actualFill.Bottom;
         }
