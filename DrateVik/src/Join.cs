@@ -129,10 +129,10 @@ namespace DrateVik
 
             foreach (Join join in joins)
             {
-                foreach (var join1 in join.JoinPairs)
+                foreach (var pair in join.JoinPairs)
                 {
-                    SegVertex vtOrigin = join1.vtOrigin;
-                    SegVertex vtPair = join1.vtPair;
+                    SegVertex vtOrigin = pair.vtOrigin;
+                    SegVertex vtPair = pair.vtPair;
 
                     Line seg = new Line(vtOrigin.Point, vtPair.Point, LINETYPE.NYET) { Id = vtOrigin.Seg.Id };
                     poly.AddLast(seg);

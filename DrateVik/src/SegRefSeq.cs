@@ -103,19 +103,19 @@ namespace DrateVik
                         // Seq1 must start at the pin intersection where seq1 ends.
                         var matched = false;
                         //Build list of potential matches by start point of seqComp
-                        var potenialMatched = seqList.Where(s => s.PixStart == seq1.PixEnd).ToList();
-                        if (potenialMatched.Count == 1) {
-                            var seq2 = potenialMatched.First();
+                        var potentialMatches = seqList.Where(s => s.PixStart == seq1.PixEnd).ToList();
+                        if (potentialMatches.Count == 1) {
+                            var seq2 = potentialMatches.First();
                             seq1.AddRange(seq2);
                             seq1.PixEnd = seq2.PixEnd;
                             seq2.PixStart = seq2.PixEnd = null;
                             seq2.Clear();
                             matched = true;
-                        } else if (potenialMatched.Count >= 2) {
+                        } else if (potentialMatches.Count >= 2) {
                             //Start with seq1. For the first match, the end of reference segment is 
                             //the entry of the intersection
                             var lastOrPrevious = seq1.PixEnd.EntryRefs[0] == seq1.Last() ? 1 : 0;
-                            foreach (var seq2 in potenialMatched)
+                            foreach (var seq2 in potentialMatches)
                             {
                                 //For seq2, same, except for the first match that it is the exit of 
                                 //the intersection that should be first ref. 
@@ -131,7 +131,7 @@ namespace DrateVik
                             }
                             if (!matched) {
                                 //Just pick first
-                                var seq2 = potenialMatched.First();
+                                var seq2 = potentialMatches.First();
                                 seq1.AddRange(seq2);
                                 seq1.PixEnd = seq2.PixEnd;
                                 seq2.PixStart = seq2.PixEnd = null;

@@ -31,13 +31,13 @@ namespace DrateVik
             if (mesh == null) return layer;
             foreach (var t in mesh.Triangles)
             {
-                layer.Add(t.ToPoly2());
+                layer.Add(t.ToPoly());
             }
             return layer;
         }
 
 
-        public static Poly ToPoly2(this TriangleNet.Topology.Triangle tri)
+        public static Poly ToPoly(this TriangleNet.Topology.Triangle tri)
         {
             return new Poly(new[] {tri.GetVertex(0).ToVector2(), tri.GetVertex(1).ToVector2(), tri.GetVertex(2).ToVector2()}, true);
         }
