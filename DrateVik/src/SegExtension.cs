@@ -357,7 +357,7 @@ namespace DrateVik
                     return null;
             }
             Xml3.LoadProperties(parent, seg);
-            seg.Fix(10);
+            seg.Fix(Math2.PLACES);
             return seg;
         }
 
