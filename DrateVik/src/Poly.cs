@@ -3650,11 +3650,11 @@ namespace DrateVik
 
         public void Offset2(Poly offsetPoly, double offset, LineJoin lineJoin, double miterLimit)
         {
-            foreach (var vOem in Vertices().Where(v => v.T == 0))
+            foreach (var vPrimary in Vertices().Where(v => v.T == 0))
             {
-                if (vOem.EdgeIn != null && vOem.EdgeOut != null)
+                if (vPrimary.EdgeIn != null && vPrimary.EdgeOut != null)
                 {
-                    var vertexType = vOem.VertexType;
+                    var vertexType = vPrimary.VertexType;
                     var dir = vertexType == CLASSIFYLR.RIGHT ? DIR.CW : DIR.CCW;
                     var phantom = vertexType switch
                     {
@@ -3662,7 +3662,7 @@ namespace DrateVik
                         CLASSIFYLR.BEYOND => false,
                         _ => offset > 0,
                     };
-                    GapFill(offsetPoly, vOem, dir, phantom, lineJoin, miterLimit);
+                    GapFill(offsetPoly, vPrimary, dir, phantom, lineJoin, miterLimit);
                 }
             }
             while (true)

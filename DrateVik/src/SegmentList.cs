@@ -458,15 +458,15 @@ namespace DrateVik
         [DebuggerStepThrough]
         public struct Enumerator : IEnumerator<Segment>
         {
-            private readonly SegmentList poly;
+            private readonly SegmentList list;
             private Segment seg;
             private readonly int version;
 
             internal Enumerator(SegmentList p)
             {
-                poly = p;
-                version = poly._version;
-                seg = poly.First;
+                list = p;
+                version = list._version;
+                seg = list.First;
                 current = null;
                 index = 0;
             }
@@ -477,7 +477,7 @@ namespace DrateVik
             {
                 get
                 {
-                    if (index == 0 || index == poly.Count + 1) {
+                    if (index == 0 || index == list.Count + 1) {
                         throw new InvalidOperationException(
                             "The enumerator is positioned before the first Segment of the collection or after the last Segment");
                     }
@@ -487,17 +487,17 @@ namespace DrateVik
 
             public bool MoveNext()
             {
-                if (version != poly._version) {
+                if (version != list._version) {
                     throw new InvalidOperationException("The collection was modified after the enumerator was created");
                 }
                 if (seg == null) {
-                    index = poly.Count + 1;
+                    index = list.Count + 1;
                     return false;
                 }
                 index++;
                 current = seg;
                 seg = seg.NextCircular();
-                if (seg == poly.First) {
+                if (seg == list.First) {
                     seg = null;
                 }
                 return true;
@@ -505,11 +505,11 @@ namespace DrateVik
 
             public void Reset()
             {
-                if (version != poly._version) {
+                if (version != list._version) {
                     throw new InvalidOperationException("The collection was modified after the enumerator was created");
                 }
                 current = null;
-                seg = poly.First;
+                seg = list.First;
                 index = 0;
             }
 
