@@ -78,7 +78,7 @@ namespace DrateVik
         public delegate CONTAIN PointInsideRule(Poly poly, Vector2 pt, Vector2 dir, bool allowBoundary);
         #endregion
 
-        #region GrossData
+        #region 3D Caches
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         protected TriangleNet.Mesh FaceMesh;
@@ -225,7 +225,7 @@ namespace DrateVik
             }
             return Surfaces;
         }
-        #endregion GrossData
+        #endregion 3D Caches
 
         #region Data Fields
         private SegmentList _Segments;
