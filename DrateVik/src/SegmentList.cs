@@ -240,7 +240,7 @@ namespace DrateVik
 
         public void Reverse()
         {
-            for (var s = First; s != null; s = s) {
+            for (var s = First; s != null;) {
                 var next = s.Next();
                 var nextCircular = s.NextCircular();
                 s.SetNextCircular(s.PrevCircular());
