@@ -11,9 +11,6 @@ using System.Xml.Linq;
 
 namespace DrateVik
 {
-    using I = System.Int32;
-    using N = System.String;
-    using T = System.Double;
     using QuavaFen;
 
     [DebuggerDisplay("Poly ({Count})")]
@@ -81,12 +78,12 @@ namespace DrateVik
         public delegate CONTAIN PointInsideRule(Poly poly, Vector2 pt, Vector2 dir, bool allowBoundary);
         #endregion
 
-        #region GrossData
+        #region 3D Caches
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         protected TriangleNet.Mesh FaceMesh;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        protected T FaceMeshMinAngle;
+        protected double FaceMeshMinAngle;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         protected List<ISurface> Surfaces;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -171,7 +168,7 @@ namespace DrateVik
             }
         }
 
-        public TriangleNet.Mesh GetMesh(T minAngle = 20)
+        public TriangleNet.Mesh GetMesh(double minAngle = 20)
         {
             if ((FaceMesh == null) || (FaceMeshMinAngle != minAngle))
             {
@@ -228,7 +225,7 @@ namespace DrateVik
             }
             return Surfaces;
         }
-        #endregion GrossData
+        #endregion 3D Caches
 
         #region Data Fields
         private SegmentList _Segments;
@@ -245,8 +242,8 @@ namespace DrateVik
         protected bool _IsFlat;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool _Hole;
-        protected T? _Length;
-        protected T? _Area;
+        protected double? _Length;
+        protected double? _Area;
         #endregion Data Fields
 
         protected Rect2 _Bounds = Rect2.Empty;
@@ -281,15 +278,15 @@ namespace DrateVik
             {
                 if (layer == SubLayer)
                 {
-                    return I.MaxValue;
+                    return int.MaxValue;
                 }
             }
             throw new ArgumentException("ChildIndex: invalid child object");
         }
 
-        public override object ChildFromIndex(I inx)	// given inx returned by ChildIndex
+        public override object ChildFromIndex(int inx)	// given inx returned by ChildIndex
         {
-            if (inx == I.MaxValue)
+            if (inx == int.MaxValue)
             {
                 return SubLayer;
             }
@@ -354,7 +351,7 @@ namespace DrateVik
             SegmentChange();
         }
 
-        public Segment this[I index]
+        public Segment this[int index]
         {
             get { return _Segments[index]; }
         }
@@ -489,7 +486,7 @@ namespace DrateVik
             }
         }
 
-        protected override void RaisePropertyChanged([CallerMemberName] N propertyName = null, bool persistent = true)
+        protected override void RaisePropertyChanged([CallerMemberName] string propertyName = null, bool persistent = true)
         {
             if (PhysicalPropertyChange(propertyName))
             {
@@ -560,7 +557,7 @@ namespace DrateVik
         {
         }
 
-        public Poly(Rect2 rect, T rx, T ry) : this()
+        public Poly(Rect2 rect, double rx, double ry) : this()
         {
             if (rx != 0d && ry != 0)
             {
@@ -600,7 +597,7 @@ namespace DrateVik
             Closed = true;
         }
 
-        public override void OnSubChange(object sender, N propertyName, bool persistent)
+        public override void OnSubChange(object sender, string propertyName, bool persistent)
         {
             if (sender is Segment)
             {
@@ -869,7 +866,7 @@ namespace DrateVik
             return Folder.Style;
         }
 
-        public T Length
+        public double Length
         {
             get
             {
@@ -1021,7 +1018,7 @@ namespace DrateVik
             Closed = true;
         }
 
-        public void CheckSetEndClosed(T epsilon = 0.001)
+        public void CheckSetEndClosed(double epsilon = 0.001)
         {
             if (EndPoint.FuzzyClose(StartPoint, epsilon))
             {
@@ -1091,7 +1088,7 @@ namespace DrateVik
         #endregion CheckConnected
 
 
-        public override N ToString()
+        public override string ToString()
         {
             if (!String.IsNullOrWhiteSpace(Name))
             {
@@ -1135,7 +1132,7 @@ namespace DrateVik
                     hull.RemoveAt(0);
                 }
                 verts.Remove(v);
-                T angle;
+                double angle;
                 switch (v.VertexType)
                 {
                     case CLASSIFYLR.RIGHT:
@@ -1440,7 +1437,7 @@ namespace DrateVik
             }
         }
 
-        public override void Fix(I places)
+        public override void Fix(int places)
         {
             foreach (var seg in Segments)
             {
@@ -1475,7 +1472,7 @@ namespace DrateVik
         }
         #endregion Transform
         #region Points
-        public IEnumerable<Vector2> CurvePoints(T? segmentLength = null)
+        public IEnumerable<Vector2> CurvePoints(double? segmentLength = null)
         {
             segmentLength ??= GetCurveSegmentLength();
             foreach (var seg in Segments)
@@ -1493,7 +1490,7 @@ namespace DrateVik
             return new Poly(VectorList.ConvexHull(Vertices().Select(v => v.Point)), true);
         }
         #region Cleanup
-        public void CleanUp(T epsilon)
+        public void CleanUp(double epsilon)
         {
             Smooth(epsilon);
             SmoothArcs(epsilon);
@@ -1515,7 +1512,7 @@ namespace DrateVik
                 yield return end;
             }
         }
-        public IEnumerable<Segment> SegSeq(Segment start, I count)
+        public IEnumerable<Segment> SegSeq(Segment start, int count)
         {
             while (count-- > 0)
             {
@@ -1528,7 +1525,7 @@ namespace DrateVik
             }
         }
 
-        public void Smooth(T epsilon)
+        public void Smooth(double epsilon)
         {
             epsilon = Math.Max(epsilon, 0.001);
             if (HasSubLayer)
@@ -1598,8 +1595,7 @@ namespace DrateVik
         {
             if (seg is Line)
             {
-                var o = seg.Tag;
-                if (o is Vector2 pt)
+                if (seg.Tag is Vector2 pt)
                 {
                     if (seg.Length > 10 && seg.PointToT(pt).FuzzyEQ(.5, .3))
                     {
@@ -1610,7 +1606,7 @@ namespace DrateVik
             return seg.Chord.MidPoint;
         }
 
-        public void SmoothArcs(T epsilon)
+        public void SmoothArcs(double epsilon)
         {
             epsilon = Math.Max(epsilon, 0.001);
             if (HasSubLayer)
@@ -1712,7 +1708,7 @@ namespace DrateVik
             MergeArcs(epsilon);
         }
 
-        public void MergeArcs(T epsilon)
+        public void MergeArcs(double epsilon)
         {
             epsilon = Math.Max(epsilon, 0.001);
             if (HasSubLayer)
@@ -1856,7 +1852,7 @@ namespace DrateVik
             }
         }
 
-        public void SmoothCurves(T epsilon)
+        public void SmoothCurves(double epsilon)
         {
             if (HasSubLayer)
             {
@@ -1873,15 +1869,15 @@ namespace DrateVik
             var wrap = false;
             if (Closed)
             {
-                var seg21 = Segments.FirstOrDefault(s => !IsShortSegment(s));
-                if (seg21 == null)
+                var segLong = Segments.FirstOrDefault(s => !IsShortSegment(s));
+                if (segLong == null)
                 {
                     wrap = true;    // all segs are short
                 }
                 else
                 {
-                    seg1 = seg21.NextLoop();    // start here, same start point
-                    segEnd = seg21;
+                    seg1 = segLong.NextLoop();    // start here, same start point
+                    segEnd = segLong;
                 }
             }
 
@@ -1935,7 +1931,7 @@ namespace DrateVik
             return true;
         }
 
-        public void Condense(T epsilon = 0.001)
+        public void Condense(double epsilon = 0.001)
         {
             if (HasSubLayer)
             {
@@ -1963,7 +1959,7 @@ namespace DrateVik
             }
             seg.Detach();
         }
-        public static bool Condense(Segment seg, T epsilon)
+        public static bool Condense(Segment seg, double epsilon)
         {
             epsilon = Math.Max(epsilon, 0.001);
             if (seg.Length <= epsilon)
@@ -2257,7 +2253,7 @@ namespace DrateVik
             }
         }
 
-        public void CurvesToCircArcs(T epsilon)
+        public void CurvesToCircArcs(double epsilon)
         {
             foreach (var crv in Segments.OfType<Curve>().ToList())
             {
@@ -2281,7 +2277,7 @@ namespace DrateVik
             }
         }
 
-        public void RoundCorner(SegVertex vertex, T radius)
+        public void RoundCorner(SegVertex vertex, double radius)
         {
             if (radius <= 0.001)
             {
@@ -2318,7 +2314,7 @@ namespace DrateVik
             AddAfter(l1, arc);
         }
 
-        public void RoundCorners(T radius)
+        public void RoundCorners(double radius)
         {
             if (radius <= 0.001 && radius != 0)
             {
@@ -2366,7 +2362,7 @@ namespace DrateVik
             }
         }
 
-        public static bool FilletCorner(SegVertex vertexCorner, T radius)
+        public static bool FilletCorner(SegVertex vertexCorner, double radius)
         {
             switch (vertexCorner.VertexType)
             {
@@ -2381,10 +2377,10 @@ namespace DrateVik
                         return false;
                     }
                     var offsetPoly = offsets.PolyUnits().First();
-                    var v2 = Join.FromPolys(poly, offsets).SelectMany(j => j.JoinPairs)
-                        .FirstOrDefault(p => p.Item1.Point.FuzzyClose(vCorner, 0.001));
-                    var vCornerO = v2.Item1;
-                    var vMid = v2.Item2;
+                    var pair = Join.FromPolys(poly, offsets).SelectMany(j => j.JoinPairs)
+                        .FirstOrDefault(p => p.vtOrigin.Point.FuzzyClose(vCorner, 0.001));
+                    var vCornerO = pair.vtOrigin;
+                    var vMid = pair.vtPair;
                     if (vCornerO == null || vMid == null)
                     {
                         return false;
@@ -2502,7 +2498,7 @@ namespace DrateVik
             DrawCloud(rc.DrawContext);
         }
 
-        public override void DrawHighlight(DrawContext dc, I level)
+        public override void DrawHighlight(DrawContext dc, int level)
         {
             foreach (var seg in Segments)
             {
@@ -2657,10 +2653,10 @@ namespace DrateVik
         {
             if (Count > 0)
             {
-                var polyElem = Xml3.AddElement(unitElem, "segments");
+                var segmentsElem = Xml3.AddElement(unitElem, "segments");
                 foreach (var seg in Segments)
                 {
-                    seg.SaveXml(polyElem);
+                    seg.SaveXml(segmentsElem);
                 }
             }
             if (HasSubLayer)
@@ -2671,10 +2667,10 @@ namespace DrateVik
 
         protected override void OnLoadXml(XElement polyElem)
         {
-            var arr = polyElem.Element("segments");
-            if(arr !=null)
+            var segmentsElem = polyElem.Element("segments");
+            if(segmentsElem !=null)
             {
-                foreach (var segElem in arr.Elements())
+                foreach (var segElem in segmentsElem.Elements())
                 {
                     AddLast(SegExtension.LoadXml(segElem));
                 }
@@ -2690,7 +2686,7 @@ namespace DrateVik
 
         #region Area
 
-        public T Area()
+        public double Area()
         {
             if (_Area == null)
             {
@@ -2703,7 +2699,7 @@ namespace DrateVik
         //
         //     2A = (x1*y2 - x2*y1) + (x2*y3 - x3*y2) + ... + (xn*y1 - x1*yn)
         //
-        public static T Area(IEnumerable<Vector2> points)
+        public static double Area(IEnumerable<Vector2> points)
         {
             var area = 0.0;
             var ptl = Vector2.Zero;
@@ -2797,8 +2793,7 @@ namespace DrateVik
             }
             var pt1 = ixs[0].Itype != INTERSECTION.BoundaryOverlap ? ixs[0].Point : ixs[0].RefA.EndPoint;
             var pt2 = ixs[1].Itype != INTERSECTION.BoundaryOverlap ? ixs[1].Point : ixs[1].RefA.StartPoint;
-            var mid = (pt1 + pt2) / 2;
-            return mid;
+            return (pt1 + pt2) / 2;
         }
 
         public void SaveSTL(BinaryWriter bw)
@@ -2867,7 +2862,7 @@ namespace DrateVik
         }
 
         #region Regular Polygon
-        public static Poly RegularPolygon(I sides)
+        public static Poly RegularPolygon(int sides)
         {
             if (sides < 3)
             {
@@ -2876,7 +2871,7 @@ namespace DrateVik
             return new Poly(RegularPolygonVertices(sides), true);
         }
 
-        public static IEnumerable<Vector2> RegularPolygonVertices(I Sides)
+        public static IEnumerable<Vector2> RegularPolygonVertices(int Sides)
         {
             var step = 360.0 / Sides;
             var angle = step / 2.0;
@@ -3067,7 +3062,7 @@ namespace DrateVik
             return this;
         }
 
-        private Unit PurifyOutline(T width, Color lineColor, Color fillColor, LineJoin lineJoin, T miterLimit)
+        private Unit PurifyOutline(double width, Color lineColor, Color fillColor, LineJoin lineJoin, double miterLimit)
         {
             var oldSub = SubLayer.Units.ToList();
             Unit u;
@@ -3109,7 +3104,7 @@ namespace DrateVik
             return polyOut;
         }
 
-        private Unit PurifyContract(T width, Color fillColor, LineJoin lineJoin, T miterLimit)
+        private Unit PurifyContract(double width, Color fillColor, LineJoin lineJoin, double miterLimit)
         {
             var oldSub = SubLayer.Units.ToList();
             Unit u;
@@ -3122,10 +3117,10 @@ namespace DrateVik
                 Style = new Style { LineColor = Color.Red, LineWidth = -5, Visible = Style.Visible };
                 return this;
             }
-            var poly1 = u as Poly;
-            if (poly1 != null)
+            var poly = u as Poly;
+            if (poly != null)
             {
-                poly1.Style = new Style { LineColor = Color.Transparent, FillColor = fillColor, Visible = Style.Visible };
+                poly.Style = new Style { LineColor = Color.Transparent, FillColor = fillColor, Visible = Style.Visible };
             }
             else
             {
@@ -3146,7 +3141,7 @@ namespace DrateVik
         }
         #endregion
         #region Outline and Expand
-        public Unit Outline(T offset, OutlineDirection direction, LineJoin lineJoin, T miterLimit = 10)
+        public Unit Outline(double offset, OutlineDirection direction, LineJoin lineJoin, double miterLimit = 10)
         {
             if (!Closed)
             {
@@ -3231,8 +3226,8 @@ namespace DrateVik
             }
         }
 
-        public Poly Expand(T offset, LineJoin lineJoin = LineJoin.Miter,
-            T miterLimit = 10, LineCaps startCap = LineCaps.Flat, LineCaps endCap = LineCaps.Flat)
+        public Poly Expand(double offset, LineJoin lineJoin = LineJoin.Miter,
+            double miterLimit = 10, LineCaps startCap = LineCaps.Flat, LineCaps endCap = LineCaps.Flat)
         {
             Poly poly;
             if (!Closed) //for Open Polys, do not require positive Direction
@@ -3280,7 +3275,7 @@ namespace DrateVik
             return poly;
         }
 
-        public Unit Contract(T offset, LineJoin lineJoin = LineJoin.Miter, T miterLimit = 10)
+        public Unit Contract(double offset, LineJoin lineJoin = LineJoin.Miter, double miterLimit = 10)
         {
             if (!Closed)
             {
@@ -3300,13 +3295,13 @@ namespace DrateVik
             return res;
         }
 
-        Poly Outline(T? widthIn = null, LineJoin? lineJoinIn = null, T? miterLimitIn = null,
+        Poly Outline(double? widthIn = null, LineJoin? lineJoinIn = null, double? miterLimitIn = null,
             LineCaps? startCapIn = null, LineCaps? endCapIn = null)
         {
             var style = RenderStyle();
-            T width;
+            double width;
             LineJoin lineJoin;
-            T miterLimit;
+            double miterLimit;
             width = Math.Max(0, widthIn ?? style.LineWidth ?? 0);
             if (width == 0)
             {
@@ -3333,10 +3328,10 @@ namespace DrateVik
                 polyRaw1.Detach();
                 polyRaw0.Detach();
                 polyRaw1.Reverse();
-                var endCap11 = CapLine(endCapIn ?? style.EndCap ?? LineCaps.Flat, this, false, width, polyRaw0, polyRaw1);
-                var startCap11 = CapLine(startCapIn ?? style.StartCap ?? LineCaps.Flat, this, true, width, polyRaw1, polyRaw0);
-                polyRaw0.Append(endCap11);
-                polyRaw1.Append(startCap11);
+                var endCapPoly = CapLine(endCapIn ?? style.EndCap ?? LineCaps.Flat, this, false, width, polyRaw0, polyRaw1);
+                var startCapPoly = CapLine(startCapIn ?? style.StartCap ?? LineCaps.Flat, this, true, width, polyRaw1, polyRaw0);
+                polyRaw0.Append(endCapPoly);
+                polyRaw1.Append(startCapPoly);
                 polyRaw0.Append(polyRaw1);
                 polyRaw0.Closed = true;
                 var ret = polyRaw0.Untangled();
@@ -3378,7 +3373,7 @@ namespace DrateVik
             }
         }
 
-        protected static Poly CapLine(LineCaps lineCap, Poly polyMid, bool start, T width, Poly polyFrom, Poly polyTo)
+        protected static Poly CapLine(LineCaps lineCap, Poly polyMid, bool start, double width, Poly polyFrom, Poly polyTo)
         {
             Poly lineCapPoly;
             switch (lineCap)
@@ -3514,7 +3509,7 @@ namespace DrateVik
 
         #region Offset
 
-        public static List<Segment> Offset(Segment segx, T offset)
+        public static List<Segment> Offset(Segment segx, double offset)
         {
             var segsx = new List<Segment>();
             foreach (var seg in segx.Offset(offset))
@@ -3545,7 +3540,7 @@ namespace DrateVik
         }
 
 
-        public Layer Offset(T offset, LineJoin lineJoin = LineJoin.Miter, T miterLimit = 10)
+        public Layer Offset(double offset, LineJoin lineJoin = LineJoin.Miter, double miterLimit = 10)
         {
             Layer offsetLayer = new Layer();
             if (offset.FuzzyEQ0(0.001))
@@ -3582,18 +3577,18 @@ namespace DrateVik
                     DetachLeadingPhantom(offsetPoly.Segments.Reverse());
                     void DetachLeadingPhantom(IEnumerable<Segment> segs)
                     {
-                        var lscul = new List<Segment>();
+                        var shortSegs = new List<Segment>();
                         Segment firstPhantom = null;
-                        foreach (var sSeg1 in segs)
+                        foreach (var seg in segs)
                         {
-                            if (sSeg1.Phantom)
+                            if (seg.Phantom)
                             {
-                                firstPhantom = sSeg1;
+                                firstPhantom = seg;
                                 break;
                             }
-                            else if (sSeg1.Length <= Math.Abs(offset))
+                            else if (seg.Length <= Math.Abs(offset))
                             {
-                                lscul.Add(sSeg1);
+                                shortSegs.Add(seg);
                             }
                             else
                             {
@@ -3602,7 +3597,7 @@ namespace DrateVik
                         }
                         if (firstPhantom != null)
                         {
-                            lscul.ForEach(s => s.Detach());
+                            shortSegs.ForEach(s => s.Detach());
                             firstPhantom.Detach();
                         }
                     }
@@ -3633,7 +3628,7 @@ namespace DrateVik
             return offsetLayer;
         }
 
-        public Poly Offset1(T offset)
+        public Poly Offset1(double offset)
         {
             var offsetPoly = CloneSettings();
             if (offsetPoly.Style.LineWidth > 0)
@@ -3653,13 +3648,13 @@ namespace DrateVik
             return offsetPoly;
         }
 
-        public void Offset2(Poly offsetPoly, T offset, LineJoin lineJoin, T miterLimit)
+        public void Offset2(Poly offsetPoly, double offset, LineJoin lineJoin, double miterLimit)
         {
-            foreach (var vOem in Vertices().Where(v => v.T == 0))
+            foreach (var vPrimary in Vertices().Where(v => v.T == 0))
             {
-                if (vOem.EdgeIn != null && vOem.EdgeOut != null)
+                if (vPrimary.EdgeIn != null && vPrimary.EdgeOut != null)
                 {
-                    var vertexType = vOem.VertexType;
+                    var vertexType = vPrimary.VertexType;
                     var dir = vertexType == CLASSIFYLR.RIGHT ? DIR.CW : DIR.CCW;
                     var phantom = vertexType switch
                     {
@@ -3667,7 +3662,7 @@ namespace DrateVik
                         CLASSIFYLR.BEYOND => false,
                         _ => offset > 0,
                     };
-                    GapFill(offsetPoly, vOem, dir, phantom, lineJoin, miterLimit);
+                    GapFill(offsetPoly, vPrimary, dir, phantom, lineJoin, miterLimit);
                 }
             }
             while (true)
@@ -3681,7 +3676,7 @@ namespace DrateVik
             }
         }
 
-        static void GapFill(Poly offsetPoly, SegVertex vPrimary, DIR dir, bool phantom, LineJoin lineJoin, T miterLimit)
+        static void GapFill(Poly offsetPoly, SegVertex vPrimary, DIR dir, bool phantom, LineJoin lineJoin, double miterLimit)
         {
             if (miterLimit < 1)
             {
@@ -3745,7 +3740,7 @@ namespace DrateVik
             offsetPoly.AddAfter(seg1, line);
         }
 
-        static void GapFillMiter(Poly offsetPoly, SegVertex vPrimary, DIR dir, T miterLimit, Segment seg1, Segment seg2)
+        static void GapFillMiter(Poly offsetPoly, SegVertex vPrimary, DIR dir, double miterLimit, Segment seg1, Segment seg2)
         {
             if (seg1.Phantom || seg2.Phantom)
             {
@@ -3754,26 +3749,26 @@ namespace DrateVik
             }
             var ray1 = Line.FromPtDirection(seg1.EndPoint, seg1.TangentAtT(1), LINETYPE.LINE);
             var ray2 = Line.FromPtDirection(seg2.StartPoint, -seg2.TangentAtT(0), LINETYPE.LINE);
-            var ix15 = ray1.Intersect(ray2).FirstOrDefault();
-            if (ix15 != null && ix15.Itype == INTERSECTION.Point) // Infinite tangents cross at only one point, or parallel
+            var ix = ray1.Intersect(ray2).FirstOrDefault();
+            if (ix != null && ix.Itype == INTERSECTION.Point) // Infinite tangents cross at only one point, or parallel
             {
                 Segment newSeg1;
                 Segment newSeg2;
                 Segment tmpSeg = null;
-                var ptIntr = ix15.Point;
+                var ptIntr = ix.Point;
                 var line1 = new Line(vPrimary.Point, ptIntr);
                 var baseLen = (vPrimary.Point - seg1.EndPoint).Length;
                 var ratio = line1.Length / baseLen;
                 if (ratio > miterLimit)
                 {
                     // Now find angle bisection
-                    var miterSeg = baseLen * miterLimit;
-                    var miterPt = vPrimary.Point + line1.Direction.Normalize * miterSeg;
+                    var miterLength = baseLen * miterLimit;
+                    var miterPt = vPrimary.Point + line1.Direction.Normalize * miterLength;
                     Segment miterSegL = Line.FromPtDirection(miterPt, line1.Normal, LINETYPE.RAY);
-                    var miterSeg1 = miterSegL.Intersect(ray1).FirstOrDefault();
-                    var miterPt1 = miterSeg1?.Itype == INTERSECTION.Point ? miterSeg1.Point : miterPt;
-                    miterSeg1 = miterSegL.Intersect(ray2).FirstOrDefault();
-                    var miterPt2 = miterSeg1?.Itype == INTERSECTION.Point ? miterSeg1.Point : miterPt;
+                    var miterIx = miterSegL.Intersect(ray1).FirstOrDefault();
+                    var miterPt1 = miterIx?.Itype == INTERSECTION.Point ? miterIx.Point : miterPt;
+                    miterIx = miterSegL.Intersect(ray2).FirstOrDefault();
+                    var miterPt2 = miterIx?.Itype == INTERSECTION.Point ? miterIx.Point : miterPt;
                     var lineIn = new Line(miterPt1, miterPt2);
                     if (lineIn.Length <= 0.002)	// likely arc prim or cap
                     {
@@ -4043,7 +4038,7 @@ namespace DrateVik
                 {
                     continue;
                 }
-                var tPts = new SortedDictionary<T, Vector2>();
+                var tPts = new SortedDictionary<double, Vector2>();
                 foreach (var i2 in ix2)
                 {
                     var superId = i2.EntryRefs[0].Seg == seg || i2.ExitRefs[0].Seg == seg ? 0 : 1;
@@ -4063,7 +4058,7 @@ namespace DrateVik
                 {
                     tPts.Add(1, seg.EndPoint);
                 }
-                var segSplits = new SortedDictionary<T, SegRef>();
+                var segSplits = new SortedDictionary<double, SegRef>();
                 var tLast = tPts.First().Key;
                 var ptLast = tPts.First().Value;
                 foreach (var kp in tPts.Skip(1))
@@ -4087,7 +4082,7 @@ namespace DrateVik
                     }
                 }
                 segrefsSplits.AddRange(segSplits.Select(i => i.Value));
-                void MapPoint(T t, Vector2 pt)
+                void MapPoint(double t, Vector2 pt)
                 {
                     if (!tPts.TryGetValue(t, out Vector2 ptFound))
                     {
@@ -4095,31 +4090,31 @@ namespace DrateVik
                     }
                 }
             }
-            foreach (var ix2 in ix)
+            foreach (var pix in ix)
             {
-                var seg1 = SegRefSeq.FromIntersection(ix2, true, ix, segrefsSplits);
-                if (seg1 != null)
+                var seq = SegRefSeq.FromIntersection(pix, true, ix, segrefsSplits);
+                if (seq != null)
                 {
-                    rc.Add(seg1);
+                    rc.Add(seq);
                 }
-                seg1 = SegRefSeq.FromIntersection(ix2, false, ix, segrefsSplits);
-                if (seg1 != null)
+                seq = SegRefSeq.FromIntersection(pix, false, ix, segrefsSplits);
+                if (seq != null)
                 {
-                    rc.Add(seg1);
+                    rc.Add(seq);
                 }
             }
             if (!Closed)
             {
-                var seg2 = SegRefSeq.FromSegRef(new SegRef(First), ix, segrefsSplits);
-                rc.Add(seg2);
+                var seq = SegRefSeq.FromSegRef(new SegRef(First), ix, segrefsSplits);
+                rc.Add(seq);
             }
             return rc;
         }
 
         public List<SegRefSeq>[] CategorizeIxSequences(PointInsideRule rule)
         {
-            var segsSq = GenIxSequences();
-            if (segsSq == null)
+            var seqs = GenIxSequences();
+            if (seqs == null)
             {
                 return null;
             }
@@ -4132,9 +4127,9 @@ namespace DrateVik
                 doPhants = true;
                 ClosePhantom();
             }
-            foreach (var seg2 in segsSq)
+            foreach (var seq in seqs)
             {
-                var segMid = seg2.Select(r => r.SubSegment()).FirstOrDefault(s => s != null);
+                var segMid = seq.Select(r => r.SubSegment()).FirstOrDefault(s => s != null);
                 if (segMid != null)
                 {
                     var dirN = segMid.NormalAtT(.5);
@@ -4150,7 +4145,7 @@ namespace DrateVik
                     {
                         rc[index] = new List<SegRefSeq>();
                     }
-                    rc[index].Add(seg2);
+                    rc[index].Add(seq);
                 }
             }
             if (doPhants)
@@ -4183,16 +4178,16 @@ namespace DrateVik
                 var polys = rc[sId] == null ? null : SegRefSeq.BuildPolys(rc[sId]);
                 if (polys != null)
                 {
-                    foreach (var prr in polys)
+                    foreach (var poly in polys)
                     {
-                        if (!prr.Closed)
+                        if (!poly.Closed)
                         {
-                            rcsParts.Add(prr);
+                            rcsParts.Add(poly);
                             continue;
                         }
-                        CopySettings(prr);
-                        var dir1 = prr.Direction == Direction ? sId : (sId ^ 3);
-                        rcf[dir1].Add(prr);
+                        CopySettings(poly);
+                        var dir1 = poly.Direction == Direction ? sId : (sId ^ 3);
+                        rcf[dir1].Add(poly);
                     }
                 }
             }
@@ -4301,9 +4296,9 @@ namespace DrateVik
             {
                 return null;
             }
-            for (var i1x = 0; i1x < catPolyLists.Length; ++i1x)
+            for (var i = 0; i < catPolyLists.Length; ++i)
             {
-                catPolyLists[i1x].RemoveAll(p => p.IsDegenerate() || (p.Closed && p.Area() < 0.01));
+                catPolyLists[i].RemoveAll(p => p.IsDegenerate() || (p.Closed && p.Area() < 0.01));
             }
 
             if (HasSubLayer && Closed)
@@ -4337,11 +4332,11 @@ namespace DrateVik
         #endregion
         #region Largest Contained Rectangle
 
-        public (Rect2, T) LargestContainedRect(
-            T maxAspectRatio = 15.0,
-            T minWidth = 0.0,
-            T minHeight = 0.0,
-            I nTries = 20,
+        public (Rect2, double) LargestContainedRect(
+            double maxAspectRatio = 15.0,
+            double minWidth = 0.0,
+            double minHeight = 0.0,
+            int nTries = 20,
             double[] angles = null,
             double[] aspectRatios = null,
             Vector2[] origins = null)
@@ -4435,7 +4430,7 @@ namespace DrateVik
                         //
                         // find best aspect and size
                         //
-                        List<T> aspects = new List<double>();
+                        List<double> aspects = new List<double>();
                         if (aspectRatios != null)
                         {
                             aspects.AddRange(aspectRatios);
@@ -4491,7 +4486,7 @@ namespace DrateVik
             return (bestRect, bestAngle);
         }
 
-        public (Vector2, Vector2) IntersectPointAngle(Vector2 point, T angle)
+        public (Vector2, Vector2) IntersectPointAngle(Vector2 point, double angle)
         {
             var forward = Intersect(Line.FromPtDirection(point, Vector2.FromAngle(angle), LINETYPE.LINE))
                 .Select(i => i.Point).ToList();
@@ -4517,15 +4512,15 @@ namespace DrateVik
         public class PathCursor
         {
             public SegRef Ref;
-            public T Position;
-            public T Length;
+            public double Position;
+            public double Length;
 
-            public T T
+            public double T
             {
                 get { return Position / Length; }
             }
 
-            public PathCursor(Poly poly, T t = 0)
+            public PathCursor(Poly poly, double t = 0)
             {
                 t = Math2.MinMax(t, 0, 1);
                 Ref = new SegRef(poly.First, 0);
@@ -4542,7 +4537,7 @@ namespace DrateVik
                 Position = 0;
             }
 
-            public T Increment(T distance)
+            public double Increment(double distance)
             {
                 var remaining = Math.Max(0, distance);
                 var seg = Ref.Seg;
