@@ -1281,12 +1281,12 @@ namespace QuavaFen
                         if (arc.ChordHeight() <= epsilon)
                         {
                             Line chord = arc.Chord;
-                            Replace(line, lastSeg, (Segment)chord, true);
+                            Replace(line, lastSeg, chord, true);
                             seg = chord;
                         }
                         else if (arc.XRadius > epsilon * 3)
                         {
-                            Replace(line, lastSeg, (Segment)arc, true);
+                            Replace(line, lastSeg, arc, true);
                             seg = arc;
                         }
                     }
@@ -1333,7 +1333,7 @@ namespace QuavaFen
                             if (!Closed && prevLine == First)
                                 start = prevLine.StartPoint;
                             var merged = new EllipticalArc(circle.Center, start, arc.EndPoint, arc.Direction);
-                            Replace(prevLine, arc, (Segment)merged, true);
+                            Replace(prevLine, arc, merged, true);
                             seg = merged;
                             merged.Connect(Segment.EndPoints.Both);
                             continue;
@@ -1363,7 +1363,7 @@ namespace QuavaFen
                                 seg = seg.Next;
                                 continue;
                             }
-                            Replace(arc, nextLine, (Segment)merged, true);
+                            Replace(arc, nextLine, merged, true);
                             seg = merged;
                             merged.Connect(Segment.EndPoints.Both);
                             continue;
@@ -1412,7 +1412,7 @@ namespace QuavaFen
                                 seg = seg.Next;
                                 continue;
                             }
-                            Replace(arc, nextArc, (Segment)merged, true);
+                            Replace(arc, nextArc, merged, true);
                             seg = merged;
                             merged.Connect(Segment.EndPoints.Both);
                             continue;
@@ -1546,7 +1546,7 @@ namespace QuavaFen
                 {
                     Curve dehooked = crv.Dehook();
                     if (dehooked != null)
-                        Replace(crv, (Segment)dehooked, true);
+                        Replace(crv, dehooked, true);
                 }
             }
         }
@@ -1569,7 +1569,7 @@ namespace QuavaFen
             using (SuppressChange)
             {
                 foreach (Curve crv in Segments.OfType<Curve>().Where(c => c.CubicShape == CubicShapes.Linear).ToList())
-                    Replace(crv, (Segment)crv.Chord, true);
+                    Replace(crv, crv.Chord, true);
             }
         }
 
@@ -1604,7 +1604,7 @@ namespace QuavaFen
                             merged.StartPoint = prevLine.StartPoint;
                             if (merged.CubicShape == curve.CubicShape)
                             {
-                                Replace(prevLine, curve, (Segment)merged, true);
+                                Replace(prevLine, curve, merged, true);
                                 seg = merged;
                                 continue;
                             }
@@ -1628,7 +1628,7 @@ namespace QuavaFen
                             merged.EndPoint = line.EndPoint;
                             if (merged.CubicShape == prevCurve.CubicShape)
                             {
-                                Replace(prevCurve, line, (Segment)merged, true);
+                                Replace(prevCurve, line, merged, true);
                                 seg = merged;
                                 continue;
                             }
@@ -1978,7 +1978,7 @@ namespace QuavaFen
             List<SegRef> refs = PathIntersection.PatchIxRefs(ixs);
             List<SegRefSeq> seqs = SegRefSeq.GenIxSeqs(ixs, refs);
             if (!Closed)
-                seqs.Add(SegRefSeq.FromSegRef(new SegRef(First, (Vector2?)null, (Vector2?)null), ixs, refs));
+                seqs.Add(SegRefSeq.FromSegRef(new SegRef(First, null, null), ixs, refs));
 
             bool reopen = !Closed;
 
