@@ -313,20 +313,20 @@ namespace QuavaFen
         public static double Area(IEnumerable<Vector2> points)
         {
             double area = 0;
-            Vector2 fst = Vector2.Zero;
+            Vector2 prev = Vector2.Zero;
             bool first = true;
-            foreach (var p2 in points)
+            foreach (var pt in points)
             {
                 if (first)
                 {
-                    fst = p2;
+                    prev = pt;
                     first = false;
                     continue;
                 }
-                area += (fst.x + p2.x) * (fst.y - p2.y);
-                fst = p2;
+                area += (prev.x + pt.x) * (prev.y - pt.y);
+                prev = pt;
             }
-            area += (fst.x + points.First().x) * (fst.y - points.First().y);
+            area += (prev.x + points.First().x) * (prev.y - points.First().y);
             return Math.Abs(area / 2);
         }
         //---------------------------------------------
