@@ -356,7 +356,7 @@ namespace QuavaFen
                             var cList = h.Contract(width / 2, false, lineJoin, miterLimit);
                             nPath.Nest(cList);
                         }
-                        nPath.DoAllPathsEvenOdd((np, nonZ) => np.Hole = !nonZ, true);
+                        nPath.DoAllPathsEvenOdd((np, odd) => np.Hole = !odd, true);
                         nPath.UnNest();
 
                         nShape = nPath.ToShapes().First();
@@ -376,7 +376,7 @@ namespace QuavaFen
 
                     if (Holes.Count == 0)
                     {
-                        retShapes.AddRange(nShape.Holes.Select(p => new Shape(p) { Tag = false })); ;
+                        retShapes.AddRange(nShape.Holes.Select(p => new Shape(p) { Tag = false }));
                         nShape.Holes = new List<SegPath>();
                     }
                     else
@@ -392,7 +392,7 @@ namespace QuavaFen
 
                             nPath.Nest(ns.Path.Clone());
                         }
-                        nPath.DoAllPathsEvenOdd((np, nonZ) => np.Hole = !nonZ, true);
+                        nPath.DoAllPathsEvenOdd((np, odd) => np.Hole = !odd, true);
                         nPath.UnNest();
                         cList = nPath.ToShapes();
                         cList.ForEach(s => s.Tag = false);
