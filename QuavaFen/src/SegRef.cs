@@ -342,8 +342,7 @@ namespace QuavaFen
       // Process all the ixes
       foreach(PathIntersection ix in pixList)
       {
-        SegRefSeq seq = null;
-        seq = FromIntersection(ix, 0, pixList, segRefList); // Process the A side first
+        SegRefSeq seq = FromIntersection(ix, 0, pixList, segRefList); // Process the A side first
         if (seq != null)
           ret.Add(seq);
         seq = FromIntersection(ix, 1, pixList, segRefList); // Process the B side second
