@@ -584,9 +584,9 @@ namespace QuavaFen
             case INTERSECTION.CROSS:
               while (candidateSegs.Count > 1)
               {
-                var t2 = candidateSegs[1];
-                candidateSegs.Remove(t2);
-                seqList.Remove(t2);
+                var extra = candidateSegs[1];
+                candidateSegs.Remove(extra);
+                seqList.Remove(extra);
               }
               refStarts.AddRange(pixCurr.AllRefs.Where(r => r != refEnd));
               break;
