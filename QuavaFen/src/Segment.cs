@@ -186,12 +186,12 @@ namespace QuavaFen {
 				t = 1;
 			(Segment s1, Segment s2) = SplitSegment(t);
 			Segment[] newSegments = new Segment[2];
-			int id = 0;
+			int i = 0;
 			foreach (Segment s in new Segment[] { s1, s2 })
 				if (s == null)
-					id++;
+					i++;
 				else
-					newSegments[id++] = s;
+					newSegments[i++] = s;
 			return (newSegments[0], newSegments[1]);
 		}
 		public Segment Detach() {
