@@ -113,8 +113,7 @@ namespace QuavaFen {
 
 
             foreach(var segPrimary in primaryPath.Segments) {
-                var join = new Join(segPrimary, offsetShapes);
-                yield return join;
+                yield return new Join(segPrimary, offsetShapes);
             }
         }
 
