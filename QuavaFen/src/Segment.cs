@@ -37,7 +37,7 @@ namespace QuavaFen {
 		public abstract IEnumerable<double> ToLines(double len);
 		public abstract double PathIncrement(ref double t, double distance);
 		public abstract void Transform(Matrix2 mat);
-		public abstract void Fix(int places = 10);
+		public abstract void Fix(int places = Math2.PLACES);
 		public abstract IEnumerable<Intersection> Intersect(Segment seg);
 		public abstract CLASSIFYLR ClassifyPoint(double t);
 		public abstract IEnumerable<PlotCursor> Plot(PlotDevice plotDev);
