@@ -226,21 +226,21 @@ namespace QuavaFen {
             int used = 0;
             foreach(Segment s1 in new Segment[] { pix.EntryRefs[0].Seg, pix.ExitRefs[0].Seg }.Where(s => s!=null).Distinct()) {
                 foreach (Segment s2 in new Segment[] { pix.EntryRefs[1].Seg, pix.ExitRefs[1].Seg }.Where(s => s != null).Distinct()) {
-                    var t = Intersection.FindIx(sixList, s1, s2, six.Point);
-                    if (t.Item1!=null) {
-                        if (t.Item2 < 0.000025) {
-                            t.Item1.Used = true;
-                            if (t.Item1 != six) used++;
+                    var found = Intersection.FindIx(sixList, s1, s2, six.Point);
+                    if (found.Ix!=null) {
+                        if (found.Dist < 0.000025) {
+                            found.Ix.Used = true;
+                            if (found.Ix != six) used++;
                         } else {
-                            if (t.Item2<0.0001 && used==0 && six.Fuzzy) {
+                            if (found.Dist<0.0001 && used==0 && six.Fuzzy) {
                                 return null;
                             }
-                            if (six.Extended ^ t.Item1.Extended) {
+                            if (six.Extended ^ found.Ix.Extended) {
                                 if (six.Extended) {
                                     six.Used = true;
                                     return null;
                                 } else {
-                                    t.Item1.Used = true;
+                                    found.Ix.Used = true;
                                     used++;
                                 }
                             }
@@ -275,10 +275,10 @@ namespace QuavaFen {
 
             void AdjustProximity(Segment a, Segment b) {
                 if (a == null) return;
-                var t = Intersection.FindIx(sixList, a, b, pt);
-                if (t.Item1 != null && t.Item2 < 2.25e-06) {
-                    if (t.Item1.Itype != INTERSECTION.COINCIDENT) {
-                        t.Item1.Used = true;
+                var found = Intersection.FindIx(sixList, a, b, pt);
+                if (found.Ix != null && found.Dist < 2.25e-06) {
+                    if (found.Ix.Itype != INTERSECTION.COINCIDENT) {
+                        found.Ix.Used = true;
                         return;
                     }
                 }
