@@ -2409,7 +2409,7 @@ namespace QuavaFen
 
             var (vertex, centerVertex) = Join.FromOffset(corner, shapes)
                 .SelectMany(j => j.JoinPairs)
-                .FirstOrDefault(p => p.Item1.Point.FuzzyClose(vCorner, 0.001));
+                .FirstOrDefault(p => p.priVert.Point.FuzzyClose(vCorner, 0.001));
             if (vertex == null || centerVertex == null)
                 return null;
 
