@@ -342,8 +342,7 @@ namespace QuavaFen
       // Process all the ixes
       foreach(PathIntersection ix in pixList)
       {
-        SegRefSeq seq = null;
-        seq = FromIntersection(ix, 0, pixList, segRefList); // Process the A side first
+        SegRefSeq seq = FromIntersection(ix, 0, pixList, segRefList); // Process the A side first
         if (seq != null)
           ret.Add(seq);
         seq = FromIntersection(ix, 1, pixList, segRefList); // Process the B side second
@@ -585,9 +584,9 @@ namespace QuavaFen
             case INTERSECTION.CROSS:
               while (candidateSegs.Count > 1)
               {
-                var t2 = candidateSegs[1];
-                candidateSegs.Remove(t2);
-                seqList.Remove(t2);
+                var extra = candidateSegs[1];
+                candidateSegs.Remove(extra);
+                seqList.Remove(extra);
               }
               refStarts.AddRange(pixCurr.AllRefs.Where(r => r != refEnd));
               break;

@@ -37,7 +37,7 @@ namespace QuavaFen {
 		public abstract IEnumerable<double> ToLines(double len);
 		public abstract double PathIncrement(ref double t, double distance);
 		public abstract void Transform(Matrix2 mat);
-		public abstract void Fix(int places = 10);
+		public abstract void Fix(int places = Math2.PLACES);
 		public abstract IEnumerable<Intersection> Intersect(Segment seg);
 		public abstract CLASSIFYLR ClassifyPoint(double t);
 		public abstract IEnumerable<PlotCursor> Plot(PlotDevice plotDev);
@@ -186,12 +186,12 @@ namespace QuavaFen {
 				t = 1;
 			(Segment s1, Segment s2) = SplitSegment(t);
 			Segment[] newSegments = new Segment[2];
-			int id = 0;
+			int i = 0;
 			foreach (Segment s in new Segment[] { s1, s2 })
 				if (s == null)
-					id++;
+					i++;
 				else
-					newSegments[id++] = s;
+					newSegments[i++] = s;
 			return (newSegments[0], newSegments[1]);
 		}
 		public Segment Detach() {
