@@ -31,21 +31,21 @@ namespace QuavaFen
 
         public static string DisplayFileDialog(SaveFileAttribute attr, FileDialogFilterAttribute filterAtt, string title, string value)
         {
-            FileDialog openFileDialog;
+            FileDialog fileDialog;
 
             if (attr == null)
-                openFileDialog = new OpenFileDialog();
+                fileDialog = new OpenFileDialog();
             else
-                openFileDialog = new SaveFileDialog { OverwritePrompt = attr.OverwritePrompt };
-            openFileDialog.Title = "Select " + title;
-            openFileDialog.FileName = (string)value;
+                fileDialog = new SaveFileDialog { OverwritePrompt = attr.OverwritePrompt };
+            fileDialog.Title = "Select " + title;
+            fileDialog.FileName = value;
 
             if (filterAtt != null)
-                openFileDialog.Filter = filterAtt.Filter;
+                fileDialog.Filter = filterAtt.Filter;
 
-            using (openFileDialog)
-                if (openFileDialog.ShowDialog() == DialogResult.OK)
-                    return openFileDialog.FileName;
+            using (fileDialog)
+                if (fileDialog.ShowDialog() == DialogResult.OK)
+                    return fileDialog.FileName;
             return null;
         }
     }
@@ -55,9 +55,9 @@ namespace QuavaFen
     {
         public bool OverwritePrompt { get; protected set; }
 
-        public SaveFileAttribute(bool overwriteprompt = true)
+        public SaveFileAttribute(bool overwritePrompt = true)
         {
-            OverwritePrompt = overwriteprompt;
+            OverwritePrompt = overwritePrompt;
         }
     }
 
@@ -76,12 +76,12 @@ namespace QuavaFen
             if (context == null || provider == null || context.Instance == null)
                 return base.EditValue(provider, value);
 
-            var openFileDialog = new FolderBrowserDialog();
-            openFileDialog.SelectedPath = (string)value;
+            var folderDialog = new FolderBrowserDialog();
+            folderDialog.SelectedPath = (string)value;
 
-            if (openFileDialog.ShowDialog() == DialogResult.OK)
-                value = openFileDialog.SelectedPath;
-            openFileDialog.Dispose();
+            if (folderDialog.ShowDialog() == DialogResult.OK)
+                value = folderDialog.SelectedPath;
+            folderDialog.Dispose();
             return value;
         }
     }
