@@ -35,7 +35,7 @@ namespace QuavaFen
 			if (xmlNode == null)
 				return null;
 
-			xmlNode = (XElement)xmlNode.Element(name);
+			xmlNode = xmlNode.Element(name);
 			return xmlNode?.Value;
 		}
 
@@ -97,8 +97,7 @@ namespace QuavaFen
 				return defaultValue;
 
 			var value = EnumDescConverter.GetEnumValue(typeof(T), str);
-			var result = value == null ? defaultValue : (T)value;
-			return result;
+			return value == null ? defaultValue : (T)value;
 		}
 
 		public static Size GetChildSize(this XElement xmlNode, string name, Size defaultValue = default(Size))
@@ -272,7 +271,7 @@ namespace QuavaFen
 
 						if(et != null)
 						{
-							var type2 = et.GetGenericArguments()[0];
+							var itemType = et.GetGenericArguments()[0];
 
 							XElement xe2 = new XElement(name);
 							xmlNode.Add(xe2);
@@ -284,7 +283,7 @@ namespace QuavaFen
 								{
 									xe2.Add(new XElement("item"));
 								}
-								else if (type2.IsClass && type2 != typeof(string))
+								else if (itemType.IsClass && itemType != typeof(string))
 								{
 									if (!InvokeSaveXmlMethod(item, xe2, "item"))
 									{
@@ -305,7 +304,7 @@ namespace QuavaFen
 
 					// TypeConverter check
 					var saved = false;
-					string s2 = null;
+					string text = null;
 					var pi = spi != null ? spi : (mi.MemberType == MemberTypes.Property ? (PropertyInfo)mi : null);
 					if (pi != null)
 					{
@@ -319,7 +318,7 @@ namespace QuavaFen
 								if (tc != null && tc.CanConvertFrom(typeof(string)))
 								{
 									var p = TypeDescriptor.GetProperties(type)[name];
-									s2 = tc.ConvertToString(new ContextProxy(p), Conversion.InvariantCulture, v);
+									text = tc.ConvertToString(new ContextProxy(p), Conversion.InvariantCulture, v);
 									saved = true;
 								}
 							}
@@ -329,12 +328,12 @@ namespace QuavaFen
 					if(!saved)
 					{
 						var p = TypeDescriptor.GetProperties(type).Find(name, true);
-						s2 = ContextProxy.ValueToString(v, p);
+						text = ContextProxy.ValueToString(v, p);
 					}
 
-					if (!string.IsNullOrEmpty(s2))
+					if (!string.IsNullOrEmpty(text))
 					{
-						XElement xe3 = new XElement(name, s2);
+						XElement xe3 = new XElement(name, text);
 						xmlNode.Add(xe3);
 					}
 				}
@@ -348,13 +347,13 @@ namespace QuavaFen
 
 		static object InvokeCreator(MethodBase creator, object value)
 		{
-			var r = creator.GetParameters();
-			var count = r.Count(p => !p.HasDefaultValue);
-			if (count == 1 && r[0].ParameterType.IsAssignableFrom(value.GetType()))
+			var parameters = creator.GetParameters();
+			var count = parameters.Count(p => !p.HasDefaultValue);
+			if (count == 1 && parameters[0].ParameterType.IsAssignableFrom(value.GetType()))
 			{
-				var args = new object[r.Length];
+				var args = new object[parameters.Length];
 				args[0] = value;
-				for (var i = 1; i < r.Length; i++)
+				for (var i = 1; i < parameters.Length; i++)
 					args[i] = Type.Missing;
 
 				var c = creator as ConstructorInfo;
@@ -407,8 +406,8 @@ namespace QuavaFen
 					var s = GetChildText(xmlNode, name);
 					if (s != null)
 					{
-						var i = new Version(s);
-						Reflection2.SetValue(mi, target, i);
+						var version = new Version(s);
+						Reflection2.SetValue(mi, target, version);
 						continue;
 					}
 				}
@@ -468,24 +467,24 @@ namespace QuavaFen
 							var xel = xe2.Elements("item");
 							if (xel.Any())
 							{
-								var type2 = et.GetGenericArguments()[0];
+								var itemType = et.GetGenericArguments()[0];
 
-								dynamic oc = typeof(List<>).MakeGenericType(type2).GetConstructor(Type.EmptyTypes).Invoke(null);
+								dynamic items = typeof(List<>).MakeGenericType(itemType).GetConstructor(Type.EmptyTypes).Invoke(null);
 								foreach(var item in xel)
 								{
 									if(string.IsNullOrWhiteSpace(item.Value))
 									{
-										oc.Add(null);
+										items.Add(null);
 									}
-									else if(type2.IsClass && type2 != typeof(string))
+									else if(itemType.IsClass && itemType != typeof(string))
 									{
 										dynamic item2;
-										if (!InvokeLoadXmlMethod(type2, null, item, null, out item2))
+										if (!InvokeLoadXmlMethod(itemType, null, item, null, out item2))
 										{
-											var ci = type2.GetConstructor(Type.EmptyTypes);
+											var ci = itemType.GetConstructor(Type.EmptyTypes);
 											if (ci == null)
 											{
-												ci = type2.GetConstructor(new[] {type});
+												ci = itemType.GetConstructor(new[] {type});
 												if (ci == null)
 													throw new Exception("constructor not found for item to be loaded");
 
@@ -497,36 +496,36 @@ namespace QuavaFen
 											}
 
 											object loaded;
-											if (!InvokeLoadXmlMethod(type2, item2, item, null, out loaded))
+											if (!InvokeLoadXmlMethod(itemType, item2, item, null, out loaded))
 											{
 												item.LoadProperties((object)item2);
 											}
 										}
 
-										oc.Add(item2);
+										items.Add(item2);
 									}
 									else
 									{
 										var value = item.Value;
-										var o = TypeDescriptor.GetConverter(type2).ConvertFromString(null, Conversion.InvariantCulture, value);
-										oc.Add((dynamic)o);
+										var o = TypeDescriptor.GetConverter(itemType).ConvertFromString(null, Conversion.InvariantCulture, value);
+										items.Add((dynamic)o);
 									}
 								}
 
 								if (mType.IsArray)
 								{
-									Reflection2.SetValue(mi, target, oc.ToArray());
+									Reflection2.SetValue(mi, target, items.ToArray());
 									continue;
 								}
 								else if(mType == et)
 								{
-									Reflection2.SetValue(mi, target, oc);
+									Reflection2.SetValue(mi, target, items);
 									continue;
 								}
 								else
 								{
 									IEnumerable<MethodBase> cis = mType.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Where(m => m.Name == "Create");
-									var o2 = InvokeCreator(cis, oc);
+									var o2 = InvokeCreator(cis, items);
 									if(o2 != null)
 									{
 										Reflection2.SetValue(mi, target, o2);
@@ -534,7 +533,7 @@ namespace QuavaFen
 									}
 
 									cis = mType.GetConstructors();
-									o2 = InvokeCreator(cis, oc);
+									o2 = InvokeCreator(cis, items);
 									if (o2 != null)
 									{
 										Reflection2.SetValue(mi, target, o2);
@@ -547,8 +546,8 @@ namespace QuavaFen
 					}
 
 					// TypeConverter check
-					string v2 = GetChildText(xmlNode, name);
-					if(string.IsNullOrEmpty(v2))
+					string text = GetChildText(xmlNode, name);
+					if(string.IsNullOrEmpty(text))
 					{
 						v = Reflection2.GetDefaultValue(spi != null ? spi : mi);
 					}
@@ -568,7 +567,7 @@ namespace QuavaFen
 									if (tc != null && tc.CanConvertFrom(typeof(string)))
 									{
 										var p = TypeDescriptor.GetProperties(type)[name];
-										v = tc.ConvertFromString(new ContextProxy(p), Conversion.InvariantCulture, v2);
+										v = tc.ConvertFromString(new ContextProxy(p), Conversion.InvariantCulture, text);
 										saved = true;
 									}
 								}
@@ -580,14 +579,14 @@ namespace QuavaFen
 							var p = TypeDescriptor.GetProperties(type).Find(name, true);
 							try
 							{
-								v = ContextProxy.ValueFromString(v2, p, mType);
+								v = ContextProxy.ValueFromString(text, p, mType);
 							}
 							catch(Exception)
 							{
-								if (mType.IsPrimitive && mType != typeof(string) && v2.IndexOf(' ') != -1)
+								if (mType.IsPrimitive && mType != typeof(string) && text.IndexOf(' ') != -1)
 								{
-									v2 = v2.Split(' ')[0];
-									v = ContextProxy.ValueFromString(v2, p, mType);
+									text = text.Split(' ')[0];
+									v = ContextProxy.ValueFromString(text, p, mType);
 								}
 								else
 								{
