@@ -253,10 +253,10 @@ namespace QuavaFen
                     break;
                 case Keys.OemPeriod:
                     double distance;
-                    Color k_ = AlphaColorConverter.NearestKnownColor(SelectedColor, out distance, false);
-                    if (k_ != SelectedColor)
+                    Color nearest = AlphaColorConverter.NearestKnownColor(SelectedColor, out distance, false);
+                    if (nearest != SelectedColor)
                     {
-                        SelectedColor = k_;
+                        SelectedColor = nearest;
                         TabControl.SelectedTab = NamesTab;
                     }
                     break;

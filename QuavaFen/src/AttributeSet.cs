@@ -80,8 +80,8 @@ namespace QuavaFen {
           if (_Attributes == null)
             _Attributes = new List<Attribute>();
           // If the attribute can only appear once, remove duplicates.
-          var useage = attribute.GetType().GetCustomAttribute<AttributeUsageAttribute>();
-          if (useage != null && !useage.AllowMultiple)
+          var usage = attribute.GetType().GetCustomAttribute<AttributeUsageAttribute>();
+          if (usage != null && !usage.AllowMultiple)
             _Attributes.RemoveAll(a => a.GetType() == attribute.GetType());
           _Attributes.Add(attribute);
         }

@@ -386,7 +386,7 @@ namespace QuavaFen
 			Predicate<string> memberQualifier = null)
 		{
 			ClassMenuAttribute classMenuAttr = new ClassMenuAttribute(Keys.None);
-			List<(MethodInfo meth, DynInfo.DynMethodInfo dynMethod)> l = new List<(MethodInfo, DynInfo.DynMethodInfo)>();
+			List<(MethodInfo meth, DynInfo.DynMethodInfo dynMethod)> methods = new List<(MethodInfo, DynInfo.DynMethodInfo)>();
 			Type type = obj.GetType();
 			do
 			{
@@ -456,8 +456,8 @@ namespace QuavaFen
 						if (meth != null)
 						{
 							string methProfile = meth.ToString();
-							if (!l.Any(m => m.meth.ToString() == methProfile))
-								l.Add((meth, dynMethod));
+							if (!methods.Any(m => m.meth.ToString() == methProfile))
+								methods.Add((meth, dynMethod));
 						}
 					}
 				}
@@ -496,16 +496,16 @@ namespace QuavaFen
 								if (ps[0].ParameterType != tp)
 									continue;
 								string methProfile = meth.ToString();
-								if (!l.Any(m => m.meth.ToString() == methProfile))
-									l.Add((meth, null));
+								if (!methods.Any(m => m.meth.ToString() == methProfile))
+									methods.Add((meth, null));
 							}
 						}
 					}
 				}
 			}
 			while ((type = type.BaseType) != null && type != typeof(Object));
-			l.Sort((a, b) => string.Compare(a.dynMethod?.Attributes.DisplayName ?? a.meth.Name, b.dynMethod?.Attributes.DisplayName ?? b.meth.Name));
-			foreach ((MethodInfo, DynInfo.DynMethodInfo) tuple in l)
+			methods.Sort((a, b) => string.Compare(a.dynMethod?.Attributes.DisplayName ?? a.meth.Name, b.dynMethod?.Attributes.DisplayName ?? b.meth.Name));
+			foreach ((MethodInfo, DynInfo.DynMethodInfo) tuple in methods)
 			{
 				MethodInfo meth = tuple.Item1;
 				DynInfo.DynMethodInfo dynMethod = tuple.Item2;

@@ -45,20 +45,20 @@ namespace QuavaFen
             for (int i = 0; i < Size; i++)
                 m3[i] = new float[Size];
 
-            var tmp = new float[Size];
+            var column = new float[Size];
 
             for (int i = 0; i < Size; i++)
             {
                 for (int j = 0; j < Size; j++)
-                    tmp[j] = m1[j][i];
+                    column[j] = m1[j][i];
 
                 for (int j = 0; j < Size; j++)
                 {
-                    var arr = m2[j];
-                    float temp = 0;
+                    var row = m2[j];
+                    float sum = 0;
                     for (int x = 0; x < Size; x++)
-                        temp += arr[x] * tmp[x];
-                    m3[j][i] = temp;
+                        sum += row[x] * column[x];
+                    m3[j][i] = sum;
                 }
             }
             return m3;

@@ -75,7 +75,7 @@ namespace QuavaFen
         }
         private static System.Windows.Forms.Cursor _PanCursor = null;
         private static System.Windows.Forms.Cursor _ZoomCursor = null;
-        public static System.Windows.Forms.Cursor LoadCursor(string n) { return new Cursor(typeof(ResourceHelper).Assembly.GetManifestResourceStream($"QuavaFen.Cursors.{n}.cur")); }
+        public static System.Windows.Forms.Cursor LoadCursor(string name) { return new Cursor(typeof(ResourceHelper).Assembly.GetManifestResourceStream($"QuavaFen.Cursors.{name}.cur")); }
         public static System.Windows.Forms.Cursor PanCursor
         {
             get

@@ -127,13 +127,13 @@ namespace QuavaFen
             else if (shift)
             {
                 // find continous selection
-                var temp = new List<TreeNode>();
+                var added = new List<TreeNode>();
                 var node1 = FirstNode;
                 var node2 = e.Node;
                 if (node1 == node2 || IsAncestor(node1, node2) || IsAncestor(node2, node1))
                 {
                     if (!_SelectedNodes.Contains(e.Node))
-                        temp.Add(e.Node);
+                        added.Add(e.Node);
                 }
                 else if ((node1.Parent == null && node2.Parent == null) || (node1.Parent != null && node1.Parent.Nodes.Contains(node2)))
                 {
@@ -148,18 +148,18 @@ namespace QuavaFen
                     for (; first <= last; first++)
                     {
                         if (!_SelectedNodes.Contains(node))
-                            temp.Add(node);
+                            added.Add(node);
                         node = node.NextNode;
                     }
                 }
                 else
                 {
                     if (!_SelectedNodes.Contains(node1))
-                        temp.Add(node1);
+                        added.Add(node1);
                     if (!_SelectedNodes.Contains(node2))
-                        temp.Add(node2);
+                        added.Add(node2);
                 }
-                _SelectedNodes.AddRange(temp);
+                _SelectedNodes.AddRange(added);
             }
             else
             {

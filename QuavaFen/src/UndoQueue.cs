@@ -85,9 +85,9 @@ namespace QuavaFen
         {
             CurrentState.Changed = Client.DocChanged;
             RedoList.Insert(0, CurrentState);
-            var x = UndoList.Last();
-            UndoList.Remove(x);
-            LoadUndoState(x);
+            var state = UndoList.Last();
+            UndoList.Remove(state);
+            LoadUndoState(state);
         }
 
         public bool DoUndoEnable => UndoList.Count > 0;
@@ -96,9 +96,9 @@ namespace QuavaFen
         {
             CurrentState.Changed = Client.DocChanged;
             UndoList.Add(CurrentState);
-            var x = RedoList.First();
-            RedoList.Remove(x);
-            LoadUndoState(x);
+            var state = RedoList.First();
+            RedoList.Remove(state);
+            LoadUndoState(state);
         }
 
         public bool DoRedoEnable => RedoList.Count > 0;

@@ -15,8 +15,8 @@ namespace QuavaFen {
             (AppSettings.SettingsHolder["DebugFlags"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)));
 
         [Conditional("DEBUG")]
-        public static void Register(params Type[] ta) {
-            foreach (var t in ta)
+        public static void Register(params Type[] types) {
+            foreach (var t in types)
                 foreach (var name in Enum.GetNames(t))
                     if (!_Flags.ContainsKey(t.Name + "_" + name))
                         _Flags[t.Name + "_" + name] = SavedFlags.Contains(t.Name + "_" + name);
