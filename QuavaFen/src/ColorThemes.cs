@@ -48,7 +48,7 @@ namespace QuavaFen
 		public static void AddForm(Form form)
 		{
 			if (Forms == null)
-				Forms = Forms = new List<Form>();
+				Forms = new List<Form>();
 
 			if(!Forms.Contains(form))
 			{

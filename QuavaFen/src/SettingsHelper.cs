@@ -143,13 +143,13 @@ namespace QuavaFen
             {
               string heightText = el.Attribute("Height")?.Value;
               int height = string.IsNullOrWhiteSpace(heightText) ? sc.Height : int.Parse(heightText, Conversion.InvariantCulture);
-              sc.SplitterDistance = (int)((double)sc.Height / (double)height * distance);
+              sc.SplitterDistance = (int)((double)sc.Height / height * distance);
             }
             else
             {
               string widthText = el.Attribute("Width")?.Value;
               int width = string.IsNullOrWhiteSpace(widthText) ? sc.Width : int.Parse(widthText, Conversion.InvariantCulture);
-              sc.SplitterDistance = (int)((double)sc.Width / (double)width * distance);
+              sc.SplitterDistance = (int)((double)sc.Width / width * distance);
             }
             break;
           }

@@ -30,8 +30,7 @@ namespace QuavaFen
 
         protected override bool MouseWheel(MouseEventArgs e)
         {
-            double scale = View.Scale + Math.Sign(e.Delta) * View.Scale / 20;
-            View.Scale = scale;
+            View.Scale = View.Scale + Math.Sign(e.Delta) * View.Scale / 20;
             return true;
         }
     }

@@ -12,7 +12,7 @@ namespace QuavaFen
                 var h = User32.WindowFromPoint(new Point((short)(m.LParam.ToInt32() & 65535), m.LParam.ToInt32() >> 16));
                 if (h != System.IntPtr.Zero && h != m.HWnd && Control.FromHandle(h) != null)
                 {
-                    User32.SendMessage(h, (uint)m.Msg, m.WParam, m.LParam);
+                    User32.SendMessage(h, m.Msg, m.WParam, m.LParam);
                     return true;
                 }
             }
