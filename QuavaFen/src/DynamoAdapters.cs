@@ -42,7 +42,7 @@ namespace QuavaFen
             get
             {
                 if (Collection == null) yield break;
-                int inx = 0;
+                int index = 0;
                 float order = AttributeSet.Order ?? 0;
                 foreach (var item in Collection)
                 {
@@ -57,13 +57,13 @@ namespace QuavaFen
                     {
                         // Find the class info describing the class
                         var cl = DynParent.DynInfo.Classes.FirstOrDefault(c => c.ClassType == item.GetType());
-                        yield return new ExpandablePropertyDescriptor(d, $"{displayName}[{inx}]", Attributes, order,
+                        yield return new ExpandablePropertyDescriptor(d, $"{displayName}[{index}]", Attributes, order,
                             cl == null ? "" : cl.Description);
                     }
                     else // Otherwise a simple value descriptor
-                        yield return new DynValueDescriptor(item, $"{displayName}[{inx}]", Attributes, order);
+                        yield return new DynValueDescriptor(item, $"{displayName}[{index}]", Attributes, order);
                     order += 0.0001f;
-                    inx++;
+                    index++;
                 }
             }
         }
