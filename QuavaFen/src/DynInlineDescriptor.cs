@@ -9,12 +9,12 @@ namespace QuavaFen
 	/// <summary>
 	/// The '<see cref="DynInlineDescriptor" />' type defines a <see cref="System.ComponentModel.PropertyDescriptor" />
 	/// to describe a property on an object dynamically. One or more of these descriptors can be used to describe a
-	/// giving type for property binding operations by a <see cref="System.ComponentModel.ICustomTypeDescriptor" />
-	/// interface on a <see cref="IDynamic" />.
+	/// giving type for property binding operations by the <see cref="System.ComponentModel.ICustomTypeDescriptor" />
+	/// interface of a <see cref="Dynamo" />.
 	/// </summary>
 	/// <remarks>
-	/// Classes that need lots of dynamic properties can support <see cref="IDynamic" /> interface. This enables
-	/// their properties to be edited by MagicSetters.
+	/// Classes that need lots of dynamic properties can be shown through a <see cref="Dynamo" />. This enables
+	/// their properties to be edited in a PropertyGrid.
 	/// </remarks>
 	public class DynInlineDescriptor : PropertyDescriptor
 	{

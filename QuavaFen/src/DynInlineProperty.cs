@@ -10,7 +10,7 @@ namespace QuavaFen
 	/// The <see cref="DynInlineProperty" /> class defines a dynamic inline property. This is a property that derives
 	/// from one or more objects that are themselves the value of the inline property. Editing the dynamic
 	/// properties edits the matching properties of all the implementation objects. This technique can be used
-	/// to enable the 'common' editing of a group of objects in a MagicGrid..
+	/// to enable the 'common' editing of a group of objects in a PropertyGrid.
 	/// </summary>
 	public class DynInlineProperty : DynCollectionProperty
 	{
