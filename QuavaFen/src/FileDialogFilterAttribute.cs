@@ -2,7 +2,7 @@ using System;
 
 namespace QuavaFen {
   /// <summary>
-  /// Specifies the filter string used by a FileDialogEditor.
+  /// Specifies the filter string used by a <see cref="UIFilenameEditor"/>.
   /// </summary>
   [AttributeUsage(AttributeTargets.All)]
   public class FileDialogFilterAttribute : Attribute {
@@ -18,7 +18,7 @@ namespace QuavaFen {
     }
 
     /// <summary>
-    /// Creates a filter specification for a FileDialogEditor.
+    /// Creates a filter specification for a <see cref="UIFilenameEditor"/>.
     /// 
     /// For example:
     /// 
