@@ -575,7 +575,7 @@ namespace QuavaFen
 								elMeth.AddElement("ReturnType", mthInfo.ReturnType.FullName);
 							foreach (var p in mthInfo.GetParameters())
 							{
-								XElement elParam = elMeth.AddElement("Parameter", new XAttribute("Type", p.ParameterType.FullName));
+								elMeth.AddElement("Parameter", new XAttribute("Type", p.ParameterType.FullName));
 							}
 							break;
 						}

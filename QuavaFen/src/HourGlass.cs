@@ -20,7 +20,7 @@ namespace QuavaFen {
 				Application.UseWaitCursor = value;
 				Form f = Form.ActiveForm;
 				// Send the WM_SETCURSOR message
-				if ((f != null) && !f.InvokeRequired && (f != null) && (f.Handle != IntPtr.Zero))
+				if ((f != null) && !f.InvokeRequired && (f.Handle != IntPtr.Zero))
 					User32.SendMessage(f.Handle, 0x0020, f.Handle, (IntPtr)HitTest.HTCLIENT);
 			}
 		}
