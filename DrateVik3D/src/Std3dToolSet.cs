@@ -2,7 +2,6 @@ namespace DrateVik3D;
 
 using QuavaFen;
 using System.Windows.Forms;
-using static QuavaFen.MouseButtonsExt;
 
 /// <summary>Builtin toolsets</summary>
 public static class Std3dToolSet

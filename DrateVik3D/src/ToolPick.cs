@@ -4,7 +4,6 @@ using QuavaFen;
 using SharpDX;
 using System;
 using System.Windows.Forms;
-using static QuavaFen.MouseButtonsExt; // extension methods for IToolHost
 
 using Vector2 = QuavaFen.Vector2;
 using Vector3 = QuavaFen.Vector3;

@@ -3,7 +3,6 @@ namespace DrateVik3D;
 using QuavaFen;
 using System;
 using System.Windows.Forms;
-using static QuavaFen.MouseButtonsExt;
 
 /// <summary>Zooms the eye towards the target</summary>
 public class ToolWheelZoom3D : View3DToolBase

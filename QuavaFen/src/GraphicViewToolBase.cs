@@ -32,10 +32,6 @@ namespace QuavaFen
         SelectToggle
     }
 
-    public static class FMDef
-    {
-    }
-
     // Grid snapping of the tools and handles (ToolBase.ConstrainPoint)
     public partial struct Vector2
     {

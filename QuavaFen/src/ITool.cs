@@ -29,9 +29,4 @@ namespace QuavaFen
     {
         Cursor Cursor { get; set; }
     }
-
-    // Extension methods for IToolHost
-    public static class MouseButtonsExt
-    {
-    }
 }
