@@ -29,7 +29,7 @@ namespace QuavaFen
             get { return _StartPoint; }
             set
             {
-                SetProperty(ref _StartPoint, value.Fix(10), nameof(StartPoint), () =>
+                SetProperty(ref _StartPoint, value.Fix(Math2.PLACES), nameof(StartPoint), () =>
                 {
                     Update();
                 });
@@ -46,7 +46,7 @@ namespace QuavaFen
             get { return _EndPoint; }
             set
             {
-                SetProperty(ref _EndPoint, value.Fix(10), nameof(EndPoint), () =>
+                SetProperty(ref _EndPoint, value.Fix(Math2.PLACES), nameof(EndPoint), () =>
                 {
                     Update();
                 });
@@ -63,7 +63,7 @@ namespace QuavaFen
             get { return _ControlPoint1; }
             set
             {
-                SetProperty(ref _ControlPoint1, value.Fix(10), nameof(ControlPoint1), () =>
+                SetProperty(ref _ControlPoint1, value.Fix(Math2.PLACES), nameof(ControlPoint1), () =>
                 {
                     Update();
                 });
@@ -80,7 +80,7 @@ namespace QuavaFen
             get { return _ControlPoint2; }
             set
             {
-                SetProperty(ref _ControlPoint2, value.Fix(10), nameof(ControlPoint2), () =>
+                SetProperty(ref _ControlPoint2, value.Fix(Math2.PLACES), nameof(ControlPoint2), () =>
                 {
                     Update();
                 });
@@ -506,7 +506,7 @@ namespace QuavaFen
             }
         }
 
-        public override void Fix(int places = 10)
+        public override void Fix(int places = Math2.PLACES)
         {
             _StartPoint = _StartPoint.Fix(places);
             _EndPoint = _EndPoint.Fix(places);
@@ -641,7 +641,7 @@ namespace QuavaFen
                 l += Cvalues[i] * g * GetDerivative(tx).Length;
             }
 
-            return Math2.Fix(z * l, 10);
+            return Math2.Fix(z * l, Math2.PLACES);
         }
 
         public override string ToString()
@@ -721,7 +721,7 @@ namespace QuavaFen
                 for (int i = 1; i < nsides; i++)
                 {
                     t2 += inc;
-                    yield return Math2.Fix(t2, 10);
+                    yield return Math2.Fix(t2, Math2.PLACES);
                 }
                 yield return 1.0;
             }

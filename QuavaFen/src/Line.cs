@@ -309,7 +309,7 @@ namespace QuavaFen
 
         #region transformations
 
-        public override void Fix( int places = 10 )
+        public override void Fix( int places = Math2.PLACES )
         {
             _StartPoint = _StartPoint.Fix(places);
             _EndPoint = _EndPoint.Fix(places);

@@ -133,7 +133,7 @@ namespace QuavaFen {
 
         public Rect2 Transform(Matrix2 m) => new Rect2(Points().Select(p => p.TransformPoint(m)));
 
-        public Rect2 Fix(int places = 10) => new Rect2(Min.Fix(places), Max.Fix(places));
+        public Rect2 Fix(int places = Math2.PLACES) => new Rect2(Min.Fix(places), Max.Fix(places));
 
         /// <summary>
         /// returns string of type: "(Min)-(Max)"

@@ -65,7 +65,7 @@ namespace QuavaFen {
         public bool IsNaN => double.IsNaN(x) || double.IsNaN(y);
         public bool IsZero => x == 0 && y == 0;
 
-        public Vector2 Fix(int places = 10) => new Vector2(x.Fix(places), y.Fix(places));
+        public Vector2 Fix(int places = Math2.PLACES) => new Vector2(x.Fix(places), y.Fix(places));
         public bool FuzzyEQ(Vector2 v, double eps = Math2.Epsilon) => x.FuzzyEQ(v.x, eps) && y.FuzzyEQ(v.y, eps);
         /// <summary> within a distance eps </summary>
         public bool FuzzyClose(Vector2 v, double eps = Math2.Epsilon) => (this - v).SquaredLength <= eps * eps;

@@ -48,7 +48,7 @@ namespace QuavaFen {
         public bool IsZero => x == 0 && y == 0 && z == 0;
 
         public Vector3 Cross(Vector3 v) => new Vector3(y * v.z - z * v.y, z * v.x - x * v.z, x * v.y - y * v.x);
-        public Vector3 Fix(int places = 10) => new Vector3(x.Fix(places), y.Fix(places), z.Fix(places));
+        public Vector3 Fix(int places = Math2.PLACES) => new Vector3(x.Fix(places), y.Fix(places), z.Fix(places));
         public bool FuzzyEQ(Vector3 v, double eps = Math2.Epsilon) => x.FuzzyEQ(v.x, eps) && y.FuzzyEQ(v.y, eps) && z.FuzzyEQ(v.z, eps);
 
         /// <summary> this RGB colour as (hue, saturation, lightness) </summary>
