@@ -29,7 +29,7 @@ namespace QuavaFen
                 a = a + 2;
                 n = n + 2;
             }
-            m = 1.5707963267948966*ss1;
+            m = Math.PI/2*ss1;
             return m;
         }
 
@@ -59,7 +59,7 @@ namespace QuavaFen
                 a = a + 2;
                 n = n + 2;
             }
-            E = 1.5707963267948966*ss2;
+            E = Math.PI/2*ss2;
             return E;
         }
 
@@ -74,10 +74,8 @@ namespace QuavaFen
 
             //General variables.
             double ang = default(double);
-            double temp = default(double);
             ang = (Math.PI*angle)/180;
-            temp = Math.Sin(ang)*RF(Math.Pow(Math.Cos(ang), 2), 1 - k*Math.Pow(Math.Sin(ang), 2), 1);
-            F = temp;
+            F = Math.Sin(ang)*RF(Math.Pow(Math.Cos(ang), 2), 1 - k*Math.Pow(Math.Sin(ang), 2), 1);
             return F;
         }
 
@@ -94,7 +92,7 @@ namespace QuavaFen
             double temp1 = default(double);
             double temp2 = default(double);
             temp1 = Math.Sin(ang)*RF(Math.Pow(Math.Cos(ang), 2), 1 - ksquared*Math.Pow(Math.Sin(ang), 2), 1);
-            temp2 = Convert.ToDouble(-1)/Convert.ToDouble(3)*ksquared*Math.Pow(Math.Sin(ang), Convert.ToDouble(3))*
+            temp2 = -1.0/3*ksquared*Math.Pow(Math.Sin(ang), 3)*
                     RD(Math.Pow(Math.Cos(ang), 2), 1 - ksquared*Math.Pow(Math.Sin(ang), 2), 1);
             E = temp1 + temp2;
             return E;
