@@ -482,11 +482,11 @@ namespace QuavaFen
 
                     double d1 = -StartPoint.x + EndPoint.x - ((-StartPoint.x + ControlPoint1.x) * (-StartPoint.y + EndPoint.y) / (-StartPoint.y + ControlPoint1.y));
                     double d2 = -StartPoint.x + ControlPoint2.x - ((-StartPoint.x + ControlPoint1.x) * (-StartPoint.y + ControlPoint2.y) / (-StartPoint.y + ControlPoint1.y));
-                    double p = d1 / d2;
+                    double x = d1 / d2;
                     double qt = (-StartPoint.y + EndPoint.y) / (-StartPoint.y + ControlPoint1.y);
                     double q2 = ((1 - ((-StartPoint.y + ControlPoint2.y) / (-StartPoint.y + ControlPoint1.y))) * d1 / d2);
-                    double pt = qt + q2;
-                    _CanonicalEndPoint = new Vector2(p, pt).Fix();
+                    double y = qt + q2;
+                    _CanonicalEndPoint = new Vector2(x, y).Fix();
                 }
 
                 return _CanonicalEndPoint.Value;
@@ -932,18 +932,18 @@ namespace QuavaFen
                 return 2.0 * ((1.0 - t) * (ControlPoint2 - StartPoint) + t * (EndPoint - ControlPoint2));
             }
 
-            var tx4 = t * t;
-            var num = -3.0 + (6.0 * t) - (3.0 * tx4);
-            var num2 = 3.0 - (12.0 * t) + (9 * tx4);
-            var num3 = (6.0 * t) - (9.0 * tx4);
-            var num4 = 3.0 * tx4;
+            var t2 = t * t;
+            var n1 = -3.0 + (6.0 * t) - (3.0 * t2);
+            var n2 = 3.0 - (12.0 * t) + (9 * t2);
+            var n3 = (6.0 * t) - (9.0 * t2);
+            var n4 = 3.0 * t2;
 
-            var v = (StartPoint * num) + (ControlPoint1 * num2) + (ControlPoint2 * num3) + (EndPoint * num4);
+            var v = (StartPoint * n1) + (ControlPoint1 * n2) + (ControlPoint2 * n3) + (EndPoint * n4);
 
             return v.Fix();
         }
 
-        Vector2 GetSecondDerivate(double t)
+        Vector2 GetSecondDerivative(double t)
         {
             var n1 = 6 - 6 * t;
             var n2 = -12 + 18 * t;
@@ -960,7 +960,7 @@ namespace QuavaFen
         public double GetCurvatureRadius(double t)
         {
             var d = GetDerivative(t);
-            var dd = GetSecondDerivate(t);
+            var dd = GetSecondDerivative(t);
             var l = d.Length;
             l *= l * l;
             double den = -d.Cross(dd);
@@ -1185,19 +1185,19 @@ namespace QuavaFen
         public IEnumerable<double> DeviationPointsT()
         {
             var points = Align(Points, new Line(StartPoint, EndPoint)).ToArray();
-            var temp = new Curve(points);
-            return temp.DerivativePointsTX(new[] { 1 });
+            var aligned = new Curve(points);
+            return aligned.DerivativePointsTX(new[] { 1 });
         }
 
         public double MaxDeviation()
         {
             var points = Align(Points, new Line(StartPoint, EndPoint)).ToArray();
-            var temp = new Curve(points);
-            var dpts = temp.DerivativePointsTX(new[] { 1 });
+            var aligned = new Curve(points);
+            var dpts = aligned.DerivativePointsTX(new[] { 1 });
 
             if (dpts.Any())
             {
-                return dpts.Select(d => { return Math.Abs(temp.TtoPoint(d).y); }).Max();
+                return dpts.Select(d => { return Math.Abs(aligned.TtoPoint(d).y); }).Max();
             }
 
             return 0;
@@ -1263,14 +1263,14 @@ namespace QuavaFen
             var pts = new List<Vector2>(Points);
             while (points.Count > 1)
             {
-                var lasers = new List<Vector2>();
+                var next = new List<Vector2>();
                 for (var i = 0; i < points.Count - 1; i++)
                 {
                     var v = Vector2.Lerp(points[i], points[i + 1], t);
                     pts.Add(v);
-                    lasers.Add(v);
+                    next.Add(v);
                 }
-                points = lasers;
+                points = next;
             }
             var left = (Curve)CopySettings(new Curve(pts[0], pts[4], pts[7], pts[9]));
             var right = (Curve)CopySettings(new Curve(pts[9], pts[8], pts[6], pts[3]));
@@ -1289,9 +1289,9 @@ namespace QuavaFen
                 return SplitCurve(t1).Right;
             }
 
-            var tz = SplitCurve(t1).Right;
+            var right = SplitCurve(t1).Right;
             t2 = Math2.Map(t2, t1, 1, 0, 1);
-            return tz.SplitCurve(t2).Left;
+            return right.SplitCurve(t2).Left;
         }
 
         public List<Curve> Split(IEnumerable<double> tvalues)
@@ -1340,14 +1340,14 @@ namespace QuavaFen
             while (true)
             {
                 var angle = NormalAngle(ts, te);
-                var num = (int)Math.Ceiling(angle / AtomicAngle);
-                if (num <= 1)
+                var parts = (int)Math.Ceiling(angle / AtomicAngle);
+                if (parts <= 1)
                 {
                     list.Add(te);
                     return list;
                 }
 
-                var a = angle / num;
+                var a = angle / parts;
                 double t1 = ts, t2 = te;
                 double t;
                 while (true)
