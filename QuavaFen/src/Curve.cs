@@ -857,10 +857,8 @@ namespace QuavaFen
             {
                 var curPts = curSub.Points;
                 var crvPts = flipped ? crvSub.Points.Reverse() : crvSub.Points;
-                var v = curPts.Zip(crvPts, (a, b) => { return a.DistanceTo(b); }).ToArray();
-                var dist = v.Sum();
-                var maxgap = v.Max();
-                var avggap = v.Average();
+                var gaps = curPts.Zip(crvPts, (a, b) => { return a.DistanceTo(b); }).ToArray();
+                var avggap = gaps.Average();
 
                 if (avggap < 0.002)
                 {
@@ -1231,8 +1229,7 @@ namespace QuavaFen
                 return (Clone(), null);
             }
 
-            var (left, right) = SplitCurve(t);
-            return (left, right);
+            return SplitCurve(t);
         }
 
         public override Segment SubSegment(double t1, double t2)
@@ -1453,9 +1450,7 @@ namespace QuavaFen
                 ts = te;
             }
 
-            tlist2 = CleanTValues(tlist2);
-
-            return tlist2;
+            return CleanTValues(tlist2);
         }
 
         /// <summary>
@@ -1721,7 +1716,6 @@ namespace QuavaFen
             while (pairs.Count != 0)
             {
                 DumpPairs(pairs.Select(p => (p.Item2, p.Item4)));
-                pairs.SelectMany(p => new[] { p.Item2, p.Item4 });
                 pairs = IntersectCurvesStep(pairs, finals);
             }
 
@@ -1998,8 +1992,7 @@ namespace QuavaFen
 
             if (seg.Linear || seg.Length <= 0.001)
             {
-                var ln = CopySettings(new Line(l1.EndPoint, l2.EndPoint));
-                return ln;
+                return CopySettings(new Line(l1.EndPoint, l2.EndPoint));
             }
 
             // Starting points for regular curves
@@ -2012,8 +2005,7 @@ namespace QuavaFen
                 vs[0 + (i * 3)] = TtoPoint(t) + (d * NormalAtT(t).Normalize);
                 l1 = Line.FromPtDirection(vs[0 + (i * 3)], GetDerivative(t));
                 l2 = new Line(vi, seg[i + 1]);
-                var vx = l1.IntersectInfiniteLines(l2);
-                vs[i + 1] = vx;
+                vs[i + 1] = l1.IntersectInfiniteLines(l2);
             }
 
             return CopySettings(new Curve(vs));
