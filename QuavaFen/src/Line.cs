@@ -73,9 +73,8 @@ namespace QuavaFen
 
         public override IEnumerable<Segment> Offset( double offset )
         {
-            var delta = offset;
             var n = Direction.Normal.Normalize;
-            yield return CopySettings( this + delta * n );
+            yield return CopySettings( this + offset * n );
         }
 
 
@@ -501,19 +500,18 @@ namespace QuavaFen
             List<Intersection> intersections = new List<Intersection>();
             Range lt;
             Range otherT;
-            Vector2 p;
-            if ((p = StartPoint).DistanceToLine(line) <= 1e-3 && (p = EndPoint).DistanceToLine(line) <= 1e-3)
+            if (StartPoint.DistanceToLine(line) <= 1e-3 && EndPoint.DistanceToLine(line) <= 1e-3)
             {
                 // lines are colinear
                 switch (line.LineType)
                 {
                     case LINETYPE.Infinite:
-                        lt = ((double) 0, (double) 1);
+                        lt = (0.0, 1.0);
                         break;
                     case LINETYPE.Ray:
                         lt = line.AngleTo( this ).FuzzyEQ0(1e-10)
-                                 ? ( PointToT( line.StartPoint ), (double) 1)
-                                 : ( (double) 0, PointToT( line.StartPoint ) );
+                                 ? ( PointToT( line.StartPoint ), 1.0)
+                                 : ( 0.0, PointToT( line.StartPoint ) );
                         break;
                     case LINETYPE.Line:
                     default:
@@ -525,12 +523,12 @@ namespace QuavaFen
                 switch (LineType)
                 {
                     case LINETYPE.Infinite:
-                        otherT = ((double) 0, (double) 1);
+                        otherT = (0.0, 1.0);
                         break;
                     case LINETYPE.Ray:
                         otherT = AngleTo( line ).FuzzyEQ0(1e-10)
-                                     ? ( line.PointToT( this.StartPoint ), (double) 1)
-                                     : ( (double) 0, line.PointToT( this.StartPoint ) );
+                                     ? ( line.PointToT( this.StartPoint ), 1.0)
+                                     : ( 0.0, line.PointToT( this.StartPoint ) );
                         break;
                     case LINETYPE.Line:
                     default:
