@@ -362,7 +362,7 @@ namespace QuavaFen
         /// <summary>
         /// return a copy of this line rotated about the given point
         /// </summary>
-        /// <param name="angle">radians</param>
+        /// <param name="angle">degrees</param>
         /// <param name="pt"></param>
         public Line RotateAt( double angle, Vector2 pt = new Vector2() )
         {
@@ -573,12 +573,12 @@ namespace QuavaFen
             // ***** note: This code only works for a LINETYPE.Line *****
 
             List<Intersection> intersections = new List<Intersection>();
-            var center = (StartPoint - arc.Center).Fix(8);
+            var fromCenter = (StartPoint - arc.Center).Fix(8);
             var direction = Direction;
             double A = direction.SquaredLength;
-            double B = 2 * ( direction.Dot( center ) );
+            double B = 2 * ( direction.Dot( fromCenter ) );
             var r = arc.Radius.Fix(9);
-            double C = center.SquaredLength - ( r * r );
+            double C = fromCenter.SquaredLength - ( r * r );
             var D = ( B * B - 4 * A * C ).Fix(6);
 
             // if D is zero then there is only 1 intersection between line and circle - the source is tangent
@@ -664,11 +664,11 @@ namespace QuavaFen
 
                 var aa = a * a;
                 var bb2 = b * b;
-                var bb4 = bb * bb;
+                var bbSquared = bb * bb;
                 var mm = m * m;
                 var denom = bb2 + aa * mm;
-                var sqrt = 2 * aa * bb * m;
-                var D = ( ( aa * bb2 - aa * bb4 ) / denom + ( sqrt * sqrt ) / ( 4 * denom * denom ) ).Fix(6);
+                var linear = 2 * aa * bb * m;
+                var D = ( ( aa * bb2 - aa * bbSquared ) / denom + ( linear * linear ) / ( 4 * denom * denom ) ).Fix(6);
 
                 // if D is zero then there is only 1 intersection between line and circle - the source is tangent
                 // if D is less than zero then there is no intersection
@@ -679,7 +679,7 @@ namespace QuavaFen
                     D = Math.Sqrt(D);
 
                     // first intersection
-                    var x = -sqrt / ( 2 * denom ) + D;
+                    var x = -linear / ( 2 * denom ) + D;
                     var pt = new Vector2( x, m * x + bb ).TransformPoint( nm );
 
                     if (D.FuzzyEQ0(1e-10))
@@ -693,7 +693,7 @@ namespace QuavaFen
                         if (i.RangeCheck()) intersections.Add( i );
 
                         // second intersection
-                        x = -sqrt / ( 2 * denom ) - D;
+                        x = -linear / ( 2 * denom ) - D;
                         pt = new Vector2( x, m * x + bb ).TransformPoint( nm );
 
                         i = new Intersection( INTERSECTION.CROSS, pt, this, arc );
