@@ -501,13 +501,13 @@ namespace QuavaFen {
 
     public override IEnumerable<Double> DerivativePointsT() {
       var ptsUs = new List<double>();
-      double pt = Math.Atan(-YRadius / XRadius * Math2.TanD(Rotation));
-      ptsUs.Add(pt);
-      ptsUs.Add(pt + Math.PI);
+      double u = Math.Atan(-YRadius / XRadius * Math2.TanD(Rotation));
+      ptsUs.Add(u);
+      ptsUs.Add(u + Math.PI);
 
-      pt = Math.Atan(YRadius / XRadius * (1 / Math2.TanD(Rotation)));
-      ptsUs.Add(pt);
-      ptsUs.Add(pt + Math.PI);
+      u = Math.Atan(YRadius / XRadius * (1 / Math2.TanD(Rotation)));
+      ptsUs.Add(u);
+      ptsUs.Add(u + Math.PI);
       return ptsUs.Select(uu => UtoT(uu)).Where(t => TinRange(t) && !TisStart(t) && !TisEnd(t)).Distinct();
     }
     public override Rect2 Bounds {
@@ -645,8 +645,8 @@ namespace QuavaFen {
         double angle = Math.Abs(AbsAngleToRelAngle(ptAngle));
         double sweep = Math.Abs(SweepAngle);
         // works with negative angles.  Sign positions the point left or right
-        double temp = sweep + (360 - sweep) / 2;
-        var t = angle <= temp ? angle / sweep : (angle - 360) / sweep;
+        double half = sweep + (360 - sweep) / 2;
+        var t = angle <= half ? angle / sweep : (angle - 360) / sweep;
         return t.Fix();
       }
       double ptU = (pt - Center).PolarAngle;
@@ -1004,8 +1004,8 @@ namespace QuavaFen {
           // exactly the same size
           if (arc1.IsCircle && arc2.IsCircle) {
             // could both the same arc pick one
-            var vvv = new Intersection(arc1, Range.UnitRange, arc2, Range.UnitRange);
-            if (vvv.RangeCheck()) L.Add(vvv);
+            var overlap = new Intersection(arc1, Range.UnitRange, arc2, Range.UnitRange);
+            if (overlap.RangeCheck()) L.Add(overlap);
           } else if (arc1.IsCircle) {
             foreach (Intersection v in IntersectFullWithPartialArc(arc1/*full*/, arc2/*part*/)) {
               L.Add(v);
@@ -1082,16 +1082,16 @@ namespace QuavaFen {
           Dxx = Math.Sqrt(Dxx) / 4;
           // translates the middle to the intersection points
           // rotate this vector counterrotatoinal 90 to get the translation vectors for 2 intersections
-          var interxianMidLeft = new Vector2(2 * ((arc1.Center.y - arc2.Center.y) / td) * Dxx,
+          var midOffset = new Vector2(2 * ((arc1.Center.y - arc2.Center.y) / td) * Dxx,
                                   -2 * ((arc1.Center.x - arc2.Center.x) / td) * Dxx);
 
-          if (interxianMidLeft.FuzzyEQ(Vector2.Zero, 1e-10)) interxianMidLeft = Vector2.Zero;
-          var ix = new Intersection(interxianMidLeft.IsZero ? INTERSECTION.TANGENT : INTERSECTION.CROSS,  // tangent if match 
-              midPoint + interxianMidLeft, arc1, arc2);
+          if (midOffset.FuzzyEQ(Vector2.Zero, 1e-10)) midOffset = Vector2.Zero;
+          var ix = new Intersection(midOffset.IsZero ? INTERSECTION.TANGENT : INTERSECTION.CROSS,  // tangent if match 
+              midPoint + midOffset, arc1, arc2);
           if (ix.RangeCheck()) L.Add(ix);
-          if (!interxianMidLeft.IsZero) {
+          if (!midOffset.IsZero) {
             ix = new Intersection(INTERSECTION.CROSS,
-                                  midPoint - interxianMidLeft, arc1, arc2);
+                                  midPoint - midOffset, arc1, arc2);
             if (ix.RangeCheck()) L.Add(ix);
           }
         }
@@ -1154,7 +1154,7 @@ namespace QuavaFen {
     }
     #endregion Plotting Functions
     /// <summary>
-    /// A special purpose routine for use in ArcFit.cs that makes an arc to fit a 
+    /// A special purpose routine for use in SegPath.SmoothArcs that makes an arc to fit a 
     /// lot of points paassed in
     /// </summary>
     public static double ArcFit2(Vector2 StartPoint, Vector2 EndPoint, List<Vector2> lst, out CLASSIFYLR c, out Vector2 vCenter) {
