@@ -9,25 +9,25 @@ namespace QuavaFen {
         public bool Fuzzy = false;
         public bool Used;
 
-        INTERSECTION iz;
-        SegRef ja;
-        SegRef jb;
+        INTERSECTION _Itype;
+        SegRef _Ref1;
+        SegRef _Ref2;
 
         public Vector2 Point { [DebuggerStepThrough] get { return Ref1.StartPoint; } }
         public Vector2 Point2 { [DebuggerStepThrough] get { return Ref1.EndPoint; } }
 
         public INTERSECTION Itype {
-            [DebuggerStepThrough] get { return iz; }
-            [DebuggerStepThrough] protected set { iz = value; }
+            [DebuggerStepThrough] get { return _Itype; }
+            [DebuggerStepThrough] protected set { _Itype = value; }
         }
 
         public SegRef Ref1 {
-            [DebuggerStepThrough] get { return ja; }
-            [DebuggerStepThrough] protected set { ja = value; }
+            [DebuggerStepThrough] get { return _Ref1; }
+            [DebuggerStepThrough] protected set { _Ref1 = value; }
         }
         public SegRef Ref2 {
-            [DebuggerStepThrough] get { return jb; }
-            [DebuggerStepThrough] protected set { jb = value; }
+            [DebuggerStepThrough] get { return _Ref2; }
+            [DebuggerStepThrough] protected set { _Ref2 = value; }
         }
 
         public SegRef this[int index] {
