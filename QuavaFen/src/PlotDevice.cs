@@ -66,11 +66,11 @@ namespace QuavaFen {
         }
 
         public virtual Vector3 InverseTransformPoint(Vector3l v) {
-            return (Vector3)((Vector2)v).TransformPoint(xformInv);
+            return ((Vector2)v).TransformPoint(xformInv);
         }
 
         public virtual Vector3 InverseTransformVector(Vector3l v) {
-            return (Vector3)((Vector2)v).TransformVector(xformInv);
+            return ((Vector2)v).TransformVector(xformInv);
         }
     }
 }
