@@ -19,7 +19,7 @@ namespace QuavaFen
 
             int places = ((FormattingAttribute)context.PropertyDescriptor.Attributes[typeof(FormattingAttribute)])?.Places ?? 2;
             double db = (double)Convert.ChangeType(value, typeof(double), Conversion.InvariantCulture);
-            return string.Format("{0}", Math2.Str(db, places));
+            return Math2.Str(db, places);
         }
 
         public override object ConvertStringToValue(string s, ITypeDescriptorContext context, System.Globalization.CultureInfo culture)
@@ -47,7 +47,7 @@ namespace QuavaFen
             int places = ((FormattingAttribute)context.PropertyDescriptor.Attributes[typeof(FormattingAttribute)])?.Places ?? 2;
 
             double db = (double)Convert.ChangeType(value, typeof(double), Conversion.InvariantCulture);
-            string s = string.Format("{0}", Math2.Str(db, places));
+            string s = Math2.Str(db, places);
             return units == null ? s : s + " " + units;
         }
 
