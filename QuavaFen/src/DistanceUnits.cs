@@ -24,14 +24,14 @@ namespace QuavaFen
 
         public override object ConvertStringToValue(string s, ITypeDescriptorContext context, System.Globalization.CultureInfo culture)
         {
-            NullableType oPT = new NullableType(context.PropertyDescriptor.PropertyType);
+            NullableType type = new NullableType(context.PropertyDescriptor.PropertyType);
             if (string.IsNullOrWhiteSpace(s))
-                if (oPT.IsNullable)
+                if (type.IsNullable)
                     return null;
                 else
-                    return Convert.ChangeType(0.0, oPT.BaseType, Conversion.InvariantCulture);
+                    return Convert.ChangeType(0.0, type.BaseType, Conversion.InvariantCulture);
 
-            return Convert.ChangeType(double.Parse(s, Conversion.InvariantCulture), oPT.BaseType, Conversion.InvariantCulture);
+            return Convert.ChangeType(double.Parse(s, Conversion.InvariantCulture), type.BaseType, Conversion.InvariantCulture);
         }
     }
 
@@ -172,9 +172,9 @@ namespace QuavaFen
             object value = DisplayUnitsToStorageUnits(newValue);
 
             context.PropertyDescriptor.SetValue(context.Instance, value);
-            object valueX = context.PropertyDescriptor.GetValue(context.Instance);
-            Value = StorageUnitsToDisplayUnits(valueX);
-            string s = ContextProxy.ValueToString(valueX, context.PropertyDescriptor);
+            object stored = context.PropertyDescriptor.GetValue(context.Instance);
+            Value = StorageUnitsToDisplayUnits(stored);
+            string s = ContextProxy.ValueToString(stored, context.PropertyDescriptor);
             Tip.Show(s + "    ", EditorControl, 0, -20);
             Changed = true;
         }
