@@ -362,8 +362,7 @@ namespace QuavaFen {
       }
       _StartPoint = startPoint;
       _EndPoint = endPoint;
-      Vector2 sp = StartPoint;
-      if (sp.FuzzyEQ(EndPoint, EpsilonEndPoint)) _EndPoint = _StartPoint;
+      if (StartPoint.FuzzyEQ(EndPoint, EpsilonEndPoint)) _EndPoint = _StartPoint;
 
       if (Math2.FuzzyEQ0(sweepAngle, EpsilonEndPoint)) sweepAngle = -0.01;
 
@@ -487,8 +486,7 @@ namespace QuavaFen {
         if (EndAngle == val) return;
 
         double u = AbsAngleToU(val);
-        Vector2 newEnd = UtoPoint(u);
-        _EndPoint = newEnd;
+        _EndPoint = UtoPoint(u);
         OnChange();
       }
     }
