@@ -1651,17 +1651,17 @@ namespace QuavaFen
                 var r2 = p.Item4;
                 if (r1.IntersectsWith(r2))
                 {
-                    var t = 0.05;
+                    var minSize = 0.05;
                     var w1 = (r1.Width + r1.Height);
                     var w2 = (r2.Width + r2.Height);
-                    if ((w1 < t) && (w2 < t))
+                    if ((w1 < minSize) && (w2 < minSize))
                     {
                         finals.Add(p);
                     }
                     else
                     {
                         var l1 = new List<(SegRef, Rect2)>();
-                        if ((w1 >= t) && (w1 > 0.5 * w2))
+                        if ((w1 >= minSize) && (w1 > 0.5 * w2))
                         {
                             double m = (p.Item1.T1 + p.Item1.T2) / 2.0;
                             var ref1 = new SegRef(p.Item1.Seg, new Range(p.Item1.T1, m));
@@ -1675,7 +1675,7 @@ namespace QuavaFen
                         }
 
                         var l2 = new List<(SegRef, Rect2)>();
-                        if ((w2 >= t) && (w2 > 0.5 * w1))
+                        if ((w2 >= minSize) && (w2 > 0.5 * w1))
                         {
                             double m = (p.Item3.T1 + p.Item3.T2) / 2.0;
                             var ref1 = new SegRef(p.Item3.Seg, new Range(p.Item3.T1, m));
