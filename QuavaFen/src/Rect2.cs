@@ -112,7 +112,7 @@ namespace QuavaFen {
         }
 
         /// <summary> the gap between the two rectangles along x and y (zero where they overlap) </summary>
-        public Vector2 DirectionTo(Rect2 r) {
+        public Vector2 GapTo(Rect2 r) {
             double gx = Math.Max(0, Math.Max(r.Min.x - Max.x, Min.x - r.Max.x));
             double gy = Math.Max(0, Math.Max(r.Min.y - Max.y, Min.y - r.Max.y));
             return new Vector2(gx, gy);

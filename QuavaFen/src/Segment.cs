@@ -305,7 +305,7 @@ namespace QuavaFen {
 		public static IEnumerable<Intersection> Intersect(Segment seg1, Segment seg2) {
 			Rect2 bbox1 = seg1 is Line ? ((Line)seg1).TrueBounds : seg1.Bounds;
 			Rect2 bbox2 = seg2 is Line ? ((Line)seg2).TrueBounds : seg2.Bounds;
-			if (bbox1.DirectionTo(bbox2).SquaredLength > 1e-06) return Enumerable.Empty<Intersection>();
+			if (bbox1.GapTo(bbox2).SquaredLength > 1e-06) return Enumerable.Empty<Intersection>();
 			return seg1.Intersect(seg2);
 		}
 
