@@ -146,7 +146,7 @@ namespace QuavaFen {
       set { SetRadii(value, value); }
     }
     void SetRadii(double newXRadius, double newYRadius) {
-      bool wasCircle = IsFull;
+      bool wasFull = IsFull;
       newXRadius = Math.Max(0.01, newXRadius.Fix());
       newYRadius = Math.Max(0.01, newYRadius.Fix());
       if (_XRadius.FuzzyEQ(newXRadius, 1e-10) && _YRadius.FuzzyEQ(newYRadius, 1e-10))
@@ -155,7 +155,7 @@ namespace QuavaFen {
       if (ratio < 1.0) ratio = 1 / ratio;
       if (ratio > 100.0) return; // avoid huge ellipses that cause problems
 
-      if (wasCircle) {
+      if (wasFull) {
         _XRadius = newXRadius;
         _YRadius = newYRadius;
 
