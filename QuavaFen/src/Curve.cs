@@ -29,7 +29,7 @@ namespace QuavaFen
             get { return _StartPoint; }
             set
             {
-                SetProperty(ref _StartPoint, value.Fix(10), nameof(StartPoint), () =>
+                SetProperty(ref _StartPoint, value.Fix(Math2.PLACES), nameof(StartPoint), () =>
                 {
                     Update();
                 });
@@ -46,7 +46,7 @@ namespace QuavaFen
             get { return _EndPoint; }
             set
             {
-                SetProperty(ref _EndPoint, value.Fix(10), nameof(EndPoint), () =>
+                SetProperty(ref _EndPoint, value.Fix(Math2.PLACES), nameof(EndPoint), () =>
                 {
                     Update();
                 });
@@ -63,7 +63,7 @@ namespace QuavaFen
             get { return _ControlPoint1; }
             set
             {
-                SetProperty(ref _ControlPoint1, value.Fix(10), nameof(ControlPoint1), () =>
+                SetProperty(ref _ControlPoint1, value.Fix(Math2.PLACES), nameof(ControlPoint1), () =>
                 {
                     Update();
                 });
@@ -80,7 +80,7 @@ namespace QuavaFen
             get { return _ControlPoint2; }
             set
             {
-                SetProperty(ref _ControlPoint2, value.Fix(10), nameof(ControlPoint2), () =>
+                SetProperty(ref _ControlPoint2, value.Fix(Math2.PLACES), nameof(ControlPoint2), () =>
                 {
                     Update();
                 });
@@ -482,11 +482,11 @@ namespace QuavaFen
 
                     double d1 = -StartPoint.x + EndPoint.x - ((-StartPoint.x + ControlPoint1.x) * (-StartPoint.y + EndPoint.y) / (-StartPoint.y + ControlPoint1.y));
                     double d2 = -StartPoint.x + ControlPoint2.x - ((-StartPoint.x + ControlPoint1.x) * (-StartPoint.y + ControlPoint2.y) / (-StartPoint.y + ControlPoint1.y));
-                    double p = d1 / d2;
+                    double x = d1 / d2;
                     double qt = (-StartPoint.y + EndPoint.y) / (-StartPoint.y + ControlPoint1.y);
                     double q2 = ((1 - ((-StartPoint.y + ControlPoint2.y) / (-StartPoint.y + ControlPoint1.y))) * d1 / d2);
-                    double pt = qt + q2;
-                    _CanonicalEndPoint = new Vector2(p, pt).Fix();
+                    double y = qt + q2;
+                    _CanonicalEndPoint = new Vector2(x, y).Fix();
                 }
 
                 return _CanonicalEndPoint.Value;
@@ -506,7 +506,7 @@ namespace QuavaFen
             }
         }
 
-        public override void Fix(int places = 10)
+        public override void Fix(int places = Math2.PLACES)
         {
             _StartPoint = _StartPoint.Fix(places);
             _EndPoint = _EndPoint.Fix(places);
@@ -641,7 +641,7 @@ namespace QuavaFen
                 l += Cvalues[i] * g * GetDerivative(tx).Length;
             }
 
-            return Math2.Fix(z * l, 10);
+            return Math2.Fix(z * l, Math2.PLACES);
         }
 
         public override string ToString()
@@ -721,7 +721,7 @@ namespace QuavaFen
                 for (int i = 1; i < nsides; i++)
                 {
                     t2 += inc;
-                    yield return Math2.Fix(t2, 10);
+                    yield return Math2.Fix(t2, Math2.PLACES);
                 }
                 yield return 1.0;
             }
@@ -857,10 +857,8 @@ namespace QuavaFen
             {
                 var curPts = curSub.Points;
                 var crvPts = flipped ? crvSub.Points.Reverse() : crvSub.Points;
-                var v = curPts.Zip(crvPts, (a, b) => { return a.DistanceTo(b); }).ToArray();
-                var dist = v.Sum();
-                var maxgap = v.Max();
-                var avggap = v.Average();
+                var gaps = curPts.Zip(crvPts, (a, b) => { return a.DistanceTo(b); }).ToArray();
+                var avggap = gaps.Average();
 
                 if (avggap < 0.002)
                 {
@@ -932,18 +930,18 @@ namespace QuavaFen
                 return 2.0 * ((1.0 - t) * (ControlPoint2 - StartPoint) + t * (EndPoint - ControlPoint2));
             }
 
-            var tx4 = t * t;
-            var num = -3.0 + (6.0 * t) - (3.0 * tx4);
-            var num2 = 3.0 - (12.0 * t) + (9 * tx4);
-            var num3 = (6.0 * t) - (9.0 * tx4);
-            var num4 = 3.0 * tx4;
+            var t2 = t * t;
+            var n1 = -3.0 + (6.0 * t) - (3.0 * t2);
+            var n2 = 3.0 - (12.0 * t) + (9 * t2);
+            var n3 = (6.0 * t) - (9.0 * t2);
+            var n4 = 3.0 * t2;
 
-            var v = (StartPoint * num) + (ControlPoint1 * num2) + (ControlPoint2 * num3) + (EndPoint * num4);
+            var v = (StartPoint * n1) + (ControlPoint1 * n2) + (ControlPoint2 * n3) + (EndPoint * n4);
 
             return v.Fix();
         }
 
-        Vector2 GetSecondDerivate(double t)
+        Vector2 GetSecondDerivative(double t)
         {
             var n1 = 6 - 6 * t;
             var n2 = -12 + 18 * t;
@@ -960,7 +958,7 @@ namespace QuavaFen
         public double GetCurvatureRadius(double t)
         {
             var d = GetDerivative(t);
-            var dd = GetSecondDerivate(t);
+            var dd = GetSecondDerivative(t);
             var l = d.Length;
             l *= l * l;
             double den = -d.Cross(dd);
@@ -1185,19 +1183,19 @@ namespace QuavaFen
         public IEnumerable<double> DeviationPointsT()
         {
             var points = Align(Points, new Line(StartPoint, EndPoint)).ToArray();
-            var temp = new Curve(points);
-            return temp.DerivativePointsTX(new[] { 1 });
+            var aligned = new Curve(points);
+            return aligned.DerivativePointsTX(new[] { 1 });
         }
 
         public double MaxDeviation()
         {
             var points = Align(Points, new Line(StartPoint, EndPoint)).ToArray();
-            var temp = new Curve(points);
-            var dpts = temp.DerivativePointsTX(new[] { 1 });
+            var aligned = new Curve(points);
+            var dpts = aligned.DerivativePointsTX(new[] { 1 });
 
             if (dpts.Any())
             {
-                return dpts.Select(d => { return Math.Abs(temp.TtoPoint(d).y); }).Max();
+                return dpts.Select(d => { return Math.Abs(aligned.TtoPoint(d).y); }).Max();
             }
 
             return 0;
@@ -1231,8 +1229,7 @@ namespace QuavaFen
                 return (Clone(), null);
             }
 
-            var (left, right) = SplitCurve(t);
-            return (left, right);
+            return SplitCurve(t);
         }
 
         public override Segment SubSegment(double t1, double t2)
@@ -1263,14 +1260,14 @@ namespace QuavaFen
             var pts = new List<Vector2>(Points);
             while (points.Count > 1)
             {
-                var lasers = new List<Vector2>();
+                var next = new List<Vector2>();
                 for (var i = 0; i < points.Count - 1; i++)
                 {
                     var v = Vector2.Lerp(points[i], points[i + 1], t);
                     pts.Add(v);
-                    lasers.Add(v);
+                    next.Add(v);
                 }
-                points = lasers;
+                points = next;
             }
             var left = (Curve)CopySettings(new Curve(pts[0], pts[4], pts[7], pts[9]));
             var right = (Curve)CopySettings(new Curve(pts[9], pts[8], pts[6], pts[3]));
@@ -1289,9 +1286,9 @@ namespace QuavaFen
                 return SplitCurve(t1).Right;
             }
 
-            var tz = SplitCurve(t1).Right;
+            var right = SplitCurve(t1).Right;
             t2 = Math2.Map(t2, t1, 1, 0, 1);
-            return tz.SplitCurve(t2).Left;
+            return right.SplitCurve(t2).Left;
         }
 
         public List<Curve> Split(IEnumerable<double> tvalues)
@@ -1340,14 +1337,14 @@ namespace QuavaFen
             while (true)
             {
                 var angle = NormalAngle(ts, te);
-                var num = (int)Math.Ceiling(angle / AtomicAngle);
-                if (num <= 1)
+                var parts = (int)Math.Ceiling(angle / AtomicAngle);
+                if (parts <= 1)
                 {
                     list.Add(te);
                     return list;
                 }
 
-                var a = angle / num;
+                var a = angle / parts;
                 double t1 = ts, t2 = te;
                 double t;
                 while (true)
@@ -1453,9 +1450,7 @@ namespace QuavaFen
                 ts = te;
             }
 
-            tlist2 = CleanTValues(tlist2);
-
-            return tlist2;
+            return CleanTValues(tlist2);
         }
 
         /// <summary>
@@ -1656,17 +1651,17 @@ namespace QuavaFen
                 var r2 = p.Item4;
                 if (r1.IntersectsWith(r2))
                 {
-                    var t = 0.05;
+                    var minSize = 0.05;
                     var w1 = (r1.Width + r1.Height);
                     var w2 = (r2.Width + r2.Height);
-                    if ((w1 < t) && (w2 < t))
+                    if ((w1 < minSize) && (w2 < minSize))
                     {
                         finals.Add(p);
                     }
                     else
                     {
                         var l1 = new List<(SegRef, Rect2)>();
-                        if ((w1 >= t) && (w1 > 0.5 * w2))
+                        if ((w1 >= minSize) && (w1 > 0.5 * w2))
                         {
                             double m = (p.Item1.T1 + p.Item1.T2) / 2.0;
                             var ref1 = new SegRef(p.Item1.Seg, new Range(p.Item1.T1, m));
@@ -1680,7 +1675,7 @@ namespace QuavaFen
                         }
 
                         var l2 = new List<(SegRef, Rect2)>();
-                        if ((w2 >= t) && (w2 > 0.5 * w1))
+                        if ((w2 >= minSize) && (w2 > 0.5 * w1))
                         {
                             double m = (p.Item3.T1 + p.Item3.T2) / 2.0;
                             var ref1 = new SegRef(p.Item3.Seg, new Range(p.Item3.T1, m));
@@ -1721,7 +1716,6 @@ namespace QuavaFen
             while (pairs.Count != 0)
             {
                 DumpPairs(pairs.Select(p => (p.Item2, p.Item4)));
-                pairs.SelectMany(p => new[] { p.Item2, p.Item4 });
                 pairs = IntersectCurvesStep(pairs, finals);
             }
 
@@ -1998,8 +1992,7 @@ namespace QuavaFen
 
             if (seg.Linear || seg.Length <= 0.001)
             {
-                var ln = CopySettings(new Line(l1.EndPoint, l2.EndPoint));
-                return ln;
+                return CopySettings(new Line(l1.EndPoint, l2.EndPoint));
             }
 
             // Starting points for regular curves
@@ -2012,8 +2005,7 @@ namespace QuavaFen
                 vs[0 + (i * 3)] = TtoPoint(t) + (d * NormalAtT(t).Normalize);
                 l1 = Line.FromPtDirection(vs[0 + (i * 3)], GetDerivative(t));
                 l2 = new Line(vi, seg[i + 1]);
-                var vx = l1.IntersectInfiniteLines(l2);
-                vs[i + 1] = vx;
+                vs[i + 1] = l1.IntersectInfiniteLines(l2);
             }
 
             return CopySettings(new Curve(vs));

@@ -73,9 +73,8 @@ namespace QuavaFen
 
         public override IEnumerable<Segment> Offset( double offset )
         {
-            var delta = offset;
             var n = Direction.Normal.Normalize;
-            yield return CopySettings( this + delta * n );
+            yield return CopySettings( this + offset * n );
         }
 
 
@@ -309,7 +308,7 @@ namespace QuavaFen
 
         #region transformations
 
-        public override void Fix( int places = 10 )
+        public override void Fix( int places = Math2.PLACES )
         {
             _StartPoint = _StartPoint.Fix(places);
             _EndPoint = _EndPoint.Fix(places);
@@ -363,7 +362,7 @@ namespace QuavaFen
         /// <summary>
         /// return a copy of this line rotated about the given point
         /// </summary>
-        /// <param name="angle">radians</param>
+        /// <param name="angle">degrees</param>
         /// <param name="pt"></param>
         public Line RotateAt( double angle, Vector2 pt = new Vector2() )
         {
@@ -501,19 +500,18 @@ namespace QuavaFen
             List<Intersection> intersections = new List<Intersection>();
             Range lt;
             Range otherT;
-            Vector2 p;
-            if ((p = StartPoint).DistanceToLine(line) <= 1e-3 && (p = EndPoint).DistanceToLine(line) <= 1e-3)
+            if (StartPoint.DistanceToLine(line) <= 1e-3 && EndPoint.DistanceToLine(line) <= 1e-3)
             {
                 // lines are colinear
                 switch (line.LineType)
                 {
                     case LINETYPE.Infinite:
-                        lt = ((double) 0, (double) 1);
+                        lt = (0.0, 1.0);
                         break;
                     case LINETYPE.Ray:
                         lt = line.AngleTo( this ).FuzzyEQ0(1e-10)
-                                 ? ( PointToT( line.StartPoint ), (double) 1)
-                                 : ( (double) 0, PointToT( line.StartPoint ) );
+                                 ? ( PointToT( line.StartPoint ), 1.0)
+                                 : ( 0.0, PointToT( line.StartPoint ) );
                         break;
                     case LINETYPE.Line:
                     default:
@@ -525,12 +523,12 @@ namespace QuavaFen
                 switch (LineType)
                 {
                     case LINETYPE.Infinite:
-                        otherT = ((double) 0, (double) 1);
+                        otherT = (0.0, 1.0);
                         break;
                     case LINETYPE.Ray:
                         otherT = AngleTo( line ).FuzzyEQ0(1e-10)
-                                     ? ( line.PointToT( this.StartPoint ), (double) 1)
-                                     : ( (double) 0, line.PointToT( this.StartPoint ) );
+                                     ? ( line.PointToT( this.StartPoint ), 1.0)
+                                     : ( 0.0, line.PointToT( this.StartPoint ) );
                         break;
                     case LINETYPE.Line:
                     default:
@@ -575,12 +573,12 @@ namespace QuavaFen
             // ***** note: This code only works for a LINETYPE.Line *****
 
             List<Intersection> intersections = new List<Intersection>();
-            var center = (StartPoint - arc.Center).Fix(8);
+            var fromCenter = (StartPoint - arc.Center).Fix(8);
             var direction = Direction;
             double A = direction.SquaredLength;
-            double B = 2 * ( direction.Dot( center ) );
+            double B = 2 * ( direction.Dot( fromCenter ) );
             var r = arc.Radius.Fix(9);
-            double C = center.SquaredLength - ( r * r );
+            double C = fromCenter.SquaredLength - ( r * r );
             var D = ( B * B - 4 * A * C ).Fix(6);
 
             // if D is zero then there is only 1 intersection between line and circle - the source is tangent
@@ -666,11 +664,11 @@ namespace QuavaFen
 
                 var aa = a * a;
                 var bb2 = b * b;
-                var bb4 = bb * bb;
+                var bbSquared = bb * bb;
                 var mm = m * m;
                 var denom = bb2 + aa * mm;
-                var sqrt = 2 * aa * bb * m;
-                var D = ( ( aa * bb2 - aa * bb4 ) / denom + ( sqrt * sqrt ) / ( 4 * denom * denom ) ).Fix(6);
+                var linear = 2 * aa * bb * m;
+                var D = ( ( aa * bb2 - aa * bbSquared ) / denom + ( linear * linear ) / ( 4 * denom * denom ) ).Fix(6);
 
                 // if D is zero then there is only 1 intersection between line and circle - the source is tangent
                 // if D is less than zero then there is no intersection
@@ -681,7 +679,7 @@ namespace QuavaFen
                     D = Math.Sqrt(D);
 
                     // first intersection
-                    var x = -sqrt / ( 2 * denom ) + D;
+                    var x = -linear / ( 2 * denom ) + D;
                     var pt = new Vector2( x, m * x + bb ).TransformPoint( nm );
 
                     if (D.FuzzyEQ0(1e-10))
@@ -695,7 +693,7 @@ namespace QuavaFen
                         if (i.RangeCheck()) intersections.Add( i );
 
                         // second intersection
-                        x = -sqrt / ( 2 * denom ) - D;
+                        x = -linear / ( 2 * denom ) - D;
                         pt = new Vector2( x, m * x + bb ).TransformPoint( nm );
 
                         i = new Intersection( INTERSECTION.CROSS, pt, this, arc );

@@ -112,7 +112,7 @@ namespace QuavaFen {
         }
 
         /// <summary> the gap between the two rectangles along x and y (zero where they overlap) </summary>
-        public Vector2 DirectionTo(Rect2 r) {
+        public Vector2 GapTo(Rect2 r) {
             double gx = Math.Max(0, Math.Max(r.Min.x - Max.x, Min.x - r.Max.x));
             double gy = Math.Max(0, Math.Max(r.Min.y - Max.y, Min.y - r.Max.y));
             return new Vector2(gx, gy);
@@ -133,7 +133,7 @@ namespace QuavaFen {
 
         public Rect2 Transform(Matrix2 m) => new Rect2(Points().Select(p => p.TransformPoint(m)));
 
-        public Rect2 Fix(int places = 10) => new Rect2(Min.Fix(places), Max.Fix(places));
+        public Rect2 Fix(int places = Math2.PLACES) => new Rect2(Min.Fix(places), Max.Fix(places));
 
         /// <summary>
         /// returns string of type: "(Min)-(Max)"
